@@ -1,0 +1,83 @@
+using UnityEngine;
+
+public static class AdrenalineSurgeMod
+{
+	public const int MaxUses = 1;
+
+	public const float CooldownSeconds = 60f;
+
+	public static void OnInstall(Body body, Item item = null)
+	{
+	}
+
+	/// <summary>
+	/// Always one use. OnInstall and RestoreUses do nothing, so only the cooldown limits use.
+	/// </summary>
+	public static int GetUses(Body body)
+	{
+		return 1;
+	}
+
+	public static void RestoreUses(Body body, int uses)
+	{
+	}
+
+	public static void OnEject(Body body)
+	{
+		if (!((Object)(object)body == (Object)null))
+		{
+			// A non-server client asks the server to drop the chip instead of spawning it locally.
+			if (ProstheticsPlugin.GallanixEnabled && !GallanixMPBridge.IsServer())
+			{
+				GallanixMPBridge.SendChipEjectDrop(body, "neuromod_adrenalinesurge", 1f);
+				return;
+			}
+			GameObject chipObject = ProstheticsSpawn.Create("neuromod_adrenalinesurge", (Vector2)((Component)body).transform.position, 0f);
+			if ((Object)(object)chipObject != (Object)null)
+			{
+				Item component = chipObject.GetComponent<Item>();
+				if ((Object)(object)component != (Object)null)
+				{
+					// The ejected chip returns at full condition and is picked up by the same
+					// body.
+					component.condition = 1f;
+					body.AutoPickUpItem(component);
+				}
+			}
+		}
+	}
+
+	public static void Activate(Body body)
+	{
+		// Works only while the body is down but conscious, and only when the cooldown is ready.
+		if ((Object)(object)body == (Object)null || !ChipCooldown.IsReady("neuromod_adrenalinesurge") || body.standing || !body.conscious)
+		{
+			return;
+		}
+		BrainChip component = ((Component)body).GetComponent<BrainChip>();
+		if (!((Object)(object)component == (Object)null) && component.HasMod("neuromod_adrenalinesurge"))
+		{
+			body.shock = 0f;
+			body.Stand(true);
+			if (body.limbs != null)
+			{
+				Limb[] limbs = body.limbs;
+				foreach (Limb limb in limbs)
+				{
+					if (!((Object)(object)limb == (Object)null))
+					{
+						// Each limb gains 18 to 28 pain, capped at 85, so a limb already above 85
+						// is lowered to 85.
+						limb.pain = Mathf.Min(limb.pain + Random.Range(18f, 28f), 85f);
+					}
+				}
+			}
+			Sound.Play("pain", (Vector2)((Component)body).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+			ChipCooldown.Start("neuromod_adrenalinesurge", 60f);
+			if (ProstheticsPlugin.GallanixEnabled)
+			{
+				GallanixMPBridge.SendChipState(body);
+			}
+		}
+	}
+}

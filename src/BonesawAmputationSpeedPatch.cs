@@ -1,0 +1,22 @@
+using HarmonyLib;
+using UnityEngine;
+
+[HarmonyPatch(typeof(AmputationMinigame), "PhysicsUpdate")]
+internal class BonesawAmputationSpeedPatch
+{
+	private static void Postfix(AmputationMinigame __instance)
+	{
+		string text = MinigameBase.main?.currentItem?.id;
+		if (!(text == "bonesaw") && !(text == "makeshiftbonesaw"))
+		{
+			return;
+		}
+		// Extra progress is added only while the hand is no more than 10 above maxHandPos. A
+		// velocity of 100 adds 0.01, capped at 1.
+		bool flag = MinigameBase.main.handPos.y <= __instance.maxHandPos + 10f;
+		if (flag)
+		{
+			__instance.cutProgress = Mathf.Min(__instance.cutProgress + Mathf.Abs(MinigameBase.main.handVelocity.x) * 5E-05f * 2f, 1f);
+		}
+	}
+}

@@ -1,0 +1,48 @@
+using UnityEngine;
+
+/// <summary>
+/// Halves any happiness gained from food while a copper jaw is fitted.
+/// </summary>
+internal class CopperJawFoodMoodState
+{
+	public float before;
+
+	public bool active;
+
+	public static CopperJawFoodMoodState Capture(Body body, Item item)
+	{
+		CopperJawFoodMoodState copperJawFoodMoodState = new CopperJawFoodMoodState();
+		if ((Object)(object)body == (Object)null)
+		{
+			return copperJawFoodMoodState;
+		}
+		if (!CopperJawMouthSlotPatch.HasCopperJaw(body))
+		{
+			return copperJawFoodMoodState;
+		}
+		if ((Object)(object)item == (Object)null || (object)item.Stats == null)
+		{
+			return copperJawFoodMoodState;
+		}
+		if (item.Stats.category != "food")
+		{
+			return copperJawFoodMoodState;
+		}
+		copperJawFoodMoodState.before = body.happiness;
+		copperJawFoodMoodState.active = true;
+		return copperJawFoodMoodState;
+	}
+
+	public void Apply(Body body)
+	{
+		if (active && !((Object)(object)body == (Object)null))
+		{
+			// Only a gain is halved: 40 before and 60 after ends at 50. A loss is left unchanged.
+			float num = body.happiness - before;
+			if (num > 0f)
+			{
+				body.happiness = before + num * 0.5f;
+			}
+		}
+	}
+}

@@ -1,0 +1,41 @@
+using HarmonyLib;
+using UnityEngine;
+
+[HarmonyPatch(typeof(Body), "DropItem", new System.Type[] { typeof(int) })]
+internal class CopperJawMouthSlotPatch
+{
+	// Skipping the original keeps an unconscious body with a copper jaw from dropping what is in
+	// slot 2.
+	private static bool Prefix(Body __instance, int slot)
+	{
+		if (slot != 2)
+		{
+			return true;
+		}
+		if ((Object)(object)__instance == (Object)null || __instance.conscious)
+		{
+			return true;
+		}
+		if (!HasCopperJaw(__instance))
+		{
+			return true;
+		}
+		return false;
+	}
+
+	// True only when limb 0 has a ProstheticLimb with kindId "copper".
+	public static bool HasCopperJaw(Body body)
+	{
+		if ((object)body == null || body.limbs == null || body.limbs.Length == 0)
+		{
+			return false;
+		}
+		Limb head = body.limbs[0];
+		if ((Object)(object)head == (Object)null)
+		{
+			return false;
+		}
+		ProstheticLimb component = ((Component)head).GetComponent<ProstheticLimb>();
+		return (Object)(object)component != (Object)null && component.kindId == "copper";
+	}
+}

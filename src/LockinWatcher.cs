@@ -1,0 +1,62 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds consciousness at 100 for 30 seconds, then lowers it by 70 per second to 30 and disables
+/// itself.
+/// </summary>
+public class LockinWatcher : MonoBehaviour
+{
+	public const float HoldSeconds = 30f;
+
+	private const float DropRate = 70f;
+
+	private Body _body;
+
+	private float _holdUntil;
+
+	private bool _dropping;
+
+	public bool Holding => base.enabled && !_dropping && Time.time < _holdUntil;
+
+	private void Awake()
+	{
+		_body = ((Component)this).GetComponent<Body>();
+	}
+
+	public void Begin()
+	{
+		_holdUntil = Time.time + 30f;
+		_dropping = false;
+		((Behaviour)this).enabled = true;
+	}
+
+	private void LateUpdate()
+	{
+		if ((Object)(object)_body == (Object)null)
+		{
+			((Behaviour)this).enabled = false;
+			return;
+		}
+		BrainChip component = ((Component)_body).GetComponent<BrainChip>();
+		// Disables itself as soon as the body dies or loses the lockin chip.
+		if (!(_body.alive && (Object)(object)component != (Object)null) || !component.HasMod("neuromod_lockin"))
+		{
+			((Behaviour)this).enabled = false;
+		}
+		else if (!_dropping && Time.time < _holdUntil)
+		{
+			_body.consciousness = 100f;
+		}
+		else
+		{
+			_dropping = true;
+			// Falling from 100 to 30 takes one second.
+			_body.consciousness = Mathf.MoveTowards(_body.consciousness, 30f, 70f * Time.deltaTime);
+			if (_body.consciousness <= 30f)
+			{
+				_body.consciousness = 30f;
+				((Behaviour)this).enabled = false;
+			}
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using UnityEngine;
+
+internal static class SteadyHandBatteryAttach
+{
+	/// <summary>
+	/// Items without a battery are left untouched. Otherwise the battery is emptied completely.
+	/// </summary>
+	public static void Apply(GameObject go, string arg)
+	{
+		if ((Object)(object)go == (Object)null)
+		{
+			return;
+		}
+		Item component = go.GetComponent<Item>();
+		if (!((Object)(object)component == (Object)null) && !((Object)(object)component.battery == (Object)null))
+		{
+			component.battery.batteryType = "";
+			component.battery.maxCharge = 0f;
+			component.condition = 0f;
+		}
+	}
+}
