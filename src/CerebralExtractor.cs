@@ -18,7 +18,7 @@ internal static class CerebralExtractor
     /// <summary>
     /// With SlowFactor 3 this is 1 - 1/3, about 0.667.
     /// </summary>
-    public const float SlowdownAmount = 1f - 1f / SlowFactor;
+    public const float SuckingSlowdown = 1f - 1f / SlowFactor;
     public const float ConvertDelaySeconds = 1f;
     public const float DefaultYield = 50f;
 

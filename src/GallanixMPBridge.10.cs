@@ -9,59 +9,6 @@ using Together;
 
 internal static partial class GallanixMPBridge
 {
-    // ── Rejoin restoration (server side) ───────────────────────────────────
-    // Snapshot of a rejoining player's augmentation state, replayed onto the
-    // player's new body and sent to that player's client.
-    private sealed class RejoinSnapshot
-    {
-        public List<RejoinLimbSnap> limbs = new List<RejoinLimbSnap>();
-        public List<RejoinBioSnap> bios = new List<RejoinBioSnap>();
-        public bool hasEye;
-        public bool s0i; public string s0bt = ""; public float s0mc, s0c;
-        public bool s1i; public string s1bt = ""; public float s1mc, s1c;
-        public float flashlightMode;
-        public bool biologicalMissing;
-        public bool eyeGone, bothEyesGone;
-        public bool hasChip;
-        public string chipPayload = "";
-        public int torsoOpened;
-        public string[] torsoModId = { "", "", "" };
-        public float[] torsoEnergy = new float[3];
-        public bool[] torsoActive = new bool[3];
-        public string[] torsoBatType = { "", "", "" };
-        public float[] torsoBatMax = new float[3];
-        public float[] torsoBatChg = new float[3];
-        public int prionStage;
-        public float prionStageTimer, prionTickTimer;
-        public bool hasDeus, deusAchieved, deusCharged;
-        public int deusSacrifices;
-        public bool hasPandora;
-        public int pandoraVisions;
-        public int pandoraLastLoop;
-    }
-
-    private struct RejoinLimbSnap
-    {
-        public int limbIdx;     // limb index in body.limbs
-        public int rootIdx;     // root limb index
-        public string kindId;
-        public string modSlot0Id, modSlot1Id;
-        public float modSlot0Cond, modSlot1Cond;
-        public string modSlot0BatT, modSlot1BatT;
-        public float modSlot0BatM, modSlot1BatM;
-        public bool modSlot0Active, modSlot1Active;
-    }
-
-    private struct RejoinBioSnap
-    {
-        public int limbIdx;
-        public string modId;
-        public float condition;
-        public string batteryType;
-        public float batteryMax;
-        public bool modActive;
-    }
-
     /// <summary>Snapshot the body's augmentation state.</summary>
     private static RejoinSnapshot RejoinRestore_Capture(Body body)
     {
@@ -142,7 +89,7 @@ internal static partial class GallanixMPBridge
 
         // Brain-chip neuromods.
         BrainChip chip = body.GetComponent<BrainChip>();
-        if (chip != null && (!string.IsNullOrEmpty(chip.modSlots[0]) || !string.IsNullOrEmpty(chip.modSlots[1])))
+        if (chip != null && (!string.IsNullOrEmpty(chip.modSlots[0]) || !string.IsNullOrEmpty(chip.modSlots[1]) || chip.relicInstalled))
         {
             string dt = "-1", fx = "-1", go = "-1";
             if (HasNeuromod("neuromod_sandivistian"))
@@ -153,7 +100,7 @@ internal static partial class GallanixMPBridge
             if (HasNeuromod("neuromod_sonicscreamer")) fx = SonicScreamerMod.GetUses(body).ToString();
             if (HasNeuromod("neuromod_adrenalinesurge")) go = AdrenalineSurgeMod.GetUses(body).ToString();
             s.hasChip = true;
-            s.chipPayload = chip.modSlots[0] + "|" + chip.modSlots[1] + "|" + dt + "|" + fx + "|" + go;
+            s.chipPayload = chip.modSlots[0] + "|" + chip.modSlots[1] + "|" + dt + "|" + fx + "|" + go + "|" + (chip.relicInstalled ? 1 : 0);
         }
 
         // Torso augmentation (UpTorso's slots component).

@@ -7,7 +7,6 @@ using System.Reflection.Emit;
 using BepInEx.Logging;
 using CUCoreLib;
 using HarmonyLib;
-using LiteEntitySystem;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using Newtonsoft.Json;
@@ -403,10 +402,10 @@ internal static partial class GallanixMPBridge
         return net != null && net.syncBody != null ? net : null;
     }
 
-    internal static void SayOwn(Body body, string line, bool force = true)
+    internal static void SayOwn(Body body, string line, bool announce = true)
     {
         if (string.IsNullOrEmpty(line)) return;
-        SayOwn(body, new List<string> { line }, force);
+        SayOwn(body, new List<string> { line }, announce);
     }
 
     internal static void SayOwn(Body body, List<string> lines, bool force = true)

@@ -66,6 +66,8 @@ internal static partial class GallanixMPBridge
         SendChipState_Impl(body);
     }
 
+    private static bool ChipHasMod(BrainChip chip, string id) => chip != null && chip.HasMod(id);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void SendChipState_Impl(Body body)
     {

@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using LiteEntitySystem;
 using Together;
 using UnityEngine;
 using UnityEngine.UI;

@@ -119,7 +119,7 @@ internal class ProstheticsSavePatch {
 		// Server path in MP: write into the player's session save dir.
 		string saveDir;
 		if (ProstheticsPlugin.GallanixEnabled && GallanixMPBridge.IsServer()) {
-			saveDir = GallanixMPBridge.GetPlayerSaveDir(body, isServer: true);
+			saveDir = GallanixMPBridge.GetPlayerSaveDir(body, create: true);
 			if (saveDir == null) return;
 		} else {
 			saveDir = Application.persistentDataPath;

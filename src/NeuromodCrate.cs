@@ -3,7 +3,6 @@ using BepInEx.Logging;
 using CUCoreLib.Data;
 using CUCoreLib.Registries;
 using HarmonyLib;
-using LiteEntitySystem;
 using Newtonsoft.Json;
 using System.IO;
 using System.Reflection;

@@ -1,4 +1,3 @@
-using CasualtiesUnknown;
 using HarmonyLib;
 using UnityEngine;
 

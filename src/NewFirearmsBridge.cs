@@ -15,7 +15,7 @@ internal static class NewFirearmsBridge {
     public static void Init(Harmony harmony) {
         // Presence is decided by plugin GUID. Any type or field lookup failure below resets
         // Present to false, so callers only need to check Present.
-        Present = Chainloader.PluginInfos.ContainsKey("com.sampleauthor.newfirearms");
+        Present = Chainloader.PluginInfos.ContainsKey("com.exampleauthor.newfirearms");
         ProstheticsPlugin.Log?.LogInfo($"NewFirearms: {(Present ? "INSTALLED" : "NOT INSTALLED")}");
         if (!Present) return;
         try {

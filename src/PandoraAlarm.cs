@@ -149,7 +149,7 @@ internal static class PandoraAlarm
         else
         {
             // Remote opener: let their side show the alert.
-            GallanixMPBridge.RouteBodyFx(opener, MonoGallanix.Net.GallanixFx.AlertThreatMusic);
+            GallanixMPBridge.RouteBodyFx(opener, BodyFx.AlarmCue);
         }
         ProstheticsPlugin.Log?.LogInfo($"[Pandora] alarm ({(lite ? "lite" : "full")}): pack {spawned}/{HordeSize}, " +
             $"{pursuers} enraged, {elderPursuers} pursuing, elder={(elder != null)}");

@@ -173,7 +173,7 @@ internal static class ConnectomeInjection
     {
         // A negative first argument is brain damage.
         Vitals.Apply(body, -OverdoseBrainDamage, 0f, 0f, 0f, 0f, 0f);
-        GallanixMPBridge.RouteBodyFx(body, MonoGallanix.Net.GallanixFx.EmitThreatBurst);
+        GallanixMPBridge.RouteBodyFx(body, BodyFx.LobotomyFlash);
 
         CerebralExtractorRecipe.GrantRandomRecipe();
         DeusEstMachina.TryRestore(body, ModLocale.T("alert.deus_acknowledges"), $"connectome overdose");
@@ -293,7 +293,7 @@ internal static class PandoraVision
         st.lastLoop = CurrentLoop();
         body.sicknessAmount += SicknessCost;
         body.brainHealth -= BrainCost;
-        GallanixMPBridge.RouteBodyFx(body, MonoGallanix.Net.GallanixFx.EmitAlertOpenSfx);
+        GallanixMPBridge.RouteBodyFx(body, BodyFx.LobotomyFlash);
         SayAfter(body, CharacterVoice.Pick(body, VisionLine, DuneVisionLine, null), VisionLineDelay);
         ServitorPromise.Grant();
         ProstheticsPlugin.Log?.LogInfo($"[Pandora] vision {st.visions}/{MaxVisions} on {body.name} (loop {st.lastLoop})");
@@ -334,7 +334,7 @@ internal static class PandoraVision
     {
         Vector3 at = box.transform.position;
         Sound.Play("scrapmetal", at, false, true, null, 1f, 0.6f, false, false);
-        GallanixMPBridge.RouteBodyFx(body, MonoGallanix.Net.GallanixFx.EmitCrumbleVfx);
+        GallanixMPBridge.RouteBodyFx(body, BodyFx.PandoraBoxSpent);
 
         // The network removal goes out before the local drop and destroy.
         GallanixMPBridge.SendDestroyItemAndUnregisterLocal(box);

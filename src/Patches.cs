@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using LiteEntitySystem;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using JNamespace;
 using UnityEngine;
 
 /// <summary>

@@ -1,8 +1,5 @@
 using UnityEngine;
 using UnityEngine.Networking;
-using CasualtiesUnknown;
 using LiteNetLib;
-using CasualtiesMP;
-using LiteEntitySystem;
 using HarmonyLib;
 using Newtonsoft.Json;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CUCoreLib.Registries;
 using HarmonyLib;
-using JNamespace;
 using UnityEngine;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using JNamespace;
 using UnityEngine;
 
 /// <summary>

@@ -109,10 +109,10 @@ internal static partial class GallanixMPBridge
             if (nb?.body == null) continue;
             BrainChip chip = nb.body.GetComponent<BrainChip>();
             if (chip == null) continue;
-            // The chip is sent only if either of the first two slots holds something. A null slot
-            // interpolates as empty, so slots {"x", null} give "x||-1|-1|-1".
-            if (string.IsNullOrEmpty(chip.modSlots[0]) && string.IsNullOrEmpty(chip.modSlots[1])) continue;
-            string payload = $"{chip.modSlots[0]}|{chip.modSlots[1]}|-1|-1|-1";
+            // The chip is sent only if either of the first two slots holds something or the relic
+            // is seated. A null slot interpolates as empty, so slots {"x", null} give "x||-1|-1|-1|0".
+            if (string.IsNullOrEmpty(chip.modSlots[0]) && string.IsNullOrEmpty(chip.modSlots[1]) && !chip.relicInstalled) continue;
+            string payload = $"{chip.modSlots[0]}|{chip.modSlots[1]}|-1|-1|-1|{(chip.relicInstalled ? 1 : 0)}";
             NetDataWriter w = Writer(MSG_SERVER_CHIP_STATE);
             w.Put((ushort)nb.netId);
             w.Put(payload);

@@ -1,3 +1,5 @@
+global using Prosthetics;
+global using ProstheticsLoader;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 internal static class ProstheticsSpawn
 {
-    public static GameObject Create(string id, Vector2 pos, float rot)
+    public static GameObject Create(string id, Vector2 pos, float rot = 0f)
     {
         // An id with no Resources prefab goes to the custom loader. An empty id falls back to
         // Utils.Create.

@@ -1,5 +1,4 @@
 using CUCoreLib.Helpers;
-using CUCoreLib.LEs;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Reflection;

@@ -1,4 +1,3 @@
-using CasualtiesUnknown;
 using System.Collections;
 using System.IO;
 using UnityEngine;

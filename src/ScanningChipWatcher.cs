@@ -1,4 +1,3 @@
-using CasualtiesUnknown;
 using System;
 using System.Collections;
 using System.IO;

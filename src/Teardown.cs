@@ -91,7 +91,7 @@ internal static class ProstheticLimbRules {
     }
 
     // Paired wearable slots: front limb name, back limb name, and the slot's label.
-    public static readonly Dictionary<string, (string, string, string)> PairedSlots = new Dictionary<string, (string, string, string)> {
+    public static readonly Dictionary<string, (string Left, string Right, string SideKey)> PairedSlots = new Dictionary<string, (string, string, string)> {
         // The tuple holds the front limb, the back limb and the label. The "arms" key uses the
         // forearm limbs.
         ["feet"] = ("FootF", "FootB", "feet"),

@@ -1,4 +1,3 @@
-using CasualtiesUnknown;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

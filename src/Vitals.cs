@@ -1,5 +1,3 @@
-using LiteEntitySystem;
-using PandoraToolboxMod;
 using UnityEngine;
 
 /// <summary>
@@ -13,9 +11,19 @@ internal static class Vitals
     /// logged.
     /// </summary>
     public static void Apply(Body body, float brain = 0f, float sickness = 0f,
-        float trauma = 0f, float happiness = 0f, float intXp = 0f, float consciousnessFloor = 0f)
+        float trauma = 0f, float happiness = 0f, float intXp = 0f, float consciousnessFloor = 0f,
+        float consciousness = 0f, float bloodloss = 0f, float breathingProblem = 0f, float heartProblem = 0f,
+        float brainDamage = 0f, float shockAdd = 0f)
     {
         if (body == null) return;
+        // The extraction's form: brainDamage adds to brain health like brain (negative = damage);
+        // the rest act on this body only.
+        brain += brainDamage;
+        consciousnessFloor = Mathf.Max(consciousnessFloor, consciousness);
+        body.bloodVolume -= bloodloss;
+        body.respiratoryRate -= breathingProblem;
+        body.fibrillationProgress += heartProblem;
+        body.shock += shockAdd;
         ProstheticsPlugin.Log?.LogInfo(
             $"[Vitals] brain={brain:0.##} sick={sickness:0.##} trauma={trauma:0.##} "
             + $"mood={happiness:0.##} intXp={intXp:0.#} conscFloor={consciousnessFloor:0.#} "

@@ -1,4 +1,3 @@
-using ChemLab;
 using UnityEngine;
 
 namespace Prosthetics;

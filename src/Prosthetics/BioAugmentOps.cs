@@ -1,5 +1,4 @@
 using System;
-using ChemLab;
 using UnityEngine;
 
 namespace Prosthetics;

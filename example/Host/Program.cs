@@ -1,0 +1,102 @@
+// The start: does the loader's part (installs the plug-ins on one GameObject, dependencies first, as BepInEx does)
+// and runs the game stand-in: main menu, a new run, then frames. Each line of standard input is typed into the
+// game's console; a line that starts with '/' is a player action (see PlayerActions).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+public sealed class HostOptions
+{
+    public string Mp;               // null, "server" or "client"
+    public int Port = 9050;
+    public string Name = "Player";
+    public HashSet<string> With = new HashSet<string>();
+    public string DataPath;
+
+    public static HostOptions Parse(string[] args)
+    {
+        var o = new HostOptions();
+        for (int i = 0; i < args.Length; i++)
+        {
+            string next = i + 1 < args.Length ? args[i + 1] : "";
+            switch (args[i])
+            {
+                case "--mp": o.Mp = next; i++; break;
+                case "--port": o.Port = int.Parse(next); i++; break;
+                case "--name": o.Name = next; i++; break;
+                case "--with": o.With.UnionWith(next.Split(',', StringSplitOptions.RemoveEmptyEntries)); i++; break;
+                case "--data": o.DataPath = next; i++; break;
+                default: throw new ArgumentException("unknown option " + args[i]);
+            }
+        }
+        return o;
+    }
+}
+
+public static class GameHost
+{
+    public const float FrameSeconds = 0.02f;
+
+    public static void Start(HostOptions o)
+    {
+        Application.persistentDataPath = o.DataPath ?? Path.Combine(Path.GetTempPath(), "prosthetics-host");
+        Directory.CreateDirectory(Application.persistentDataPath);
+
+        var plugins = new List<Type> { typeof(CUCoreLib.CUCoreLibPlugin) };
+        if (o.Mp != null) plugins.Add(typeof(Together.Multiplayer));
+        Console.WriteLine("[Host] installing " + plugins.Count + " plug-in(s); ProstheticsPlugin is not in the build yet");
+        Chainloader.Load(new GameObject("BepInEx_Manager"), plugins.ToArray());
+
+        new GameObject("MainMenu").AddComponent<PreRunScript>();
+        Frames(1);
+        PreRunScript.instance.StartRun();
+        Frames(1);
+        if (o.Mp == "server") Together.Multiplayer.StartServer(o.Port, o.Name);
+        else if (o.Mp == "client") Together.Multiplayer.StartClient(o.Name, o.Port);
+    }
+
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) EngineLoop.RunFrame();
+    }
+
+    /// <summary>One line of input: a console line, or a player action when it starts with '/'. False ends the run.</summary>
+    public static bool Execute(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0) return true;
+        if (line[0] != '/') ConsoleScript.instance.Submit(line);
+        else if (!PlayerActions.Run(line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries))) return false;
+        Frames(1);
+        return true;
+    }
+}
+
+// What a player or the world does that has no console command; each goes through the game method the game would call.
+public static class PlayerActions
+{
+    public static bool Run(string[] a)
+    {
+        switch (a[0])
+        {
+            case "quit": return false;
+            case "wait": GameHost.Frames((int)Math.Ceiling(float.Parse(a[1]) / GameHost.FrameSeconds)); break;
+            default: Console.WriteLine("[Host] unknown action /" + a[0]); break;
+        }
+        return true;
+    }
+}
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        GameHost.Start(HostOptions.Parse(args));
+        string line;
+        while ((line = Console.ReadLine()) != null)
+            if (!GameHost.Execute(line)) break;
+        return 0;
+    }
+}

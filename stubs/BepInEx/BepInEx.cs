@@ -1,0 +1,97 @@
+// Stand-in for the BepInEx loader: only the members this plug-in uses.
+using System;
+using System.Collections.Generic;
+using BepInEx.Logging;
+
+namespace BepInEx
+{
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        ManualLogSource _logger;
+        protected ManualLogSource Logger =>
+            _logger ??= new ManualLogSource(MetadataHelper.GetMetadata(GetType())?.Name ?? GetType().Name);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID; this.Name = Name; this.Version = System.Version.Parse(Version);
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID; this.Flags = Flags;
+        }
+    }
+
+    public static class MetadataHelper
+    {
+        public static BepInPlugin GetMetadata(Type pluginType) =>
+            (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // The loader's part: installs each plug-in class in dependency order on one GameObject,
+        // as BepInEx does, so that each Awake runs with the plug-ins it depends on already present.
+        public static void Load(UnityEngine.GameObject manager, params Type[] pluginTypes)
+        {
+            var byGuid = new Dictionary<string, Type>();
+            foreach (Type t in pluginTypes) byGuid[MetadataHelper.GetMetadata(t).GUID] = t;
+            foreach (Type t in pluginTypes) Install(manager, t, byGuid);
+        }
+
+        static void Install(UnityEngine.GameObject manager, Type t, Dictionary<string, Type> byGuid)
+        {
+            BepInPlugin meta = MetadataHelper.GetMetadata(t);
+            if (PluginInfos.ContainsKey(meta.GUID)) return;
+            foreach (BepInDependency dep in Attribute.GetCustomAttributes(t, typeof(BepInDependency)))
+            {
+                if (byGuid.TryGetValue(dep.DependencyGUID, out Type d)) Install(manager, d, byGuid);
+                else if ((dep.Flags & BepInDependency.DependencyFlags.HardDependency) != 0)
+                    throw new InvalidOperationException(meta.Name + " needs " + dep.DependencyGUID);
+            }
+            var info = new PluginInfo { Metadata = meta };
+            PluginInfos[meta.GUID] = info;
+            info.Instance = (BaseUnityPlugin)manager.AddComponent(t);
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        void Write(string level, object data) => Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+        public void LogInfo(object data) => Write("Info   ", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogError(object data) => Write("Error  ", data);
+        public void LogDebug(object data) => Write("Debug  ", data);
+    }
+}

@@ -1,0 +1,93 @@
+// Stand-in for the game's save system (SaveSystem): only the members this plug-in uses, saving the run to a JSON file.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using UnityEngine;
+
+public class SaveSystem : MonoBehaviour
+{
+    public static bool loadedRun;
+
+    public class LimbSave { public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; }
+    public class ItemSave { public string id; public float condition; public int slot; }
+    public class RunSave
+    {
+        public int depth, totalTraveled;
+        public bool unchipped;
+        public Dictionary<string, JsonElement> settings = new Dictionary<string, JsonElement>();
+        public float happiness, trauma, sickness;
+        public bool alive = true;
+        public List<LimbSave> limbs = new List<LimbSave>();
+        public List<ItemSave> items = new List<ItemSave>();
+    }
+
+    public static string SavePath => Path.Combine(Application.persistentDataPath, "save.json");
+
+    // Writes the run: the layer, the run settings and the player's body and items.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void SaveGame()
+    {
+        var body = PlayerCamera.main?.body;
+        var wg = WorldGeneration.world;
+        if (body == null || wg == null) { Debug.Log("nothing to save"); return; }
+        var save = new RunSave
+        {
+            depth = wg.biomeDepth, totalTraveled = wg.totalTraveled, unchipped = WorldGeneration.unchipped,
+            happiness = body.happiness, trauma = body.traumaAmount, sickness = body.sicknessAmount, alive = body.alive,
+        };
+        foreach (var kv in WorldGeneration.runSettings) save.settings[kv.Key] = JsonSerializer.SerializeToElement(kv.Value);
+        foreach (var l in body.limbs)
+            save.limbs.Add(new LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain, dismembered = l.dismembered, broken = l.broken, infected = l.infected });
+        for (int i = 0; i < body.slots.Length; i++)
+        {
+            var it = body.GetItem(i);
+            if (it != null) save.items.Add(new ItemSave { id = it.id, condition = it.condition, slot = i });
+        }
+        Directory.CreateDirectory(Application.persistentDataPath);
+        File.WriteAllText(SavePath, JsonSerializer.Serialize(save, new JsonSerializerOptions { IncludeFields = true }));
+        Debug.Log("game saved to " + SavePath);
+    }
+
+    static object Value(JsonElement e) => e.ValueKind switch
+    {
+        JsonValueKind.True => true, JsonValueKind.False => false,
+        JsonValueKind.Number => e.TryGetInt32(out var i) ? i : e.GetSingle(),
+        JsonValueKind.String => e.GetString(), _ => null,
+    };
+
+    // Loads the saved run if there is one: the run is started from the menu with the saved settings, then the body is restored.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void TryLoadGame()
+    {
+        loadedRun = File.Exists(SavePath);
+        if (!loadedRun) { Debug.Log("no save to load"); return; }
+        var save = JsonSerializer.Deserialize<RunSave>(File.ReadAllText(SavePath), new JsonSerializerOptions { IncludeFields = true });
+        var pre = PreRunScript.instance ?? new GameObject("PreRun").AddComponent<PreRunScript>();
+        pre.runSettings.Clear();
+        foreach (var kv in save.settings) pre.runSettings[kv.Key] = Value(kv.Value);
+        pre.StartRun();
+        var wg = WorldGeneration.world;
+        wg.SetUnchipped(save.unchipped);
+        wg.totalTraveled = save.totalTraveled;
+        if (save.depth != wg.biomeDepth) { wg.biomeDepth = save.depth; wg.GenerateWorld(); }
+        var body = PlayerCamera.main.body;
+        body.happiness = save.happiness; body.traumaAmount = save.trauma; body.sicknessAmount = save.sickness; body.alive = save.alive;
+        for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++)
+        {
+            var l = body.limbs[i]; var s = save.limbs[i];
+            l.muscleHealth = s.muscle; l.skinHealth = s.skin; l.bleedAmount = s.bleed; l.pain = s.pain; l.broken = s.broken; l.infected = s.infected;
+            if (s.dismembered && !l.dismembered) l.Dismember();
+        }
+        foreach (var s in save.items)
+        {
+            var go = Utils.Create(s.id, body.transform.position, 0f);
+            var it = go != null ? go.GetComponent<Item>() : null;
+            if (it == null) continue;
+            it.condition = s.condition;
+            body.PickUpItem(it, s.slot, true);
+        }
+        Debug.Log("game loaded from " + SavePath);
+    }
+}

@@ -1,0 +1,192 @@
+// Stand-in for the game's world generator (WorldGeneration), its explosion parameters and float range: only the members this plug-in uses.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class WorldGeneration : MonoBehaviour
+{
+    public enum OverrideSceneType { None, Tutorial, TutorialSmall }
+
+    public static WorldGeneration world;
+    public static Dictionary<string, object> runSettings = new Dictionary<string, object>();
+    public static float globalDecayRate = 1f;
+    public const int CHUNKSIZE = 16;
+    static bool _unchipped;
+    public static bool unchipped { get => _unchipped; private set => _unchipped = value; }
+
+    public int biomeDepth;
+    public OverrideSceneType biomeOverride;
+    public bool cutsceneActive;
+    public Material defaultMat;
+    public bool generatingWorld;
+    public bool worldExists;
+    public int halfWidth = 60, halfHeight = 40;
+    public float height = 80f;
+    public int amountOfLayers = 3;
+    public int totalTraveled;
+    public float timeSinceFinishedGeneration;
+    // Blocks of the current layer by position (0 = air); a missing entry is air.
+    readonly Dictionary<Vector2Int, ushort> blocks = new Dictionary<Vector2Int, ushort>();
+    // What the layer holds, for the host's look and the building/trader interactions.
+    public readonly List<GameObject> entities = new List<GameObject>();
+
+    void Awake() { world = this; }
+
+    void Update() { if (!generatingWorld && worldExists) timeSinceFinishedGeneration += Time.deltaTime; }
+
+    public void SetUnchipped(bool b) { unchipped = b; }
+
+    public Vector2Int WorldToBlockPos(Vector2 pos) => new Vector2Int(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y));
+
+    public ushort GetBlock(Vector2Int pos) => blocks.TryGetValue(pos, out var b) ? b : (ushort)0;
+
+    public void SetBlockNoUpdate(Vector2Int pos, ushort block) { if (block == 0) blocks.Remove(pos); else blocks[pos] = block; }
+
+    public void UpdateChunkClosest(Vector2Int pos) { }
+
+    public void GenerateBlockCircle(Vector2 center, int radius, ushort block, float chance, float falloff, bool a, bool b, bool c)
+    {
+        for (int x = -radius; x <= radius; x++)
+            for (int y = -radius; y <= radius; y++)
+            {
+                if (x * x + y * y > radius * radius) continue;
+                if (UnityEngine.Random.value > chance) continue;
+                { var at = WorldToBlockPos(center); SetBlockNoUpdate(new Vector2Int(at.x + x, at.y + y), block); }
+            }
+    }
+
+    public static void CreateDamageNumber(Vector3 pos, int amount) { Debug.Log("damage " + amount + " at " + pos); }
+
+    // Damages every body within range, falling off with distance, and every building.
+    public static void CreateExplosion(ExplosionParams p)
+    {
+        Debug.Log("explosion at " + p.position + " range " + p.range);
+        foreach (var body in UnityEngine.Object.FindObjectsOfType<Body>())
+        {
+            float d = Vector2.Distance(body.transform.position, p.position);
+            if (d > p.range || body.limbs == null) continue;
+            float f = 1f - d / Mathf.Max(p.range, 0.01f);
+            foreach (var limb in body.limbs)
+            {
+                if (limb == null || limb.dismembered) continue;
+                limb.muscleHealth -= p.muscleDamage.Random() * f;
+                limb.skinHealth -= p.skinDamage.Random() * f;
+                limb.bleedAmount += p.bleedAmount.Random() * f;
+            }
+        }
+        foreach (var be in UnityEngine.Object.FindObjectsOfType<BuildingEntity>())
+        {
+            float d = Vector2.Distance(be.transform.position, p.position);
+            if (d > p.range) continue;
+            be.health -= p.structuralDamage * (1f - d / Mathf.Max(p.range, 0.01f));
+            be.CheckDamage();
+        }
+    }
+
+    // Generates the current layer over the next frame: ground, structures, hazards, buildings, traders, crates and capsules.
+    public void GenerateWorld()
+    {
+        generatingWorld = true;
+        worldExists = false;
+        timeSinceFinishedGeneration = 0f;
+        StartCoroutine(Generate());
+    }
+
+    IEnumerator Generate()
+    {
+        yield return null;
+        foreach (var go in entities) if (go != null) Destroy(go);
+        entities.Clear();
+        blocks.Clear();
+        for (int x = -halfWidth; x < halfWidth; x++) SetBlockNoUpdate(new Vector2Int(x, -1), 1);
+        WorldGenerateStructures();
+        foreach (var (name, trap) in LayerEntities()) DistributeEntities(NewEntity(name), trap);
+        DistributeMiniBarrels();
+        GenerateDropCapsules();
+        generatingWorld = false;
+        worldExists = true;
+        Debug.Log("layer " + biomeDepth + " generated: " + entities.Count + " entities");
+    }
+
+    // One of each hazard and a trader, a scrap eater and a bio terminal per layer; the lab at the end of the last layer.
+    IEnumerable<(string, bool)> LayerEntities()
+    {
+        if (biomeDepth >= amountOfLayers - 1) yield return ("endlab", false);
+        foreach (var t in new[] { "turret", "ceilingturret", "sidestabber", "soundcannon", "sawblade", "radioactive", "piston", "mine", "gunmine", "laserdrone", "jumppad", "groundglass", "fan", "coil", "beartrap", "barbedfence" })
+            yield return (t, true);
+        foreach (var t in new[] { "trader", "scrapeater", "bioterminal" }) yield return (t, false);
+    }
+
+    GameObject NewEntity(string name)
+    {
+        var prefab = Resources.Load<GameObject>(name);
+        var go = prefab != null ? Instantiate(prefab) : new GameObject(name);
+        go.name = name;
+        return go;
+    }
+
+    static readonly Dictionary<string, Type> EntityTypes = new Dictionary<string, Type>
+    {
+        { "turret", typeof(TurretScript) }, { "ceilingturret", typeof(CeilingTurret) }, { "sidestabber", typeof(SpikeStabberScript) },
+        { "soundcannon", typeof(SoundCannon) }, { "sawblade", typeof(SawbladeScript) }, { "radioactive", typeof(RadioactiveObject) },
+        { "piston", typeof(PistonScript) }, { "mine", typeof(MineScript) }, { "gunmine", typeof(GunmineScript) },
+        { "laserdrone", typeof(LaserDroneScript) }, { "jumppad", typeof(JumpPadScript) }, { "groundglass", typeof(GroundGlass) },
+        { "fan", typeof(FanTrap) }, { "coil", typeof(CoilScript) }, { "beartrap", typeof(BearTrap) }, { "barbedfence", typeof(BarbedFence) },
+        { "trader", typeof(TraderScript) }, { "scrapeater", typeof(ScrapEaterScript) }, { "bioterminal", typeof(BioTerminalScript) }, { "endlab", typeof(EndLabScript) },
+    };
+
+    // Places one entity at a free spot on the floor; traps get their script, the rest are buildings.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DistributeEntities(GameObject basObj, bool isTrap)
+    {
+        if (basObj == null) return;
+        basObj.transform.SetParent(transform, false);
+        basObj.transform.position = new Vector3(UnityEngine.Random.Range(-halfWidth + 5, halfWidth - 5), 0f, 0f);
+        if (!isTrap && basObj.GetComponent<BuildingEntity>() == null)
+        {
+            var be = basObj.AddComponent<BuildingEntity>();
+            be.id = basObj.name;
+        }
+        if (EntityTypes.TryGetValue(basObj.name, out var t) && basObj.GetComponent(t) == null) basObj.AddComponent(t);
+        entities.Add(basObj);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DistributeMiniBarrels() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateDropCapsules() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WorldGenerateStructures() { }
+
+    // Moving on to the next layer: the depth grows and a new layer is generated; the player is put back at the start.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NextLayer()
+    {
+        biomeDepth++;
+        totalTraveled += (int)height;
+        GenerateWorld();
+        if (PlayerCamera.main?.body != null) PlayerCamera.main.body.transform.position = new Vector3(0f, 1f, 0f);
+    }
+}
+
+public class ExplosionParams
+{
+    public Vector3 position;
+    public float range;
+    public float structuralDamage;
+    public RangeF muscleDamage;
+    public RangeF skinDamage;
+    public float velocity;
+    public RangeF bleedAmount;
+}
+
+public struct RangeF
+{
+    public float min, max;
+    public RangeF(float min, float max) { this.min = min; this.max = max; }
+    public float Random() => UnityEngine.Random.Range(min, max);
+}

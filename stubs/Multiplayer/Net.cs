@@ -1,0 +1,236 @@
+// Replaces the multiplayer mod (namespace Together): the LiteNetLib transport on 127.0.0.1, client ids, server helpers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using LiteNetLib;
+using LiteNetLib.Utils;
+using UnityEngine;
+
+namespace Together
+{
+    public readonly struct knetid : IEquatable<knetid>
+    {
+        public readonly ushort id;
+        public knetid(ushort id) => this.id = id;
+        public static implicit operator knetid(ushort v) => new knetid(v);
+        public static explicit operator ushort(knetid k) => k.id;
+        public static bool operator ==(knetid a, knetid b) => a.id == b.id;
+        public static bool operator !=(knetid a, knetid b) => a.id != b.id;
+        public bool Equals(knetid o) => id == o.id;
+        public override bool Equals(object o) => o is knetid k && k.id == id;
+        public override int GetHashCode() => id;
+        public override string ToString() => id.ToString();
+    }
+
+    public static class Net
+    {
+        public static bool IsRunning;
+        public static bool IsServer;
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem }
+        const string Key = "CasualtiesMP";
+        internal static readonly knetid HostId = (ushort)0;
+        static NetManager manager;
+        static NetPeer serverPeer;
+        static readonly Dictionary<knetid, NetPeer> peers = new();
+        static readonly Dictionary<int, ScavPlayer> byPeer = new();
+        static readonly Dictionary<int, string> pendingNames = new();
+        static ushort nextNetId = 1;
+        static string clientName;
+
+        internal static void StartServer(int port, string name)
+        {
+            Stop();
+            Setup();
+            IsServer = true;
+            IsRunning = manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port);
+            if (!IsRunning) { Debug.LogError("[Together] could not bind 127.0.0.1:" + port); return; }
+            ScavPlayer.Add(HostId, name, nextNetId++, true, false);
+            Debug.Log("[Together] server listening on 127.0.0.1:" + port);
+        }
+
+        internal static void StartClient(string name, int port)
+        {
+            Stop();
+            Setup();
+            clientName = name;
+            manager.Start();
+            var w = new NetDataWriter();
+            w.Put(Key); w.Put(name);
+            serverPeer = manager.Connect("127.0.0.1", port, w);
+            Debug.Log("[Together] connecting to 127.0.0.1:" + port + " as " + name);
+        }
+
+        internal static void Stop()
+        {
+            if (manager == null) return;
+            manager.Stop();
+            manager = null; serverPeer = null;
+            ScavPlayer.ClearAll();
+            NetObjectRegistry.ClearAll();
+            peers.Clear(); byPeer.Clear(); pendingNames.Clear(); ServerMain.AllClientIdsExceptHost.Clear();
+            IsRunning = IsServer = false; nextNetId = 1;
+        }
+
+        static void Setup()
+        {
+            var l = new EventBasedNetListener();
+            manager = new NetManager(l) { IPv6Enabled = false, AutoRecycle = false };
+            l.ConnectionRequestEvent += req =>
+            {
+                if (!IsServer || req.Data.GetString() != Key) { req.Reject(); return; }
+                string name = req.Data.GetString();
+                pendingNames[req.Accept().Id] = name;
+            };
+            l.PeerConnectedEvent += peer => { if (IsServer) ServerAddPeer(peer); else IsRunning = true; };
+            l.PeerDisconnectedEvent += (peer, info) =>
+            {
+                if (!IsServer) { Debug.Log("[Together] disconnected: " + info.Reason); Stop(); return; }
+                if (!byPeer.TryGetValue(peer.Id, out ScavPlayer p)) return;
+                byPeer.Remove(peer.Id); peers.Remove(p.playerId); ServerMain.AllClientIdsExceptHost.Remove(p.playerId);
+                ScavPlayer.Remove(p.playerId);
+                var w = Writer(Packet.Left); w.Put(p.playerId.id);
+                Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            };
+            l.NetworkReceiveEvent += (peer, reader, channel, method) =>
+            {
+                try { if (IsServer) { if (byPeer.TryGetValue(peer.Id, out ScavPlayer p)) ServerReceive(p, reader); } else ClientReceive(reader); }
+                catch (Exception e) { Debug.LogError("[Together] receive failed: " + e); }
+                finally { reader.Recycle(); }
+            };
+        }
+
+        internal static void Poll()
+        {
+            manager?.PollEvents();
+            if (IsRunning && IsServer) NetObjectRegistry.Server_FlushSpawns();
+        }
+
+        static void ServerAddPeer(NetPeer peer)
+        {
+            knetid id = (ushort)(peer.Id + 1);
+            pendingNames.Remove(peer.Id, out string name);
+            peers[id] = peer;
+            // The joiner learns its own ids and every player already here, then the others learn of it.
+            var w = Writer(Packet.Welcome);
+            ushort netId = nextNetId++;
+            w.Put(id.id); w.Put(netId); w.Put((ushort)ScavPlayer.ById.Count);
+            foreach (ScavPlayer p in ScavPlayer.ById.Values) { w.Put(p.playerId.id); w.Put(p.playerName); w.Put(p.netId.id); }
+            peer.Send(w, DeliveryMethod.ReliableOrdered);
+            var j = Writer(Packet.Joined);
+            j.Put(id.id); j.Put(name ?? "player"); j.Put(netId);
+            Server_SendToClients(DeliveryMethod.ReliableOrdered, j, ServerMain.AllClientIdsExceptHost);
+            ServerMain.AllClientIdsExceptHost.Add(id);
+            byPeer[peer.Id] = ScavPlayer.Add(id, name ?? "player", netId, false, true);
+            Debug.Log("[Together] " + name + " joined as client " + id);
+        }
+
+        static void ServerReceive(ScavPlayer from, NetDataReader r)
+        {
+            switch ((Packet)r.GetByte())
+            {
+                case Packet.Named: Multiplayer.DispatchNamed(r, from, true); break;
+                case Packet.Pos:
+                    ushort netId = r.GetUShort(); float x = r.GetFloat(), y = r.GetFloat();
+                    ScavPlayer.ApplyPosition(netId, x, y);
+                    var w = Writer(Packet.Pos); w.Put(netId); w.Put(x); w.Put(y);
+                    Server_SendToClients(DeliveryMethod.Unreliable, w, ServerMain.GetListOfClientIdsExceptThis(from.playerId));
+                    break;
+                case Packet.Talk:
+                    if (NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb))
+                    { string line = r.GetString(); ServerMain.ForceTalkerSayAndAnnounce(ref nb, ref line, null); }
+                    break;
+                case Packet.Health: MedicalSync.Server_ReceiveOwn(from, r); break;
+                case Packet.WoundItem: PlayerCamera_ApplyWoundItem_MultiplayerPatch.Server_Receive(from, r); break;
+            }
+        }
+
+        static void ClientReceive(NetDataReader r)
+        {
+            switch ((Packet)r.GetByte())
+            {
+                case Packet.Named: Multiplayer.DispatchNamed(r, null, false); break;
+                case Packet.Welcome:
+                    knetid me = r.GetUShort(); knetid myNet = r.GetUShort();
+                    int n = r.GetUShort();
+                    for (int i = 0; i < n; i++) ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, false);
+                    ScavPlayer.Add(me, clientName, myNet, true, true);
+                    Debug.Log("[Together] joined as client " + me + " with " + n + " other player(s)");
+                    break;
+                case Packet.Joined: ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, true); break;
+                case Packet.Left: ScavPlayer.Remove(r.GetUShort()); break;
+                case Packet.Pos: ScavPlayer.ApplyPosition(r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
+                case Packet.Spawn: NetObjectRegistry.Client_Spawn(r.GetUShort(), r.GetString(), new Vector2(r.GetFloat(), r.GetFloat())); break;
+                case Packet.Destroy: NetObjectRegistry.Client_Destroy(r.GetUShort()); break;
+                case Packet.Talk:
+                    if (NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb) && nb.body != null && nb.body.talker != null)
+                        nb.body.talker.Talk(new List<string> { r.GetString() }, null, true, false);
+                    break;
+                case Packet.Sound: Debug.Log("[Together] sound '" + r.GetString() + "' at " + new Vector2(r.GetFloat(), r.GetFloat())); break;
+                case Packet.Health: MedicalSync.Client_Receive(r); break;
+            }
+        }
+
+        internal static NetDataWriter Writer(Packet kind) { var w = new NetDataWriter(); w.Put((byte)kind); return w; }
+
+        // The host is a player too: a message the host sends to itself is handled at once, as the other side would.
+        static void Loopback(NetDataWriter w, bool toServer)
+        {
+            var r = new NetDataReader(w.CopyData());
+            if (toServer) ServerReceive(ScavPlayer.local, r); else ClientReceive(r);
+        }
+
+        public static void Client_Send(in DeliveryMethod method, in NetDataWriter writer)
+        {
+            if (!IsRunning || writer == null) return;
+            if (IsServer) Loopback(writer, true);
+            else serverPeer?.Send(writer, method);
+        }
+
+        public static void Server_SendTo(in DeliveryMethod method, in NetDataWriter writer, in knetid client)
+        {
+            if (!IsRunning || !IsServer || writer == null) return;
+            if (client == HostId) Loopback(writer, false);
+            else if (peers.TryGetValue(client, out NetPeer p)) p.Send(writer, method);
+        }
+
+        public static void Server_SendToClients(in DeliveryMethod method, in NetDataWriter writer, in List<knetid> clients) =>
+            Server_SendToClients(method, writer, (IEnumerable<knetid>)clients);
+
+        public static void Server_SendToClients(in DeliveryMethod method, in NetDataWriter writer, in IEnumerable<knetid> clients)
+        {
+            if (clients == null) return;
+            foreach (knetid c in clients.ToList()) Server_SendTo(method, writer, c);
+        }
+    }
+
+    public static class ServerMain
+    {
+        public static List<knetid> AllClientIdsExceptHost = new();
+
+        public static List<knetid> GetListOfClientIdsExceptThis(knetid id) => AllClientIdsExceptHost.Where(c => c != id).ToList();
+
+        // The body says the line here and on every client.
+        public static bool ForceTalkerSayAndAnnounce(ref NetBody nb, ref string line, Limb limb)
+        {
+            if (nb == null || nb.body == null || nb.body.talker == null || string.IsNullOrEmpty(line)) return false;
+            nb.body.talker.Talk(new List<string> { line }, limb, true, false);
+            if (!Net.IsServer) return true;
+            var w = Net.Writer(Net.Packet.Talk); w.Put(nb.netId.id); w.Put(line);
+            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, AllClientIdsExceptHost);
+            return true;
+        }
+
+        public static void Server_AnnounceSound(Vector2 pos, string sound, List<knetid> to)
+        {
+            var w = Net.Writer(Net.Packet.Sound); w.Put(sound ?? ""); w.Put(pos.x); w.Put(pos.y);
+            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, to);
+        }
+    }
+
+    public static class Con
+    {
+        // Cheats (console spawning and the like) are the host's alone while a session runs.
+        public static bool CanCheat() => !Net.IsRunning || Net.IsServer;
+    }
+}

@@ -1,0 +1,385 @@
+// Replaces the multiplayer mod (namespace Together): its hooks into the game (Harmony patches) and the sync they drive.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
+using LiteNetLib;
+using LiteNetLib.Utils;
+using UnityEngine;
+
+namespace Together
+{
+    static class LimbChecks
+    {
+        public static bool HasProsthetic(this Limb limb) => limb != null && limb.prostheticInfo.hasProsthetic;
+    }
+
+    // New items become networked objects.
+    [HarmonyPatch(typeof(Item), "Awake")]
+    static class Item_Awake_MultiplayerPatch
+    {
+        static void Postfix(Item __instance) => NetObjectRegistry.NewGO(__instance.gameObject);
+    }
+
+    // Using an item on a limb: checked here, applied by the host on its copy of the limb too.
+    [HarmonyPatch(typeof(PlayerCamera), nameof(PlayerCamera.ApplyWoundItem))]
+    public static class PlayerCamera_ApplyWoundItem_MultiplayerPatch
+    {
+        public static Body last_wounditem_user;
+        static bool forcing;
+
+        static bool Prefix(PlayerCamera __instance, Item item, bool __runOriginal)
+        {
+            if (!__runOriginal) return false;
+            if (!Net.IsRunning || forcing) return true;
+            Limb limb = __instance.selectedLimb;
+            last_wounditem_user = __instance.body;
+            if (!DoApplyWoundItemChecks(__instance.body, limb, item)) return false;
+            if (Net.IsServer) return true;
+            NetBody nb = limb.body != null ? limb.body.GetComponent<NetBody>() : null;
+            if (nb != null && NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si))
+            {
+                var w = Net.Writer(Net.Packet.WoundItem);
+                w.Put(nb.netId.id); w.Put(System.Array.IndexOf(limb.body.limbs, limb)); w.Put(si.syncId.id);
+                Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+            }
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool DoApplyWoundItemChecks(Body healer, Limb limb, Item item)
+        {
+            if (healer == null || limb == null || item == null) return false;
+            if (ItemSync.TooSpentToUse(item)) return false;
+            // A prosthetic limb takes no wound items.
+            if (limb.HasProsthetic()) return false;
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void ForceApplyWoundItem(Body healer, Limb limb, Item item)
+        {
+            PlayerCamera cam = PlayerCamera.main;
+            if (cam == null || limb == null || item == null) return;
+            last_wounditem_user = healer;
+            Limb prev = cam.selectedLimb;
+            forcing = true;
+            try { cam.selectedLimb = limb; cam.ApplyWoundItem(item); }
+            finally { forcing = false; cam.selectedLimb = prev; }
+        }
+
+        internal static void Server_Receive(ScavPlayer from, NetDataReader r)
+        {
+            ushort netId = r.GetUShort(); int limbIdx = r.GetInt(); ushort itemId = r.GetUShort();
+            if (!NetBody.NetIdToNetBody.TryGetValue(netId, out NetBody nb) || nb.body == null || limbIdx < 0 || limbIdx >= nb.body.limbs.Length) return;
+            if (!NetObjectRegistry.TryGetSyncInfo(itemId, out SyncInfo si) || si.go == null) return;
+            Limb limb = nb.body.limbs[limbIdx];
+            Item item = si.go.GetComponent<Item>();
+            if (DoApplyWoundItemChecks(from.body, limb, item)) ForceApplyWoundItem(from.body, limb, item);
+        }
+    }
+
+    public static class ItemSync
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool TooSpentToUse(Item item) => item != null && item.condition <= 0f;
+    }
+
+    // Prosthetics travel as one byte per limb.
+    public static class FullgameWorldCompat
+    {
+        static readonly string[] kinds = { null, "peglimb", "steelprosthesis", "peo" };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static byte EncodeProsthetic(Limb limb)
+        {
+            if (!limb.HasProsthetic()) return 0;
+            int k = System.Array.IndexOf(kinds, limb.prostheticInfo.itemId);
+            return k > 0 ? (byte)k : (byte)255;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void ApplyProstheticKind(Limb limb, byte kind)
+        {
+            if (EncodeProsthetic(limb) == kind) return;
+            if (kind == 0) { limb.prostheticInfo = new Limb.ProstheticInfo(); return; }
+            limb.prostheticInfo = kind == 1 ? Item.PegLimbInfo()
+                : new Limb.ProstheticInfo { hasProsthetic = true, itemId = kind < kinds.Length ? kinds[kind] : null, maxHoles = 15 };
+        }
+    }
+
+    public class CharacterLimbHealthState
+    {
+        public float muscleHealth, skinHealth;
+        public bool dismembered;
+        public byte prosthetic;
+
+        public static CharacterLimbHealthState Of(Limb l) => new CharacterLimbHealthState
+        { muscleHealth = l.muscleHealth, skinHealth = l.skinHealth, dismembered = l.dismembered, prosthetic = FullgameWorldCompat.EncodeProsthetic(l) };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Apply(Limb limb)
+        {
+            if (limb == null) return;
+            if (dismembered && !limb.dismembered) limb.Dismember();
+            limb.muscleHealth = muscleHealth;
+            limb.skinHealth = skinHealth;
+            FullgameWorldCompat.ApplyProstheticKind(limb, prosthetic);
+        }
+    }
+
+    // The host sends the limb health of bodies to the clients.
+    public static class MedicalSync
+    {
+        static readonly HashSet<NetBody> queued = new();
+
+        public static void Server_QueueSendCharacterHealth(NetBody nb, bool now)
+        {
+            if (!Net.IsRunning || !Net.IsServer || nb == null || nb.body == null) return;
+            // The host keeps its own player current every second; other bodies go out when something changed them.
+            if (!now && (nb.plr == null || !nb.plr.IsLocal)) return;
+            queued.Add(nb);
+            if (now) Server_Flush();
+        }
+
+        internal static void Server_Flush()
+        {
+            foreach (NetBody nb in queued)
+                if (nb != null && nb.body != null) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb), ServerMain.AllClientIdsExceptHost);
+            queued.Clear();
+        }
+
+        // A client reports its own body once a second, so the host's copy of it stays current.
+        internal static void Client_SendOwn()
+        {
+            NetBody nb = ScavPlayer.local != null && ScavPlayer.local.body != null ? ScavPlayer.local.body.GetComponent<NetBody>() : null;
+            if (nb != null) Net.Client_Send(DeliveryMethod.ReliableOrdered, Write(nb));
+        }
+
+        internal static void Server_ReceiveOwn(ScavPlayer from, NetDataReader r)
+        {
+            NetBody nb = Read(r, from);
+            if (nb == null || nb.plr != from) return;
+            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb), ServerMain.GetListOfClientIdsExceptThis(from.playerId));
+        }
+
+        internal static void Client_Receive(NetDataReader r) => Read(r, null);
+
+        static NetDataWriter Write(NetBody nb)
+        {
+            var w = Net.Writer(Net.Packet.Health);
+            w.Put(nb.netId.id); w.Put(nb.body.limbs.Length);
+            foreach (Limb l in nb.body.limbs)
+            {
+                var s = CharacterLimbHealthState.Of(l);
+                w.Put(s.muscleHealth); w.Put(s.skinHealth); w.Put(s.dismembered); w.Put(s.prosthetic);
+            }
+            return w;
+        }
+
+        // From a client, only its own body's state is taken.
+        static NetBody Read(NetDataReader r, ScavPlayer onlyOf)
+        {
+            NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb);
+            if (onlyOf != null && nb != null && nb.plr != onlyOf) nb = null;
+            int n = r.GetInt();
+            for (int i = 0; i < n; i++)
+            {
+                var s = new CharacterLimbHealthState { muscleHealth = r.GetFloat(), skinHealth = r.GetFloat(), dismembered = r.GetBool(), prosthetic = r.GetByte() };
+                if (nb != null && nb.body != null && i < nb.body.limbs.Length) s.Apply(nb.body.limbs[i]);
+            }
+            return nb;
+        }
+    }
+
+    public static class CombatStuff
+    {
+        // Dismembers and, on the host, sends the body's new state to everyone.
+        public static void BetterDismember(Limb limb, bool sync)
+        {
+            if (limb == null || limb.dismembered) return;
+            limb.Dismember();
+            if (sync && limb.body != null) MedicalSync.Server_QueueSendCharacterHealth(limb.body.GetComponent<NetBody>(), true);
+        }
+    }
+
+    // Punches of players on the host deal the attacker's power.
+    [HarmonyPatch(typeof(Body), nameof(Body.Attack))]
+    public static class Body_Attack_MultiplayerPatch
+    {
+        static void Prefix(Body __instance, AttackInfo atk)
+        {
+            if (Net.IsRunning && Net.IsServer && atk != null && ScavPlayer.BodyToPlayerDict.ContainsKey(__instance))
+                atk.damage = CalculateAttackPower(__instance, atk.damage);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static float CalculateAttackPower(Body attacker, float baseDamage) => attacker.stamina > 0f ? baseDamage : baseDamage * 0.5f;
+    }
+
+    // In a session amputation works only with the tools on this list.
+    [HarmonyPatch(typeof(Item), nameof(Item.DoAmputate))]
+    public static class Item_DoAmputate_MultiplayerPatch
+    {
+        public static List<string> ItemsThatCanAmputate = new() { "flimsyknife" };
+
+        static bool Prefix(Item item) => !Net.IsRunning || item == null || ItemsThatCanAmputate.Contains(item.id);
+
+        static void Postfix(Limb limb)
+        {
+            if (Net.IsRunning && limb != null && limb.body != null) MedicalSync.Server_QueueSendCharacterHealth(limb.body.GetComponent<NetBody>(), true);
+        }
+    }
+
+    public static class YOU_SHOULD_KILL_YOURSELF_NOOOW
+    {
+        // Everyone near a horrible sight loses mood.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void DoMoodPenaltyInRadius(Vector2 pos, float radius, float amount)
+        {
+            foreach (ScavPlayer p in ScavPlayer.AllLivingPlayers)
+                if (Vector2.Distance(p.body.transform.position, pos) <= radius) p.body.happiness -= amount;
+        }
+    }
+
+    public static class CorpseScriptMultiplayerRewrite
+    {
+        // The host's once-a-second corpse pass: players near a corpse are upset by it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void SlowUpdate(CorpseScript corpse)
+        {
+            if (corpse == null) return;
+            YOU_SHOULD_KILL_YOURSELF_NOOOW.DoMoodPenaltyInRadius(corpse.transform.position, 8f, 0.5f);
+        }
+    }
+
+    // Crafting in a session goes through here: ingredients spent, result made at the crafter's feet.
+    [HarmonyPatch(typeof(Recipe), nameof(Recipe.TryMake))]
+    public static class PlayerCamera_TryCraft_MultiplayerPatch
+    {
+        static bool Prefix(Recipe __instance, ref bool __result)
+        {
+            if (!Net.IsRunning || __instance.result == null || __instance.result.isLiquid) return true;
+            __result = Recipe_TryMake(PlayerCamera.main != null ? PlayerCamera.main.body : null, __instance, null);
+            return false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Recipe_TryMake(Body crafter, Recipe craftingtable, List<Item> items_to_craft_with)
+        {
+            if (crafter == null || craftingtable == null || craftingtable.result == null) return false;
+            List<Item> list = items_to_craft_with ?? craftingtable.GetItemsForRecipe();
+            if (list == null) return false;
+            for (int i = 0; i < craftingtable.items.Count && i < list.Count; i++)
+                if (list[i] != null) craftingtable.items[i].UseItem(list[i]);
+            RecipeResult_SpawnResult(craftingtable.INT, craftingtable.result, crafter);
+            craftingtable.hasMadeBefore = true;
+            return true;
+        }
+
+        public static void RecipeResult_SpawnResult(int recipe, RecipeResult result, Body crafter)
+        {
+            if (result == null || crafter == null) return;
+            for (int i = 0; i < result.amount; i++)
+            {
+                GameObject go = Utils.Create(result.id, crafter.transform.position, 0f);
+                if (go != null && go.TryGetComponent(out Item made)) made.condition = result.resultCondition;
+            }
+        }
+    }
+
+    public static class Talker_Talk_MultiplayerPatch
+    {
+        // A client's line goes to the host, which has the body say it everywhere (this client included).
+        public static void Force(Talker talker, List<string> lines, Limb limb, bool force, bool important)
+        {
+            if (talker == null || lines == null || lines.Count == 0) return;
+            NetBody nb = talker.body != null ? talker.body.GetComponent<NetBody>() : null;
+            string line = lines[Random.Range(0, lines.Count)];
+            if (Net.IsRunning && nb != null)
+            {
+                if (Net.IsServer) { ServerMain.ForceTalkerSayAndAnnounce(ref nb, ref line, limb); return; }
+                var w = Net.Writer(Net.Packet.Talk); w.Put(nb.netId.id); w.Put(line);
+                Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+                return;
+            }
+            talker.Talk(lines, limb, force, important);
+        }
+    }
+
+    public static class PlayerCamera_FlashBrain_MultiplayerPatch
+    {
+        public static void ForceFlashBrain(PlayerCamera pc)
+        {
+            if (pc != null) pc.StartCoroutine(pc.FlashBrain());
+        }
+    }
+
+    public static class DislocationMinigame_CheckForHit_MultiplayerPatch
+    {
+        // The bone can't be pushed past the spot where it snaps back in.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void LimitBoneLocationForMP(MinigameMPManager.DislocationMinigameSession session)
+        {
+            Vector2 spot = session.FinishSpot;
+            if (session.bonePos.y < spot.y) { session.bonePos.y = spot.y; session.boneVelocity.y = 0f; }
+        }
+    }
+
+    // Runs the dislocation minigame for a networked player's limb that the local player has selected.
+    public class MinigameMPManager : MonoBehaviour
+    {
+        internal static readonly List<DislocationMinigameSession> sessions = new();
+
+        void FixedUpdate()
+        {
+            if (!Net.IsRunning) { sessions.Clear(); return; }
+            Limb sel = PlayerCamera.main != null ? PlayerCamera.main.selectedLimb : null;
+            sessions.RemoveAll(s => s.done || s.limb != sel);
+            if (sel != null && sel.dislocated && sessions.Count == 0 && sel.body != null && sel.body.GetComponent<NetBody>() != null)
+            {
+                var s = new DislocationMinigameSession(sel);
+                s.Init();
+                sessions.Add(s);
+            }
+            foreach (DislocationMinigameSession s in sessions) s.FixedUpdate();
+        }
+
+        public class DislocationMinigameSession
+        {
+            public Limb limb { get; private set; }
+            public Vector2 FinishSpot { get; private set; }
+            public Vector2 bonePos, boneVelocity;
+            public float timer;
+            public bool done;
+
+            public DislocationMinigameSession(Limb limb) { this.limb = limb; }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void Init()
+            {
+                FinishSpot = GetFinishSpot(limb);
+                bonePos = FinishSpot + new Vector2(0f, 60f);
+                boneVelocity = Vector2.zero;
+                timer = CalculateDislocationTimer(bonePos, limb);
+            }
+
+            // The bone is pulled toward the finish spot and damped; close enough, the joint is set.
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void FixedUpdate()
+            {
+                float dt = Time.fixedDeltaTime;
+                boneVelocity += (FinishSpot - bonePos) * (dt * 3.5f);
+                boneVelocity *= 1f - Mathf.Clamp01(dt * 3.5f);
+                bonePos += boneVelocity * dt;
+                DislocationMinigame_CheckForHit_MultiplayerPatch.LimitBoneLocationForMP(this);
+                timer = CalculateDislocationTimer(bonePos, limb);
+                if (timer < 0.5f && !done) { done = true; limb.UnDislocate(); }
+            }
+
+            public static Vector2 GetFinishSpot(Limb limb) => new Vector2(375f, 54.6f);
+
+            public static float CalculateDislocationTimer(Vector2 bonePos, Limb limb) =>
+                Mathf.Clamp(Vector2.Distance(bonePos, GetFinishSpot(limb)) * 0.2f, 0f, 100f);
+        }
+    }
+}
