@@ -33,12 +33,12 @@ internal static class ModLocale
         }
     }
 
-    /// <summary>Pushes the game-facing entries into the game's text table.</summary>
+    /// <summary>Pushes the game-facing entries into the game's text tables: items into "items", the rest into "other".</summary>
     public static void ApplyToGame()
     {
         foreach (string cat in GameCategories)
             if (_table.TryGetValue(cat, out var c))
-                foreach (var kv in c) LocaleRegistry.Register(cat, kv.Key, kv.Value);
+                foreach (var kv in c) LocaleRegistry.Register(cat == "main" ? "items" : "other", kv.Key, kv.Value);
     }
 
     private static readonly Dictionary<string, Dictionary<string, string>> Defaults = new Dictionary<string, Dictionary<string, string>>

@@ -71,6 +71,15 @@ namespace CUCoreLib
     [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.WorldGenerateStructures))]
     static class StructuresHook { static void Postfix(WorldGeneration __instance) => StructureRegistry.Generate(__instance); }
 
+    // The game's per-frame moodle refresh (MoodleManager.Update, or the body's Update while the manager has none).
+    [HarmonyPatch]
+    static class MoodleHook
+    {
+        static System.Reflection.MethodBase TargetMethod() =>
+            AccessTools.DeclaredMethod(typeof(MoodleManager), "Update") ?? AccessTools.DeclaredMethod(typeof(Body), "Update");
+        static void Postfix(Component __instance) => MoodleRegistry.Refresh(__instance.GetComponent<Body>());
+    }
+
     [HarmonyPatch(typeof(SaveSystem), nameof(SaveSystem.SaveGame))]
     static class SaveHook { static void Postfix() => SaveRegistry.AfterSave(); }
 

@@ -162,17 +162,22 @@ namespace CUCoreLib.Registries
             });
         }
 
-        // The moodles the registered builders give for a body now (null results and failing builders are skipped).
-        internal static List<StatusMoodleDefinition> Build(Body body)
+        static readonly ConditionalWeakTable<Body, string> shown = new ConditionalWeakTable<Body, string>();
+
+        // The game refreshes a body's moodles: the registered builders run, and a change in what is shown is logged.
+        internal static void Refresh(Body body)
         {
-            var list = new List<StatusMoodleDefinition>();
-            if (body == null) return list;
+            if (body == null || builders.Count == 0) return;
+            var names = new List<string>();
             foreach (var b in builders)
             {
-                try { var m = b(body); if (m != null) list.Add(m); }
+                try { var m = b(body); if (m != null) names.Add(m.Name + " (" + m.Intensity + (m.Critical ? ", critical" : "") + ")"); }
                 catch (Exception e) { Debug.LogWarning("[CUCoreLib] moodle builder failed: " + e.Message); }
             }
-            return list;
+            string now = names.Count == 0 ? "none" : string.Join(", ", names);
+            if (shown.TryGetValue(body, out var was) && was == now) return;
+            shown.AddOrUpdate(body, now);
+            Debug.Log("[CUCoreLib] moodles of " + body.name + ": " + now);
         }
     }
 }

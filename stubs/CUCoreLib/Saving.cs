@@ -55,18 +55,17 @@ namespace CUCoreLib.Registries
         internal static void AfterSave()
         {
             string path = SaveSystem.SavePath;
-            if (!File.Exists(path) || bodyProviders.Count + globalProviders.Count == 0) return;
+            var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
+            if (body == null || WorldGeneration.world == null || !File.Exists(path) || bodyProviders.Count + globalProviders.Count == 0) return;
             var file = JObject.Parse(File.ReadAllText(path));
             var global = new JObject();
             var player = new JObject();
             foreach (var kv in globalProviders)
                 try { global[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture()); }
                 catch (Exception e) { Debug.LogWarning("[CUCoreLib] save provider " + kv.Key + " failed: " + e.Message); }
-            var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
-            if (body != null)
-                foreach (var kv in bodyProviders)
-                    try { player[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture(body)); }
-                    catch (Exception e) { Debug.LogWarning("[CUCoreLib] body save provider " + kv.Key + " failed: " + e.Message); }
+            foreach (var kv in bodyProviders)
+                try { player[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture(body)); }
+                catch (Exception e) { Debug.LogWarning("[CUCoreLib] body save provider " + kv.Key + " failed: " + e.Message); }
             file[Section] = new JObject { ["global"] = global, ["player"] = player };
             File.WriteAllText(path, file.ToString());
         }

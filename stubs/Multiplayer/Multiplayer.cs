@@ -1,7 +1,6 @@
 // Replaces the multiplayer mod (GUID CasualtiesMP, namespace Together): plug-in class, start calls, named messages.
 using System;
 using System.Collections.Generic;
-using System.Net;
 using BepInEx;
 using HarmonyLib;
 using LiteNetLib;
@@ -20,13 +19,17 @@ namespace Together
         void Awake()
         {
             DontDestroyOnLoad(gameObject);
-            new Harmony("CasualtiesMP").PatchAll(typeof(Multiplayer).Assembly);
+            var harmony = new Harmony("CasualtiesMP");
+            foreach (Type t in AccessTools.GetTypesFromAssembly(typeof(Multiplayer).Assembly))
+                try { harmony.CreateClassProcessor(t).Patch(); }
+                catch (Exception e) { Debug.LogError("[Together] patch " + t.Name + " failed: " + e.Message); }
             gameObject.AddComponent<MinigameMPManager>();
         }
 
-        // Host-facing start calls: both bind/connect on 127.0.0.1 only.
-        public static void StartServer(int port, string name = "host") => Net.StartServer(port, name);
-        public static void StartClient(string name, int port) => Net.StartClient(name, port);
+        // Host-facing start calls: both bind/connect on 127.0.0.1 only. The player can switch the mod off in its settings.
+        static bool Disabled => PlayerPrefs.GetInt("CasualtiesMP_FORCE_DISABLE_MP_MOD", 0) != 0;
+        public static void StartServer(int port, string name = "host") { if (!Disabled) Net.StartServer(port, name); }
+        public static void StartClient(string name, int port) { if (!Disabled) Net.StartClient(name, port); }
         public static void Stop() => Net.Stop();
 
         void Update()

@@ -203,7 +203,7 @@ namespace Together
     }
 
     // Punches of players on the host deal the attacker's power.
-    [HarmonyPatch(typeof(Body), nameof(Body.Attack))]
+    [HarmonyPatch(typeof(Body), nameof(Body.Attack), new[] { typeof(AttackInfo), typeof(int) })]
     public static class Body_Attack_MultiplayerPatch
     {
         static void Prefix(Body __instance, AttackInfo atk)

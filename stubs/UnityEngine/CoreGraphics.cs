@@ -221,7 +221,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => EngineLoop.Live<Camera>(false).FirstOrDefault(c => c.gameObject.CompareTag("MainCamera"));
+        public static Camera main => EngineLoop.Live<Camera>(false).FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
         public float aspect { get; set; } = (float)Screen.width / Screen.height;

@@ -290,7 +290,7 @@ namespace UnityEngine
                 if (!g.m_destroyed && (includeInactive || g.activeInHierarchy))
                 {
                     if (g is T tg) yield return tg;
-                    foreach (var c in g.m_components.ToArray()) if (c is T t && !c.m_destroyed && (includeInactive || c is not Behaviour b || b.enabled)) yield return t;
+                    foreach (var c in g.m_components.ToArray()) if (c is T t && !c.m_destroyed) yield return t;
                 }
         }
 

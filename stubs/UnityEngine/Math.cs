@@ -145,7 +145,7 @@ namespace UnityEngine
         public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static bool operator ==(Color x, Color y) => MathF.Abs(x.r - y.r) + MathF.Abs(x.g - y.g) + MathF.Abs(x.b - y.b) + MathF.Abs(x.a - y.a) < 1e-5f;
+        public static bool operator ==(Color x, Color y) { float r = x.r - y.r, g = x.g - y.g, b = x.b - y.b, a = x.a - y.a; return r * r + g * g + b * b + a * a < 1e-10f; }
         public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public override bool Equals(object o) => o is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
@@ -194,7 +194,7 @@ namespace UnityEngine
         public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
         public static float Abs(float f) => MathF.Abs(f);
         public static int Abs(int value) => Math.Abs(value);
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1.1754944e-38f * 8f);
+        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);

@@ -74,7 +74,7 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore)
         { if (ignore) s_ignored.Add((collider1, collider2)); else s_ignored.Remove((collider1, collider2)); }
 
-        static IEnumerable<Collider2D> Colliders(int layerMask) => EngineLoop.Live<Collider2D>(false).Where(c => (layerMask & (1 << c.gameObject.layer)) != 0);
+        static IEnumerable<Collider2D> Colliders(int layerMask) => EngineLoop.Live<Collider2D>(false).Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
         static float Dist(Collider2D c, Vector2 p)
         {
             var (lo, hi) = c.Box();

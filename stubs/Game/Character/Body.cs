@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Body : MonoBehaviour
 {
-    public enum WorkoutType { Pushup, Squat }
+    public enum WorkoutType { Squat }
 
     // The part of the body that throws up.
     public class Vomiter
@@ -55,7 +55,8 @@ public class Body : MonoBehaviour
     public Vector3 overrideLookPos;
     float timeRagdolled, periodicTimer, groundY, walkTime, maxSpeed = 4f;
     Item[] held;
-    bool aimingGun;
+    Body lastAttacker;
+    bool aimingGun, lastStandUsed;
 
     public float legSpeedMult
     {
@@ -101,6 +102,7 @@ public class Body : MonoBehaviour
             lgo.transform.SetParent(go.transform);
             lgo.transform.localPosition = new Vector3(0f, 1.5f - i * 0.1f, 0f);
             limbs[i] = lgo.AddComponent<Limb>();
+            lgo.AddComponent<LiquidAffect>();
         }
         var body = go.AddComponent<Body>();
         body.rb = rb; body.col = col;
@@ -175,12 +177,13 @@ public class Body : MonoBehaviour
         HandleVisuals();
     }
 
-    // The player's keys: a press of A/D walks for a second, Space jumps, left mouse uses the held item, Q drops it.
+    // The player's keys: a press of A/D walks for a second, S squats for a second, Space jumps, left mouse uses the held item, Q drops it.
     void HandleInput()
     {
-        if ((walkTime -= Time.deltaTime) <= 0f) moveDir = Vector2.zero;
+        if ((walkTime -= Time.deltaTime) <= 0f) { moveDir = Vector2.zero; exercising = false; }
         if (!alive || !conscious || ConsoleScript.instance != null && ConsoleScript.instance.active) return;
         if (Input.GetKeyDown(KeyCode.D) || Input.GetKeyDown(KeyCode.A)) { moveDir.x = Input.GetKeyDown(KeyCode.D) ? 1f : -1f; walkTime = 1f; }
+        if (Input.GetKeyDown(KeyCode.S) && standing) { DoWorkout(WorkoutType.Squat); walkTime = 1f; }
         if (Input.GetKeyDown(KeyCode.Space)) Jump();
         if (Input.GetKeyDown(KeyCode.Mouse0)) UseItemInHand();
         if (Input.GetKeyDown(KeyCode.Q)) DropItem(handSlot);
@@ -251,6 +254,8 @@ public class Body : MonoBehaviour
         conscious = consciousness > 20f && !sleeping;
         if (wasConscious && !conscious) Ragdoll();
         if (hunger <= 0f || thirst <= 0f) brainHealth -= dt * 0.1f;
+        // Severe brain damage wipes the mind.
+        if (brainHealth < 10f && brainHealth > 0f && GetComponent<MindwipeScript>() == null) gameObject.AddComponent<MindwipeScript>();
         if (brainHealth <= 0f || bloodVolume <= 0f || limbs[0] != null && limbs[0].dismembered) Die();
     }
 
@@ -266,8 +271,12 @@ public class Body : MonoBehaviour
     void HandleRadiationSickness()
     {
         if (radiationSickness <= 0f) return;
-        sicknessAmount = Mathf.Min(100f, sicknessAmount + radiationSickness * Time.deltaTime * 0.01f);
-        radiationSickness = Mathf.Max(0f, radiationSickness - Time.deltaTime * 0.05f);
+        float dt = Time.deltaTime;
+        sicknessAmount = Mathf.Min(100f, sicknessAmount + radiationSickness * dt * 0.01f);
+        if (radiationSickness > 20f)
+            foreach (Limb l in limbs)
+                if (l != null && !l.dismembered) { l.muscleHealth -= dt * 0.02f; l.skinHealth -= dt * 0.05f; l.pain += dt * 0.1f; }
+        radiationSickness = Mathf.Max(0f, radiationSickness - dt * 0.05f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -278,8 +287,11 @@ public class Body : MonoBehaviour
         periodicTimer = 0f;
         sicknessAmount = Mathf.Max(0f, sicknessAmount - 0.1f);
         if (sicknessAmount > 60f) vomiter?.Vomit();
-        if (alive && conscious && (hunger < 10f || thirst < 10f)) talker?.Talk(hunger < thirst ? "I'm starving..." : "I'm so thirsty...");
+        if (alive && conscious && (hunger < 10f || thirst < 10f)) talker?.Talk(Locale.GetCharacter(hunger < thirst ? "hungry" : "thirsty"));
         weightOffset = Mathf.MoveTowards(weightOffset, 0f, 0.01f);
+        // Absorbed weight shows as wider limbs.
+        foreach (Limb l in limbs)
+            if (l != null && !l.isHead) l.transform.localScale = new Vector3(1f + weightOffset * 0.01f, l.transform.localScale.y, 1f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,13 +334,19 @@ public class Body : MonoBehaviour
         alive = false; conscious = false; standing = false;
         Debug.Log((CompareTag("Player") ? "Player" : name) + " died");
         if (!CompareTag("Player")) gameObject.AddComponent<CorpseScript>();
+        if (lastAttacker != null && lastAttacker.alive)
+        {
+            lastAttacker.talker?.Talk(Locale.GetCharacter("murderregret"));
+            lastAttacker.happiness -= 10f;
+        }
     }
 
     // A last burst of adrenaline when the body is about to die.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryLastStand()
     {
-        if (adrenaline > 0f || limbs[0].dismembered) return;
+        if (lastStandUsed || limbs[0].dismembered) return;
+        lastStandUsed = true;
         adrenaline = 30f;
         if (bloodVolume <= 0f) bloodVolume = 5f;
     }
@@ -367,6 +385,7 @@ public class Body : MonoBehaviour
             if (other == this || !other.alive || Vector2.Distance(other.transform.position, pos) > 1.5f) continue;
             var targets = System.Array.FindAll(other.limbs, l => l != null && !l.dismembered);
             if (targets.Length > 0) targets[Random.Range(0, targets.Length)].ImpactDamage(atk.damage);
+            other.lastAttacker = this;
             break;
         }
         foreach (BuildingEntity b in FindObjectsOfType<BuildingEntity>())

@@ -88,7 +88,7 @@ public class Talker : MonoBehaviour
     public void Talk(string line, Limb limb = null, bool force = false, bool important = false) => Talk(new List<string> { line }, limb, force, important);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Talk(List<string> lines, Limb limb, bool force, bool important)
+    public void Talk(List<string> lines, Limb limb = null, bool force = false, bool important = false)
     {
         if (lines == null || lines.Count == 0) return;
         if (body != null && (!body.alive || !body.conscious) && !force) return;
@@ -99,9 +99,9 @@ public class Talker : MonoBehaviour
 
     public bool FinishedTalking() => string.IsNullOrEmpty(currentString) || timeSinceTalked > 2f + currentString.Length * 0.05f;
 
-    public void EatBad() => Talk("Ugh, that was disgusting.");
+    public void EatBad() => Talk(Locale.GetCharacter("eatbad"));
 
-    void TalkGlass() => Talk("There's glass in my foot!");
+    void TalkGlass() => Talk(Locale.GetCharacter("glass"));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()

@@ -91,9 +91,9 @@ public class CorpseScript : MonoBehaviour
         seen = true;
         Body player = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (player == null) return;
+        player.talker?.Talk(Locale.GetCharacter(player.totalHappiness < 10f ? "seecorpsesuicidal" : player.traumaAmount > 50f ? "seecorpsedesensitized" : "seecorpse"));
         player.happiness -= 10f;
         player.traumaAmount += 5f;
-        player.talker?.Talk("Oh god...");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -101,12 +101,13 @@ public class CorpseScript : MonoBehaviour
     {
         Body player = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (player == null || !seen) return;
+        player.talker?.Talk(Locale.GetCharacter("breakcorpse"));
         player.happiness -= 5f;
         player.sicknessAmount += 5f;
     }
 }
 
-// The grappling hook item: fire, latch, pull the body to the hook, retract.
+// The grappling hook item: fire, latch and pull the body to the hook; use again to retract.
 public class GrapplingHook : MonoBehaviour
 {
     public Transform barrel;
@@ -125,8 +126,7 @@ public class GrapplingHook : MonoBehaviour
             hook.transform.position = barrel != null ? barrel.position : transform.position;
             hook.velocity = new Vector2(body.isRight ? 15f : -15f, 15f);
         }
-        else if (hookLatched) pulling = !pulling;
-        else { fired = false; hook.velocity = Vector2.zero; }
+        else { fired = hookLatched = pulling = false; hook.velocity = Vector2.zero; }
     }
 
     void Update()
@@ -136,7 +136,7 @@ public class GrapplingHook : MonoBehaviour
         if (!hookLatched)
         {
             hook.transform.position += (Vector3)(hook.velocity * dt);
-            if ((flightTime += dt) >= 0.5f) { hookLatched = true; hook.velocity = Vector2.zero; }
+            if ((flightTime += dt) >= 0.5f) { hookLatched = pulling = true; hook.velocity = Vector2.zero; }
         }
         else if (pulling && user != null)
         {

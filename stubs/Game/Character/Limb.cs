@@ -13,8 +13,8 @@ public class Limb : MonoBehaviour
         public int maxHoles;
     }
 
-    public static float boneHealSpeed = 1f / 300f;
-    public static float dislocationHealSpeed = 1f / 120f;
+    public static float boneHealSpeed = 0.5f;
+    public static float dislocationHealSpeed = 1f;
 
     public Body body;
     public Rigidbody2D rb;
@@ -37,6 +37,12 @@ public class Limb : MonoBehaviour
     public float SkinHealRate => dismembered || body == null || !body.alive ? 0f
         : (infected ? 0.1f : 0.4f) * Time.deltaTime;
 
+    void Awake()
+    {
+        var sr = GetComponent<SpriteRenderer>() ?? gameObject.AddComponent<SpriteRenderer>();
+        sr.material = mat = new Material(Shader.Find("Sprites/Default"));
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
@@ -51,9 +57,11 @@ public class Limb : MonoBehaviour
         if (bleedAmount > 0f) furBloodAmount = Mathf.Min(1f, furBloodAmount + bleedAmount * dt * 0.01f);
         if (disinfectionTime > 0f) { disinfectionTime -= dt; infectionAmount = Mathf.Max(0f, infectionAmount - dt); }
         else if (skinHealth < 50f && !prostheticInfo.hasProsthetic) infectionAmount += dt * 0.01f;
+        if (body.hunger <= 0f) muscleHealth = Mathf.Max(0f, muscleHealth - dt * 0.1f * starvationHealthLossMult);
+        if (strokeAffected && body.strokeAmount > 50f) muscleHealth = Mathf.Max(0f, muscleHealth - dt * 0.05f);
         infected = infectionAmount > 30f;
-        if (broken && splinted && boneHealTimer > 0f) boneHealTimer -= boneHealSpeed * dt * 100f;
-        if (dislocated && dislocationTimer > 0f) dislocationTimer -= dislocationHealSpeed * dt * 100f;
+        if (broken && (boneHealTimer -= dt * boneHealSpeed * (splinted ? 1f : 0.25f)) <= 0f) MendBone();
+        if (dislocated && (dislocationTimer -= dt * dislocationHealSpeed) <= 0f) UnDislocate();
         float target = (100f - muscleHealth) * 0.5f + (100f - skinHealth) * 0.3f + (broken ? 30f : 0f) + (dislocated ? 20f : 0f) + shrapnel * 5f;
         pain = Mathf.MoveTowards(pain, target, dt * 20f);
         totalForce = Mathf.Clamp01(muscleHealth / 100f) * (broken ? 0.3f : 1f) * (dislocated ? 0.5f : 1f) * starvationHealthLossMult + prostheticInfo.forceChange;
@@ -74,7 +82,7 @@ public class Limb : MonoBehaviour
         if (isHead) body.brainHealth -= dmg * 0.2f;
         if (!isHead && !prostheticInfo.hasProsthetic && dmg > 10f) body.internalBleeding += dmg * 0.02f;
         if (dmg >= 25f && !broken) BreakBone();
-        else if (dmg >= 15f && !dislocated && !isHead) { dislocated = true; dislocationTimer = 1f; }
+        else if (dmg >= 15f && !dislocated && !isHead) { dislocated = true; dislocationTimer = 100f; }
         if (muscleHealth <= 0f && skinHealth <= 0f) Dismember();
         muscleHealth = Mathf.Max(0f, muscleHealth);
         skinHealth = Mathf.Max(0f, skinHealth);
@@ -85,9 +93,9 @@ public class Limb : MonoBehaviour
     {
         if (dismembered || broken) return;
         broken = true;
-        boneHealTimer = 1f;
+        boneHealTimer = 100f;
         pain += 30f;
-        if (!prostheticInfo.hasProsthetic) body.internalBleeding += 2f;
+        if (body != null && !prostheticInfo.hasProsthetic) body.internalBleeding += 2f;
         Sound.Play("BoneBreak", transform.position);
     }
 
@@ -102,8 +110,10 @@ public class Limb : MonoBehaviour
         dismembered = true;
         if (prostheticInfo.hasProsthetic && !string.IsNullOrEmpty(prostheticInfo.destroyItem))
             Utils.Create(prostheticInfo.destroyItem, transform.position, 0f);
-        prostheticInfo = default;
         muscleHealth = 0f; skinHealth = 0f; broken = false; dislocated = false; splinted = false;
+        // The game tells the limb's other components it came off, as Unity's SendMessage would.
+        foreach (var mb in GetComponents<MonoBehaviour>())
+            mb.GetType().GetMethod("OnDismember", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, System.Type.EmptyTypes, null)?.Invoke(mb, null);
         if (body != null)
         {
             body.bloodVolume -= 5f;

@@ -28,6 +28,7 @@ public class PlayerCamera : MonoBehaviour
     void Awake()
     {
         main = this;
+        if (MinigameBase.main == null) gameObject.AddComponent<MinigameBase>();
         var canvasGo = new GameObject("MainCanvas");
         canvasGo.transform.SetParent(transform, false);
         mainCanvas = canvasGo.AddComponent<Canvas>();

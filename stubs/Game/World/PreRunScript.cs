@@ -79,6 +79,8 @@ public class PreRunScript : MonoBehaviour
         if (ConsoleScript.instance == null) new GameObject("Console").AddComponent<ConsoleScript>();
         if (CoUtils.instance == null) new GameObject("CoUtils").AddComponent<CoUtils>();
         if (FindObjectOfType<SettingsMenu>() == null) new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
+        // The game's item and recipe tables are built when the menu first loads.
+        if (Item.GlobalItems.Count == 0) { Item.SetupItems(); Recipes.SetUpRecipes(); }
     }
 
     // Builds the rows from the setting types and loads the first preset.

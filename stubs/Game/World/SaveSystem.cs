@@ -71,7 +71,7 @@ public class SaveSystem : MonoBehaviour
         var wg = WorldGeneration.world;
         wg.SetUnchipped(save.unchipped);
         wg.totalTraveled = save.totalTraveled;
-        if (save.depth != wg.biomeDepth) { wg.biomeDepth = save.depth; wg.GenerateWorld(); }
+        wg.biomeDepth = save.depth;   // the layer is generated on the next frame, at the saved depth
         var body = PlayerCamera.main.body;
         body.happiness = save.happiness; body.traumaAmount = save.trauma; body.sicknessAmount = save.sickness; body.alive = save.alive;
         for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++)
