@@ -163,6 +163,11 @@ static class ProstheticsSettingsTab
             ModLocale.T("settings.reset"),
             () => CyberneticsHotbar.ResetOverrides()));
 
+        // Key binds: the same actions and defaults HookKeyBind, FlashlightKeyBind and CyberneticsKeyBind read.
+        AddRow(spawned, ref y, BuildKeybindRow(menu.content, ModLocale.T("settings.key_hook"), "hook", KeyCode.G));
+        AddRow(spawned, ref y, BuildKeybindRow(menu.content, ModLocale.T("settings.key_flashlight"), "flashlight", KeyCode.F));
+        AddRow(spawned, ref y, BuildKeybindRow(menu.content, ModLocale.T("settings.key_cybernetics"), "cybernetics", KeyCode.K));
+
         // Audio
         AddRow(spawned, ref y, BuildFloatSliderRow(menu.content,
             ModLocale.T("settings.gameplay_sounds"), 0f, 1f,

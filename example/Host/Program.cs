@@ -46,7 +46,10 @@ public static class GameHost
 
         var plugins = new List<Type> { typeof(CUCoreLib.CUCoreLibPlugin) };
         if (o.Mp != null) plugins.Add(typeof(Together.Multiplayer));
-        Console.WriteLine("[Host] installing " + plugins.Count + " plug-in(s); ProstheticsPlugin is not in the build yet");
+        if (o.With.Contains("qol")) plugins.Add(typeof(QoL_Unknown.QoLUnknownPlugin));
+        if (o.With.Contains("newfirearms")) plugins.Add(typeof(NewFirearms.NewFirearmsPlugin));
+        if (o.With.Contains("gunsaw")) plugins.Add(typeof(GunsawGenetics.GunsawGeneticsPlugin));
+        plugins.Add(typeof(ProstheticsPlugin));
         Chainloader.Load(new GameObject("BepInEx_Manager"), plugins.ToArray());
 
         new GameObject("MainMenu").AddComponent<PreRunScript>();
@@ -74,18 +77,35 @@ public static class GameHost
     }
 }
 
-// What a player or the world does that has no console command; each goes through the game method the game would call.
-public static class PlayerActions
+// What a player or the world does that has no console command: `/name args` calls the static method of that name
+// (any case) of the partial class PlayerActions; each goes through the game method the game itself would call.
+public static partial class PlayerActions
 {
     public static bool Run(string[] a)
     {
-        switch (a[0])
-        {
-            case "quit": return false;
-            case "wait": GameHost.Frames((int)Math.Ceiling(float.Parse(a[1]) / GameHost.FrameSeconds)); break;
-            default: Console.WriteLine("[Host] unknown action /" + a[0]); break;
-        }
+        if (a[0] == "quit") return false;
+        var m = typeof(PlayerActions).GetMethod(a[0], System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static
+            | System.Reflection.BindingFlags.IgnoreCase, new[] { typeof(string[]) });
+        if (m == null || m.Name == nameof(Run)) Console.WriteLine("[Host] unknown action /" + a[0]);
+        else m.Invoke(null, new object[] { a });
         return true;
+    }
+
+    static Body Player => PlayerCamera.main.body;
+
+    public static void Wait(string[] a) => GameHost.Frames((int)Math.Ceiling(float.Parse(a[1]) / GameHost.FrameSeconds));
+
+    // Prints what the screen would show of the player: limbs and their prosthetics, items held and worn.
+    public static void Look(string[] a)
+    {
+        Body b = Player;
+        Console.WriteLine($"[Look] {b.name}: alive={b.alive} brain={b.brainHealth:0} blood={b.bloodVolume:0} mood={b.happiness:0}");
+        foreach (Limb l in b.limbs)
+            Console.WriteLine($"[Look] {l.name}: " + (l.dismembered ? "gone" : $"muscle={l.muscleHealth:0} skin={l.skinHealth:0}"
+                + (l.broken ? " broken" : "") + (l.bleedAmount > 0f ? $" bleeding={l.bleedAmount:0.0}" : ""))
+                + (l.prostheticInfo.hasProsthetic ? " prosthetic=" + l.prostheticInfo.itemId : ""));
+        for (int i = 0; i < b.slots.Length; i++)
+            if (b.GetItem(i) is Item it) Console.WriteLine($"[Look] slot {i}: {it.id}");
     }
 }
 
@@ -94,9 +114,15 @@ public static class Program
     public static int Main(string[] args)
     {
         GameHost.Start(HostOptions.Parse(args));
-        string line;
-        while ((line = Console.ReadLine()) != null)
-            if (!GameHost.Execute(line)) break;
+        // Frames keep running while the player types, so the world (and the network) goes on between lines.
+        var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        new System.Threading.Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); })
+            { IsBackground = true }.Start();
+        while (!lines.IsCompleted)
+        {
+            if (!lines.TryTake(out string line, (int)(GameHost.FrameSeconds * 1000))) GameHost.Frames(1);
+            else if (!GameHost.Execute(line)) break;
+        }
         return 0;
     }
 }

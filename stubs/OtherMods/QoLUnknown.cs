@@ -7,7 +7,6 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace QoL_Unknown
 {
@@ -43,7 +42,6 @@ namespace QoL_Unknown
                 case "load":
                     if (!File.Exists(SaveSaveMenuPatcher.SlotPath(file, index))) { Log.LogInfo("slot " + index + " is empty"); return; }
                     SaveSaveMenuPatcher.DoLoad(file, index);
-                    SceneManager.LoadScene("Game");   // the loaded run's scene comes up
                     break;
                 case "delete": SaveSaveMenuPatcher.DoDelete(file, index); break;
                 default: Log.LogInfo("usage: slot save|load|delete N"); break;

@@ -39,6 +39,8 @@ namespace UnityEngine
         static string s_path = Path.Combine(Path.GetTempPath(), "unity-persistent");
         /// <summary>Settable by the host and tests; PlayerPrefs are kept in a file here.</summary>
         public static string persistentDataPath { get => s_path; set { s_path = value; PlayerPrefs.s_loadedFrom = null; } }
+        /// <summary>Logs the address; opens nothing.</summary>
+        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
     }
 
     public static class PlayerPrefs
@@ -97,6 +99,7 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         internal static void BeginFrame() { s_prev = s_cur; s_cur = new HashSet<KeyCode>(s_held); s_cur.UnionWith(s_tapped); s_tapped.Clear(); }
         public static bool GetKeyDown(KeyCode key) => s_cur.Contains(key) && !s_prev.Contains(key);
+        public static bool GetMouseButtonUp(int button) => !s_cur.Contains(KeyCode.Mouse0 + button) && s_prev.Contains(KeyCode.Mouse0 + button);
     }
 
     public static class Screen

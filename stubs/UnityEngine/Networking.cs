@@ -4,7 +4,8 @@ using System.IO;
 
 namespace UnityEngine.Networking
 {
-    /// <summary>Reads a local file (a path or a file:// address); any other address ends in ConnectionError: no network is reached.</summary>
+    /// <summary>Reads a local file (a path or a file:// address) or asks a server on this machine (http://127.0.0.1 or
+    /// localhost); any other address ends in ConnectionError: no other network is reached.</summary>
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
@@ -24,6 +25,17 @@ namespace UnityEngine.Networking
                 result = Result.Success;
                 downloadHandler?.Receive(path, data);
             }
+            else if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsLoopback && uri.Scheme.StartsWith("http"))
+                try
+                {
+                    using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                    using var response = http.GetAsync(uri).Result;
+                    byte[] data = response.Content.ReadAsByteArrayAsync().Result;
+                    result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
+                    error = response.IsSuccessStatusCode ? null : "HTTP/1.1 " + (int)response.StatusCode;
+                    downloadHandler?.Receive(uri.AbsolutePath, data);
+                }
+                catch (Exception) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
             else { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
             return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
         }
@@ -39,6 +51,14 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler
     {
         internal abstract void Receive(string path, byte[] data);
+        public virtual string text => null;
+    }
+
+    public sealed class DownloadHandlerBuffer : DownloadHandler
+    {
+        byte[] m_Data;
+        internal override void Receive(string path, byte[] data) => m_Data = data;
+        public override string text => m_Data == null ? null : System.Text.Encoding.UTF8.GetString(m_Data);
     }
 
     /// <summary>Makes an <see cref="AudioClip"/> named after the loaded file.</summary>

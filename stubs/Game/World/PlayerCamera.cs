@@ -70,6 +70,7 @@ public class PlayerCamera : MonoBehaviour
         if (Input.GetKeyDown(KeyBinds.GetBind("woundview"))) Toggle(woundView);
         if (Input.GetKeyDown(KeyBinds.GetBind("craft"))) { Toggle(craftingPanel); if (craftingPanel.activeSelf) RefreshRecipeList(); }
         if (Input.GetKeyDown(KeyBinds.GetBind("pause"))) { woundView.SetActive(false); craftingPanel.SetActive(false); tradeMenu.SetActive(false); }
+        if (dragItem != null && Input.GetMouseButtonUp(0)) dragItem = null;   // a released item stays where it was
     }
 
     void Toggle(GameObject panel) { panel.SetActive(!panel.activeSelf); PlayUISound(panel.activeSelf ? UISoundType.Open : UISoundType.Close, 1f); }

@@ -139,6 +139,7 @@ public class PreRunScript : MonoBehaviour
         // The amputee challenge starts the player without one arm or leg.
         if (runSettings.TryGetValue("amputee", out var a) && a is bool ab && ab && body.limbs.Length > 3)
             body.limbs[Random.Range(3, body.limbs.Length)].Dismember();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
         Debug.Log("run started");
     }
 }
