@@ -12,6 +12,6 @@ internal class ProstheticJawStonefruitUsePatch
 
 	private static void Postfix(Body __instance, ProstheticJawStonefruitState __state)
 	{
-		__state.Apply(__instance);
+		__state?.Apply(__instance);   // null when an earlier prefix skipped UseItem
 	}
 }

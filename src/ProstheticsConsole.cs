@@ -131,8 +131,8 @@ internal static class ProstheticsConsoleCommandPatch {
                 t.disfigured = true;
                 var oldLimb = head.GetComponent<ProstheticLimb>();
                 // Only a copper jaw is destroyed. Any other ProstheticLimb on the head stays.
-                // Object.Destroy takes effect at the end of the frame, not immediately.
-                if (oldLimb != null && oldLimb.kindId == "copper") UnityEngine.Object.Destroy(oldLimb);
+                // Destroyed at once, so the install below adds a fresh component instead of reusing the doomed one.
+                if (oldLimb != null && oldLimb.kindId == "copper") UnityEngine.Object.DestroyImmediate(oldLimb);
                 ProstheticsSetupPatch.InstallProstheticAtRoot(head, false, ProstheticKinds.Get("copper"));
                 return;
             }

@@ -53,6 +53,8 @@ internal static class TitaniumBiteBackfire
     [HarmonyPatch(typeof(Limb), "Dismember")]
     private static class DismemberBlockPatch
     {
+        // First, so the titanium no-wear prefix (which also skips Dismember) cannot hide the blocked bite.
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(Limb __instance)
         {
             // Dismembers outside a swing pass through. A titanium limb anywhere downstream

@@ -38,6 +38,7 @@ public sealed class HostOptions
 public static class GameHost
 {
     public const float FrameSeconds = 0.02f;
+    public static bool RealTime;    // multiplayer: /wait lets real time pass, for the other process's messages
 
     public static void Start(HostOptions o)
     {
@@ -56,6 +57,7 @@ public static class GameHost
         Frames(1);
         PreRunScript.instance.StartRun();
         Frames(1);
+        RealTime = o.Mp != null;
         if (o.Mp == "server") Together.Multiplayer.StartServer(o.Port, o.Name);
         else if (o.Mp == "client") Together.Multiplayer.StartClient(o.Name, o.Port);
     }
@@ -68,7 +70,7 @@ public static class GameHost
     /// <summary>One line of input: a console line, or a player action when it starts with '/'. False ends the run.</summary>
     public static bool Execute(string line)
     {
-        line = line.Trim();
+        line = line.TrimStart().TrimEnd(' ', '\r', '\n');   // a trailing tab asks the console to complete the word
         if (line.Length == 0) return true;
         if (line[0] != '/') ConsoleScript.instance.Submit(line);
         else if (!PlayerActions.Run(line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries))) return false;
@@ -93,7 +95,15 @@ public static partial class PlayerActions
 
     static Body Player => PlayerCamera.main.body;
 
-    public static void Wait(string[] a) => GameHost.Frames((int)Math.Ceiling(float.Parse(a[1]) / GameHost.FrameSeconds));
+    // In multiplayer the other process runs in real time, so each frame of the wait takes its time for messages to arrive.
+    public static void Wait(string[] a)
+    {
+        for (int i = (int)Math.Ceiling(float.Parse(a[1]) / GameHost.FrameSeconds); i > 0; i--)
+        {
+            GameHost.Frames(1);
+            if (GameHost.RealTime) System.Threading.Thread.Sleep((int)(GameHost.FrameSeconds * 1000));
+        }
+    }
 
     // Prints what the screen would show of the player: limbs and their prosthetics, items held and worn.
     public static void Look(string[] a)
@@ -105,7 +115,10 @@ public static partial class PlayerActions
                 + (l.broken ? " broken" : "") + (l.bleedAmount > 0f ? $" bleeding={l.bleedAmount:0.0}" : ""))
                 + (l.prostheticInfo.hasProsthetic ? " prosthetic=" + l.prostheticInfo.itemId : ""));
         for (int i = 0; i < b.slots.Length; i++)
-            if (b.GetItem(i) is Item it) Console.WriteLine($"[Look] slot {i}: {it.id}");
+            if (b.GetItem(i) is Item it && it != null) Console.WriteLine($"[Look] slot {i}: {it.id}");
+        // More of the screen, by area: each static `LookXxx(Body)` of PlayerActions prints its part.
+        foreach (var m in typeof(PlayerActions).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static))
+            if (m.Name.StartsWith("Look") && m.GetParameters() is [{ ParameterType: var t }] && t == typeof(Body)) m.Invoke(null, new object[] { b });
     }
 }
 

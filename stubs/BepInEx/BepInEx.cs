@@ -57,9 +57,11 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         // The loader's part: installs each plug-in class in dependency order on one GameObject,
-        // as BepInEx does, so that each Awake runs with the plug-ins it depends on already present.
+        // as BepInEx does, so that each Awake runs with the plug-ins it depends on already present. The manager object
+        // is kept through scene loads (DontDestroyOnLoad), as BepInEx keeps it.
         public static void Load(UnityEngine.GameObject manager, params Type[] pluginTypes)
         {
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             var byGuid = new Dictionary<string, Type>();
             foreach (Type t in pluginTypes) byGuid[MetadataHelper.GetMetadata(t).GUID] = t;
             foreach (Type t in pluginTypes) Install(manager, t, byGuid);

@@ -49,8 +49,13 @@ namespace Together
             MedicalSync.Server_Flush();
         }
 
-        // The engine stand-in has no GUI pass, so the HUD is built at the end of each frame.
-        void LateUpdate() { if (Net.IsRunning) _GUI_RenderMainGUI(); }
+        // New objects go out once the frame's scripts have set them up. The engine stand-in has no GUI pass, so the HUD is built here.
+        void LateUpdate()
+        {
+            if (!Net.IsRunning) return;
+            if (Net.IsServer) NetObjectRegistry.Server_FlushSpawns();
+            _GUI_RenderMainGUI();
+        }
 
         void OnDestroy() => Net.Stop();
 

@@ -103,7 +103,6 @@ namespace Together
         internal static void Poll()
         {
             manager?.PollEvents();
-            if (IsRunning && IsServer) NetObjectRegistry.Server_FlushSpawns();
         }
 
         static void ServerAddPeer(NetPeer peer)
@@ -122,6 +121,7 @@ namespace Together
             Server_SendToClients(DeliveryMethod.ReliableOrdered, j, ServerMain.AllClientIdsExceptHost);
             ServerMain.AllClientIdsExceptHost.Add(id);
             byPeer[peer.Id] = ScavPlayer.Add(id, name ?? "player", netId, false, true);
+            NetObjectRegistry.Server_SendAllTo(id);
             Debug.Log("[Together] " + name + " joined as client " + id);
         }
 
@@ -160,7 +160,7 @@ namespace Together
                 case Packet.Joined: ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, true); break;
                 case Packet.Left: ScavPlayer.Remove(r.GetUShort()); break;
                 case Packet.Pos: ScavPlayer.ApplyPosition(r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
-                case Packet.Spawn: NetObjectRegistry.Client_Spawn(r.GetUShort(), r.GetString(), new Vector2(r.GetFloat(), r.GetFloat())); break;
+                case Packet.Spawn: NetObjectRegistry.Client_Spawn(r.GetUShort(), r.GetString(), new Vector2(r.GetFloat(), r.GetFloat()), r.GetString()); break;
                 case Packet.Destroy: NetObjectRegistry.Client_Destroy(r.GetUShort()); break;
                 case Packet.Talk:
                     if (NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb) && nb.body != null && nb.body.talker != null)
@@ -200,6 +200,7 @@ namespace Together
         public static void Server_SendToClients(in DeliveryMethod method, in NetDataWriter writer, in IEnumerable<knetid> clients)
         {
             if (clients == null) return;
+            if (IsServer && writer != null && writer.Length > 0 && writer.Data[0] == (byte)Packet.Named) NetObjectRegistry.Server_FlushSpawns(true);
             foreach (knetid c in clients.ToList()) Server_SendTo(method, writer, c);
         }
     }

@@ -80,8 +80,9 @@ namespace Together
 
     public static class ItemSync
     {
+        // A used-up item (condition 0) does nothing more; a battery-powered one only has an empty charge, it still fits.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool TooSpentToUse(Item item) => item != null && item.condition <= 0f;
+        public static bool TooSpentToUse(Item item) => item != null && item.condition <= 0f && item.GetComponent<BatteryItem>() == null;
     }
 
     // Prosthetics travel as one byte per limb.

@@ -59,7 +59,7 @@ namespace Together
 
         void SetBody(Body b)
         {
-            if (body != null) BodyToPlayerDict.Remove(body);
+            if (!ReferenceEquals(body, null)) BodyToPlayerDict.Remove(body);
             body = b;
             if (b == null) return;
             BodyToPlayerDict[b] = this;
@@ -89,7 +89,8 @@ namespace Together
 
         internal static void ClearAll() { foreach (knetid id in ById.Keys.ToList()) Remove(id); }
 
-        // Follows the game's player body (a new run makes a new one); the netId stays the player's.
+        // Follows the game's player body (a new run makes a new one); the netId stays the player's. The new run's scene
+        // load took the remote players' bodies with the old scene: each gets a new one beside the player.
         internal static void UpdateLocalBody()
         {
             if (local == null || PlayerCamera.main == null) return;
@@ -97,6 +98,13 @@ namespace Together
             if (b == null || b == local.body) return;
             local.SetBody(b);
             local.Joined();
+            foreach (ScavPlayer p in ById.Values)
+                if (!p.IsLocal && p.body == null)
+                {
+                    Body rb = Body.CreateCharacter(b.transform.position, true);
+                    rb.gameObject.name = "Player " + p.playerName;
+                    p.SetBody(rb);
+                }
         }
 
         internal static void SendLocalPosition()

@@ -1,4 +1,4 @@
-// Replaces the multiplayer mod (namespace Together): the registry of networked objects (items and the like).
+// Replaces the multiplayer mod (namespace Together): the registry of networked objects (items, buildings).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -13,6 +13,7 @@ namespace Together
         public GameObject go;
         public NetObjectTracker tracker;
         float ignoreUntil;
+        internal int bornFrame = Time.frameCount;
 
         // A client that asked the host to change this object ignores the host's echo for a while.
         public void SetIgnoreTimeForRoundTrip(float seconds) => ignoreUntil = Time.realtimeSinceStartup + seconds;
@@ -44,6 +45,16 @@ namespace Together
 
     // An object carrying this is never registered with the network.
     public class KrokoshaScavMultiGameObjectNetworkTracker_FORCEIGNORE : MonoBehaviour { }
+
+    // A building the game creates by id (console spawn, drops, structures) becomes a networked object like an item.
+    [HarmonyLib.HarmonyPatch(typeof(Utils), nameof(Utils.Create), new[] { typeof(string), typeof(Vector2), typeof(float) })]
+    static class Utils_Create_MultiplayerPatch
+    {
+        static void Postfix(GameObject __result)
+        {
+            if (__result != null && __result.GetComponent<BuildingEntity>() != null) NetObjectRegistry.NewGO(__result);
+        }
+    }
 
     public static class NetObjectRegistry
     {
@@ -109,19 +120,38 @@ namespace Together
             if (si.tracker != null) si.tracker.syncInfo = null;
         }
 
-        // Sent a frame after creation, once the item knows its id and place.
-        internal static void Server_FlushSpawns()
+        // Sent at the end of the frame after creation, once the object knows its id, place and lock code: an item by its item
+        // id, a building by its spawn id; the client creates it by that id. A message about an object never goes ahead of the
+        // object (all = true sends every new one at once; one not yet through its first frame is sent again after it).
+        internal static void Server_FlushSpawns(bool all = false)
         {
             if (pendingSpawns.Count == 0) return;
-            foreach (SyncInfo si in pendingSpawns.ToList())
+            foreach (SyncInfo si in pendingSpawns.Where(s => all || s.bornFrame < Time.frameCount).ToList())
             {
-                Item item = si.go != null ? si.go.GetComponent<Item>() : null;
-                if (item == null || string.IsNullOrEmpty(item.id)) continue;
-                var w = Net.Writer(Net.Packet.Spawn);
-                w.Put(si.syncId.id); w.Put(item.id); w.Put(si.go.transform.position.x); w.Put(si.go.transform.position.y);
-                Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+                if (si.bornFrame < Time.frameCount) pendingSpawns.Remove(si);
+                if (SpawnWriter(si) is LiteNetLib.Utils.NetDataWriter w) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
             }
-            pendingSpawns.Clear();
+        }
+
+        static LiteNetLib.Utils.NetDataWriter SpawnWriter(SyncInfo si)
+        {
+            if (si.go == null) return null;
+            BuildingEntity be = si.go.GetComponent<BuildingEntity>();
+            string id = si.go.GetComponent<Item>()?.id ?? (be == null ? null : string.IsNullOrEmpty(be.id) ? si.go.name : be.id);
+            if (string.IsNullOrEmpty(id)) return null;
+            var w = Net.Writer(Net.Packet.Spawn);
+            w.Put(si.syncId.id); w.Put(id); w.Put(si.go.transform.position.x); w.Put(si.go.transform.position.y);
+            // A lock's code is the host's: the client's copy opens with the same one.
+            Openable lck = si.go.GetComponent<Openable>();
+            w.Put(lck != null ? HarmonyLib.Traverse.Create(lck).Field<string>("code").Value ?? "" : "");
+            return w;
+        }
+
+        // A joiner gets every object already on the network (those not still waiting for their first send).
+        internal static void Server_SendAllTo(knetid client)
+        {
+            foreach (SyncInfo si in NetIdToSyncInfoDict.Values.Where(s => !pendingSpawns.Contains(s)).ToList())
+                if (SpawnWriter(si) is LiteNetLib.Utils.NetDataWriter w) Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, client);
         }
 
         internal static void Server_SendDestroy(knetid id)
@@ -130,13 +160,20 @@ namespace Together
             Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
         }
 
-        internal static void Client_Spawn(ushort id, string itemId, Vector2 at)
+        internal static void Client_Spawn(ushort id, string itemId, Vector2 at, string code)
         {
-            if (NetIdToSyncInfoDict.ContainsKey(id)) return;
-            incoming = id;
+            if (TryGetSyncInfo(id, out SyncInfo known)) { SetCode(known.go, code); return; }
+            // An item takes the id in its Awake; a building (which may make items as it is set up) takes it once made.
+            incoming = Item.GetItem(itemId) != null ? id : null;
             GameObject go = Utils.Create(itemId, at, 0f);
-            if (incoming != null && go != null) { incoming = null; Register(go, id); }
+            if (go != null && !SyncRegistry.ContainsKey(go)) Register(go, id);
             incoming = null;
+            SetCode(go, code);
+        }
+
+        static void SetCode(GameObject go, string code)
+        {
+            if (code != "" && go != null && go.GetComponent<Openable>() is Openable lck) HarmonyLib.Traverse.Create(lck).Field<string>("code").Value = code;
         }
 
         internal static void Client_Destroy(ushort id)

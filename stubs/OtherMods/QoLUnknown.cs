@@ -72,6 +72,7 @@ namespace QoL_Unknown
         {
             File.Copy(SlotPath(filename, index), Path.Combine(Application.persistentDataPath, filename), true);
             selectedSlot = index;
+            SaveSystem.loadedRun = true;   // a saved run is asked for, as the game's continue button does
             SaveSystem.TryLoadGame();
             QoLUnknownPlugin.Log?.LogInfo("loaded slot " + index);
         }

@@ -115,6 +115,7 @@ namespace UnityEngine
                 old.m_destroyed = true; AttachTransform(t);
                 return t;
             }
+            if (c is UI.Graphic && transform is not RectTransform) AddComponent(typeof(RectTransform));   // a Graphic requires a RectTransform
             c.m_go = this;
             m_components.Add(c);
             if (activeInHierarchy) EngineLoop.Refresh(c);
@@ -377,6 +378,7 @@ namespace UnityEngine
                             f.SetValue(d, Map(v));
                         }
             var rt = root.transform;
+            if (Resources.IsAsset(srcGo)) root.SetActiveQuiet(true);   // a copy of a prefab asset comes alive, as in Unity
             if (parent != null) rt.SetParent(parent, false);
             if (pos.HasValue) { rt.position = pos.Value; rt.rotation = rot.Value; }
             RefreshTree(root);
@@ -388,6 +390,9 @@ namespace UnityEngine
         public static void RunFrame()
         {
             Input.BeginFrame();
+            // Destroys asked for between frames belong to the frame that has just ended: done before anything new starts.
+            foreach (var p in s_pendingDestroy.ToArray())
+                if (Time.Reached(p.at)) { s_pendingDestroy.Remove(p); DestroyNow(p.obj); }
             var comps = Live<Component>(false).Where(c => c is not Transform).ToList();
             foreach (var c in comps) if (!c.m_started && c.m_awoken && c.IsRunning) { c.m_started = true; Send(c, "Start"); }
             for (s_fixedAccum += Time.deltaTime; s_fixedAccum >= Time.fixedDeltaTime - 1e-6f && Time.fixedDeltaTime > 0; s_fixedAccum -= Time.fixedDeltaTime)

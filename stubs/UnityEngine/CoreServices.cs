@@ -132,6 +132,7 @@ namespace UnityEngine
         public static void Add(string path, Object asset) => s_assets[path] = asset;
         public static Object Load(string path) => s_assets.TryGetValue(path, out var a) && a ? a : null;
         public static T Load<T>(string path) where T : Object => Load(path) as T;
+        internal static bool IsAsset(Object o) => s_assets.ContainsValue(o);
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => EngineLoop.Live<T>(true).Concat(s_assets.Values.OfType<T>()).Distinct().ToArray();
     }
 

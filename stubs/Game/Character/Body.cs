@@ -102,6 +102,8 @@ public class Body : MonoBehaviour
             lgo.transform.SetParent(go.transform);
             lgo.transform.localPosition = new Vector3(0f, 1.5f - i * 0.1f, 0f);
             limbs[i] = lgo.AddComponent<Limb>();
+            // Each limb is drawn with its own sprite.
+            lgo.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(8, 8) { name = Layout[i].name }, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f), 16f);
             lgo.AddComponent<LiquidAffect>();
         }
         var body = go.AddComponent<Body>();
@@ -247,12 +249,14 @@ public class Body : MonoBehaviour
         shock = Mathf.MoveTowards(shock, Mathf.Clamp(pain / 5f, 0f, 100f), dt * 10f);
         bloodOxygen = Mathf.MoveTowards(bloodOxygen, Mathf.Clamp(bloodVolume + 20f, 0f, 100f), dt * 5f);
         if (bloodOxygen < 50f || bloodVolume < 40f) brainHealth -= dt * 2f;
+        else if (brainHealth > 0f && brainHealth < 100f) brainHealth = Mathf.Min(100f, brainHealth + dt * 0.1f);   // a fed brain slowly heals
         heartRate = Mathf.MoveTowards(heartRate, 80f + shock * 0.5f + (100f - bloodVolume), dt * 10f);
         bloodPressure = Mathf.MoveTowards(bloodPressure, 120f * bloodVolume / 100f + heartRatePressureOffset, dt * 10f);
         consciousness = Mathf.Clamp(Mathf.Min(brainHealth, bloodOxygen) - shock * 0.5f + adrenaline, 0f, 100f);
         bool wasConscious = conscious;
         conscious = consciousness > 20f && !sleeping;
-        if (wasConscious && !conscious) Ragdoll();
+        // Passing out (or falling asleep) lets go of what the hands and mouth hold.
+        if (wasConscious && !conscious) { Ragdoll(); for (int i = 0; i < 3; i++) DropItem(i); }
         if (hunger <= 0f || thirst <= 0f) brainHealth -= dt * 0.1f;
         // Severe brain damage wipes the mind.
         if (brainHealth < 10f && brainHealth > 0f && GetComponent<MindwipeScript>() == null) gameObject.AddComponent<MindwipeScript>();
@@ -534,10 +538,23 @@ public class Body : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanCombine(Item it1, Item it2) => it1 != null && it2 != null && it1 != it2 && it1.Stats.combineable && it2.Stats.combineable;
 
-    // Combining pours or merges the first item into the second.
+    // Combining pours the second container's liquids into the first; other items merge the first into the second.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CombineItems(Item it1, Item it2)
     {
+        var into = it1 != null ? it1.GetComponent<WaterContainerItem>() : null;
+        var from = it2 != null && it2 != it1 ? it2.GetComponent<WaterContainerItem>() : null;
+        if (into != null && from != null)
+        {
+            foreach (var st in from.stack.ToArray())
+            {
+                float moved = Mathf.Min(st.amount, into.SpaceLeft);
+                into.AddLiquid(st.liquidId, moved);
+                st.amount -= moved;
+                if (st.amount <= 0f) from.stack.Remove(st);
+            }
+            return;
+        }
         if (!CanCombine(it1, it2)) return;
         it2.SetCondition(Mathf.Min(1f, it1.condition + it2.condition));
         DropItem(it1);

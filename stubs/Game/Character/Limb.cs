@@ -64,7 +64,7 @@ public class Limb : MonoBehaviour
         if (dislocated && (dislocationTimer -= dt * dislocationHealSpeed) <= 0f) UnDislocate();
         float target = (100f - muscleHealth) * 0.5f + (100f - skinHealth) * 0.3f + (broken ? 30f : 0f) + (dislocated ? 20f : 0f) + shrapnel * 5f;
         pain = Mathf.MoveTowards(pain, target, dt * 20f);
-        totalForce = Mathf.Clamp01(muscleHealth / 100f) * (broken ? 0.3f : 1f) * (dislocated ? 0.5f : 1f) * starvationHealthLossMult + prostheticInfo.forceChange;
+        totalForce = Mathf.Clamp01(muscleHealth / 100f) * (broken ? 0.3f : 1f) * (dislocated ? 0.5f : 1f) + prostheticInfo.forceChange;
         for (int i = tempSprites.Count - 1; i >= 0; i--)
             if (tempSprites[i].time > 0f && Time.time > tempSprites[i].time || tempSprites[i].cond != null && tempSprites[i].cond(this)) tempSprites.RemoveAt(i);
     }
@@ -80,6 +80,9 @@ public class Limb : MonoBehaviour
         pain += dmg;
         if (!prostheticInfo.hasProsthetic) bleedAmount += dmg * 0.05f;
         if (isHead) body.brainHealth -= dmg * 0.2f;
+        // A heavy blow to the head disfigures the face; a heavier one also takes an eye.
+        if (isHead && dmg >= 30f && !body.disfigured) body.Disfigure();
+        if (isHead && dmg >= 50f) body.RemoveEye();
         if (!isHead && !prostheticInfo.hasProsthetic && dmg > 10f) body.internalBleeding += dmg * 0.02f;
         if (dmg >= 25f && !broken) BreakBone();
         else if (dmg >= 15f && !dislocated && !isHead) { dislocated = true; dislocationTimer = 100f; }

@@ -17,7 +17,7 @@ public class WoundView : MonoBehaviour
     public int limbLookingAt = 1;
     public Image skinFill;
     public TextMeshProUGUI skinText;
-    readonly List<(Limb limb, Sprite sprite, LimbCondition removeWhen)> extraImages = new List<(Limb, Sprite, LimbCondition)>();
+    readonly List<(Limb limb, Image image, LimbCondition removeWhen)> extraImages = new List<(Limb, Image, LimbCondition)>();
     float[] lastHealth;
 
     void Awake()
@@ -62,7 +62,12 @@ public class WoundView : MonoBehaviour
             float m = l.dismembered ? 0f : l.muscleHealth * 0.01f;
             limbImages[i].color = new Color(1f, m - limbImageFlash[i], m - limbImageFlash[i], l.dismembered ? 0.2f : 1f);
         }
-        extraImages.RemoveAll(e => e.limb == null || e.removeWhen != null && e.removeWhen(e.limb));
+        extraImages.RemoveAll(e =>
+        {
+            bool gone = e.limb == null || e.removeWhen != null && e.removeWhen(e.limb);
+            if (gone && e.image != null) Destroy(e.image.gameObject);
+            return gone;
+        });
         if (limbLookingAt < 0 || limbLookingAt >= body.limbs.Length) return;
         Limb look = body.limbs[limbLookingAt];
         skinFill.fillAmount = look.skinHealth * 0.01f;
@@ -72,6 +77,16 @@ public class WoundView : MonoBehaviour
     // An icon shown on a limb of the panel until removeWhen says otherwise.
     public void AddImageToLimb(Limb limb, Sprite sprite, bool flash, LimbCondition removeWhen)
     {
-        extraImages.Add((limb, sprite, removeWhen));
+        // The icon is drawn over the limb's image, named after its sprite.
+        int i = body != null && body.limbs != null ? System.Array.IndexOf(body.limbs, limb) : -1;
+        Image img = null;
+        if (i >= 0 && limbImages != null && i < limbImages.Length)
+        {
+            var go = new GameObject(sprite != null ? sprite.name : "LimbIcon");
+            go.transform.SetParent(limbImages[i].transform, false);
+            img = go.AddComponent<Image>();
+            img.sprite = sprite;
+        }
+        extraImages.Add((limb, img, removeWhen));
     }
 }

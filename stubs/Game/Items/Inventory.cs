@@ -77,21 +77,22 @@ public class BatteryItem : MonoBehaviour
 
     public BatteryPreset preset;
     public string batteryType = "";
-    public bool hasBattery, hasCharge, notSpawnWithBattery;
+    public bool hasCharge, notSpawnWithBattery;
+    // A cell is in while the slot names one (taking it out clears the name).
+    public bool hasBattery => !string.IsNullOrEmpty(batteryType);
     public float maxCharge;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         var item = GetComponent<Item>();
-        if (notSpawnWithBattery || item == null) { hasBattery = false; return; }
+        if (notSpawnWithBattery || item == null) { batteryType = ""; return; }
         batteryType = preset switch
         {
             BatteryPreset.Micro => "smallbattery",
             BatteryPreset.Big or BatteryPreset.HighCapacity => "largebattery",
             _ => "mediumbattery"
         };
-        hasBattery = true;
         maxCharge = Item.GetItem(batteryType) is BatteryInfo bi ? bi.maxCharge : 100f;
         item.condition = Random.Range(0.25f, 1f);
     }

@@ -43,14 +43,27 @@ public class Item : MonoBehaviour
     public static void SetupItems()
     {
         GlobalItems ??= new Dictionary<string, ItemInfo>();
-        foreach (var m in new[] { "scrapmetal", "scrapcube", "scrappanel", "scraptube", "bundleofwires", "titaniumsheet", "titaniumrod",
-            "circuitboard", "processedcopper", "plasticchunk", "stick", "nails", "woodpanel", "rope", "lightbulb", "lcdscreen", "flexiglass",
+        foreach (var m in new[] { "scrapmetal", "scrapcube", "scrappanel", "scraptube", "bundleofwires", "titaniumsheet", "titaniumrod", "titaniumslab",
+            "woodscraps", "woodcube", "circuitboard", "processedcopper", "plasticchunk", "stick", "nails", "woodpanel", "rope", "lightbulb", "lcdscreen", "flexiglass",
             "turbulentcrystalshard", "soothingcrystalshard", "emissivecrystalshard", "digestioncrystalshard", "autoinjector", "lockpickingkit" })
             Add(m, new ItemInfo { category = "material", weight = 0.3f, value = 5f, combineable = true });
-        Add("flimsyknife", new ItemInfo { category = "tool", weight = 0.2f, value = 4f, destroyAtZeroCondition = true, qualities = { new CraftingQuality("cutting", 10f) } });
-        Add("hammer", new ItemInfo { category = "tool", weight = 1f, value = 10f, qualities = { new CraftingQuality("hammering", 20f) } });
-        Add("makeshiftwrench", new ItemInfo { category = "tool", weight = 0.5f, value = 6f });
-        Add("grapplinghook", new ItemInfo { category = "tool", weight = 1.5f, value = 40f, tags = "battery-powered" });
+        Add("flimsyknife", new ItemInfo { category = "tool", tags = "tool", weight = 0.2f, value = 4f, destroyAtZeroCondition = true, qualities = { new CraftingQuality("cutting", 10f) } });
+        Add("hammer", new ItemInfo { category = "tool", tags = "tool", weight = 1f, value = 10f, qualities = { new CraftingQuality("hammering", 20f) } });
+        Add("makeshiftwrench", new ItemInfo { category = "tool", tags = "tool", weight = 0.5f, value = 6f, usableOnLimb = true,
+            useLimbAction = (limb, item) => { if (limb.dislocated) limb.UnDislocate(); } });   // puts a dislocated joint back
+        foreach (var t in new[] { "plasmacutter", "minilaserdrill" })
+            Add(t, new ItemInfo { category = "tool", weight = 1f, value = 30f, tags = "battery-powered" });
+        foreach (var g in new[] { "safetyglasses", "autozoomgoggles", "blindfold" })
+            Add(g, new ItemInfo { category = "utility", weight = 0.2f, value = 8f, wearable = true, desiredWearLimb = "Head", wearSlotId = "eyes" });
+        Add("grapplinghook", new ItemInfo { category = "tool", weight = 1.5f, value = 40f, tags = "battery-powered", usable = true,
+            useAction = (body, item) => item.GetComponent<GrapplingHook>()?.Use(body) });
+        Resources.Load<GameObject>("grapplinghook").AddComponent<GrapplingHook>();
+        // A gun: the left mouse button fires the chambered round.
+        Add("pistol", new ItemInfo { category = "weapon", tags = "gun", weight = 1f, value = 50f, usable = true,
+            useAction = (body, item) => item.GetComponent<GunScript>()?.Fire() });
+        var pistol = Resources.Load<GameObject>("pistol").AddComponent<GunScript>();
+        pistol.roundInChamber = GunScript.RoundInChamber.Loaded;
+        pistol.roundsInMag = 7;
         Add("smallbattery", new BatteryInfo { category = "battery", weight = 0.1f, value = 10f, tags = "battery", maxCharge = 50f });
         Add("mediumbattery", new BatteryInfo { category = "battery", weight = 0.3f, value = 20f, tags = "battery", maxCharge = 100f });
         Add("largebattery", new BatteryInfo { category = "battery", weight = 0.8f, value = 40f, tags = "battery", maxCharge = 250f });
@@ -69,6 +82,9 @@ public class Item : MonoBehaviour
             defaultContents = { new LiquidStack { liquidId = "biochem", amount = 100f } }, useAction = (body, item) => item.GetComponent<WaterContainerItem>()?.Drink(body, 50f) });
         Add("braingrowvial", new LiquidItemInfo { category = "container", weight = 0.1f, value = 10f, usable = true, capacity = 100f, autoFill = true,
             defaultContents = { new LiquidStack { liquidId = "braingrow", amount = 100f } }, useAction = (body, item) => item.GetComponent<WaterContainerItem>()?.Drink(body, 50f) });
+        // Biting a closed stonefruit open takes a rested body and costs stamina, energy and head pain; then it is eaten.
+        Add("stonefruitclosed", new ItemInfo { category = "food", weight = 0.3f, value = 3f, usable = true, destroyAtZeroCondition = true,
+            useAction = (body, item) => { if (body.stamina <= 30f) return; body.stamina -= 30f; body.energy -= 5f; body.limbs[0].pain += 10f; body.Eat(15f, 0.1f, 10); item.condition = 0f; } });
         ItemLootPool.InitializePool();
     }
 
@@ -191,7 +207,7 @@ public class Item : MonoBehaviour
     {
         if (limb == null || !limb.dismembered) return;
         var info = item.id == "peglimb" ? PegLimbInfo() : new Limb.ProstheticInfo { hasProsthetic = true, itemId = item.id, maxHoles = 15 };
-        limb.AttachProsthetic(info, false);
+        limb.AttachProsthetic(info, true);
         Destroy(item.gameObject);
     }
 }

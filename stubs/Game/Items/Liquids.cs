@@ -145,5 +145,7 @@ public class LiquidAffect : MonoBehaviour
         var rb = GetComponent<Rigidbody2D>();
         if (w <= 0f || rb == null || !rb.simulated) return;
         rb.velocity = rb.velocity * (1f - 0.05f * w) + Vector2.up * (0.1f * w);
+        // A limb in water soaks its body.
+        if (TryGetComponent<Limb>(out var limb) && limb.body != null) limb.body.wetness = Mathf.Min(100f, limb.body.wetness + w * Time.deltaTime * 5f);
     }
 }

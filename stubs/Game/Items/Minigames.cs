@@ -131,7 +131,9 @@ public class KeypadMinigame : Minigame
         if (current.Length < match.Length) return;
         if (current == match)
         {
-            if (toDestroy != null) { toDestroy.health = 0f; toDestroy.CheckDamage(); }
+            // The right code: the lock gives on this update, and the building breaks open on the next.
+            if (toDestroy != null && toDestroy.health > 0f) { toDestroy.health = 0f; return; }
+            if (toDestroy != null) toDestroy.CheckDamage();
             game.EndMinigame();
         }
         else current = "";
@@ -211,9 +213,23 @@ public class ProsthesisRepairMinigame : Minigame
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Start()
     {
-        var root = new GameObject("ProsthesisRepair", typeof(RectTransform), typeof(Image));
+        var root = new GameObject("ProsthesisRepair", typeof(RectTransform));
         root.transform.SetParent(game.minigameScreen, false);
         game.spawnedMiniGame = root.transform;
+        // The layout: the prosthesis backer (its image, then the layer of holes), then the patch, the hand's patch and the frame.
+        var backer = Ui("Backer", root.transform);
+        Ui("Image", backer);
+        holeLayer = Ui("Holes", backer);
+        for (int i = 0; i < holesLeft; i++) Ui("Hole", holeLayer);
+        foreach (var n in new[] { "Patch", "HeldPatch", "Frame" }) Ui(n, root.transform);
+    }
+
+    private Transform holeLayer;
+    static Transform Ui(string name, Transform parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform), typeof(Image));
+        go.transform.SetParent(parent, false);
+        return go.transform;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -224,6 +240,7 @@ public class ProsthesisRepairMinigame : Minigame
         wasClicking = game.handClicking;
         if (!click || game.currentItem == null || game.currentItem.condition <= 0f) return;
         limb.muscleHealth = Mathf.Min(100f, limb.muscleHealth + perHole);
+        if (holeLayer != null && holesLeft - 1 < holeLayer.childCount) holeLayer.GetChild(holesLeft - 1).GetComponent<Image>().color = Color.gray;   // a placed patch
         game.currentItem.condition = Mathf.Max(0f, game.currentItem.condition - 0.05f);
         if (--holesLeft <= 0) { limb.muscleHealth = Mathf.Max(limb.muscleHealth, 100f); game.EndMinigame(); }
     }

@@ -19,11 +19,29 @@ public class SettingsMenu : MonoBehaviour
         row.SetParent(transform, false);
         foreach (var name in new[] { "General", "Controls" })
         {
-            var tab = new GameObject(name);
+            var tab = new GameObject(name, typeof(RectTransform));
             tab.transform.SetParent(row, false);
             tab.AddComponent<Image>();
+            var label = new GameObject("Label", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            label.transform.SetParent(tab.transform, false);
+            label.text = name;
             tab.AddComponent<UILocalizer>().key = name.ToLowerInvariant();
             buttons.Add(tab.AddComponent<Button>());
+        }
+        // The game's setting-row prefabs (Resources "Special/GameSetting<Kind>"): a label, then the control (a slider also shows its value).
+        foreach (var (kind, control) in new[] { ("Dropdown", typeof(TMPro.TMP_Dropdown)), ("Float", typeof(Slider)), ("Bool", typeof(Toggle)), ("Input", typeof(Button)) })
+        {
+            if (Resources.Load<GameObject>("Special/GameSetting" + kind) != null) continue;
+            var prefab = new GameObject("GameSetting" + kind, typeof(RectTransform));
+            prefab.SetActive(false);
+            DontDestroyOnLoad(prefab);
+            ((RectTransform)prefab.transform).sizeDelta = new Vector2(0f, 40f);
+            var c = new GameObject("Control", typeof(RectTransform), control);
+            new GameObject("Label", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(prefab.transform, false);
+            c.transform.SetParent(prefab.transform, false);
+            if (kind == "Float" || kind == "Input")
+                new GameObject("Value", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(kind == "Float" ? prefab.transform : c.transform, false);
+            Resources.Add("Special/GameSetting" + kind, prefab);
         }
     }
 

@@ -28,7 +28,10 @@ public class PlayerCamera : MonoBehaviour
     void Awake()
     {
         main = this;
-        if (MinigameBase.main == null) gameObject.AddComponent<MinigameBase>();
+        // The player camera's object is the scene's main camera (Camera.main).
+        gameObject.tag = "MainCamera";
+        if (GetComponent<Camera>() == null) gameObject.AddComponent<Camera>();
+        gameObject.AddComponent<MinigameBase>();   // each camera has its minigame screen (the old one goes with the old camera)
         var canvasGo = new GameObject("MainCanvas");
         canvasGo.transform.SetParent(transform, false);
         mainCanvas = canvasGo.AddComponent<Canvas>();
@@ -93,6 +96,9 @@ public class PlayerCamera : MonoBehaviour
         if (body == null) return;
         float eyes = 0f;
         if (body.limbs != null && body.limbs.Length > 0 && body.limbs[0] != null) eyes = body.limbs[0].dismembered ? 2f : 0f;
+        // No eyes or a blindfold: the screen goes dark; one eye gone dims it.
+        if (body.bothEyesGone || body.GetWearable("blindfold") != null) eyes = 2f;
+        else if (body.eyeGone) eyes = Mathf.Max(eyes, 1f);
         damagePass.SetFloat("_EyeDamage", eyes);
         mainScreenPass.SetFloat("_BloodAmount", 0f);
         mainScreenPass.SetFloat("_Stamina", 0f);

@@ -28,6 +28,7 @@ public static class RunSettings
     public static List<RunSetting> settingTypes = new List<RunSetting>
     {
         new RunSettingBool("amputee") { divider = "challenges" },
+        new RunSettingBool("unchipped"),
     };
     public static List<RunSettingsPreset> presets = new List<RunSettingsPreset>
     {
@@ -72,13 +73,19 @@ public class PreRunScript : MonoBehaviour
     void Awake()
     {
         instance = this;
+        SaveSystem.loadedRun = false;   // a fresh menu: no run loaded yet
+        // The menu (with its screens) and the game's console, coroutine helper and settings menu are kept through scene loads:
+        // the host and tests start later runs from this menu.
+        DontDestroyOnLoad(gameObject);
         runSettingsScreen = new GameObject("RunSettingsScreen");
+        runSettingsScreen.transform.SetParent(transform, false);
         runSettingsScreen.SetActive(false);
         var content = new GameObject("CustomSettingContent");
+        content.transform.SetParent(transform, false);
         customSettingContent = content.AddComponent<RectTransform>();
-        if (ConsoleScript.instance == null) new GameObject("Console").AddComponent<ConsoleScript>();
-        if (CoUtils.instance == null) new GameObject("CoUtils").AddComponent<CoUtils>();
-        if (FindObjectOfType<SettingsMenu>() == null) new GameObject("SettingsMenu").AddComponent<SettingsMenu>();
+        if (ConsoleScript.instance == null) DontDestroyOnLoad(new GameObject("Console").AddComponent<ConsoleScript>());
+        if (CoUtils.instance == null) DontDestroyOnLoad(new GameObject("CoUtils").AddComponent<CoUtils>());
+        if (FindObjectOfType<SettingsMenu>() == null) DontDestroyOnLoad(new GameObject("SettingsMenu").AddComponent<SettingsMenu>());
         // The game's item and recipe tables are built when the menu first loads.
         if (Item.GlobalItems.Count == 0) { Item.SetupItems(); Recipes.SetUpRecipes(); }
     }
@@ -124,12 +131,8 @@ public class PreRunScript : MonoBehaviour
     public void StartRun()
     {
         WorldGeneration.runSettings = new Dictionary<string, object>(runSettings);
-        if (WorldGeneration.world != null) Destroy(WorldGeneration.world.gameObject);
-        if (PlayerCamera.main != null)
-        {
-            if (PlayerCamera.main.body != null) Destroy(PlayerCamera.main.body.gameObject);
-            Destroy(PlayerCamera.main.gameObject);
-        }
+        // Loading the game scene ends the previous run: its world, bodies, items and machines go with the old scene.
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
         var wg = new GameObject("World").AddComponent<WorldGeneration>();
         wg.SetUnchipped(runSettings.TryGetValue("unchipped", out var u) && u is bool ub && ub);
         wg.GenerateWorld();
@@ -139,7 +142,6 @@ public class PreRunScript : MonoBehaviour
         // The amputee challenge starts the player without one arm or leg.
         if (runSettings.TryGetValue("amputee", out var a) && a is bool ab && ab && body.limbs.Length > 3)
             body.limbs[Random.Range(3, body.limbs.Length)].Dismember();
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
         Debug.Log("run started");
     }
 }

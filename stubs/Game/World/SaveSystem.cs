@@ -10,7 +10,7 @@ public class SaveSystem : MonoBehaviour
 {
     public static bool loadedRun;
 
-    public class LimbSave { public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; }
+    public class LimbSave { public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; public Limb.ProstheticInfo prosthetic; }
     public class ItemSave { public string id; public float condition; public int slot; }
     public class RunSave
     {
@@ -39,7 +39,7 @@ public class SaveSystem : MonoBehaviour
         };
         foreach (var kv in WorldGeneration.runSettings) save.settings[kv.Key] = JsonSerializer.SerializeToElement(kv.Value);
         foreach (var l in body.limbs)
-            save.limbs.Add(new LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain, dismembered = l.dismembered, broken = l.broken, infected = l.infected });
+            save.limbs.Add(new LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain, dismembered = l.dismembered, broken = l.broken, infected = l.infected, prosthetic = l.prostheticInfo });
         for (int i = 0; i < body.slots.Length; i++)
         {
             var it = body.GetItem(i);
@@ -77,6 +77,7 @@ public class SaveSystem : MonoBehaviour
         for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++)
         {
             var l = body.limbs[i]; var s = save.limbs[i];
+            if (s.prosthetic.hasProsthetic) l.AttachProsthetic(s.prosthetic, false);
             l.muscleHealth = s.muscle; l.skinHealth = s.skin; l.bleedAmount = s.bleed; l.pain = s.pain; l.broken = s.broken; l.infected = s.infected;
             if (s.dismembered && !l.dismembered) l.Dismember();
         }

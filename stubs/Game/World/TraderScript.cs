@@ -101,7 +101,7 @@ public class TraderScript : MonoBehaviour
     {
         if (dead || item == null) return;
         var entry = items.Find(t => t.id == item.id && !t.bought);
-        int worth = entry != null ? entry.value : 5;
+        int worth = entry != null ? entry.value : item.Stats != null ? item.Stats.GetValue(item) : 5;   // else what the item is worth
         valueGiven = Mathf.Min(MAX_VALUE_GIVEN, valueGiven + worth);
         totalValueGiven = Mathf.Min(MAX_VALUE_GIVEN, totalValueGiven + worth);
         reputation += worth * 0.2f;

@@ -32,15 +32,18 @@ public class RadioactiveObject : MonoBehaviour
     }
 }
 
-// Broken glass on the floor cuts a foot that lands on it.
+// Broken glass on the floor cuts a foot of a body that lands on it, and breaks.
 public class GroundGlass : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnCollisionEnter2D(Collision2D collision)
     {
-        var limb = collision?.gameObject != null ? collision.gameObject.GetComponent<Limb>() : null;
-        if (limb == null || limb.dismembered) return;
-        limb.skinHealth -= 5f;
-        limb.bleedAmount += 2f;
+        var body = collision?.gameObject != null ? collision.gameObject.GetComponent<Body>() : null;
+        if (body?.limbs == null || transform.position.y >= body.transform.position.y) return;
+        var foot = body.limbs[Random.value > 0.5f ? 11 : 14];
+        if (foot.dismembered) return;
+        foot.skinHealth -= 5f;
+        foot.bleedAmount += 2f;
+        Destroy(gameObject);
     }
 }

@@ -32,7 +32,64 @@ public class WorldGeneration : MonoBehaviour
     // What the layer holds, for the host's look and the building/trader interactions.
     public readonly List<GameObject> entities = new List<GameObject>();
 
-    void Awake() { world = this; }
+    void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); }
+
+    // The spent-fuel cask's prefab (Resources "spentfuel"): a building that can be smashed.
+    static void RegisterSpentFuelPrefab()
+    {
+        if (Resources.Load<GameObject>("spentfuel") != null) return;
+        var go = new GameObject("spentfuel");
+        go.SetActive(false);
+        go.AddComponent<BuildingEntity>().id = "spentfuel";
+        DontDestroyOnLoad(go);
+        Resources.Add("spentfuel", go);
+    }
+
+    // The drop capsule's prefab (Resources "dropcapsule"): a building with its capsule art and its hum.
+    static void RegisterDropCapsulePrefab()
+    {
+        if (Resources.Load<GameObject>("dropcapsule") != null) return;
+        var go = new GameObject("dropcapsule");
+        go.SetActive(false);
+        go.AddComponent<BuildingEntity>().id = "dropcapsule";
+        var tex = new Texture2D(8, 16) { name = "dropcapsule" };
+        for (int y = 0; y < 16; y++) for (int x = 0; x < 8; x++) tex.SetPixel(x, y, new Color(0.4f, 0.45f, 0.5f, 1f));
+        go.AddComponent<SpriteRenderer>().sprite = Sprite.Create(tex, new Rect(0f, 0f, 8f, 16f), new Vector2(0.5f, 0f), 16f);
+        go.AddComponent<AudioSource>().loop = true;
+        DontDestroyOnLoad(go);
+        Resources.Add("dropcapsule", go);
+    }
+
+    // The creatures' prefabs (Resources by id): a spider with its building entity.
+    static void RegisterCreaturePrefabs()
+    {
+        foreach (var id in new[] { "shadecrawler", "wallbiter", "overgrowntick", "thornbackyoung" })
+        {
+            if (Resources.Load<GameObject>(id) != null) continue;
+            var go = new GameObject(id);
+            go.SetActive(false);
+            var b = go.AddComponent<BuildingEntity>();
+            b.id = id;
+            b.animal = true;
+            go.AddComponent<BoxCollider2D>();
+            go.AddComponent<SpiderHandler>();
+            DontDestroyOnLoad(go);
+            Resources.Add(id, go);
+        }
+    }
+
+    // The drill pod's prefab (Resources "drillpod"): a building with its use and its pod script.
+    static void RegisterDrillPodPrefab()
+    {
+        if (Resources.Load<GameObject>("drillpod") != null) return;
+        var go = new GameObject("drillpod");
+        go.SetActive(false);
+        go.AddComponent<BuildingEntity>().id = "drillpod";
+        go.AddComponent<UsableObject>();
+        go.AddComponent<DrillPod>();
+        DontDestroyOnLoad(go);
+        Resources.Add("drillpod", go);
+    }
 
     void Update() { if (!generatingWorld && worldExists) timeSinceFinishedGeneration += Time.deltaTime; }
 
@@ -101,6 +158,12 @@ public class WorldGeneration : MonoBehaviour
         entities.Clear();
         blocks.Clear();
         for (int x = -halfWidth; x < halfWidth; x++) SetBlockNoUpdate(new Vector2Int(x, -1), 1);
+        // The floor's collider, on the Ground layer, for raycasts that look for the ground.
+        var floor = new GameObject("Ground") { layer = LayerMask.NameToLayer("Ground") };
+        floor.transform.SetParent(transform, false);
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.AddComponent<BoxCollider2D>().size = new Vector2(halfWidth * 2f, 1f);
+        entities.Add(floor);
         WorldGenerateStructures();
         foreach (var (name, trap) in LayerEntities()) DistributeEntities(NewEntity(name), trap);
         DistributeMiniBarrels();
