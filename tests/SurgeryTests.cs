@@ -208,7 +208,7 @@ public class SurgeryTests : System.IDisposable
         Assert.Contains("A relic is already seated.", Screen());
         Assert.NotNull(Held("relic_brainchip"));   // the second chip is kept
         Game.Run("/click CLOSE");
-        if (PlayerCamera.main.craftingPanel.activeSelf) Game.Run("/key " + KeyBinds.GetBind("craft"));
+        if (PlayerCamera.main.craftingPanel.activeSelf) Game.Run("/key " + KeyBinds.GetBind("craft"), "/wait 0.1");   // two taps on adjacent frames read as one hold
         Game.Run("/key " + KeyBinds.GetBind("craft"));
         Assert.True(PlayerCamera.main.craftingPanel.activeSelf);   // the craft panel opened: its list refreshed
         Assert.Equal(0, connectomes.INT);   // the seated relic waives the recipe's INT
