@@ -260,4 +260,15 @@ public class TorsoAugmentTests
         Assert.Single(Regex.Matches(log, "salvaged a Damaged RTG"));
         Assert.Single(Lying("rtg_damaged").Except(before));
     }
+
+    [Fact]
+    public void AugmentLoopsStopAtTheMainMenu()
+    {
+        Game.NewRun();
+        Game.Run("prosthetics torso", "/key Alpha5", "/key Alpha6", "/wait 0.1");
+        string[] Playing() => Object.FindObjectsOfType<AudioSource>().Where(a => a.name.EndsWith("LoopSound") && a.isPlaying).Select(a => a.name).OrderBy(n => n).ToArray();
+        Assert.Equal(new[] { "BallisticLoopSound", "RegenLoopSound" }, Playing());
+        Game.Run("/menu");                                                      // the menu's Start stops every loop
+        Assert.Empty(Playing());
+    }
 }

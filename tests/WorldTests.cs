@@ -140,6 +140,16 @@ public class WorldTests
     }
 
     [Fact]
+    public void ABlindPlayerWithTrapDetectSeesTrapMarkers()
+    {
+        Game.NewRun();
+        Game.Run("/layer", "/hit Head 60", "/hit Head 60", "/wait 0.1");   // both eyes gone
+        Assert.Contains("trap markers on screen: 0", Game.Run("/world"));   // blind, no neuromod: none
+        Game.Run("cybernetics", "cybernetics", "neuromods", "/use neuromod_trapdetect", "/wait 0.1");
+        Assert.Matches(@"trap markers on screen: [1-9]", Game.Run("/world"));
+    }
+
+    [Fact]
     public void AServitorLayerIsForetold()
     {
         WithSettings(new[] { "structsalways" }, () =>

@@ -47,6 +47,7 @@ public static partial class PlayerActions
     {
         if (PreRunScript.instance != null) UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
         GameHost.Frames(1);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
         new GameObject("MainMenu").AddComponent<PreRunScript>();
     }
 
