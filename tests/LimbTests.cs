@@ -207,6 +207,42 @@ public class LimbTests
     }
 
     [Fact]
+    public void SpiderVenomAndDefibrillationSpareProstheses()
+    {
+        Body b = Fresh();
+        Game.Run("prosthetics titanium");
+        string[] bitten = System.Text.RegularExpressions.Regex.Matches(Game.Run("spawn shadecrawler", "/wait 12"), @"\[Spider\] \S+ bites (\w+)")
+            .Select(m => m.Groups[1].Value).ToArray();
+        int flesh = bitten.Count(n => L(n).GetComponent<ProstheticLimb>() == null);
+        Assert.True(flesh < bitten.Length, string.Join(",", bitten));
+        Assert.Equal(5f * flesh, b.venomTotal);   // only bites on flesh leave venom
+
+        Fresh();
+        Game.Run("prosthetics scrap armf", "spawn defibrillator", "/pickup defibrillator", "/aim HandF", "/use defibrillator", "/aim HandB", "/use defibrillator");
+        Assert.Equal((100f, 0f), (L("HandF").skinHealth, L("HandF").pain));
+        Assert.True(L("HandB").skinHealth < 96f && L("HandB").pain > 9f);   // the flesh hand is burnt
+    }
+
+    [Fact]
+    public void PairedWearablesGoOnTheFleshLimbOrAreRefused()
+    {
+        Fresh();
+        Game.Run("prosthetics wood armf", "spawn gloves", "/pickup gloves", "/use gloves");
+        Item gloves = Lying("gloves").Single();
+        Assert.Same(L("HandB").transform, gloves.transform.parent);   // worn on the other hand
+        Assert.Same(gloves, Game.Player.GetWearable("gloves"));
+        Assert.Empty(L("HandF").GetComponentsInChildren<WearableExtension>(false));
+        Game.Run("prosthetics wood legb", "spawn boots", "/pickup boots", "/use boots");
+        Assert.Same(L("FootF").transform, Lying("boots").Single().transform.parent);
+        Assert.Empty(L("FootB").GetComponentsInChildren<WearableExtension>(false));   // no sprite on the prosthesis
+
+        Fresh();
+        string log = Game.Run("prosthetics wood armf", "prosthetics wood armb", "spawn gloves", "/pickup gloves", "/use gloves");
+        Assert.Contains("Can't wear gloves on two prosthetic hands.", log);
+        Assert.False(Game.Player.HasWearable("gloves"));
+    }
+
+    [Fact]
     public void OnlyToolsAndRepairMaterialsWorkOnAProsthetic()
     {
         Fresh();

@@ -117,10 +117,16 @@ public class PandoraTests : System.IDisposable
         Assert.Contains("[Pandora] capsule promised via servitor greeting", log);
         Assert.Equal(1, PlayerPrefs.GetInt("prosthetics.pandora.promise", 0));
         Assert.DoesNotContain("PandoraCapsule:", Game.Run("/layer", "/wait 0.5"));   // depth 1 never rolls
-        log = Game.Run("/layer", "/wait 0.5");
-        Assert.Contains("PandoraCapsule:", log);
-        // placed: the promise is spent; no floor clear of the layer's crates: the promise is kept
-        Assert.Equal(log.Contains("servitor promise") ? 0 : 1, PlayerPrefs.GetInt("prosthetics.pandora.promise", 0));
+        // From depth 2 each layer tries; a layer whose crate leaves no floor 120 units clear keeps the promise.
+        for (int i = 0; i < 12 && !log.Contains("PandoraCapsule: spawned"); i++)
+        {
+            log = Game.Run("/layer", "/wait 0.5");
+            Assert.Contains("PandoraCapsule:", log);
+            Assert.Equal(log.Contains("servitor promise") ? 0 : 1, PlayerPrefs.GetInt("prosthetics.pandora.promise", 0));
+        }
+        Assert.Contains("servitor promise)", log);
+        Assert.NotNull(Capsule());
+        Assert.DoesNotContain("PandoraCapsule:", Game.Run("/layer", "/wait 0.5"));   // once per loop
     }
 
     [Fact]

@@ -20,6 +20,9 @@ public static partial class PlayerActions
         g.handClicking = false;
     }
 
+    /// <summary>/aim LIMB: the pointer rests on one of the player's limbs (the limb a held tool is used on).</summary>
+    public static void Aim(string[] a) => PlayerCamera.main.selectedLimb = FindLimb(a[1]);
+
     /// <summary>/flood AMOUNT: the world fills the blocks around the player with water (0..1; 0 drains them).</summary>
     public static void Flood(string[] a)
     {

@@ -62,6 +62,7 @@ public class SpiderHandler : MonoBehaviour
     public void DamageLimb(Limb limb)
     {
         if (limb == null || limb.body == null) return;
+        Debug.Log("[Spider] " + name + " bites " + limb.name);
         limb.ImpactDamage(10f);
         limb.body.venomTotal += venomAmount;
         limb.body.venomCurrent += venomAmount;

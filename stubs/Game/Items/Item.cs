@@ -55,6 +55,14 @@ public class Item : MonoBehaviour
             Add(t, new ItemInfo { category = "tool", weight = 1f, value = 30f, tags = "battery-powered" });
         foreach (var g in new[] { "safetyglasses", "autozoomgoggles", "blindfold" })
             Add(g, new ItemInfo { category = "utility", weight = 0.2f, value = 8f, wearable = true, desiredWearLimb = "Head", wearSlotId = "eyes" });
+        // Paired wearables: worn on the front limb, with a sprite on the back one.
+        foreach (var (w, slot, front, back) in new[] { ("gloves", "hands", "HandF", "HandB"), ("boots", "feet", "FootF", "FootB") })
+        {
+            Add(w, new ItemInfo { category = "utility", weight = 0.3f, value = 8f, wearable = true, desiredWearLimb = front, wearSlotId = slot });
+            var wear = Resources.Load<GameObject>(w).GetComponent<Wearable>();
+            wear.secondaryLimbs = new[] { back };
+            wear.secondaryLimbSprites = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero, 16f) };
+        }
         Add("grapplinghook", new ItemInfo { category = "tool", weight = 1.5f, value = 40f, tags = "battery-powered", usable = true,
             useAction = (body, item) => item.GetComponent<GrapplingHook>()?.Use(body) });
         Resources.Load<GameObject>("grapplinghook").AddComponent<GrapplingHook>();
@@ -73,8 +81,9 @@ public class Item : MonoBehaviour
             useAction = (body, item) => { foreach (var l in body.limbs) l.muscleHealth = Mathf.Min(100f, l.muscleHealth + 20f); item.condition = 0f; } });
         Add("lrd", new ItemInfo { category = "medical", weight = 1f, value = 60f, usableOnLimb = true, tags = "battery-powered",
             useLimbAction = (limb, item) => { if (item.condition < 0.1f) return; foreach (var l in TourniquetScript.GetLowerLimbs(limb)) { l.muscleHealth = Mathf.Min(100f, l.muscleHealth + 10f); l.skinHealth = Mathf.Min(100f, l.skinHealth + 10f); } item.condition -= 0.1f; } });
-        Add("defibrillator", new ItemInfo { category = "medical", weight = 1.5f, value = 50f, usableOnLimb = true, tags = "battery-powered",
-            useLimbAction = (limb, item) => { if (item.condition < 0.25f) return; item.condition -= 0.25f; Defibrillate(new DefibInfo { limb = limb, body = limb.body }); } });
+        // Held and used on the limb under the pointer, not applied like a dressing.
+        Add("defibrillator", new ItemInfo { category = "medical", weight = 1.5f, value = 50f, usable = true, tags = "battery-powered",
+            useAction = (body, item) => { var limb = PlayerCamera.main?.selectedLimb; if (limb == null || item.condition < 0.25f) return; item.condition -= 0.25f; Defibrillate(new DefibInfo { limb = limb, body = limb.body }); } });
         foreach (var p in new[] { "peglimb", "steelprosthesis", "peo" })
             Add(p, new ItemInfo { category = "medical", weight = 2f, value = 40f, usableOnLimb = true, useLimbAction = AttachVanillaProsthesis });
         Add("waterbottle", new LiquidItemInfo { category = "container", weight = 0.1f, value = 3f, usable = true, capacity = 500f, useAction = (body, item) => item.GetComponent<WaterContainerItem>()?.Drink(body, 100f) });
