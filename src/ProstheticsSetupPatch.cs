@@ -1269,5 +1269,6 @@ public class ProstheticsSetupPatch
         // original state.
         onInstall?.Invoke(body, item);
         item.condition = 0f;
+        if (ProstheticsPlugin.GallanixEnabled) GallanixMPBridge.SendChipState(body);
     };
 }

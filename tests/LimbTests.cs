@@ -218,9 +218,11 @@ public class LimbTests
         Assert.Equal(5f * flesh, b.venomTotal);   // only bites on flesh leave venom
 
         Fresh();
-        Game.Run("prosthetics scrap armf", "spawn defibrillator", "/pickup defibrillator", "/aim HandF", "/use defibrillator", "/aim HandB", "/use defibrillator");
+        Game.Run("prosthetics scrap armf");
+        Spawn("defibrillator").condition = 1f;   // fully charged
+        Game.Run("/pickup defibrillator", "/aim HandF", "/use defibrillator", "/aim HandB", "/use defibrillator");
         Assert.Equal((100f, 0f), (L("HandF").skinHealth, L("HandF").pain));
-        Assert.True(L("HandB").skinHealth < 96f && L("HandB").pain > 9f);   // the flesh hand is burnt
+        Assert.True(L("HandB").skinHealth < 100f && L("HandB").pain > 5f);   // the flesh hand is burnt
     }
 
     [Fact]

@@ -47,6 +47,7 @@ namespace Together
             foreach (NetBody nb in NetBody.all_instances) MedicalSync.Server_QueueSendCharacterHealth(nb, false);
             foreach (CorpseScript c in FindObjectsOfType<CorpseScript>()) CorpseScriptMultiplayerRewrite.SlowUpdate(c);
             MedicalSync.Server_Flush();
+            BuildingHealthSync.Server_Send();
         }
 
         // New objects go out once the frame's scripts have set them up. The engine stand-in has no GUI pass, so the HUD is built here.
@@ -54,6 +55,7 @@ namespace Together
         {
             if (!Net.IsRunning) return;
             if (Net.IsServer) NetObjectRegistry.Server_FlushSpawns();
+            hudLines.Clear();   // each frame's GUI pass starts blank
             _GUI_RenderMainGUI();
         }
 
@@ -64,7 +66,6 @@ namespace Together
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void _GUI_RenderMainGUI()
         {
-            hudLines.Clear();
             hudLines.Add((Net.IsServer ? "Hosting" : "Connected") + " - players: " + ScavPlayer.ById.Count);
             foreach (ScavPlayer p in ScavPlayer.ById.Values) hudLines.Add(p.playerName + (p.IsLocal ? " (you)" : ""));
         }

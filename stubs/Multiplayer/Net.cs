@@ -27,7 +27,7 @@ namespace Together
     {
         public static bool IsRunning;
         public static bool IsServer;
-        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem }
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack }
         const string Key = "CasualtiesMP";
         internal static readonly knetid HostId = (ushort)0;
         static NetManager manager;
@@ -46,6 +46,7 @@ namespace Together
             IsRunning = manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port);
             if (!IsRunning) { Debug.LogError("[Together] could not bind 127.0.0.1:" + port); return; }
             ScavPlayer.Add(HostId, name, nextNetId++, true, false);
+            WorldGeneration_DistributeEntities_MultiplayerPatch.Server_RegisterWorld();
             Debug.Log("[Together] server listening on 127.0.0.1:" + port);
         }
 
@@ -142,6 +143,7 @@ namespace Together
                     break;
                 case Packet.Health: MedicalSync.Server_ReceiveOwn(from, r); break;
                 case Packet.WoundItem: PlayerCamera_ApplyWoundItem_MultiplayerPatch.Server_Receive(from, r); break;
+                case Packet.Attack: Body_Attack_MultiplayerPatch.Server_Receive(from, r); break;
             }
         }
 
@@ -155,6 +157,7 @@ namespace Together
                     int n = r.GetUShort();
                     for (int i = 0; i < n; i++) ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, false);
                     ScavPlayer.Add(me, clientName, myNet, true, true);
+                    WorldGeneration_DistributeEntities_MultiplayerPatch.Client_DropOwnWorld();
                     Debug.Log("[Together] joined as client " + me + " with " + n + " other player(s)");
                     break;
                 case Packet.Joined: ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, true); break;
@@ -164,10 +167,16 @@ namespace Together
                 case Packet.Destroy: NetObjectRegistry.Client_Destroy(r.GetUShort()); break;
                 case Packet.Talk:
                     if (NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb) && nb.body != null && nb.body.talker != null)
-                        nb.body.talker.Talk(new List<string> { r.GetString() }, null, true, false);
+                        Talker_Talk_MultiplayerPatch.SayQuietly(nb.body.talker, r.GetString(), null);
                     break;
                 case Packet.Sound: Debug.Log("[Together] sound '" + r.GetString() + "' at " + new Vector2(r.GetFloat(), r.GetFloat())); break;
                 case Packet.Health: MedicalSync.Client_Receive(r); break;
+                // The host started a new run: this player starts one too (its menu's settings; the menu object went with the old scene).
+                case Packet.NewRun:
+                    Debug.Log("[Together] the host started a new run");
+                    if (!ReferenceEquals(PreRunScript.instance, null)) PreRunScript.instance.StartRun();
+                    break;
+                case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
             }
         }
 
@@ -215,7 +224,7 @@ namespace Together
         public static bool ForceTalkerSayAndAnnounce(ref NetBody nb, ref string line, Limb limb)
         {
             if (nb == null || nb.body == null || nb.body.talker == null || string.IsNullOrEmpty(line)) return false;
-            nb.body.talker.Talk(new List<string> { line }, limb, true, false);
+            Talker_Talk_MultiplayerPatch.SayQuietly(nb.body.talker, line, limb);
             if (!Net.IsServer) return true;
             var w = Net.Writer(Net.Packet.Talk); w.Put(nb.netId.id); w.Put(line);
             Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, AllClientIdsExceptHost);

@@ -20,6 +20,16 @@ namespace Together
         static void Postfix(Item __instance) => NetObjectRegistry.NewGO(__instance.gameObject);
     }
 
+    // A new run on the host takes every player into a new run; told before the host's new world is made.
+    [HarmonyPatch(typeof(PreRunScript), nameof(PreRunScript.StartRun))]
+    static class PreRunScript_StartRun_MultiplayerPatch
+    {
+        static void Prefix()
+        {
+            if (Net.IsRunning && Net.IsServer) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Net.Writer(Net.Packet.NewRun), ServerMain.AllClientIdsExceptHost);
+        }
+    }
+
     // Using an item on a limb: checked here, applied by the host on its copy of the limb too.
     [HarmonyPatch(typeof(PlayerCamera), nameof(PlayerCamera.ApplyWoundItem))]
     public static class PlayerCamera_ApplyWoundItem_MultiplayerPatch
@@ -174,6 +184,7 @@ namespace Together
                 var s = CharacterLimbHealthState.Of(l);
                 w.Put(s.muscleHealth); w.Put(s.skinHealth); w.Put(s.dismembered); w.Put(s.prosthetic);
             }
+            w.Put(nb.body.alive);
             return w;
         }
 
@@ -188,6 +199,8 @@ namespace Together
                 var s = new CharacterLimbHealthState { muscleHealth = r.GetFloat(), skinHealth = r.GetFloat(), dismembered = r.GetBool(), prosthetic = r.GetByte() };
                 if (nb != null && nb.body != null && i < nb.body.limbs.Length) s.Apply(nb.body.limbs[i]);
             }
+            // A player's death, told by the player's own side: the brain stops and the body dies here too (it stays lying).
+            if (!r.GetBool() && nb != null && nb.body != null && nb.body.alive && (nb.plr == null || !nb.plr.IsLocal)) nb.body.brainHealth = 0f;
             return nb;
         }
     }
@@ -203,14 +216,35 @@ namespace Together
         }
     }
 
-    // Punches of players on the host deal the attacker's power.
+    // A client's punch is the host's to deal: the host hits with the attacker's power at that body's place on the host.
     [HarmonyPatch(typeof(Body), nameof(Body.Attack), new[] { typeof(AttackInfo), typeof(int) })]
     public static class Body_Attack_MultiplayerPatch
     {
-        static void Prefix(Body __instance, AttackInfo atk)
+        static bool Prefix(Body __instance, AttackInfo atk)
         {
-            if (Net.IsRunning && Net.IsServer && atk != null && ScavPlayer.BodyToPlayerDict.ContainsKey(__instance))
-                atk.damage = CalculateAttackPower(__instance, atk.damage);
+            if (!Net.IsRunning || Net.IsServer || atk == null || ScavPlayer.local == null || ScavPlayer.local.body != __instance) return true;
+            var w = Net.Writer(Net.Packet.Attack); w.Put(atk.damage); w.Put(atk.structuralDamage);
+            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+            return false;
+        }
+
+        internal static void Server_Receive(ScavPlayer from, NetDataReader r)
+        {
+            Body b = from.body;
+            float damage = r.GetFloat(), structural = r.GetFloat();
+            if (b == null || !b.alive || !b.conscious) return;
+            float power = CalculateAttackPower(b, damage);
+            Vector2 pos = b.transform.position;
+            foreach (Body other in Object.FindObjectsOfType<Body>())
+            {
+                if (other == b || !other.alive || Vector2.Distance(other.transform.position, pos) > 1.5f) continue;
+                Limb[] targets = System.Array.FindAll(other.limbs, l => l != null && !l.dismembered);
+                if (targets.Length > 0) targets[Random.Range(0, targets.Length)].ImpactDamage(power);
+                MedicalSync.Server_QueueSendCharacterHealth(other.GetComponent<NetBody>(), true);
+                break;
+            }
+            foreach (BuildingEntity be in Object.FindObjectsOfType<BuildingEntity>())
+                if (Vector2.Distance(be.transform.position, pos) <= 1.5f) { be.health -= structural; be.CheckDamage(); break; }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -288,8 +322,30 @@ namespace Together
         }
     }
 
+    // What the local player says is heard by the other players: the host sends it out, a client through the host.
+    [HarmonyPatch(typeof(Talker), nameof(Talker.Talk), new[] { typeof(List<string>), typeof(Limb), typeof(bool), typeof(bool) })]
     public static class Talker_Talk_MultiplayerPatch
     {
+        static bool quiet;   // set while a line that came over the network is said
+
+        internal static void SayQuietly(Talker talker, string line, Limb limb)
+        {
+            quiet = true;
+            try { talker.Talk(new List<string> { line }, limb, true, false); }
+            finally { quiet = false; }
+        }
+
+        static void Postfix(Talker __instance)
+        {
+            if (quiet || !Net.IsRunning || ScavPlayer.local?.body == null || __instance.body != ScavPlayer.local.body) return;
+            var t = Traverse.Create(__instance);
+            NetBody nb = __instance.body.GetComponent<NetBody>();
+            if (nb == null || t.Field<float>("timeSinceTalked").Value != 0f) return;   // nothing was said
+            var w = Net.Writer(Net.Packet.Talk); w.Put(nb.netId.id); w.Put(t.Field<string>("currentString").Value);
+            if (Net.IsServer) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            else Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+        }
+
         // A client's line goes to the host, which has the body say it everywhere (this client included).
         public static void Force(Talker talker, List<string> lines, Limb limb, bool force, bool important)
         {

@@ -14,6 +14,7 @@ namespace Together
         public NetObjectTracker tracker;
         float ignoreUntil;
         internal int bornFrame = Time.frameCount;
+        internal float sentHealth = float.NaN;
 
         // A client that asked the host to change this object ignores the host's echo for a while.
         public void SetIgnoreTimeForRoundTrip(float seconds) => ignoreUntil = Time.realtimeSinceStartup + seconds;
@@ -151,7 +152,10 @@ namespace Together
         internal static void Server_SendAllTo(knetid client)
         {
             foreach (SyncInfo si in NetIdToSyncInfoDict.Values.Where(s => !pendingSpawns.Contains(s)).ToList())
+            {
+                si.sentHealth = float.NaN;   // its health follows with the next pass
                 if (SpawnWriter(si) is LiteNetLib.Utils.NetDataWriter w) Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, client);
+            }
         }
 
         internal static void Server_SendDestroy(knetid id)
@@ -165,7 +169,7 @@ namespace Together
             if (TryGetSyncInfo(id, out SyncInfo known)) { SetCode(known.go, code); return; }
             // An item takes the id in its Awake; a building (which may make items as it is set up) takes it once made.
             incoming = Item.GetItem(itemId) != null ? id : null;
-            GameObject go = Utils.Create(itemId, at, 0f);
+            GameObject go = Utils.Create(itemId, at, 0f) ?? WorldGeneration_DistributeEntities_MultiplayerPatch.Client_Generate(itemId, at);
             if (go != null && !SyncRegistry.ContainsKey(go)) Register(go, id);
             incoming = null;
             SetCode(go, code);

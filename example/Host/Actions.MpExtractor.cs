@@ -1,0 +1,35 @@
+// Player actions for the multiplayer extractor jobs: an item as its hover shows it, walking up to another player, using an item on that player.
+using System;
+using System.Linq;
+using Together;
+using UnityEngine;
+
+public static partial class PlayerActions
+{
+    /// <summary>/items ID: each item of that id in this world: its condition and what liquid it holds.</summary>
+    public static void Items(string[] a)
+    {
+        foreach (Item i in UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == a[1]))
+            Console.WriteLine($"[Items] {i.id}: condition={i.condition:0.###} holds="
+                + string.Join(",", i.GetComponent<WaterContainerItem>()?.stack.Select(s => $"{s.liquidId}:{s.amount:0.#}") ?? new string[0]));
+    }
+
+    static Body OtherPlayer(string name) => ScavPlayer.BodyToPlayerDict.Values
+        .FirstOrDefault(p => p.playerName != null && p.playerName.Contains(name, StringComparison.OrdinalIgnoreCase))?.body;
+
+    /// <summary>/approach NAME [DX]: the player walks up to that player's body, standing DX (default 1) to its left.</summary>
+    public static void Approach(string[] a)
+    {
+        Body b = OtherPlayer(a[1]);
+        if (b == null) Console.WriteLine("[Host] no player " + a[1]);
+        else Player.transform.position = b.transform.position - new Vector3(a.Length > 2 ? float.Parse(a[2]) : 1f, 0f, 0f);
+    }
+
+    /// <summary>/useon NAME ITEM LIMB: drags a carried item onto a limb of that player's body.</summary>
+    public static void UseOn(string[] a)
+    {
+        Body b = OtherPlayer(a[1]);
+        if (b == null) Console.WriteLine("[Host] no player " + a[1]);
+        else PlayerCamera.main.DropItemOnLimb(FindItem(a[2]), b.LimbByName(a[3]));
+    }
+}

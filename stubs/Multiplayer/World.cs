@@ -1,0 +1,81 @@
+// Replaces the multiplayer mod (namespace Together): the host's world on the clients (the buildings its generator placed,
+// their health).
+using HarmonyLib;
+using LiteNetLib;
+using UnityEngine;
+
+namespace Together
+{
+    // The layer's buildings (traders, scrap eaters, terminals ...) are the host's: the host networks them, a client makes
+    // only those the host sends. Traps stay each side's own.
+    [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.DistributeEntities))]
+    static class WorldGeneration_DistributeEntities_MultiplayerPatch
+    {
+        static bool fromHost;
+
+        static bool Prefix(GameObject basObj, bool isTrap)
+        {
+            if (isTrap || fromHost || !Net.IsRunning || Net.IsServer || basObj == null) return true;
+            Object.Destroy(basObj);
+            return false;
+        }
+
+        static void Postfix(GameObject basObj, bool isTrap)
+        {
+            if (!isTrap && Net.IsRunning && Net.IsServer && basObj != null && basObj.GetComponent<BuildingEntity>() != null)
+                NetObjectRegistry.NewGO(basObj);
+        }
+
+        // What the host's generator made before the session started goes on the network; a joining client drops its own.
+        internal static void Server_RegisterWorld()
+        {
+            if (WorldGeneration.world == null) return;
+            foreach (GameObject go in WorldGeneration.world.entities)
+                if (go != null && go.GetComponent<BuildingEntity>() != null) NetObjectRegistry.Server_EnsureItemIsNetworkRegistered(go);
+        }
+
+        internal static void Client_DropOwnWorld()
+        {
+            if (WorldGeneration.world == null) return;
+            foreach (GameObject go in WorldGeneration.world.entities.ToArray())
+                if (go != null && go.GetComponent<BuildingEntity>() != null && !NetObjectRegistry.SyncRegistry.ContainsKey(go))
+                { WorldGeneration.world.entities.Remove(go); Object.Destroy(go); }
+        }
+
+        // A host building with no prefab of its own is placed by the generator here, as on the host, at the host's spot. It
+        // stays the host's: the client's next layer does not take it.
+        internal static GameObject Client_Generate(string id, Vector2 at)
+        {
+            if (WorldGeneration.world == null) return null;
+            var go = new GameObject(id);
+            fromHost = true;
+            try { WorldGeneration.world.DistributeEntities(go, false); }
+            finally { fromHost = false; }
+            WorldGeneration.world.entities.Remove(go);
+            go.transform.position = at;
+            return go;
+        }
+    }
+
+    // A building's health is the host's: sent when it changed, written on the clients' copies.
+    static class BuildingHealthSync
+    {
+        internal static void Server_Send()
+        {
+            foreach (SyncInfo si in NetObjectRegistry.NetIdToSyncInfoDict.Values)
+            {
+                BuildingEntity be = si.go != null ? si.go.GetComponent<BuildingEntity>() : null;
+                if (be == null || be.health == si.sentHealth) continue;
+                si.sentHealth = be.health;
+                var w = Net.Writer(Net.Packet.BuildingHealth); w.Put(si.syncId.id); w.Put(be.health);
+                Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            }
+        }
+
+        internal static void Client_Receive(ushort id, float health)
+        {
+            if (NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) && si.go != null && si.go.GetComponent<BuildingEntity>() is BuildingEntity be)
+                be.health = health;
+        }
+    }
+}

@@ -1,0 +1,88 @@
+// Multiplayer: the cerebral extractor, corpses and the host's world objects between a server "Alice" and a client "Bob".
+using Xunit;
+
+// Bob drains Alice's body and then the host's trader; his extractor and his bonesaw wear are the host's.
+public class MultiplayerExtractorTests : IClassFixture<MpSession>
+{
+    readonly HostProcess server, client;
+    public MultiplayerExtractorTests(MpSession s) { server = s.Server; client = s.Client; }
+
+    [Fact]
+    public void ClientsExtractionFromADeadHostAndFromTheHostsTraderTakesEffectOnTheHost()
+    {
+        // Alice keeps one extractor, leaves a second by the scrap eater for Bob, probes her own head there and dies.
+        server.Run("Player died", "spawn cerebral_extractor", "/pickup cerebral_extractor", "/goto scrapeater", "spawn cerebral_extractor",
+            "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
+        Assert.Contains("[LookAt] Alice: alive=False", client.Run("[LookAt] FootB", "/goto scrapeater", "/pickup cerebral_extractor", "/wait 1", "/lookat alice"));
+        int mark = server.Mark;
+        Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice", "/use cerebral_extractor"));
+        Assert.Contains("[Extractor] dead player's head harvested and amputated", server.WaitFor("harvested", mark, 10));   // mp-corpse-extract
+        Assert.Contains("[LookAt] Head: gone", client.Run("[LookAt] FootB", "/wait 0.5", "/lookat alice"));
+
+        // Alice's body lies on; the trader she killed before dying is the host's, and so is its health on Bob's screen.
+        server.Run("died", "/smash trader 350");
+        Assert.Matches(@"\[World\] trader at .* health=50", client.Run("[World] trap", "/wait 2", "/world"));
+        mark = server.Mark;
+        Assert.Contains("extraction complete — corpse destroyed", client.Run("corpse destroyed", "/goto trader", "/use cerebral_extractor", "/wait 4"));
+        Assert.Contains("[Extractor] soup refined into neural connectomes", server.WaitFor("soup refined", mark, 10));   // extractor-mp-relay: full on the host, refined there
+        string host = server.Run("[World] trap", "/wait 0.5", "/items cerebral_extractor", "/world");
+        Assert.Contains("[Items] cerebral_extractor: condition=1 holds=neuralconnectomes:100", host);
+        Assert.Matches(@"\[World\] trader at .* health=0", host);   // mp-extractor-trader-soup
+
+        // mp-item-drain: Bob's bonesaw cut wears the host's bonesaw (0.125 a cut), not only his own.
+        server.Run(null, "spawn bonesaw");
+        client.Run("UpArmB dismembered", "/pickup bonesaw", "/use bonesaw UpArmB", "/saw 3");
+        Assert.Contains("[Items] bonesaw: condition=0.875", server.Run("[Items]", "/wait 0.5", "/items bonesaw"));
+    }
+}
+
+// Bob dies; his body stays on the host, where Alice harvests his brain and his head comes off on his own screen.
+public class MultiplayerCorpseTests : IClassFixture<MpSession>
+{
+    readonly HostProcess server, client;
+    public MultiplayerCorpseTests(MpSession s) { server = s.Server; client = s.Client; }
+
+    [Fact]
+    public void HostHarvestsADeadClientsHeadOnceAndOnlyWithinReach()
+    {
+        server.Run(null, "spawn cerebral_extractor");
+        client.Run("suicide extraction complete", "/pickup cerebral_extractor", "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
+        Assert.Contains("[LookAt] Bob: alive=False", server.Run("[LookAt] FootB", "/wait 1", "/lookat bob"));
+        server.Run(null, "/approach bob 8", "spawn cerebral_extractor", "/pickup cerebral_extractor");
+        Assert.Contains("Too far to reach.", server.Run("[alert]", "/useon bob cerebral_extractor Head"));
+        int mark = client.Mark;
+        string log = server.Run("harvested", "/approach bob", "/use cerebral_extractor", "/wait 4");
+        Assert.Contains("[Extractor] dead-player extraction started (75 mL left in this one)", log);
+        Assert.Contains("[Extractor] dead player's head harvested and amputated", log);
+        Assert.Contains("[Items] cerebral_extractor: condition=1 holds=cerebralsoup:75", server.Run("[Items]", "/items cerebral_extractor"));
+        Assert.Contains("Nothing here to extract from.", server.Run("[alert]", "/use cerebral_extractor"));   // the head is gone
+        client.WaitFor("Head dismembered", mark, 5);
+        Assert.Contains("[Look] Head: gone", client.Run("[Look] FootB", "/look"));
+    }
+}
+
+// On the host: the MP mod's corpse mood penalty spares an absolved player, and a client's punch carries its prosthesis.
+public class MultiplayerPenaltyTests : IClassFixture<MpSession>
+{
+    readonly HostProcess server, client;
+    public MultiplayerPenaltyTests(MpSession s) { server = s.Server; client = s.Client; }
+
+    [Fact]
+    public void CorpseNearbyLowersOnlyTheUnabsolvedPlayersMood()
+    {
+        Assert.Contains("[Deus] absolution installed over the MP mod's corpse SlowUpdate", server.Log());
+        string log = server.Run("[LookAt] Bob", "deusestmachina", "/corpse", "/wait 3", "/lookat alice", "/lookat bob");
+        Assert.Matches(@"\[LookAt\] Alice: alive=True brain=\d+ mood=50 ", log);   // mp-deus-mood-absolution
+        Assert.Matches(@"\[LookAt\] Bob: alive=True brain=\d+ mood=4\d ", log);
+    }
+
+    [Fact]
+    public void ClientsPunchIsDealtByTheHostWithItsTitaniumArm()
+    {
+        int mark = client.Mark;
+        server.Run(null, "prosthetics titanium armf bob");
+        client.WaitFor("RemoteApply done", mark);
+        client.Run("[LookAt] FootB", "/approach alice", "/wait 0.5", "/key Mouse0", "/wait 0.5", "/lookat alice");
+        Assert.Matches(@"\[Look\] \w+: muscle=9[1-3] ", server.Run("[Look] FootB", "/wait 0.5", "/look"));   // mp-remote-attack-power: 5 x 1.8
+    }
+}
