@@ -121,7 +121,8 @@ public class MultiplayerTests : IClassFixture<MpSession>
         Assert.Contains("Hacking Augment attached.", server.Run("[alert]", "/use augment_hacking UpArmB"));
         client.WaitFor("augment_hacking", mark, 3);
         look = client.Run("[Count]", "/lookat alice", "/count augment_steadyhand");
-        Assert.Contains("kind=titanium root=True mods=[augment_steadyhand,]", look);   // mp-limb-augment-sync
+        Assert.Contains("prosthetic=prosthetic_titanium kind=titanium root=True mods=[augment_steadyhand,]", look);   // mp-limb-augment-sync
+        // mp-native-prosthetic-code: the MP mod's limb-health ticks since the fitting left the plug-in's arm as it was.
         Assert.Matches(@"\[LookAt\] UpArmB: .* bio=augment_hacking", look);   // mp-bio-slot-sync
         Assert.Contains("[Count] augment_steadyhand: 0", look);   // mp-item-consume-detach: consumed on the host, gone here
     }

@@ -111,7 +111,6 @@ namespace Together
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ApplyProstheticKind(Limb limb, byte kind)
         {
-            if (EncodeProsthetic(limb) == kind) return;
             if (kind == 0) { limb.prostheticInfo = new Limb.ProstheticInfo(); return; }
             limb.prostheticInfo = kind == 1 ? Item.PegLimbInfo()
                 : new Limb.ProstheticInfo { hasProsthetic = true, itemId = kind < kinds.Length ? kinds[kind] : null, maxHoles = 15 };
