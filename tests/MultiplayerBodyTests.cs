@@ -1,5 +1,6 @@
 // Multiplayer jobs for limbs, body state, welding and run settings: a server "Alice" and a client "Bob" per class.
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -120,14 +121,6 @@ public class MultiplayerRunVitalsTests : IClassFixture<MpSession>
         string look = client.Run("[Look] FootB", "/wait 1", "/look");
         foreach (string l in new[] { "UpArmF", "UpArmB", "ThighF", "ThighB" })
             Assert.Matches(@"\[Look\] " + l + @": .*prosthetic=prosthetic_wood", look);
-        // mp-disable-brainmods-sync: Bob's own menu left brain mods on, yet no trader of his offers a neuromod of the mod's stock.
-        string stock = "";
-        for (int i = 0; i < 4; i++)   // the host's next layers bring new traders, stocked here
-        {
-            server.Run(null, "/layer");
-            stock += client.Run("[Trader]", "/wait 0.3", "/goto trader", "/wait 0.1", "/trade haggle");
-        }
-        Assert.DoesNotMatch(@"neuromod_\w+ 35 (dislike|hate)", stock);
         // The host sends its challenge again every 2 s; Bob applies it once.
         Assert.Single(Regex.Matches(client.Log(mark), "client routed spawn itemId=flimsyknife"));
         // A late joiner gets the challenge too; back again with a snapshot of its body, it is not sent it twice.
@@ -144,6 +137,15 @@ public class MultiplayerRunVitalsTests : IClassFixture<MpSession>
             Assert.Contains("[Rejoin] restored pid=Carol", server.WaitFor("[Rejoin] restored", from));
             Assert.DoesNotContain("[Challenge]", server.Log(from));
         }
+        // mp-disable-brainmods-sync: Bob's own menu left brain mods on, yet none of the host's 15 new traders, stocked here, offers a neuromod.
+        server.Run(null, "spawn trader 15");
+        string world = client.Run("trap markers", "/wait 1", "/world");
+        var stocks = Regex.Matches(world, @"stock=(\S+)").Select(m => m.Groups[1].Value.Split(',')).ToList();
+        Assert.True(stocks.Count >= 15);
+        Assert.All(stocks, s => Assert.Equal(5 + s.Count(e => e.EndsWith(":50")), s.Length));   // the game's five, and an augment at most
+        mark = client.Mark;
+        server.Run(null, "/newrun");   // a new run takes the traders, who have met Alice, away
+        client.WaitFor("run started", mark);
     }
 
     [Fact]

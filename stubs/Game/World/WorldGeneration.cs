@@ -32,7 +32,7 @@ public class WorldGeneration : MonoBehaviour
     // What the layer holds, for the host's look and the building/trader interactions.
     public readonly List<GameObject> entities = new List<GameObject>();
 
-    void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); }
+    void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); RegisterTraderPrefab(); }
 
     // The spent-fuel cask's prefab (Resources "spentfuel"): a building that can be smashed.
     static void RegisterSpentFuelPrefab()
@@ -76,6 +76,18 @@ public class WorldGeneration : MonoBehaviour
             DontDestroyOnLoad(go);
             Resources.Add(id, go);
         }
+    }
+
+    // The trader's prefab (Resources "trader"): a building with its trader script.
+    static void RegisterTraderPrefab()
+    {
+        if (Resources.Load<GameObject>("trader") != null) return;
+        var go = new GameObject("trader");
+        go.SetActive(false);
+        go.AddComponent<BuildingEntity>().id = "trader";
+        go.AddComponent<TraderScript>();
+        DontDestroyOnLoad(go);
+        Resources.Add("trader", go);
     }
 
     // The drill pod's prefab (Resources "drillpod"): a building with its use and its pod script.
