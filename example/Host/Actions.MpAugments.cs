@@ -11,7 +11,7 @@ public static partial class PlayerActions
     /// the ballistic sheen of each limb (its flash and whether a hit light was lit), and the body's Pandora vision count.</summary>
     public static void AugAt(string[] a)
     {
-        Body b = ScavPlayer.BodyToPlayerDict.FirstOrDefault(kv => kv.Value.playerName?.Contains(a[1], StringComparison.OrdinalIgnoreCase) == true).Key;
+        Body b = FindPlayer(a[1])?.body;
         if (b == null) { Console.WriteLine("[AugAt] no player " + a[1]); return; }
         foreach (Transform t in b.GetComponentsInChildren<Transform>(true))
         {

@@ -5,14 +5,11 @@ using Together;
 
 public static partial class PlayerActions
 {
-    static Body PlayerBody(string name) =>
-        ScavPlayer.BodyToPlayerDict.Values.FirstOrDefault(p => p.playerName?.Contains(name, StringComparison.OrdinalIgnoreCase) == true)?.body;
-
     /// <summary>/stats NAME: the body state of the first player whose name contains NAME: temperature, head pain, mood,
     /// radiation, brain, sickness, trauma, and the weld lights shining on its limbs.</summary>
     public static void Stats(string[] a)
     {
-        Body b = PlayerBody(a[1]);
+        Body b = FindPlayer(a[1])?.body;
         if (b == null) { Console.WriteLine("[Stats] no player " + a[1]); return; }
         Console.WriteLine($"[Stats] {a[1]}: temp={b.temperature:0.00} headPain={b.limbs[0].pain:0.00} mood={b.happiness:0.00} rad={b.radiationSickness:0.00}"
             + $" brain={b.brainHealth:0.00} sick={b.sicknessAmount:0.00} trauma={b.traumaAmount:0.00}"

@@ -14,13 +14,10 @@ public static partial class PlayerActions
                 + string.Join(",", i.GetComponent<WaterContainerItem>()?.stack.Select(s => $"{s.liquidId}:{s.amount:0.#}") ?? new string[0]));
     }
 
-    static Body OtherPlayer(string name) => ScavPlayer.BodyToPlayerDict.Values
-        .FirstOrDefault(p => p.playerName != null && p.playerName.Contains(name, StringComparison.OrdinalIgnoreCase))?.body;
-
     /// <summary>/approach NAME [DX]: the player walks up to that player's body, standing DX (default 1) to its left.</summary>
     public static void Approach(string[] a)
     {
-        Body b = OtherPlayer(a[1]);
+        Body b = FindPlayer(a[1])?.body;
         if (b == null) Console.WriteLine("[Host] no player " + a[1]);
         else Player.transform.position = b.transform.position - new Vector3(a.Length > 2 ? float.Parse(a[2]) : 1f, 0f, 0f);
     }
@@ -28,7 +25,7 @@ public static partial class PlayerActions
     /// <summary>/useon NAME ITEM LIMB: drags a carried item onto a limb of that player's body.</summary>
     public static void UseOn(string[] a)
     {
-        Body b = OtherPlayer(a[1]);
+        Body b = FindPlayer(a[1])?.body;
         if (b == null) Console.WriteLine("[Host] no player " + a[1]);
         else PlayerCamera.main.DropItemOnLimb(FindItem(a[2]), b.LimbByName(a[3]));
     }

@@ -16,7 +16,7 @@ public static partial class PlayerActions
                 Console.WriteLine($"[LookAt] player {p.playerName} id={p.playerId} local={p.IsLocal} netId={p.body?.GetComponent<NetBody>()?.netId}");
             return;
         }
-        ScavPlayer who = players.FirstOrDefault(p => p.playerName != null && p.playerName.Contains(a[1], StringComparison.OrdinalIgnoreCase));
+        ScavPlayer who = FindPlayer(a[1]);
         if (who?.body == null) { Console.WriteLine("[LookAt] no player " + a[1]); return; }
         Body b = who.body;
         Console.WriteLine($"[LookAt] {who.playerName}: alive={b.alive} brain={b.brainHealth:0} mood={b.happiness:0} eyeGone={b.eyeGone} bothEyesGone={b.bothEyesGone}"
@@ -35,6 +35,10 @@ public static partial class PlayerActions
             Console.WriteLine($"[LookAt] {l.name}: {s}");
         }
     }
+
+    /// <summary>The first player in the session whose name contains NAME (the local player included).</summary>
+    static ScavPlayer FindPlayer(string name) =>
+        ScavPlayer.BodyToPlayerDict.Values.FirstOrDefault(p => p.playerName != null && p.playerName.Contains(name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>/count ITEM: how many items of that id this screen's world holds (lying, carried or held by anyone).</summary>
     public static void Count(string[] a) =>
