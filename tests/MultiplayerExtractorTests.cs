@@ -46,6 +46,8 @@ public class MultiplayerCorpseTests : IClassFixture<MpSession>
     public void HostHarvestsADeadClientsHeadOnceAndOnlyWithinReach()
     {
         server.Run(null, "spawn cerebral_extractor");
+        // mp-extractor-empty-usable: a new extractor is empty, so at condition 0, and Bob still probes his head with it.
+        Assert.Contains("[Items] cerebral_extractor: condition=0 holds=\n", client.Run("[Items]", "/wait 0.5", "/items cerebral_extractor") + "\n");
         client.Run("suicide extraction complete", "/pickup cerebral_extractor", "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[LookAt] Bob: alive=False", server.Run("[LookAt] FootB", "/wait 1", "/lookat bob"));
         server.Run(null, "/approach bob 8", "spawn cerebral_extractor", "/pickup cerebral_extractor");
@@ -54,7 +56,7 @@ public class MultiplayerCorpseTests : IClassFixture<MpSession>
         string log = server.Run("harvested", "/approach bob", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[Extractor] dead-player extraction started (75 mL left in this one)", log);
         Assert.Contains("[Extractor] dead player's head harvested and amputated", log);
-        Assert.Contains("[Items] cerebral_extractor: condition=1 holds=cerebralsoup:75", server.Run("[Items]", "/items cerebral_extractor"));
+        Assert.Contains("[Items] cerebral_extractor: condition=0.75 holds=cerebralsoup:75", server.Run("[Items]", "/items cerebral_extractor"));
         Assert.Contains("Nothing here to extract from.", server.Run("[alert]", "/use cerebral_extractor"));   // the head is gone
         client.WaitFor("Head dismembered", mark, 5);
         Assert.Contains("[Look] Head: gone", client.Run("[Look] FootB", "/look"));

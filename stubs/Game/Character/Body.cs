@@ -553,6 +553,7 @@ public class Body : MonoBehaviour
                 st.amount -= moved;
                 if (st.amount <= 0f) from.stack.Remove(st);
             }
+            from.Fill();
             return;
         }
         if (!CanCombine(it1, it2)) return;

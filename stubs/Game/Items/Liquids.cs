@@ -32,7 +32,7 @@ public static class Liquids
     };
 }
 
-// The liquid held in a bottle, syringe, extractor...
+// The liquid held in a bottle, syringe, extractor... The item's condition is how full it is: an emptied one stands at 0.
 public class WaterContainerItem : MonoBehaviour
 {
     public List<LiquidStack> stack = new List<LiquidStack>();
@@ -46,7 +46,10 @@ public class WaterContainerItem : MonoBehaviour
         stack = new List<LiquidStack>();
         if (GetComponent<Item>()?.Stats is LiquidItemInfo li && li.defaultContents != null)
             foreach (var s in li.defaultContents) AddLiquid(s.liquidId, s.amount);
+        Fill();
     }
+
+    public void Fill() { if (GetComponent<Item>() is Item item) item.condition = Total / Capacity; }
 
     public void AddLiquid(string id, float amount)
     {
@@ -55,6 +58,7 @@ public class WaterContainerItem : MonoBehaviour
         var s = stack.Find(x => x.liquidId == id);
         if (s == null) stack.Add(new LiquidStack { liquidId = id, amount = amount });
         else s.amount += amount;
+        Fill();
     }
 
     public float AmountOf(string id)
@@ -95,6 +99,7 @@ public class WaterContainerItem : MonoBehaviour
             taken.Add(new LiquidStack { liquidId = s.liquidId, amount = a });
         }
         stack.RemoveAll(s => s.amount <= 0.0001f);
+        Fill();
         return taken;
     }
 
