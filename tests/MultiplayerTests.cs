@@ -68,7 +68,7 @@ public sealed class MpSession : IDisposable
         Server = new HostProcess("server", Port, "Alice");
         Server.WaitFor("server listening");
         Client = new HostProcess("client", Port, "Bob");
-        Client.WaitFor("joined as client");
+        Client.WaitFor("world is loaded");
         Server.WaitFor("Bob joined");
     }
 
@@ -150,11 +150,14 @@ public class MultiplayerTests : IClassFixture<MpSession>
     [Fact]
     public void LateJoinerGetsEveryBodysProsthesesAndARejoinerGetsItsOwnBack()
     {
-        server.Run(null, "prosthetics wood legf");
+        int from = server.Mark;
         using (var carol = new HostProcess("client", mp.Port, "Carol"))
         {
-            carol.WaitFor("joined as client");
-            Assert.Matches(@"\[Snapshot\] done: bodiesSeen=3, rootsSent=[1-9]", server.WaitFor("[Snapshot] done", server.Log().LastIndexOf("Carol joined")));
+            server.WaitFor("Carol joined", from);
+            server.Run(null, "prosthetics wood legf");   // mp-pending-retry: Carol still loads the host's world, so Alice's body isn't there yet
+            Assert.Contains("ClientReceive_Apply netId=1 resolved=False", carol.WaitFor("ClientReceive_Apply netId=1"));
+            Assert.Contains("[Snapshot] retried Apply succeeded netId=1 rootIdx=9", carol.WaitFor("retried Apply"));
+            Assert.Matches(@"\[Snapshot\] done: bodiesSeen=3, rootsSent=[1-9]", server.WaitFor("[Snapshot] done", from));
             Assert.Contains("RemoteApply rootIdx=9 root=ok", carol.WaitFor("kind='wood' reanimate"));
             Assert.Matches(@"\[LookAt\] ThighF: .*kind=wood root=True", carol.Run("[LookAt] FootF", "/lookat alice"));
             int mark = carol.Mark;

@@ -1,6 +1,7 @@
 // Replaces the multiplayer mod (GUID CasualtiesMP, namespace Together): plug-in class, start calls, named messages.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using LiteNetLib;
@@ -36,6 +37,7 @@ namespace Together
         {
             Net.Poll();
             if (!Net.IsRunning) return;
+            Net.FinishLoading();
             ScavPlayer.UpdateLocalBody();
             ScavPlayer.SendLocalPosition();
             slowTimer += Time.deltaTime;
@@ -67,7 +69,7 @@ namespace Together
         public void _GUI_RenderMainGUI()
         {
             hudLines.Add((Net.IsServer ? "Hosting" : "Connected") + " - players: " + ScavPlayer.ById.Count);
-            foreach (ScavPlayer p in ScavPlayer.ById.Values) hudLines.Add(p.playerName + (p.IsLocal ? " (you)" : ""));
+            foreach (ScavPlayer p in ScavPlayer.ById.Values.OrderBy(p => p.playerId.id)) hudLines.Add(p.playerName + (p.IsLocal ? " (you)" : ""));
         }
 
         // Named messages: the writer starts with the packet kind and the name; the bridge appends its payload.

@@ -37,6 +37,9 @@ namespace Together
         static readonly Dictionary<int, string> pendingNames = new();
         static ushort nextNetId = 1;
         static string clientName;
+        // A joining client loads the host's world for a second; the players already there show once it has loaded.
+        static List<(ushort id, string name, ushort netId)> loading;
+        static float loadedAt;
 
         internal static void StartServer(int port, string name)
         {
@@ -70,7 +73,15 @@ namespace Together
             ScavPlayer.ClearAll();
             NetObjectRegistry.ClearAll();
             peers.Clear(); byPeer.Clear(); pendingNames.Clear(); ServerMain.AllClientIdsExceptHost.Clear();
-            IsRunning = IsServer = false; nextNetId = 1;
+            IsRunning = IsServer = false; nextNetId = 1; loading = null;
+        }
+
+        internal static void FinishLoading()
+        {
+            if (loading == null || Time.realtimeSinceStartup < loadedAt) return;
+            foreach (var (id, name, netId) in loading) ScavPlayer.Add(id, name, netId, false, false);
+            Debug.Log("[Together] the host's world is loaded: " + loading.Count + " other player(s) here");
+            loading = null;
         }
 
         static void Setup()
@@ -155,7 +166,9 @@ namespace Together
                 case Packet.Welcome:
                     knetid me = r.GetUShort(); knetid myNet = r.GetUShort();
                     int n = r.GetUShort();
-                    for (int i = 0; i < n; i++) ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, false);
+                    loading = new List<(ushort, string, ushort)>();
+                    for (int i = 0; i < n; i++) loading.Add((r.GetUShort(), r.GetString(), r.GetUShort()));
+                    loadedAt = Time.realtimeSinceStartup + 1f;
                     ScavPlayer.Add(me, clientName, myNet, true, true);
                     WorldGeneration_DistributeEntities_MultiplayerPatch.Client_DropOwnWorld();
                     Debug.Log("[Together] joined as client " + me + " with " + n + " other player(s)");
