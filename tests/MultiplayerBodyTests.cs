@@ -119,8 +119,12 @@ public class MultiplayerRunVitalsTests : IClassFixture<MpSession>
         // mp-wooden-challenge-sync: Bob's new body gets four wooden limbs and the knife comes through the host.
         Assert.Contains("client routed spawn itemId=flimsyknife", client.WaitFor("itemId=flimsyknife", mark));
         string look = client.Run("[Look] FootB", "/wait 1", "/look");
+        string alice = client.Run("[LookAt] FootB", "/lookat alice");   // and Alice's own wooden limbs show here
         foreach (string l in new[] { "UpArmF", "UpArmB", "ThighF", "ThighB" })
+        {
             Assert.Matches(@"\[Look\] " + l + @": .*prosthetic=prosthetic_wood", look);
+            Assert.Matches(@"\[LookAt\] " + l + @": .*kind=wood root=True", alice);
+        }
         // The host sends its challenge again every 2 s; Bob applies it once.
         Assert.Single(Regex.Matches(client.Log(mark), "client routed spawn itemId=flimsyknife"));
         // A late joiner gets the challenge too; back again with a snapshot of its body, it is not sent it twice.

@@ -21,6 +21,7 @@ namespace Together
     }
 
     // A new run on the host takes every player into a new run; told before the host's new world is made.
+    // The run's new player body is networked as soon as the run has made it.
     [HarmonyPatch(typeof(PreRunScript), nameof(PreRunScript.StartRun))]
     static class PreRunScript_StartRun_MultiplayerPatch
     {
@@ -28,6 +29,8 @@ namespace Together
         {
             if (Net.IsRunning && Net.IsServer) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Net.Writer(Net.Packet.NewRun), ServerMain.AllClientIdsExceptHost);
         }
+
+        static void Postfix() { if (Net.IsRunning) ScavPlayer.UpdateLocalBody(); }
     }
 
     // Using an item on a limb: checked here, applied by the host on its copy of the limb too.
