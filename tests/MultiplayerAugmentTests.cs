@@ -138,3 +138,23 @@ public class MultiplayerHostAugmentTests : IClassFixture<MpSession>
             Assert.Matches(@"\[HookRestore\] own hook restored \(deferred\): limb=3 cond=0\.\d+ bat=mediumbattery/100\.00", carol.WaitFor("own hook restored", 0, 15));   // mp-hook-sync
     }
 }
+
+// Bob opens a Pandora box: the host has the vision on its copy of him and says his line for everyone.
+public class MultiplayerClientPandoraTests : IClassFixture<MpSession>
+{
+    readonly HostProcess server, client;
+    public MultiplayerClientPandoraTests(MpSession s) { server = s.Server; client = s.Client; }
+
+    [Fact]
+    public void ClientsVisionIsTheHostsAndTheHostSaysItsLineForAll()
+    {
+        server.Run(null, "spawn pandora_box");
+        int mark = client.Mark, from = server.Mark;
+        client.Run(null, "/wait 0.5", "/pickup pandora_box", "/use pandora_box");
+        Assert.Contains("[Pandora] vision 1/2 on Player Bob", server.WaitFor("[Pandora] vision", from));
+        // mp-say-own, another player's body: the host says Bob's vision line and sends it out; Bob hears it from his own body.
+        Assert.Matches(@"\[Talker\] Player Bob: \S", server.WaitFor("[Talker] Player Bob", from));
+        Assert.Matches(@"\[Talker\] Player: \S", client.WaitFor("[Talker] Player:", mark));
+        Assert.Contains("[AugAt] pandora visions=1", client.Run("[AugAt] pandora", "/augat bob"));   // the host's count is pushed to Bob
+    }
+}

@@ -147,6 +147,7 @@ public class PandoraTests : System.IDisposable
         Item x = Held("cerebral_extractor");
         Assert.Equal(35 + 40, x.Stats.GetValue(x));   // worth its base value plus its 100 mL of connectomes
         Assert.Contains("It has to go into the", Game.Run("/use cerebral_extractor UpArmF"));
+        Game.Player.skills.INT = 15;   // the overdose teaches a random recipe beyond INT 18, so not the connectome recipe that later tests read
         string log = Game.Run("/use cerebral_extractor Head", "/saw 1.2", "/wait 0.1");
         Assert.Contains("[Connectomes] +", log);
         Assert.Contains("[Connectomes] OVERDOSE #1", log);

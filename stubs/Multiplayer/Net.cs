@@ -27,7 +27,7 @@ namespace Together
     {
         public static bool IsRunning;
         public static bool IsServer;
-        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack }
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem }
         const string Key = "CasualtiesMP";
         internal static readonly knetid HostId = (ushort)0;
         static NetManager manager;
@@ -155,6 +155,7 @@ namespace Together
                 case Packet.Health: MedicalSync.Server_ReceiveOwn(from, r); break;
                 case Packet.WoundItem: PlayerCamera_ApplyWoundItem_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.Attack: Body_Attack_MultiplayerPatch.Server_Receive(from, r); break;
+                case Packet.UseItem: Body_UseItem_MultiplayerPatch.Server_Receive(from, r); break;
             }
         }
 

@@ -91,6 +91,26 @@ namespace Together
         }
     }
 
+    // Using a held item: done here, and by the host on its copy of the player's body and of the item too.
+    [HarmonyPatch(typeof(Body), nameof(Body.UseItem))]
+    public static class Body_UseItem_MultiplayerPatch
+    {
+        static void Prefix(Body __instance, Item item, bool __runOriginal)
+        {
+            if (!__runOriginal || !Net.IsRunning || Net.IsServer || item == null || __instance != PlayerCamera.main?.body) return;
+            if (!NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
+            var w = Net.Writer(Net.Packet.UseItem);
+            w.Put(si.syncId.id);
+            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+        }
+
+        internal static void Server_Receive(ScavPlayer from, NetDataReader r)
+        {
+            if (from.body != null && NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item)
+                from.body.UseItem(item);
+        }
+    }
+
     public static class ItemSync
     {
         // A used-up item (condition 0) does nothing more; a battery-powered one only has an empty charge, it still fits.
