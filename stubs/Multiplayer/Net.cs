@@ -175,7 +175,7 @@ namespace Together
                     Debug.Log("[Together] joined as client " + me + " with " + n + " other player(s)");
                     break;
                 case Packet.Joined: ScavPlayer.Add(r.GetUShort(), r.GetString(), r.GetUShort(), false, true); break;
-                case Packet.Left: ScavPlayer.Remove(r.GetUShort()); break;
+                case Packet.Left: ushort left = r.GetUShort(); loading?.RemoveAll(p => p.id == left); ScavPlayer.Remove(left); break;
                 case Packet.Pos: ScavPlayer.ApplyPosition(r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
                 case Packet.Spawn: NetObjectRegistry.Client_Spawn(r.GetUShort(), r.GetString(), new Vector2(r.GetFloat(), r.GetFloat()), r.GetString()); break;
                 case Packet.Destroy: NetObjectRegistry.Client_Destroy(r.GetUShort()); break;
