@@ -49,7 +49,7 @@ public class WaterContainerItem : MonoBehaviour
         Fill();
     }
 
-    public void Fill() { if (GetComponent<Item>() is Item item) item.condition = Total / Capacity; }
+    internal void Fill() { if (GetComponent<Item>() is Item item) item.condition = Total / Capacity; }
 
     public void AddLiquid(string id, float amount)
     {
