@@ -34,30 +34,30 @@ public class WorldGeneration : MonoBehaviour
 
     void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); RegisterTraderPrefab(); }
 
-    // The spent-fuel cask's prefab (Resources "spentfuel"): a building that can be smashed.
-    static void RegisterSpentFuelPrefab()
+    // A prefab the game loads by id from Resources: an inactive building kept across scenes; null when it is there already.
+    static GameObject NewPrefab(string id)
     {
-        if (Resources.Load<GameObject>("spentfuel") != null) return;
-        var go = new GameObject("spentfuel");
+        if (Resources.Load<GameObject>(id) != null) return null;
+        var go = new GameObject(id);
         go.SetActive(false);
-        go.AddComponent<BuildingEntity>().id = "spentfuel";
+        go.AddComponent<BuildingEntity>().id = id;
         DontDestroyOnLoad(go);
-        Resources.Add("spentfuel", go);
+        Resources.Add(id, go);
+        return go;
     }
+
+    // The spent-fuel cask's prefab (Resources "spentfuel"): a building that can be smashed.
+    static void RegisterSpentFuelPrefab() => NewPrefab("spentfuel");
 
     // The drop capsule's prefab (Resources "dropcapsule"): a building with its capsule art and its hum.
     static void RegisterDropCapsulePrefab()
     {
-        if (Resources.Load<GameObject>("dropcapsule") != null) return;
-        var go = new GameObject("dropcapsule");
-        go.SetActive(false);
-        go.AddComponent<BuildingEntity>().id = "dropcapsule";
+        var go = NewPrefab("dropcapsule");
+        if (go == null) return;
         var tex = new Texture2D(8, 16) { name = "dropcapsule" };
         for (int y = 0; y < 16; y++) for (int x = 0; x < 8; x++) tex.SetPixel(x, y, new Color(0.4f, 0.45f, 0.5f, 1f));
         go.AddComponent<SpriteRenderer>().sprite = Sprite.Create(tex, new Rect(0f, 0f, 8f, 16f), new Vector2(0.5f, 0f), 16f);
         go.AddComponent<AudioSource>().loop = true;
-        DontDestroyOnLoad(go);
-        Resources.Add("dropcapsule", go);
     }
 
     // The creatures' prefabs (Resources by id): a spider with its building entity.
@@ -65,42 +65,24 @@ public class WorldGeneration : MonoBehaviour
     {
         foreach (var id in new[] { "shadecrawler", "wallbiter", "overgrowntick", "thornbackyoung" })
         {
-            if (Resources.Load<GameObject>(id) != null) continue;
-            var go = new GameObject(id);
-            go.SetActive(false);
-            var b = go.AddComponent<BuildingEntity>();
-            b.id = id;
-            b.animal = true;
+            var go = NewPrefab(id);
+            if (go == null) continue;
+            go.GetComponent<BuildingEntity>().animal = true;
             go.AddComponent<BoxCollider2D>();
             go.AddComponent<SpiderHandler>();
-            DontDestroyOnLoad(go);
-            Resources.Add(id, go);
         }
     }
 
     // The trader's prefab (Resources "trader"): a building with its trader script.
-    static void RegisterTraderPrefab()
-    {
-        if (Resources.Load<GameObject>("trader") != null) return;
-        var go = new GameObject("trader");
-        go.SetActive(false);
-        go.AddComponent<BuildingEntity>().id = "trader";
-        go.AddComponent<TraderScript>();
-        DontDestroyOnLoad(go);
-        Resources.Add("trader", go);
-    }
+    static void RegisterTraderPrefab() => NewPrefab("trader")?.AddComponent<TraderScript>();
 
     // The drill pod's prefab (Resources "drillpod"): a building with its use and its pod script.
     static void RegisterDrillPodPrefab()
     {
-        if (Resources.Load<GameObject>("drillpod") != null) return;
-        var go = new GameObject("drillpod");
-        go.SetActive(false);
-        go.AddComponent<BuildingEntity>().id = "drillpod";
+        var go = NewPrefab("drillpod");
+        if (go == null) return;
         go.AddComponent<UsableObject>();
         go.AddComponent<DrillPod>();
-        DontDestroyOnLoad(go);
-        Resources.Add("drillpod", go);
     }
 
     void Update() { if (!generatingWorld && worldExists) timeSinceFinishedGeneration += Time.deltaTime; }
