@@ -156,6 +156,7 @@ public class TraderTests
             Game.Run("/layer", "/wait 0.1");
             var items = Object.FindObjectOfType<TraderScript>().items;   // the game stocks five; an augment may be added
             Assert.Equal(5 + items.Count(x => x.value == 50), items.Count);
+            Assert.DoesNotContain(items, x => x.id.StartsWith("neuromod_"));   // the game stocks only its own items
         }
     });
 }

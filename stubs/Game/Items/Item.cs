@@ -13,6 +13,8 @@ public class Item : MonoBehaviour
     }
 
     public static Dictionary<string, ItemInfo> GlobalItems = new Dictionary<string, ItemInfo>();
+    // The game's own items (those SetupItems adds), as against the ones mods add to GlobalItems.
+    internal static readonly HashSet<string> BaseItemIds = new HashSet<string>();
 
     public string id;
     public string fullName;
@@ -103,6 +105,7 @@ public class Item : MonoBehaviour
         info.rec = new Recognition(1);
         info.SetTags();
         GlobalItems[id] = info;
+        BaseItemIds.Add(id);
         var prefab = BuildPrefab(id, info);
         UnityEngine.Object.DontDestroyOnLoad(prefab);
         Resources.Add(id, prefab);

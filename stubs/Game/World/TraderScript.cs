@@ -68,12 +68,12 @@ public class TraderScript : MonoBehaviour
         OnWillRenderObject();
     }
 
-    // Stock: a few items the trader wants or offers, sorted by preference.
+    // Stock: a few of the game's own items the trader wants or offers, sorted by preference (mods add their own stock).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateInventory()
     {
         items.Clear();
-        var ids = new List<string>(Item.GlobalItems.Keys);
+        var ids = new List<string>(Item.BaseItemIds);
         for (int i = 0; i < 5 && ids.Count > 0; i++)
             items.Add(new TraderItem { id = ids[Random.Range(0, ids.Count)], value = Random.Range(5, 40), preference = (TraderItemPreference)Random.Range(0, 5) });
         items.Sort((a, b) => a.preference.CompareTo(b.preference));
