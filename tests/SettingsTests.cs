@@ -180,7 +180,9 @@ public class SettingsTests
         Assert.DoesNotContain(ItemLootPool.pool.Values.SelectMany(v => v), id => id is "peglimb" or "steelprosthesis" or "peo");
         Game.Run("/runsetting prostheticmodonly");
         Assert.True(amputee().gameObject.activeSelf);
-        Game.Run("/menu", "/wait 0.02");
+        Game.Run("/newrun", "/study 500", "spawn stick", "spawn rope", "spawn flimsyknife");   // the new run sets the recipes up again
+        Assert.Contains("crafted peglimb", Game.Run("/craft peglimb"));                          // the game's own peg limb is back
+        Game.Run("/menu", "/wait 0.02", "/newrun");
     }
 
     [Fact]

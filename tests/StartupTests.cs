@@ -99,6 +99,14 @@ public class StartupTests
         Recipes.SetUpRecipes();                 // the game rebuilds its recipe list: INT and known flags come back
         Assert.Equal(19, Of("prosthetic_eye").INT);
         Assert.True(Of("welding_goggles").specialKnown);
+        Game.NewRun();
+        Game.Run("spawn plasticchunk", "spawn flimsyknife", "/craft plasticfork", "/save");
+        Assert.True(Of("plasticfork").hasMadeBefore);
+        Assert.Contains("[RecipeReset] restored", Game.Run("/newrun"));   // each run sets the recipes up again, made-before undone
+        Assert.False(Of("plasticfork").hasMadeBefore);
+        Game.Run("/load");
+        Assert.True(Of("plasticfork").hasMadeBefore);                      // the save keeps it
+        Game.NewRun();
         Assert.All(Recipes.recipes.Where(r => !r.result.isLiquid), r => Assert.NotNull(r.resultSprite.Item1));
     }
 

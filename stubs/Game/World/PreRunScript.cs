@@ -131,6 +131,7 @@ public class PreRunScript : MonoBehaviour
     public void StartRun()
     {
         WorldGeneration.runSettings = new Dictionary<string, object>(runSettings);
+        Recipes.SetUpRecipes();   // each run (and each load, which starts one) sets the recipes up anew
         // Loading the game scene ends the previous run: its world, bodies, items and machines go with the old scene.
         UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
         var wg = new GameObject("World").AddComponent<WorldGeneration>();

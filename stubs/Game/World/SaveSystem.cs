@@ -12,6 +12,7 @@ public class SaveSystem : MonoBehaviour
 
     public class LimbSave { public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; public Limb.ProstheticInfo prosthetic; }
     public class ItemSave { public string id; public float condition; public int slot; }
+    public class RecipeSave { public int INT; public bool hasMadeBefore; }
     public class RunSave
     {
         public int depth, totalTraveled;
@@ -21,11 +22,12 @@ public class SaveSystem : MonoBehaviour
         public bool alive = true;
         public List<LimbSave> limbs = new List<LimbSave>();
         public List<ItemSave> items = new List<ItemSave>();
+        public List<RecipeSave> recipes = new List<RecipeSave>();   // by recipe index
     }
 
     public static string SavePath => Path.Combine(Application.persistentDataPath, "save.json");
 
-    // Writes the run: the layer, the run settings and the player's body and items.
+    // Writes the run: the layer, the run settings, the player's body and items, and each recipe's INT and made-before flag.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SaveGame()
     {
@@ -45,6 +47,7 @@ public class SaveSystem : MonoBehaviour
             var it = body.GetItem(i);
             if (it != null) save.items.Add(new ItemSave { id = it.id, condition = it.condition, slot = i });
         }
+        foreach (var r in Recipes.recipes) save.recipes.Add(new RecipeSave { INT = r.INT, hasMadeBefore = r.hasMadeBefore });
         Directory.CreateDirectory(Application.persistentDataPath);
         File.WriteAllText(SavePath, JsonSerializer.Serialize(save, new JsonSerializerOptions { IncludeFields = true }));
         Debug.Log("game saved to " + SavePath);
@@ -72,6 +75,8 @@ public class SaveSystem : MonoBehaviour
         wg.SetUnchipped(save.unchipped);
         wg.totalTraveled = save.totalTraveled;
         wg.biomeDepth = save.depth;   // the layer is generated on the next frame, at the saved depth
+        for (int i = 0; i < save.recipes.Count && i < Recipes.recipes.Count; i++)
+            (Recipes.recipes[i].INT, Recipes.recipes[i].hasMadeBefore) = (save.recipes[i].INT, save.recipes[i].hasMadeBefore);
         var body = PlayerCamera.main.body;
         body.happiness = save.happiness; body.traumaAmount = save.trauma; body.sicknessAmount = save.sickness; body.alive = save.alive;
         for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++)
