@@ -253,6 +253,9 @@ public class EyeJawTests
         before = b.happiness;
         Game.Run("spawn stonefruitclosed", "/use stonefruitclosed");
         Assert.Equal(plain / 2f, b.happiness - before, 1);
+        before = b.happiness;
+        Game.Run("spawn stonefruitclosed", "/pickup stonefruitclosed", "/key Mouse0");   // eaten by left click: halved once too
+        Assert.Equal(plain / 2f, b.happiness - before, 1);
     }
 
     [Fact]

@@ -156,5 +156,8 @@ public class MultiplayerClientPandoraTests : IClassFixture<MpSession>
         Assert.Matches(@"\[Talker\] Player Bob: \S", server.WaitFor("[Talker] Player Bob", from));
         Assert.Matches(@"\[Talker\] Player: \S", client.WaitFor("[Talker] Player:", mark));
         Assert.Contains("[AugAt] pandora visions=1", client.Run("[AugAt] pandora", "/augat bob"));   // the host's count is pushed to Bob
+        from = server.Mark;
+        client.Run(null, "/key Mouse0");   // a left click on the held box reaches the host the same way
+        Assert.Contains("[Talker] Player Bob: Nothing. It needs time.", server.WaitFor("It needs time.", from));
     }
 }

@@ -95,7 +95,7 @@ namespace Together
     [HarmonyPatch(typeof(Body), nameof(Body.UseItem))]
     public static class Body_UseItem_MultiplayerPatch
     {
-        static void Prefix(Body __instance, Item item, bool __runOriginal)
+        internal static void Prefix(Body __instance, Item item, bool __runOriginal)
         {
             if (!__runOriginal || !Net.IsRunning || Net.IsServer || item == null || __instance != PlayerCamera.main?.body) return;
             if (!NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
@@ -109,6 +109,13 @@ namespace Together
             if (from.body != null && NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item)
                 from.body.UseItem(item);
         }
+    }
+
+    // Using the held item by left click (the game's own way into it, not through UseItem) is sent the same way.
+    [HarmonyPatch(typeof(Body), nameof(Body.UseItemInHand))]
+    static class Body_UseItemInHand_MultiplayerPatch
+    {
+        static void Prefix(Body __instance, bool __runOriginal) => Body_UseItem_MultiplayerPatch.Prefix(__instance, __instance.GetItem(__instance.handSlot), __runOriginal);
     }
 
     public static class ItemSync

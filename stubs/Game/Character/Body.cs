@@ -397,12 +397,12 @@ public class Body : MonoBehaviour
         stamina -= 5f;
     }
 
-    // Left mouse button: use the held item, or punch with the empty hand.
+    // Left mouse button: run the held item's use action (a way of its own, not through UseItem), or punch with the empty hand.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItemInHand()
     {
         if (!alive || !conscious) return;
-        if (HoldingItem(handSlot)) UseItem(GetItem(handSlot));
+        if (HoldingItem(handSlot)) { var item = GetItem(handSlot); item.Stats?.useAction?.Invoke(this, item); }
         else Attack(new AttackInfo { damage = 5f, structuralDamage = 5f }, handSlot);
     }
 
