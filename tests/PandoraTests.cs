@@ -72,7 +72,9 @@ public class PandoraTests : System.IDisposable
     {
         Fresh();
         Game.Run("spawn pandora_box", "/pickup pandora_box");
-        Assert.Contains("It is humming.", Game.Run("/hover pandora_box"));
+        string hover = Game.Run("/hover pandora_box");
+        Assert.Contains("It is humming.", hover);
+        Assert.Contains("The markings on it make no sense to you.", hover);   // unrecognised: INT 5 is short of the box's 999
         float sick = Game.Player.sicknessAmount, brain = Game.Player.brainHealth;
         string log = Game.Run("/use pandora_box", "/wait 7");
         Assert.Contains("[Pandora] vision 1/2 on Player", log);

@@ -22,8 +22,8 @@ public class AttackInfo
 public class Recognition
 {
     public int min;
-    public bool recognizable;
-    public Recognition(int min) { this.min = min; recognizable = true; }
+    public bool recognizable => PlayerCamera.main != null && PlayerCamera.main.body != null && PlayerCamera.main.body.skills != null && PlayerCamera.main.body.skills.INT >= min;
+    public Recognition(int min) { this.min = min; }
 }
 
 public class Skills
