@@ -174,7 +174,10 @@ public class PandoraTests : System.IDisposable
         Assert.DoesNotContain("[GunStandIn] HandleVisuals", Game.StartupLog);
         Fresh();
         Game.Run("spawn cerebral_extractor", "/pickup cerebral_extractor", "/wait 0.1");
-        Assert.True((bool)typeof(Body).GetField("aimingGun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Game.Player));
+        var aiming = typeof(Body).GetField("aimingGun", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.True((bool)aiming.GetValue(Game.Player));
+        Game.Run("/drop cerebral_extractor", "spawn hammer", "/pickup hammer", "/wait 0.1");
+        Assert.False((bool)aiming.GetValue(Game.Player));   // any other held item is not aimed
         Assert.DoesNotContain(Game.Player.GetAllItemsThorough(), i => i != null && i.GetComponent<GunScript>() != null && i.id != "cerebral_extractor");
     }
 

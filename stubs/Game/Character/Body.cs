@@ -301,8 +301,9 @@ public class Body : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void HandleVisuals()
     {
+        // The player aims with a held item tagged "gun", whose GunScript the aim reads.
         Item item = HoldingItem(handSlot) ? GetItem(handSlot) : null;
-        aimingGun = item != null && item.GetComponent<GunScript>() != null;
+        aimingGun = item != null && item.Stats != null && item.Stats.HasTag("gun") && item.GetComponent<GunScript>() != null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
