@@ -135,7 +135,10 @@ public class SurgeryTests : System.IDisposable
         float sick = Game.Player.sicknessAmount;
         string log = Game.Run("/smash surgery_machine 1200", "/wait 1");
         Assert.Contains("building surgery_machine destroyed", log);
-        Assert.Contains("'minibarrel' prefab not found", log);   // loot whose prefab the game lacks is logged and skipped
+        Assert.DoesNotContain("prefab not found", log);
+        Assert.Contains(Object.FindObjectsOfType<Item>(), i => i.id == "internalorgans");
+        Assert.Contains(Object.FindObjectsOfType<Item>(), i => i.id == "minibarrel" && i.GetComponent<WaterContainerItem>().stack.Count > 0);
+        Assert.Contains("[Talker] Player: No... I didn't mean to do that.", log);   // the game's own regret line
         Assert.True(Object.FindObjectsOfType<Item>().Count(i => i.id == "scrapmetal") >= 2);
         Assert.InRange(Game.Player.sicknessAmount, sick + 29f, sick + 30f);
         Assert.Empty(Machines());

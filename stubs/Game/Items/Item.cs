@@ -96,6 +96,9 @@ public class Item : MonoBehaviour
         // Biting a closed stonefruit open takes a rested body and costs stamina, energy and head pain; then it is eaten.
         Add("stonefruitclosed", new ItemInfo { category = "food", weight = 0.3f, value = 3f, usable = true, destroyAtZeroCondition = true,
             useAction = (body, item) => { if (body.stamina <= 30f) return; body.stamina -= 30f; body.energy -= 5f; body.limbs[0].pain += 10f; body.Eat(15f, 0.1f, 10); item.condition = 0f; } });
+        // Internal organs, and a mini barrel (a liquid container).
+        Add("internalorgans", new ItemInfo { category = "food", weight = 1f, value = 5f });
+        Add("minibarrel", new LiquidItemInfo { category = "container", weight = 2f, value = 15f, capacity = 10000f });
         ItemLootPool.InitializePool();
     }
 

@@ -63,7 +63,10 @@ public static class Locale
 {
     public static Dictionary<string, string> items = new Dictionary<string, string>();
     public static Dictionary<string, string> other = new Dictionary<string, string>();
-    public static Dictionary<string, List<string>> characters = new Dictionary<string, List<string>>();
+    public static Dictionary<string, List<string>> characters = new Dictionary<string, List<string>>
+    {
+        ["murderregret"] = new List<string> { "No... I didn't mean to do that." },   // said by one who has just killed
+    };
 
     public static string GetItem(string id)
         => id != null && items.TryGetValue(id, out var s) ? s : !string.IsNullOrEmpty(Item.GetItem(id)?.fullName) ? Item.GetItem(id).fullName : id;
