@@ -153,6 +153,7 @@ public class PandoraTests : System.IDisposable
         string log = Game.Run("/use cerebral_extractor Head", "/saw 1.2", "/wait 0.1");
         Assert.Contains("[Connectomes] +", log);
         Assert.Contains("[Connectomes] OVERDOSE #1", log);
+        Assert.Matches(@"Insight: you know how to make \w", log);   // named by the recipe's result
         Assert.Equal(35, x.Stats.GetValue(x));
     }
 

@@ -130,6 +130,7 @@ namespace CUCoreLib.Registries
         public static void Register(Recipe recipe)
         {
             if (recipe == null) throw new ArgumentNullException(nameof(recipe));
+            if (string.IsNullOrEmpty(recipe.simpleName)) recipe.simpleName = recipe.result?.id;   // named by its result, as the game's own recipes are
             if (!RegisteredRecipes.Contains(recipe)) RegisteredRecipes.Add(recipe);
             AddToGame(recipe);
         }
