@@ -49,6 +49,9 @@ public class BrainChipTests
         Assert.False(chip.GetComponent<SpriteRenderer>().enabled);
         Assert.Same(chip, Game.Player.GetComponent<SandivistianWatcher>().Chip);
         Assert.True(Chip.HasMod("neuromod_sandivistian"));
+        Assert.False(Game.Player.HoldingItem(chip));
+        Game.Run("/save", "/load", "/wait 0.1");
+        Assert.Single(Lying("neuromod_sandivistian"));                      // the load brings back one chip, not a held one too
     }
 
     [Fact]

@@ -233,6 +233,7 @@ public class LimbTests
         Item gloves = Lying("gloves").Single();
         Assert.Same(L("HandB").transform, gloves.transform.parent);   // worn on the other hand
         Assert.Same(gloves, Game.Player.GetWearable("gloves"));
+        Assert.False(Game.Player.HoldingItem(gloves));                  // worn, no longer held
         Assert.Empty(L("HandF").GetComponentsInChildren<WearableExtension>(false));
         Game.Run("prosthetics wood legb", "spawn boots", "/pickup boots", "/use boots");
         Assert.Same(L("FootF").transform, Lying("boots").Single().transform.parent);

@@ -5,10 +5,10 @@ using UnityEngine;
 
 public static partial class PlayerActions
 {
-    // An item by id: one the player carries, else the nearest one lying in the world.
-    static Item FindItem(string id) =>
-        Player.GetAllItemsThorough().FirstOrDefault(i => i.id == id)
-        ?? UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == id)
+    // An item by id: one the player carries (unless a lying one is asked for), else the nearest one lying in the world.
+    static Item FindItem(string id, bool lying = false) =>
+        (lying ? null : Player.GetAllItemsThorough().FirstOrDefault(i => i.id == id))
+        ?? UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == id && !Player.GetAllItemsThorough().Contains(i))
             .OrderBy(i => Vector2.Distance(i.transform.position, Player.transform.position)).FirstOrDefault();
 
     static Limb FindLimb(string name) => Player.LimbByName(name) ?? throw new ArgumentException("no limb " + name);
@@ -17,7 +17,7 @@ public static partial class PlayerActions
     public static void Key(string[] a) => Input.Tap(Enum.Parse<KeyCode>(a[1], true));
 
     /// <summary>/pickup ITEM: picks up the nearest lying item of that id into a free hand.</summary>
-    public static void Pickup(string[] a) => Player.AutoPickUpItem(FindItem(a[1]));
+    public static void Pickup(string[] a) => Player.AutoPickUpItem(FindItem(a[1], true));
 
     /// <summary>/use ITEM [LIMB]: uses a carried item, or drags it onto one of the player's limbs.</summary>
     public static void Use(string[] a)

@@ -54,7 +54,8 @@ public class Body : MonoBehaviour
     public Vector2 moveDir, targetLookPos, lastTimeStepVelocity;
     public Vector3 overrideLookPos;
     float timeRagdolled, periodicTimer, groundY, walkTime, maxSpeed = 4f;
-    Item[] held;
+    // What the hands and slots hold: each slot's item is its first child, so an item moved elsewhere leaves the slot.
+    Item[] held => slots == null ? null : System.Array.ConvertAll(slots, s => s.transform.childCount > 0 ? s.transform.GetChild(0).GetComponent<Item>() : null);
     Body lastAttacker;
     bool aimingGun, lastStandUsed;
 
@@ -130,7 +131,6 @@ public class Body : MonoBehaviour
         body.tail = tailGo.transform;
         string[] slotLimbs = { "HandF", "HandB", "UpTorso", "DownTorso", "DownTorso", "UpTorso" };
         body.slots = new InventorySlot[slotLimbs.Length];
-        body.held = new Item[slotLimbs.Length];
         for (int i = 0; i < slotLimbs.Length; i++)
         {
             var sgo = new GameObject("Slot" + i);
@@ -478,7 +478,6 @@ public class Body : MonoBehaviour
     public void PickUpItem(Item item, int slot, bool playSound)
     {
         if (item == null || slot < 0 || slot >= held.Length || held[slot] != null) return;
-        held[slot] = item;
         item.transform.SetParent(slots[slot].transform);
         item.transform.localPosition = Vector3.zero;
         if (item.rb != null) item.rb.simulated = false;
@@ -496,7 +495,6 @@ public class Body : MonoBehaviour
     {
         Item item = GetItem(slot);
         if (item == null) return;
-        held[slot] = null;
         item.transform.SetParent(null);
         item.transform.position = transform.position;
         if (item.rb != null) { item.rb.simulated = true; item.rb.velocity = ThrowVelocity() * 0.1f; }
