@@ -71,13 +71,13 @@ public class PandoraTests : System.IDisposable
     public void BoxGivesAVisionThenNeedsTime()
     {
         Fresh();
-        Game.Run("spawn pandora_box", "/pickup pandora_box");
+        Game.Run("/layer", "/layer", "spawn pandora_box", "/pickup pandora_box");
         string hover = Game.Run("/hover pandora_box");
         Assert.Contains("It is humming.", hover);
         Assert.Contains("The markings on it make no sense to you.", hover);   // unrecognised: INT 5 is short of the box's 999
         float sick = Game.Player.sicknessAmount, brain = Game.Player.brainHealth;
         string log = Game.Run("/use pandora_box", "/wait 7");
-        Assert.Contains("[Pandora] vision 1/2 on Player", log);
+        Assert.Contains("[Pandora] vision 1/2 on Player (loop 1)", log);   // two layers travelled are two peaks: the first loop still
         Assert.Contains("I saw something.", log);
         Assert.InRange(Game.Player.sicknessAmount, sick + 4f, sick + 5f);
         Assert.True(Game.Player.brainHealth <= brain - 2f);

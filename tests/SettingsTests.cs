@@ -178,6 +178,12 @@ public class SettingsTests
         Assert.Equal(false, PreRunScript.instance.runSettings["amputee"]);
         Assert.All(Recipes.recipes.Where(r => r.result.id is "peglimb" or "steelprosthesis" or "peo"), r => Assert.Equal(999, r.INT));
         Assert.DoesNotContain(ItemLootPool.pool.Values.SelectMany(v => v), id => id is "peglimb" or "steelprosthesis" or "peo");
+        Game.Run("/newrun", "/wait 0.1");
+        var loot = UnityEngine.Object.FindObjectsOfType<BuildingEntity>().Where(b => b.id == "medcrate").SelectMany(b => b.loot).ToList();
+        Assert.NotEmpty(loot);                                                        // the layer's crate is filled from the medical loot
+        Assert.All(loot, id => Assert.Equal("medical", Item.GetItem(id).category));
+        Assert.DoesNotContain(loot, id => id is "peglimb" or "steelprosthesis" or "peo");
+        Game.Run("/menu", "/wait 0.02");
         Game.Run("/runsetting prostheticmodonly");
         Assert.True(amputee().gameObject.activeSelf);
         Game.Run("/newrun", "/study 500", "spawn stick", "spawn rope", "spawn flimsyknife");   // the new run sets the recipes up again

@@ -44,6 +44,9 @@ public class WorldTests
         Assert.Equal(500f, box.health);
         Assert.True(Assert.Single(box.GetComponents<Openable>()).isKeypad);
         Assert.NotNull(box.GetComponentInChildren<Light2D>());
+        Assert.Equal(5f, box.GetComponent<Rigidbody2D>().mass);                      // the game's medcrate: its body, material, fall damage
+        Assert.NotNull(box.GetComponent<BoxCollider2D>().sharedMaterial);
+        Assert.NotNull(box.GetComponent<DamagingCrate>());
     }
 
     [Fact]
@@ -55,8 +58,10 @@ public class WorldTests
         var m = System.Text.RegularExpressions.Regex.Match(log, @"(\w+_box): spawned at \((\S+), (\S+)\) \(layer \d+\)");
         Assert.True(m.Success);
         var hit = new Vector2(float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value));
-        Assert.Contains(UnityEngine.Object.FindObjectsOfType<BuildingEntity>(), b => b.id == m.Groups[1].Value
-            && Mathf.Abs(b.transform.position.x - hit.x) < 0.1f && b.transform.position.y > hit.y);   // on the ground the ray found
+        BuildingEntity crate = UnityEngine.Object.FindObjectsOfType<BuildingEntity>().Single(b => b.id == m.Groups[1].Value);
+        Assert.True(Mathf.Abs(crate.transform.position.x - hit.x) < 0.1f && crate.transform.position.y > hit.y);   // on the ground the ray found
+        Game.Run("/layer", "/wait 0.1");
+        Assert.True(crate == null);                                                    // the next layer leaves the last one's world
 
         WithSettings(new[] { "disablebrainmods" }, () =>
         {

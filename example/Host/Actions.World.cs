@@ -40,7 +40,7 @@ public static partial class PlayerActions
         Console.WriteLine("[Trader] " + t.screenText);
     }
 
-    /// <summary>/world: what the screen shows of the layer: each thing, its place, health and markers (glows, unlocks).</summary>
+    /// <summary>/world: what the screen shows of the layer: each thing, its place, health, what it holds and markers (glows, unlocks).</summary>
     public static void World(string[] a)
     {
         foreach (GameObject go in WorldGeneration.world.entities.Concat(UnityEngine.Object.FindObjectsOfType<BuildingEntity>().Select(b => b.gameObject)).Distinct())
@@ -49,7 +49,7 @@ public static partial class PlayerActions
             var b = go.GetComponent<BuildingEntity>();
             var marks = go.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name).Where(n => n is "TrapGlow" or "CrateUnlockedMarker");
             Console.WriteLine($"[World] {go.name} at {go.transform.position.x:0},{go.transform.position.y:0}"
-                + (b != null ? $" health={b.health:0}" : "") + string.Concat(marks.Select(m => " " + m))
+                + (b != null ? $" health={b.health:0}" : "") + (b?.loot.Count > 0 ? " holds=" + string.Join(",", b.loot) : "") + string.Concat(marks.Select(m => " " + m))
                 + (go.GetComponent<TraderScript>() is TraderScript t ? " stock=" + string.Join(",", t.items.Select(i => i.id + ":" + i.value)) : "")
                 + (go.GetComponentInChildren<UnityEngine.Rendering.Universal.Light2D>() is { enabled: true } && go.GetComponent<TrapGlow>() != null ? " lit" : ""));
         }

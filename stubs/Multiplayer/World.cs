@@ -57,6 +57,19 @@ namespace Together
         }
     }
 
+    // A client's own next layer leaves the host's buildings (they go when the host's do); only the client's own go.
+    [HarmonyPatch(typeof(WorldGeneration), "ClearBuildings")]
+    static class WorldGeneration_ClearBuildings_MultiplayerPatch
+    {
+        static bool Prefix()
+        {
+            if (!Net.IsRunning || Net.IsServer) return true;
+            foreach (BuildingEntity b in Object.FindObjectsOfType<BuildingEntity>())
+                if (!NetObjectRegistry.SyncRegistry.ContainsKey(b.gameObject)) Object.Destroy(b.gameObject);
+            return false;
+        }
+    }
+
     // A building's health is the host's: sent when it changed, written on the clients' copies.
     static class BuildingHealthSync
     {

@@ -1,6 +1,7 @@
 // Stand-in for the game's placed buildings (BuildingEntity, DamagingCrate, DrillPod, EndLabScript, ScrapEaterScript, BioTerminalScript): only the members this plug-in uses.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -15,6 +16,8 @@ public class BuildingEntity : MonoBehaviour
     public bool ignoreBodyOptimize;
     public Vector2Int blockPlacedOn;
     public bool background;
+    // What the building holds (a crate's loot), dropped where it breaks.
+    public List<string> loot = new List<string>();
 
     public void Backgroundify() { background = true; }
 
@@ -24,6 +27,8 @@ public class BuildingEntity : MonoBehaviour
     {
         if (health > 0f || this == null) return;
         Debug.Log("building " + id + " destroyed");
+        foreach (var item in loot) Utils.Create(item, (Vector2)transform.position + Vector2.up * 0.5f, 0f);
+        loot.Clear();
         Destroy(gameObject);
     }
 

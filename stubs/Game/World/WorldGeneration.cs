@@ -32,7 +32,7 @@ public class WorldGeneration : MonoBehaviour
     // What the layer holds, for the host's look and the building/trader interactions.
     public readonly List<GameObject> entities = new List<GameObject>();
 
-    void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); RegisterTraderPrefab(); }
+    void Awake() { world = this; RegisterDrillPodPrefab(); RegisterDropCapsulePrefab(); RegisterCreaturePrefabs(); RegisterSpentFuelPrefab(); RegisterTraderPrefab(); RegisterMedcratePrefab(); }
 
     // A prefab the game loads by id from Resources: an inactive building kept across scenes; null when it is there already.
     static GameObject NewPrefab(string id)
@@ -71,6 +71,16 @@ public class WorldGeneration : MonoBehaviour
             go.AddComponent<BoxCollider2D>();
             go.AddComponent<SpiderHandler>();
         }
+    }
+
+    // The medical crate's prefab (Resources "medcrate"): a heavy crate with a body, a collider of its material and its fall damage.
+    static void RegisterMedcratePrefab()
+    {
+        var go = NewPrefab("medcrate");
+        if (go == null) return;
+        go.AddComponent<Rigidbody2D>().mass = 5f;
+        go.AddComponent<BoxCollider2D>().sharedMaterial = new PhysicsMaterial2D { name = "crate" };
+        go.AddComponent<DamagingCrate>();
     }
 
     // The trader's prefab (Resources "trader"): a building with its trader script.
@@ -149,6 +159,7 @@ public class WorldGeneration : MonoBehaviour
     {
         yield return null;
         foreach (var go in entities) if (go != null) Destroy(go);
+        ClearBuildings();
         entities.Clear();
         blocks.Clear();
         for (int x = -halfWidth; x < halfWidth; x++) SetBlockNoUpdate(new Vector2Int(x, -1), 1);
@@ -167,13 +178,13 @@ public class WorldGeneration : MonoBehaviour
         Debug.Log("layer " + biomeDepth + " generated: " + entities.Count + " entities");
     }
 
-    // One of each hazard and a trader, a scrap eater and a bio terminal per layer; the lab at the end of the last layer.
+    // One of each hazard and a trader, a scrap eater, a bio terminal and a medical crate per layer; the lab at the end of the last layer.
     IEnumerable<(string, bool)> LayerEntities()
     {
         if (biomeDepth >= amountOfLayers - 1) yield return ("endlab", false);
         foreach (var t in new[] { "turret", "ceilingturret", "sidestabber", "soundcannon", "sawblade", "radioactive", "piston", "mine", "gunmine", "laserdrone", "jumppad", "groundglass", "fan", "coil", "beartrap", "barbedfence" })
             yield return (t, true);
-        foreach (var t in new[] { "trader", "scrapeater", "bioterminal" }) yield return (t, false);
+        foreach (var t in new[] { "trader", "scrapeater", "bioterminal", "medcrate" }) yield return (t, false);
     }
 
     GameObject NewEntity(string name)
@@ -194,7 +205,7 @@ public class WorldGeneration : MonoBehaviour
         { "trader", typeof(TraderScript) }, { "scrapeater", typeof(ScrapEaterScript) }, { "bioterminal", typeof(BioTerminalScript) }, { "endlab", typeof(EndLabScript) },
     };
 
-    // Places one entity at a free spot on the floor; traps get their script, the rest are buildings.
+    // Places one entity at a free spot on the floor; traps get their script, the rest are buildings; a medical crate is filled from the medical loot.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DistributeEntities(GameObject basObj, bool isTrap)
     {
@@ -207,8 +218,13 @@ public class WorldGeneration : MonoBehaviour
             be.id = basObj.name;
         }
         if (EntityTypes.TryGetValue(basObj.name, out var t) && basObj.GetComponent(t) == null) basObj.AddComponent(t);
+        for (int i = 0; i < 2 && basObj.name == "medcrate"; i++) if (ItemLootPool.RandomFromPool("medical").Item1 is string loot) basObj.GetComponent<BuildingEntity>().loot.Add(loot);
         entities.Add(basObj);
     }
+
+    // The last layer's world goes: every building placed on it (crates, capsules, machines, creatures), whoever placed it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void ClearBuildings() { foreach (var b in FindObjectsOfType<BuildingEntity>()) Destroy(b.gameObject); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DistributeMiniBarrels() { }
@@ -219,12 +235,13 @@ public class WorldGeneration : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WorldGenerateStructures() { }
 
-    // Moving on to the next layer: the depth grows and a new layer is generated; the player is put back at the start.
+    // Moving on to the next layer: the depth grows, one peak (30% of a layer's height) is travelled and a new layer is generated;
+    // the player is put back at the start.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void NextLayer()
     {
         biomeDepth++;
-        totalTraveled += (int)height;
+        totalTraveled += (int)(height * 0.3f);
         GenerateWorld();
         if (PlayerCamera.main?.body != null) PlayerCamera.main.body.transform.position = new Vector3(0f, 1f, 0f);
     }
