@@ -42,10 +42,12 @@ public class DeusPrionTests
     [Fact]
     public void DeusHoldsHorrorAtZero()
     {
+        Game.NewRun();
+        Assert.Contains("[Inspect] horror=20", Game.Run("/corpse", "/wait 0.2", "/inspect"));   // a corpse seen frightens
         Body b = Game.NewRun();
         Game.Run("deusestmachina");
         b.horrifiedLevel = 40f;
-        Game.Run("/wait 0.1");
+        Game.Run("/corpse", "/wait 0.2");
         Assert.Equal(0f, b.horrifiedLevel);
     }
 

@@ -34,7 +34,7 @@ public static partial class PlayerActions
                 else FluidManager.main.water.Remove(new Vector2Int(at.x + x, at.y + y));
     }
 
-    /// <summary>/inspect: what the screen shows beyond /look: walking speed, wetness, limb motion, scale and art.</summary>
+    /// <summary>/inspect: what the screen shows beyond /look: walking speed, wetness, limb motion, scale and art, horror, specimen number.</summary>
     public static void Inspect(string[] a)
     {
         Body b = Player;
@@ -50,6 +50,7 @@ public static partial class PlayerActions
         if (near != null) Console.WriteLine($"[Inspect] nearest building {near.id}: health={near.health:0.00}");
         if (MinigameBase.main != null)
             Console.WriteLine("[Inspect] hand sprites: " + string.Join(",", MinigameBase.main.handSprites.Select(s => s == null ? "-" : s.texture.width + "x" + s.texture.height)));
+        Console.WriteLine($"[Inspect] horror={b.horrifiedLevel:0} specimen={WoundView.specimenId}");
     }
 
     /// <summary>/craft RESULTID: opens the crafting panel and presses the craft button of the recipe making that item.</summary>

@@ -36,6 +36,7 @@ public class SpiderHandler : MonoBehaviour
     public float aggro = 0.5f, retreatHealth = 20f, seeDistance = 8f, moveTime = 1f, stunTime, venomAmount = 5f;
     public Vector2 target;
     float biteTimer, moveTimer;
+    bool metPlayer;
 
     void Update()
     {
@@ -47,6 +48,8 @@ public class SpiderHandler : MonoBehaviour
         bool retreat = self != null && self.health < retreatHealth;
         float dist = Vector2.Distance(transform.position, body.transform.position);
         if (dist > seeDistance) return;
+        // Meeting the creature frightens the player.
+        if (!metPlayer) { metPlayer = true; body.horrifiedLevel = Mathf.Min(100f, body.horrifiedLevel + 10f); }
         target = body.transform.position;
         if ((moveTimer += dt) >= moveTime)
             transform.position = Vector2.MoveTowards(transform.position, retreat ? (Vector2)transform.position * 2f - target : target, dt * 3f * (0.5f + aggro));
@@ -73,7 +76,7 @@ public class SpiderHandlerTBE : SpiderHandler { }
 
 public class ElderThornbackBehaviour : MonoBehaviour { }
 
-// A dead body: seeing it or breaking it upsets the player.
+// A dead body: seeing it frightens and upsets the player, breaking it upsets them.
 public class CorpseScript : MonoBehaviour
 {
     bool seen;
@@ -95,6 +98,7 @@ public class CorpseScript : MonoBehaviour
         player.talker?.Talk(Locale.GetCharacter(player.totalHappiness < 10f ? "seecorpsesuicidal" : player.traumaAmount > 50f ? "seecorpsedesensitized" : "seecorpse"));
         player.happiness -= 10f;
         player.traumaAmount += 5f;
+        player.horrifiedLevel = Mathf.Min(100f, player.horrifiedLevel + 20f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
