@@ -263,7 +263,8 @@ public class MultiplayerWorldTests : IClassFixture<MpSession>
         Assert.Matches(@"augment_box at .* CrateUnlockedMarker", server.Run("trap markers", "/wait 0.5", "/world"));
         // pandora-mp-sync: the capsule opens with the host's code (the specimen id) and the host raises the alarm.
         int mark = server.Mark;
-        client.Run(null, "/goto pandora_capsule", "/interact pandora_capsule", "/wait 0.5", "/keypad 1", "/wait 0.5");
+        string code = System.Text.RegularExpressions.Regex.Match(server.Run("specimen=", "/inspect"), @"specimen=(\d+)").Groups[1].Value;
+        client.Run(null, "/goto pandora_capsule", "/interact pandora_capsule", "/wait 0.5", "/keypad " + code, "/wait 0.5");
         Assert.Contains("[Pandora] alarm (lite): pack", server.WaitFor("[Pandora] alarm", mark));
         // A building spawned on the host appears on the client; smashed there, it leaves the client's world too.
         int Servitors() => System.Text.RegularExpressions.Regex.Matches(client.Run("trap markers", "/wait 0.5", "/world"), "surgery_machine at").Count;

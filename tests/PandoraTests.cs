@@ -49,6 +49,12 @@ public class PandoraTests : System.IDisposable
     public void CapsuleKeypadTakesTheSpecimenNumberAndRaisesTheAlarm()
     {
         Fresh();
+        int saved = WoundView.specimenId, other = saved;
+        Game.Run("/save");
+        for (int i = 0; i < 3 && other == saved; i++) { Fresh(); other = WoundView.specimenId; }
+        Assert.NotEqual(saved, other);                                   // each new run is a new specimen
+        Game.Run("/load", "/wait 0.1");
+        Assert.Equal(saved, WoundView.specimenId);                       // kept in the save
         string log = Game.Run("spawn pandora_capsule", "/interact pandora_capsule");
         Vector2 at = Capsule().transform.position;
         Assert.Contains("[Pandora] keypad armed (specimen id), display blanked", log);
@@ -187,7 +193,8 @@ public class PandoraTests : System.IDisposable
     {
         using var server = new HostProcess("server", HostProcess.FreePort(), "Alice");
         server.WaitFor("server listening");
-        string log = server.Run("[Pandora] alarm", "spawn pandora_capsule", "/interact pandora_capsule", "/wait 0.5", "/keypad 1");
+        string code = System.Text.RegularExpressions.Regex.Match(server.Run("specimen=", "/inspect"), @"specimen=(\d+)").Groups[1].Value;
+        string log = server.Run("[Pandora] alarm", "spawn pandora_capsule", "/interact pandora_capsule", "/wait 0.5", "/keypad " + code);
         Assert.Contains("[Pandora] alarm (lite): pack 5/5", log);
     }
 }

@@ -137,6 +137,7 @@ public class PreRunScript : MonoBehaviour
         var wg = new GameObject("World").AddComponent<WorldGeneration>();
         wg.SetUnchipped(runSettings.TryGetValue("unchipped", out var u) && u is bool ub && ub);
         wg.GenerateWorld();
+        WoundView.specimenId = Random.Range(1, 1000);   // each run's player is a new specimen
         var body = Body.CreateCharacter(new Vector3(0f, 1f, 0f), true);
         var cam = new GameObject("Main Camera").AddComponent<PlayerCamera>();
         cam.body = body;

@@ -15,7 +15,7 @@ public class SaveSystem : MonoBehaviour
     public class RecipeSave { public int INT; public bool hasMadeBefore; }
     public class RunSave
     {
-        public int depth, totalTraveled;
+        public int depth, totalTraveled, specimen;
         public bool unchipped;
         public Dictionary<string, JsonElement> settings = new Dictionary<string, JsonElement>();
         public float happiness, trauma, sickness;
@@ -27,7 +27,8 @@ public class SaveSystem : MonoBehaviour
 
     public static string SavePath => Path.Combine(Application.persistentDataPath, "save.json");
 
-    // Writes the run: the layer, the run settings, the player's body and items, and each recipe's INT and made-before flag.
+    // Writes the run: the layer, the specimen number, the run settings, the player's body and items, and each recipe's INT
+    // and made-before flag.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SaveGame()
     {
@@ -36,7 +37,7 @@ public class SaveSystem : MonoBehaviour
         if (body == null || wg == null) { Debug.Log("nothing to save"); return; }
         var save = new RunSave
         {
-            depth = wg.biomeDepth, totalTraveled = wg.totalTraveled, unchipped = WorldGeneration.unchipped,
+            depth = wg.biomeDepth, totalTraveled = wg.totalTraveled, specimen = WoundView.specimenId, unchipped = WorldGeneration.unchipped,
             happiness = body.happiness, trauma = body.traumaAmount, sickness = body.sicknessAmount, alive = body.alive,
         };
         foreach (var kv in WorldGeneration.runSettings) save.settings[kv.Key] = JsonSerializer.SerializeToElement(kv.Value);
@@ -74,6 +75,7 @@ public class SaveSystem : MonoBehaviour
         var wg = WorldGeneration.world;
         wg.SetUnchipped(save.unchipped);
         wg.totalTraveled = save.totalTraveled;
+        WoundView.specimenId = save.specimen;
         wg.biomeDepth = save.depth;   // the layer is generated on the next frame, at the saved depth
         for (int i = 0; i < save.recipes.Count && i < Recipes.recipes.Count; i++)
             (Recipes.recipes[i].INT, Recipes.recipes[i].hasMadeBefore) = (save.recipes[i].INT, save.recipes[i].hasMadeBefore);
