@@ -89,6 +89,12 @@ public class WeldingTests
         float skin = L("ThighB").skinHealth;
         Assert.Contains("A wooden prosthetic: biochem heals it", Game.Run("/use rippeddressing ThighB"));
         Assert.Equal(skin, L("ThighB").skinHealth, 1);
+        // On a natural limb the vial's biochem goes to the game, which gives the limb a dose of it.
+        Game.Run("/hit UpTorso 30");
+        float torso = L("UpTorso").muscleHealth;
+        Game.Run("/use biochemvial UpTorso");
+        Assert.Equal(Mathf.Min(100f, torso + 35f), L("UpTorso").muscleHealth, 1);
+        Assert.Equal(30f, Game.Player.GetAllItemsThorough().First(i => i.id == "biochemvial").GetComponent<WaterContainerItem>().AmountOf("biochem"), 1);
     }
 
     [Fact]
