@@ -70,7 +70,7 @@ public class MultiplayerCraftInstallTests : IClassFixture<MpSession>
         float Count(HostProcess h, string id) => MpBody.Num(h.Run("[Count] " + id, "/wait 0.3", "/count " + id), id);
         float scrap = Count(server, "prosthetic_arm_scrap"), titanium = Count(server, "prosthetic_arm_titanium"), mine = Count(client, "prosthetic_arm_titanium");
         // mp-titanium-hammer-craft: no hammer but the hand; the host re-checks, spends its items and makes the upgrade.
-        client.Run("[Count]", "/study 20000", "/craft prosthetic_arm_titanium", "/wait 1", "/count prosthetic_arm_titanium");
+        Assert.DoesNotContain("missing ingredients", client.Run("[Count]", "/study 20000", "/craft prosthetic_arm_titanium", "/wait 1", "/count prosthetic_arm_titanium"));
         Assert.Equal((scrap - 1, titanium + 1), (Count(server, "prosthetic_arm_scrap"), Count(server, "prosthetic_arm_titanium")));
         Assert.Equal(mine + 1, Count(client, "prosthetic_arm_titanium"));
     }

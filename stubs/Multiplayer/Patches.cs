@@ -332,7 +332,7 @@ namespace Together
         {
             if (crafter == null || craftingtable == null || craftingtable.result == null) return false;
             List<Item> list = items_to_craft_with ?? craftingtable.GetItemsForRecipe();
-            if (list == null) return false;
+            if (list == null) { PlayerCamera.main?.DoAlert("missing ingredients", false); return false; }
             for (int i = 0; i < craftingtable.items.Count && i < list.Count; i++)
                 if (list[i] != null) craftingtable.items[i].UseItem(list[i]);
             RecipeResult_SpawnResult(craftingtable.INT, craftingtable.result, crafter);

@@ -130,7 +130,7 @@ public class Recipe
         var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (body == null || result == null) return false;
         var list = GetItemsForRecipe();
-        if (list == null) return false;
+        if (list == null) { PlayerCamera.main.DoAlert("missing ingredients", false); return false; }
         for (int i = 0; i < items.Count && i < list.Count; i++) items[i].UseItem(list[i]);
         if (result.isLiquid)
         {

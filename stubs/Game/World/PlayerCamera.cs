@@ -144,8 +144,7 @@ public class PlayerCamera : MonoBehaviour
     {
         if (recipe == null || body == null) return false;
         bool made = recipe.TryMake();
-        DoAlert(made ? "crafted " + recipe.result?.id : "missing ingredients", false);
-        if (made) RefreshRecipeList();
+        if (made) { DoAlert("crafted " + recipe.result?.id, false); RefreshRecipeList(); }
         return made;
     }
 
