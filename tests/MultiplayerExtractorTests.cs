@@ -76,6 +76,15 @@ public class MultiplayerPenaltyTests : IClassFixture<MpSession>
         string log = server.Run("[LookAt] Bob", "deusestmachina", "/corpse", "/wait 3", "/lookat alice", "/lookat bob");
         Assert.Matches(@"\[LookAt\] Alice: alive=True brain=\d+ mood=50 ", log);   // mp-deus-mood-absolution
         Assert.Matches(@"\[LookAt\] Bob: alive=True brain=\d+ mood=4\d ", log);
+        // The penalty takes sickness and trauma too, and a trader's death nearby is dealt the same way.
+        string Stats(string who) => server.Run("[Stats] " + who, "/stats " + who);
+        string alice = Stats("alice"), bob = Stats("bob");
+        Assert.True(MpBody.Num(bob, "sick") > 0f && MpBody.Num(bob, "trauma") > 0f);
+        server.Run("died", "spawn trader", "/wait 0.2", "/smash trader 300", "/wait 0.2");
+        string alice2 = Stats("alice"), bob2 = Stats("bob");
+        foreach (string k in new[] { "mood", "sick", "trauma" }) Assert.Equal(MpBody.Num(alice, k), MpBody.Num(alice2, k), 1);
+        Assert.True(MpBody.Num(bob2, "mood") <= MpBody.Num(bob, "mood") - 20f && MpBody.Num(bob2, "trauma") >= MpBody.Num(bob, "trauma") + 15f);
+        Assert.True(MpBody.Num(bob2, "sick") >= MpBody.Num(bob, "sick") + 9f);
     }
 
     [Fact]

@@ -27,7 +27,7 @@ namespace Together
     {
         public static bool IsRunning;
         public static bool IsServer;
-        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem }
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem, SelfHarm }
         const string Key = "CasualtiesMP";
         internal static readonly knetid HostId = (ushort)0;
         static NetManager manager;
@@ -156,6 +156,7 @@ namespace Together
                 case Packet.WoundItem: PlayerCamera_ApplyWoundItem_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.Attack: Body_Attack_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.UseItem: Body_UseItem_MultiplayerPatch.Server_Receive(from, r); break;
+                case Packet.SelfHarm: SelfHarmer_AttemptHarm_MultiplayerPatch.Server_Receive(from); break;
             }
         }
 

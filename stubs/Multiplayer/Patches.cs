@@ -296,12 +296,46 @@ namespace Together
 
     public static class YOU_SHOULD_KILL_YOURSELF_NOOOW
     {
-        // Everyone near a horrible sight loses mood.
+        // Everyone near a horrible sight loses mood and takes trauma and sickness, in the shares a trader's death costs.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DoMoodPenaltyInRadius(Vector2 pos, float radius, float amount)
         {
             foreach (ScavPlayer p in ScavPlayer.AllLivingPlayers)
-                if (Vector2.Distance(p.body.transform.position, pos) <= radius) p.body.happiness -= amount;
+                if (Vector2.Distance(p.body.transform.position, pos) <= radius)
+                { p.body.happiness -= amount; p.body.traumaAmount += amount * 0.75f; p.body.sicknessAmount += amount * 0.5f; }
+        }
+    }
+
+    // On the host a trader's death weighs once on every player near it (a client's own player feels it as the game does).
+    [HarmonyPatch(typeof(TraderScript), "OnWillRenderObject")]
+    public static class TraderScript_OnWillRenderObject_MultiplayerPatch
+    {
+        [HarmonyPriority(Priority.Last)]
+        static bool Prefix(TraderScript __instance, ref bool ___didDeathMoodDebuff)
+        {
+            if (!Net.IsRunning || !Net.IsServer) return true;
+            if (__instance.dead && !___didDeathMoodDebuff)
+            {
+                ___didDeathMoodDebuff = true;
+                YOU_SHOULD_KILL_YOURSELF_NOOOW.DoMoodPenaltyInRadius(__instance.transform.position, 10f, 20f);
+            }
+            return false;
+        }
+    }
+
+    // A player who harms themself tells the host, which upsets everyone near them.
+    [HarmonyPatch(typeof(SelfHarmer), nameof(SelfHarmer.AttemptHarm))]
+    public static class SelfHarmer_AttemptHarm_MultiplayerPatch
+    {
+        static void Postfix(SelfHarmer __instance)
+        {
+            if (Net.IsRunning && __instance.harming && ScavPlayer.local != null && __instance.GetComponent<Body>() == ScavPlayer.local.body)
+                Net.Client_Send(DeliveryMethod.ReliableOrdered, Net.Writer(Net.Packet.SelfHarm));
+        }
+
+        internal static void Server_Receive(ScavPlayer from)
+        {
+            if (from?.body != null) YOU_SHOULD_KILL_YOURSELF_NOOOW.DoMoodPenaltyInRadius(from.body.transform.position, 10f, 10f);
         }
     }
 
