@@ -164,9 +164,9 @@ public class PlayerCamera : MonoBehaviour
         if (item == null || selectedLimb == null) return;
         var info = item.Stats;
         if (info == null || !info.ActuallyUsableOnLimb(item)) { DoAlert("can't use that here", false); return; }
-        // A liquid container gives the limb a dose of its liquids (the plug-in's own dose on a wooden limb), each by its use on a limb.
-        if (item.TryGetComponent<WaterContainerItem>(out var wc)) wc.Inject(selectedLimb, 35f);
-        else info.useLimbAction(selectedLimb, item);
+        if (info.useLimbAction != null) info.useLimbAction(selectedLimb, item);
+        // A liquid container with no limb use of its own gives the limb a dose of its liquids (the plug-in's dose on a wooden limb).
+        else if (item.TryGetComponent<WaterContainerItem>(out var wc)) wc.Inject(selectedLimb, 35f);
     }
 
     // The hover text of an item: its name and description.
