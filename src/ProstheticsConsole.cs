@@ -187,6 +187,13 @@ internal static class ProstheticsConsoleCommandPatch {
                 // prosthetic.
                 if (!target.dismembered) target.Dismember();
                 if (def == null) continue;
+                // A fitted prosthesis broken by that dismember goes at once, so the install below adds
+                // fresh components instead of reusing the doomed ones.
+                foreach (Limb l in ProstheticLimb.GetDownstreamChain(target))
+                {
+                    ProstheticLimb doomed = l.GetComponent<ProstheticLimb>();
+                    if (doomed != null) UnityEngine.Object.DestroyImmediate(doomed);
+                }
                 // Arm or leg is decided by the "UpArm" name prefix.
                 bool isArm = name.StartsWith("UpArm");
                 ProstheticsSetupPatch.InstallProstheticAtRoot(target, isArm, def);

@@ -17,6 +17,8 @@ public class ConsoleTests
         Assert.False(b.limbs[3].dismembered);
         Assert.Null(Fitted(b, 6));
         Assert.Contains("healed Player", log);
+        Game.Run("/wait 0.2", "prosthetics wood armf", "/wait 0.5");   // a refit replaces the fitted arm
+        Assert.All(new[] { 3, 4, 5 }, i => Assert.Equal("wood", Fitted(b, i)?.kindId));
         Game.Run("prosthetics copper legb");                 // copper is a kind too
         Assert.Equal("copper", Fitted(b, 12)?.kindId);
         Game.Run("prosthetics");
