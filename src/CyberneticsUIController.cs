@@ -1086,6 +1086,7 @@ public class CyberneticsUIController : MonoBehaviour
 			handler.slots[handler.idx] = item.id;
 			AugmentInstallSound.Play();
 			if (pc.dragItem == item) pc.dragItem = null;
+			if (ProstheticsSetupPatch.InstallHooks.TryGetValue(item.id, out var onInstall)) onInstall(pc.body, item);
 
 			if (item.id == "neuromod_sandivistian")
 			{

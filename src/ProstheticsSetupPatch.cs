@@ -1257,18 +1257,26 @@ public class ProstheticsSetupPatch
     /// Use action for a brain chip: installs the mod into the body's BrainChip,
     /// runs the optional install hook and consumes the item.
     /// </summary>
-    internal static ItemInfo.Use MakeMod(string modId, System.Action<Body, Item> onInstall = null) => (body, item) =>
+    internal static ItemInfo.Use MakeMod(string modId, System.Action<Body, Item> onInstall = null)
     {
-        BrainChip chip = body?.GetComponent<BrainChip>();
-        if (chip == null) return;
-        // If there is no BrainChip, or TryInstall refuses (for example a duplicate), the method
-        // returns before the condition is zeroed, so the item is not used up.
-        if (!chip.TryInstall(modId)) return;
-        AugmentInstallSound.Play();
-        // The install hook runs before the condition is zeroed, so it still sees the item in its
-        // original state.
-        onInstall?.Invoke(body, item);
-        item.condition = 0f;
-        if (ProstheticsPlugin.GallanixEnabled) GallanixMPBridge.SendChipState(body);
-    };
+        // The hook is kept by id too, so a drop on the cybernetics panel installs as a use does.
+        if (onInstall != null) InstallHooks[modId] = onInstall;
+        return (body, item) =>
+        {
+            BrainChip chip = body?.GetComponent<BrainChip>();
+            if (chip == null) return;
+            // If there is no BrainChip, or TryInstall refuses (for example a duplicate), the method
+            // returns before the condition is zeroed, so the item is not used up.
+            if (!chip.TryInstall(modId)) return;
+            AugmentInstallSound.Play();
+            // The install hook runs before the condition is zeroed, so it still sees the item in its
+            // original state.
+            onInstall?.Invoke(body, item);
+            item.condition = 0f;
+            if (ProstheticsPlugin.GallanixEnabled) GallanixMPBridge.SendChipState(body);
+        };
+    }
+
+    /// <summary>Each neuromod's install hook by id (the ones MakeMod is given).</summary>
+    internal static readonly Dictionary<string, System.Action<Body, Item>> InstallHooks = new Dictionary<string, System.Action<Body, Item>>();
 }

@@ -32,7 +32,7 @@ public static partial class PlayerActions
     public static void Drag(string[] a)
     {
         PlayerCamera.main.dragItem = FindItem(a[1]);
-        Input.Tap(KeyCode.Mouse0);
+        Input.Release(KeyCode.Mouse0);
         GameHost.Frames(1);
     }
 

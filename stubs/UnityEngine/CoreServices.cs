@@ -96,6 +96,8 @@ namespace UnityEngine
         static HashSet<KeyCode> s_cur = new(), s_prev = new();
         /// <summary>Host: presses a key for the next frame only.</summary>
         public static void Tap(KeyCode key) => s_tapped.Add(key);
+        /// <summary>Host: lets go of a key held down before (a drag's mouse button): the next frame sees only its release.</summary>
+        public static void Release(KeyCode key) => s_cur.Add(key);
         public static Vector3 mousePosition { get; set; }
         internal static void BeginFrame() { s_prev = s_cur; s_cur = new HashSet<KeyCode>(s_held); s_cur.UnionWith(s_tapped); s_tapped.Clear(); }
         public static bool GetKeyDown(KeyCode key) => s_cur.Contains(key) && !s_prev.Contains(key);
