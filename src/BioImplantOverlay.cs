@@ -190,12 +190,12 @@ internal static class BioImplantWoundView
 class BioSlotDismemberPatch
 {
     /// <summary>
-    /// Runs before Dismember. Skips limbs already dismembered, so drops are not repeated, and acts
-    /// only on UpArm and Thigh limbs.
+    /// Runs before Dismember. Skips limbs already dismembered, so drops are not repeated, and a
+    /// dismember an earlier prefix skipped; acts only on UpArm and Thigh limbs.
     /// </summary>
-    static void Prefix(Limb __instance)
+    static void Prefix(Limb __instance, bool __runOriginal)
     {
-        if (__instance == null || __instance.dismembered) return;
+        if (__instance == null || __instance.dismembered || !__runOriginal) return;
         Body body = __instance.body;
         if (body == null) return;
 

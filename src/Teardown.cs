@@ -31,9 +31,9 @@ internal class DisfigureDropJawPatch {
 // it is dropped loose into the world.
 [HarmonyPatch(typeof(Limb), "Dismember")]
 internal class WearableDropOnDismemberPatch {
-    private static void Prefix(Limb __instance) {
-        // An already dismembered limb drops nothing a second time.
-        if (__instance == null || __instance.dismembered) return;
+    private static void Prefix(Limb __instance, bool __runOriginal) {
+        // An already dismembered limb drops nothing a second time, nor does a dismember an earlier prefix skipped.
+        if (__instance == null || __instance.dismembered || !__runOriginal) return;
         Body body = __instance.body;
         if (body == null) return;
         // Lower limbs drop first, then this limb. The limb itself is skipped if the lower-limb

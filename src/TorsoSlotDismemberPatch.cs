@@ -9,11 +9,11 @@ internal class TorsoSlotDismemberPatch
 {
     /// <summary>
     /// Runs before Dismember, while the torso is still attached. An already dismembered torso is
-    /// skipped so its augments are not dropped twice.
+    /// skipped so its augments are not dropped twice, and so is a dismember an earlier prefix skipped.
     /// </summary>
-    static void Prefix(Limb __instance)
+    static void Prefix(Limb __instance, bool __runOriginal)
     {
-        if (__instance == null || __instance.dismembered) return;
+        if (__instance == null || __instance.dismembered || !__runOriginal) return;
         var name = __instance.gameObject.name ?? "";
         if (!name.StartsWith("UpTorso", System.StringComparison.OrdinalIgnoreCase)) return;
         var slots = __instance.GetComponent<TorsoAugmentSlots>();

@@ -79,6 +79,7 @@ public class TraderTests
             Game.Run("heal");
         }
         Assert.Equal(250f, building.health);   // the tear was blocked, and the teeth paid for it
+        Assert.Equal(12, b.limbs.Count(l => !l.dismembered && l.GetComponent<ProstheticLimb>()?.kindId == "titanium"));   // every chain stays
     }
 
     [Fact]
