@@ -208,12 +208,12 @@ internal static class CerebralExtractor
     {
         if (limb == null || item == null) return;
         // Order matters: a refined reservoir always injects. Otherwise the player's own head comes
-        // before another player's corpse head.
+        // before another player's corpse head; it is the player's own only when that player uses it.
         if (IsRefined(item))
         {
             TryInject(limb, item);
         }
-        else if (limb.isHead && limb.body == PlayerCamera.main?.body)
+        else if (limb.isHead && limb.body == PlayerCamera.main?.body && limb.body == GallanixMPBridge.CurrentLimbItemUser())
         {
             TrySuicideExtraction(limb, item);
         }

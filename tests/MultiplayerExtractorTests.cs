@@ -48,11 +48,14 @@ public class MultiplayerCorpseTests : IClassFixture<MpSession>
         server.Run(null, "spawn cerebral_extractor");
         // mp-extractor-empty-usable: a new extractor is empty, so at condition 0, and Bob still probes his head with it.
         Assert.Contains("[Items] cerebral_extractor: condition=0 holds=\n", client.Run("[Items]", "/wait 0.5", "/items cerebral_extractor") + "\n");
-        client.Run("suicide extraction complete", "/pickup cerebral_extractor", "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
+        int mark = server.Mark;
+        client.Run("[alert]", "/pickup cerebral_extractor", "/approach alice", "/useon alice cerebral_extractor Head");
+        Assert.DoesNotContain("suicide pose entered", server.WaitFor("[alert]", mark, 10));   // Bob's probe of Alice's head is not Alice's own
+        client.Run("suicide extraction complete", "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[LookAt] Bob: alive=False", server.Run("[LookAt] FootB", "/wait 1", "/lookat bob"));
         server.Run(null, "/approach bob 8", "spawn cerebral_extractor", "/pickup cerebral_extractor");
         Assert.Contains("Too far to reach.", server.Run("[alert]", "/useon bob cerebral_extractor Head"));
-        int mark = client.Mark;
+        mark = client.Mark;
         string log = server.Run("harvested", "/approach bob", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[Extractor] dead-player extraction started (75 mL left in this one)", log);
         Assert.Contains("[Extractor] dead player's head harvested and amputated", log);
