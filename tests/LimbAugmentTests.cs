@@ -266,6 +266,7 @@ public class LimbAugmentTests
     {
         Body b = Fresh("prosthetics scrap armf");
         Assert.Contains("Grappling hook attached.", Use("grapplinghook", "UpArmF"));
+        Assert.NotNull(L("HandF").transform.Find("GrapplingHookOverlay")?.GetComponent<SpriteRenderer>().sprite);   // the fitted hook is drawn
         GrapplingHookArm arm = b.GetComponent<GrapplingHookArm>();
         float c = P("UpArmF").GetModCondition(0);
         Game.Run("/key Alpha4", "/wait 0.1");   // hotbar fires

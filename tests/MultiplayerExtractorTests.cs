@@ -15,7 +15,7 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
             "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[LookAt] Alice: alive=False", client.Run("[LookAt] FootB", "/goto scrapeater", "/pickup cerebral_extractor", "/wait 1", "/lookat alice"));
         int mark = server.Mark;
-        Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice", "/use cerebral_extractor"));
+        Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice 0", "/use cerebral_extractor"));
         Assert.Contains("[Extractor] dead player's head harvested and amputated", server.WaitFor("harvested", mark, 10));   // mp-corpse-extract
         Assert.Contains("[LookAt] Head: gone", client.Run("[LookAt] FootB", "/wait 0.5", "/lookat alice"));
 
@@ -56,7 +56,7 @@ public class MultiplayerCorpseTests : IClassFixture<MpSession>
         server.Run(null, "/approach bob 8", "spawn cerebral_extractor", "/pickup cerebral_extractor");
         Assert.Contains("Too far to reach.", server.Run("[alert]", "/useon bob cerebral_extractor Head"));
         mark = client.Mark;
-        string log = server.Run("harvested", "/approach bob", "/use cerebral_extractor", "/wait 4");
+        string log = server.Run("harvested", "/approach bob 0", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[Extractor] dead-player extraction started (75 mL left in this one)", log);
         Assert.Contains("[Extractor] dead player's head harvested and amputated", log);
         Assert.Contains("[Items] cerebral_extractor: condition=0.75 holds=cerebralsoup:75", server.Run("[Items]", "/items cerebral_extractor"));

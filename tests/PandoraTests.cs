@@ -105,11 +105,14 @@ public class PandoraTests : System.IDisposable
         Game.Run("spawn pandora_box", "/pickup pandora_box", "spawn waterbottle", "/pickup waterbottle");
         Assert.Contains("Nothing else will go into it.", Game.Run("/pour waterbottle pandora_box"));
         Assert.Contains("Nothing here to extract from.", Run("spawn cerebral_extractor", "/pickup cerebral_extractor", "/use cerebral_extractor"));
+        Sprite empty = Held("cerebral_extractor").GetComponent<SpriteRenderer>().sprite;
         string log = RefinedExtractor();
         Assert.Contains("mL cerebral soup", log);
         Assert.Contains("[Extractor] extraction complete — corpse destroyed", log);
         Assert.Contains("[Extractor] soup refined into neural connectomes", log);
         Assert.Contains("already refined", Game.Run("/use cerebral_extractor"));
+        Sprite ready = Held("cerebral_extractor").GetComponent<SpriteRenderer>().sprite;
+        Assert.True(empty != null && ready != null && ready != empty);      // a refined reservoir shows the ready sprite
         log = Game.Run("/pour cerebral_extractor pandora_box", "/wait 0.1");
         Assert.Contains("[Pandora] box opened — relic chip revealed", log);
         Assert.NotNull(Held("relic_brainchip"));
