@@ -151,10 +151,12 @@ public class SettingsTests
     [Fact]
     public void DisabledBrainModsPlaceNoNeuromodCrates()
     {
-        Game.Run("/menu", "/wait 0.02", "/runsetting disablebrainmods", "/newrun");
+        Game.Run("/menu", "/wait 0.02", "/runsetting disablebrainmods", "/runsetting structsalways", "/newrun");
         string log = Game.Run("/layer", "/layer", "/layer", "/layer");
         Assert.DoesNotContain("neuromod_box: spawned", log);
         Assert.DoesNotContain("augment_box: spawned", log);
+        Assert.Contains("structure prosthetics_minilab placed", log);
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<BuildingEntity>(), b => b.id == "neuromod_box");   // nor by the mod's structures
         Game.Run("/menu", "/wait 0.02", "/newrun");
     }
 
