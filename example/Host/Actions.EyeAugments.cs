@@ -22,7 +22,8 @@ public static partial class PlayerActions
         Limb head = b.limbs[0];
         Material screen = PlayerCamera.main.mainScreenPass;
         Console.WriteLine($"[Look] eyes: eyeGone={b.eyeGone} bothEyesGone={b.bothEyesGone} disfigured={b.disfigured} mindwiped={b.mindWipe?.active == true}"
-            + $" screen colour={screen?.GetFloat("_BloodAmount") ?? 0f:0.00}/{screen?.GetFloat("_Stamina") ?? 0f:0.00}");
+            + $" screen colour={screen?.GetFloat("_BloodAmount") ?? 0f:0.00}/{screen?.GetFloat("_Stamina") ?? 0f:0.00}"
+            + $" eyeDamage={PlayerCamera.main.damagePass?.GetFloat("_EyeDamage") ?? 0f:0.00}");
         if (head.GetComponent<ProstheticEye>() is ProstheticEye e && e != null)
         {
             string light = head.transform.Cast<Transform>().FirstOrDefault(t => t.name == "prosthetic_eye_flashlight") is Transform lt
