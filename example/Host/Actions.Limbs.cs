@@ -34,7 +34,8 @@ public static partial class PlayerActions
                 else FluidManager.main.water.Remove(new Vector2Int(at.x + x, at.y + y));
     }
 
-    /// <summary>/inspect: what the screen shows beyond /look: walking speed, wetness, limb motion, scale and art, horror, specimen number.</summary>
+    /// <summary>/inspect: what the screen shows beyond /look: walking speed, wetness, limb motion, scale and art, horror, specimen
+    /// number (and InspectScreen's parts).</summary>
     public static void Inspect(string[] a)
     {
         Body b = Player;
@@ -51,6 +52,7 @@ public static partial class PlayerActions
         if (MinigameBase.main != null)
             Console.WriteLine("[Inspect] hand sprites: " + string.Join(",", MinigameBase.main.handSprites.Select(s => s == null ? "-" : s.texture.width + "x" + s.texture.height)));
         Console.WriteLine($"[Inspect] horror={b.horrifiedLevel:0} specimen={WoundView.specimenId}");
+        InspectScreen(b);
     }
 
     /// <summary>/craft RESULTID: opens the crafting panel and presses the craft button of the recipe making that item.</summary>

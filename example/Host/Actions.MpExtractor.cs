@@ -6,12 +6,16 @@ using UnityEngine;
 
 public static partial class PlayerActions
 {
-    /// <summary>/items ID: each item of that id in this world: its condition and what liquid it holds.</summary>
+    /// <summary>/items ID: each item of that id in this world: its condition, what liquid it holds, where it is and how it moves.</summary>
     public static void Items(string[] a)
     {
         foreach (Item i in UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == a[1]))
+        {
             Console.WriteLine($"[Items] {i.id}: condition={i.condition:0.###} holds="
                 + string.Join(",", i.GetComponent<WaterContainerItem>()?.stack.Select(s => $"{s.liquidId}:{s.amount:0.#}") ?? new string[0]));
+            Vector2 v = i.rb != null ? i.rb.velocity : Vector2.zero;
+            Console.WriteLine($"[Items] {i.id} at {i.transform.position.x:0.00},{i.transform.position.y:0.00} velocity={v.x:0.00},{v.y:0.00}");
+        }
     }
 
     /// <summary>/approach NAME [DX]: the player walks up to that player's body, standing DX (default 1) to its left.</summary>
