@@ -55,13 +55,15 @@ public static partial class PlayerActions
         InspectScreen(b);
     }
 
-    /// <summary>/craft RESULTID: opens the crafting panel and presses the craft button of the recipe making that item.</summary>
+    /// <summary>/craft RESULTID: opens the crafting panel, prints the size of the recipe's icon there and presses its craft button.</summary>
     public static void Craft(string[] a)
     {
         PlayerCamera.main.RefreshRecipeList();
         Recipe r = PlayerCamera.main.recipeList.FirstOrDefault(x => x.result?.id == a[1] && x.visible);
-        if (r == null) Console.WriteLine("[Host] no recipe " + a[1]);
-        else PlayerCamera.main.TryCraft(r);
+        if (r == null) { Console.WriteLine("[Host] no recipe " + a[1]); return; }
+        Sprite icon = PlayerCamera.main.recipeIcons[r].sprite;
+        Console.WriteLine($"[Craft] {a[1]} icon: " + (icon != null ? $"{icon.rect.width:0}x{icon.rect.height:0}" : "none"));
+        PlayerCamera.main.TryCraft(r);
     }
 
     /// <summary>/step ENTITY: the player lands on the nearest object of that name (the physics contact message it gets).</summary>

@@ -24,6 +24,7 @@ public class PlayerCamera : MonoBehaviour
     public int currentThreatTheme;
     public readonly List<string> alerts = new List<string>();
     public readonly List<Recipe> recipeList = new List<Recipe>();
+    public readonly Dictionary<Recipe, Image> recipeIcons = new Dictionary<Recipe, Image>();
 
     void Awake()
     {
@@ -131,12 +132,22 @@ public class PlayerCamera : MonoBehaviour
         satSmooth = 1f;
     }
 
-    // The recipes the player can see in the crafting panel.
+    // The recipes the player can see in the crafting panel, each shown with its result's icon.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshRecipeList()
     {
         recipeList.Clear();
         recipeList.AddRange(Recipes.recipes);
+        foreach (Recipe r in recipeList)
+        {
+            if (!recipeIcons.TryGetValue(r, out Image icon))
+            {
+                recipeIcons[r] = icon = new GameObject("RecipeIcon", typeof(RectTransform)).AddComponent<Image>();
+                icon.transform.SetParent(craftingPanel.transform, false);
+            }
+            icon.gameObject.SetActive(r.visible);
+            if (r.visible) (icon.sprite, icon.color) = r.resultSprite;
+        }
     }
 
     // The craft button of a recipe in the crafting panel.
