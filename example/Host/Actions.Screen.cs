@@ -1,5 +1,5 @@
 // The host's view of screen parts no other action prints: the rest of /inspect (minigame and wound-view images, aiming,
-// the held gun, carrying, lights and sounds).
+// the held gun, carrying, lights and sounds) and /mainmenu (the main menu, its run-settings screen and the settings menu).
 using System;
 using System.Linq;
 using HarmonyLib;
@@ -28,5 +28,17 @@ public static partial class PlayerActions
             .Select(l => $"{l.name}={Rgb(l.color)}x{l.intensity:0.00}")));
         Console.WriteLine("[Inspect] sounds: " + string.Join(" ", UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying)
             .Select(s => $"{s.name}/{s.clip.name}@{s.volume:0.00}")));
+    }
+
+    /// <summary>/mainmenu: what the main menu shows (its run-settings screen open or not, its buttons and popups) and the
+    /// settings menu's texts (its tabs and the open tab's rows).</summary>
+    public static void MainMenu(string[] a)
+    {
+        PreRunScript menu = PreRunScript.instance;
+        Console.WriteLine("[Menu] run settings screen: " + (menu.runSettingsScreen.activeSelf ? "open" : "closed"));
+        var settings = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+        foreach (TMPro.TMP_Text t in menu.GetComponentsInChildren<TMPro.TMP_Text>(false)
+            .Concat(settings != null ? settings.GetComponentsInChildren<TMPro.TMP_Text>(false) : new TMPro.TMP_Text[0]))
+            if (!string.IsNullOrEmpty(t.text)) Console.WriteLine($"[Menu] {t.transform.parent?.name}/{t.name}: {t.text}");
     }
 }

@@ -86,9 +86,12 @@ public static partial class PlayerActions
         k.current = a.Length > 1 ? a[1] : MinigameBase.main.spawnedMiniGame.GetComponentInChildren<TMPro.TextMeshProUGUI>().text;
     }
 
-    /// <summary>/runsetting NAME [on|off]: toggles a row of the run-settings menu (to on or off). /newrun: the menu's start button.</summary>
+    /// <summary>/runsetting [NAME [on|off]]: opens the run-settings screen (the menu's new-run button) and toggles a row of it
+    /// (to on or off). /newrun: the screen's start button.</summary>
     public static void RunSetting(string[] a)
     {
+        PreRunScript.instance.OpenRunSettings();
+        if (a.Length < 2) return;
         var row = PreRunScript.instance.runSettingObjects.FirstOrDefault(d => d != null && d.associated?.name == a[1]);
         if (row == null) { Console.WriteLine("[Host] no run setting " + a[1]); return; }
         bool on = PreRunScript.instance.runSettings.TryGetValue(a[1], out var v) && v is true;

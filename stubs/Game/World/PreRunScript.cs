@@ -126,6 +126,9 @@ public class PreRunScript : MonoBehaviour
         foreach (var d in runSettingObjects) if (d != null) d.UpdateSettingDisplay(runSettings);
     }
 
+    // The menu's new-run button: the run-settings screen opens, and its start button starts the run.
+    public void OpenRunSettings() => runSettingsScreen.SetActive(true);
+
     // Starts a new run: the world with the menu's settings, its first layer, the player's body and camera.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartRun()
