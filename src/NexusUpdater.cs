@@ -17,10 +17,11 @@ internal static class NexusUpdater
     internal enum State { Idle, Checking, UpToDate, Outdated, Error }
 
     /// <summary>
-    /// Where the latest version is asked. Empty by default: nothing is asked and the check ends
-    /// as Error.
+    /// Where the latest version is asked: a setting kept in PlayerPrefs. Empty by default: nothing
+    /// is asked and the check ends as Error.
     /// </summary>
-    internal static string CheckUrl = "";
+    private const string CheckUrlKey = "prosthetics.updateurl";
+    internal static string CheckUrl => PlayerPrefs.GetString(CheckUrlKey, "");
     /// <summary>
     /// The mod page the Update buttons open. Empty by default: nothing opens.
     /// </summary>

@@ -121,8 +121,8 @@ public class SettingsTests
             ctx.Response.Close();
         }, null);
         // The address is the updater's setting; the check runs once per process, so it is set back to not-yet-checked.
+        PlayerPrefs.SetString("prosthetics.updateurl", $"http://127.0.0.1:{port}/version");
         Type updater = typeof(ProstheticsPlugin).Assembly.GetType("NexusUpdater");
-        updater.GetField("CheckUrl", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, $"http://127.0.0.1:{port}/version");
         FieldInfo state = updater.GetField("_state", BindingFlags.Static | BindingFlags.NonPublic);
         state.SetValue(null, Enum.ToObject(state.FieldType, 0));
         string log = Game.Run("/menu");

@@ -14,6 +14,7 @@ public sealed class HostOptions
     public string Name = "Player";
     public HashSet<string> With = new HashSet<string>();
     public string DataPath;
+    public string UpdateUrl;        // the plug-in's update-check address setting
 
     public static HostOptions Parse(string[] args)
     {
@@ -28,6 +29,7 @@ public sealed class HostOptions
                 case "--name": o.Name = next; i++; break;
                 case "--with": o.With.UnionWith(next.Split(',', StringSplitOptions.RemoveEmptyEntries)); i++; break;
                 case "--data": o.DataPath = next; i++; break;
+                case "--update-url": o.UpdateUrl = next; i++; break;
                 default: throw new ArgumentException("unknown option " + args[i]);
             }
         }
@@ -44,6 +46,8 @@ public static class GameHost
     {
         Application.persistentDataPath = o.DataPath ?? Path.Combine(Path.GetTempPath(), "prosthetics-host");
         Directory.CreateDirectory(Application.persistentDataPath);
+        // The update check's address is one of the plug-in's settings (PlayerPrefs), set before the game starts.
+        if (o.UpdateUrl != null) { PlayerPrefs.SetString("prosthetics.updateurl", o.UpdateUrl); PlayerPrefs.Save(); }
 
         var plugins = new List<Type> { typeof(CUCoreLib.CUCoreLibPlugin) };
         if (o.Mp != null) plugins.Add(typeof(Together.Multiplayer));

@@ -69,6 +69,8 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
         public static void SetInt(string key, int value) => Values[key] = value;
         public static void SetFloat(string key, float value) => Values[key] = value;
+        public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string t ? t : defaultValue;
+        public static void SetString(string key, string value) => Values[key] = value;
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save()
         {
