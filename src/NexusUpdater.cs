@@ -23,9 +23,10 @@ internal static class NexusUpdater
     private const string CheckUrlKey = "prosthetics.updateurl";
     internal static string CheckUrl => PlayerPrefs.GetString(CheckUrlKey, "");
     /// <summary>
-    /// The mod page the Update buttons open. Empty by default: nothing opens.
+    /// The mod page the Update buttons open: the update server's page, the check address without its
+    /// file name. Empty while no address is set: nothing opens.
     /// </summary>
-    internal static string PageUrl = "";
+    internal static string PageUrl => CheckUrl.Substring(0, CheckUrl.LastIndexOf('/') + 1);
 
     internal static State _state = State.Idle;
     internal static string _latestVersion;
