@@ -2,6 +2,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -254,6 +255,11 @@ public class MultiplayerWorldTests : IClassFixture<MpSession>
     [Fact]
     public void CratesAndCapsuleAreTheHostsUnlocksAndAlarmGoToTheHostAndDestructionFollows()
     {
+        // The joining world: the host's buildings from before the session (its generator's, the crates placed beside them)
+        // are the client's, and none of the client's own generation is left.
+        string Buildings(HostProcess h) => string.Join("\n", System.Text.RegularExpressions.Regex.Matches(h.Run("trap markers", "/wait 0.5", "/world"),
+            @"\[World\] \S+ at \S+ health=\d+").Select(m => m.Value).OrderBy(v => v));
+        Assert.Equal(Buildings(server), Buildings(client));
         server.Run(null, "spawn augment_box", "spawn neuromod_box", "spawn pandora_capsule");
         string world = client.Run("trap markers", "/wait 0.5", "/world");
         Assert.Contains("[World] augment_box at", world);

@@ -47,13 +47,17 @@ namespace Together
     // An object carrying this is never registered with the network.
     public class KrokoshaScavMultiGameObjectNetworkTracker_FORCEIGNORE : MonoBehaviour { }
 
-    // A building the game creates by id (console spawn, drops, structures) becomes a networked object like an item.
+    // A building the game creates by id (console spawn, drops, structures) becomes a networked object like an item. A client's
+    // own world generation (its structures) makes none: the layer's buildings are the host's.
     [HarmonyLib.HarmonyPatch(typeof(Utils), nameof(Utils.Create), new[] { typeof(string), typeof(Vector2), typeof(float) })]
     static class Utils_Create_MultiplayerPatch
     {
         static void Postfix(GameObject __result)
         {
-            if (__result != null && __result.GetComponent<BuildingEntity>() != null) NetObjectRegistry.NewGO(__result);
+            if (__result == null || __result.GetComponent<BuildingEntity>() == null) return;
+            if (Net.IsRunning && !Net.IsServer && !NetObjectRegistry.spawningFromHost && WorldGeneration.world != null && WorldGeneration.world.generatingWorld)
+                Object.Destroy(__result);
+            else NetObjectRegistry.NewGO(__result);
         }
     }
 
@@ -63,6 +67,7 @@ namespace Together
         public static Dictionary<knetid, SyncInfo> NetIdToSyncInfoDict = new();
         static ushort nextSyncId = 1;
         static knetid? incoming;
+        internal static bool spawningFromHost;
         static readonly List<SyncInfo> pendingSpawns = new();
 
         public static bool TryGetSyncInfo(GameObject go, out SyncInfo info)
@@ -169,7 +174,10 @@ namespace Together
             if (TryGetSyncInfo(id, out SyncInfo known)) { SetCode(known.go, code); return; }
             // An item takes the id in its Awake; a building (which may make items as it is set up) takes it once made.
             incoming = Item.GetItem(itemId) != null ? id : null;
-            GameObject go = Utils.Create(itemId, at, 0f) ?? WorldGeneration_DistributeEntities_MultiplayerPatch.Client_Generate(itemId, at);
+            spawningFromHost = true;
+            GameObject go;
+            try { go = Utils.Create(itemId, at, 0f) ?? WorldGeneration_DistributeEntities_MultiplayerPatch.Client_Generate(itemId, at); }
+            finally { spawningFromHost = false; }
             if (go != null && !SyncRegistry.ContainsKey(go)) Register(go, id);
             incoming = null;
             SetCode(go, code);

@@ -1,5 +1,6 @@
 // Replaces the multiplayer mod (namespace Together): the host's world on the clients (the buildings its generator placed,
 // their health).
+using System.Linq;
 using HarmonyLib;
 using LiteNetLib;
 using UnityEngine;
@@ -26,20 +27,20 @@ namespace Together
                 NetObjectRegistry.NewGO(basObj);
         }
 
-        // What the host's generator made before the session started goes on the network; a joining client drops its own.
+        // What the host's world held before the session started (its generator's buildings, the crates placed beside them,
+        // items lying about) goes on the network; a joining client drops its own.
+        static GameObject[] WorldObjects() => Object.FindObjectsOfType<BuildingEntity>().Select(b => b.gameObject)
+            .Concat(Object.FindObjectsOfType<Item>().Where(i => i.transform.parent == null).Select(i => i.gameObject)).ToArray();
+
         internal static void Server_RegisterWorld()
         {
-            if (WorldGeneration.world == null) return;
-            foreach (GameObject go in WorldGeneration.world.entities)
-                if (go != null && go.GetComponent<BuildingEntity>() != null) NetObjectRegistry.Server_EnsureItemIsNetworkRegistered(go);
+            foreach (GameObject go in WorldObjects()) NetObjectRegistry.Server_EnsureItemIsNetworkRegistered(go);
         }
 
         internal static void Client_DropOwnWorld()
         {
-            if (WorldGeneration.world == null) return;
-            foreach (GameObject go in WorldGeneration.world.entities.ToArray())
-                if (go != null && go.GetComponent<BuildingEntity>() != null && !NetObjectRegistry.SyncRegistry.ContainsKey(go))
-                { WorldGeneration.world.entities.Remove(go); Object.Destroy(go); }
+            foreach (GameObject go in WorldObjects())
+                if (!NetObjectRegistry.SyncRegistry.ContainsKey(go)) { WorldGeneration.world?.entities.Remove(go); Object.Destroy(go); }
         }
 
         // A host building with no prefab of its own is placed by the generator here, as on the host, at the host's spot. It
