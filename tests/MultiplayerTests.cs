@@ -264,11 +264,15 @@ public class MultiplayerWorldTests : IClassFixture<MpSession>
         string world = client.Run("trap markers", "/wait 0.5", "/world");
         Assert.Contains("[World] augment_box at", world);
         Assert.Contains("[World] pandora_capsule at", world);
-        // crate-mp-host-authority: the client's keypad solve marks the host's crate unlocked (guaranteed payload).
+        // crate-mp-host-authority: the client's keypad solve marks the host's crate unlocked and breaks it there: the payload drops.
+        int Boxes() => System.Text.RegularExpressions.Regex.Matches(server.Run("trap markers", "/wait 0.5", "/world"), "augment_box at").Count;
+        int boxes = Boxes(), mark = server.Mark;
         client.Run(null, "/goto augment_box", "/interact augment_box", "/keypad", "/wait 0.5");
-        Assert.Matches(@"augment_box at .* CrateUnlockedMarker", server.Run("trap markers", "/wait 0.5", "/world"));
+        Assert.Equal(boxes - 1, Boxes());
+        Assert.Contains("building augment_box destroyed", server.Log(mark));
+        Assert.DoesNotContain("explosion at", server.Log(mark));   // unlocked, not smashed: no blast
         // pandora-mp-sync: the capsule opens with the host's code (the specimen id) and the host raises the alarm.
-        int mark = server.Mark;
+        mark = server.Mark;
         string code = System.Text.RegularExpressions.Regex.Match(server.Run("specimen=", "/inspect"), @"specimen=(\d+)").Groups[1].Value;
         client.Run(null, "/goto pandora_capsule", "/interact pandora_capsule", "/wait 0.5", "/keypad " + code, "/wait 0.5");
         Assert.Contains("[Pandora] alarm (lite): pack", server.WaitFor("[Pandora] alarm", mark));

@@ -157,6 +157,7 @@ namespace Together
                 case Packet.Attack: Body_Attack_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.UseItem: Body_UseItem_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.SelfHarm: SelfHarmer_AttemptHarm_MultiplayerPatch.Server_Receive(from); break;
+                case Packet.BuildingHealth: BuildingHealthSync.Server_Receive(r.GetUShort(), r.GetFloat()); break;
             }
         }
 

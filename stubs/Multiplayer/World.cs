@@ -1,5 +1,5 @@
-// Replaces the multiplayer mod (namespace Together): the host's world on the clients (the buildings its generator placed,
-// their health).
+// Replaces the multiplayer mod (namespace Together): the host's world on the clients (what it held before the session, the
+// buildings its generator placed, their health, and the damage a client does to them).
 using System.Linq;
 using HarmonyLib;
 using LiteNetLib;
@@ -89,7 +89,25 @@ namespace Together
         internal static void Client_Receive(ushort id, float health)
         {
             if (NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) && si.go != null && si.go.GetComponent<BuildingEntity>() is BuildingEntity be)
-                be.health = health;
+                be.health = si.sentHealth = health;
+        }
+
+        // Damage a client did to its copy (a keypad solve, a blow) is done to the host's copy, which breaks there as here.
+        internal static void Server_Receive(ushort id, float health)
+        {
+            if (NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) && si.go != null && si.go.GetComponent<BuildingEntity>() is BuildingEntity be && health < be.health)
+            { be.health = health; be.CheckDamage(); }
+        }
+    }
+
+    [HarmonyPatch(typeof(BuildingEntity), nameof(BuildingEntity.CheckDamage))]
+    static class BuildingEntity_CheckDamage_MultiplayerPatch
+    {
+        static void Postfix(BuildingEntity __instance)
+        {
+            if (!Net.IsRunning || Net.IsServer || !NetObjectRegistry.TryGetSyncInfo(__instance.gameObject, out SyncInfo si) || __instance.health == si.sentHealth) return;
+            var w = Net.Writer(Net.Packet.BuildingHealth); w.Put(si.syncId.id); w.Put(__instance.health);
+            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
         }
     }
 }
