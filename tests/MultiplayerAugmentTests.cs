@@ -72,6 +72,9 @@ public class MultiplayerLimbModTests : IClassFixture<MpSession>
         mark = server.Mark;
         client.Run(null, "/key K", "/wait 0.1", "/click EJECT", "/key K");   // the arm's augment, with its battery
         Assert.Matches(@"\[AugmentEject\] server spawned augment_hacking cond=0\.\d+ bat=mediumbattery/100 for netId=2", server.WaitFor("server spawned", mark));   // mp-eject-spawn-route
+        // The host's pick-up for Bob is Bob's: the augment lands in his hands, with its charge and battery.
+        Assert.Matches(@"\[Items\] augment_hacking: condition=0\.\d+ holds= battery=mediumbattery/100", client.Run("[Items]", "/wait 1.5", "/items augment_hacking"));
+        Assert.Matches(@"\[Look\] slot \d: augment_hacking", client.Run("[Look] eyes", "/look"));
         mark = server.Mark;
         client.Run(null, "/key K", "/wait 0.1", "/click BatEjectBorder", "/key K");   // the leg's battery: an item without a battery of its own
         Assert.Matches(@"\[AugmentEject\] server spawned mediumbattery cond=0\.\d+ bat=/0 for netId=2", server.WaitFor("server spawned", mark));

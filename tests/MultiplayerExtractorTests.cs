@@ -28,6 +28,8 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
         string host = server.Run("[World] trap", "/wait 0.5", "/items cerebral_extractor", "/world");
         Assert.Contains("[Items] cerebral_extractor: condition=1 holds=neuralconnectomes:100", host);
         Assert.Matches(@"\[World\] trader at .* health=0", host);   // mp-extractor-trader-soup
+        // The host's contents are Bob's: his extractor holds the connectomes too, so he can inject them.
+        Assert.Contains("[Items] cerebral_extractor: condition=1 holds=neuralconnectomes:100", client.Run("[Items]", "/wait 1.5", "/items cerebral_extractor"));
 
         // mp-item-drain: Bob's bonesaw cut wears the host's bonesaw (0.125 a cut), not only his own.
         server.Run(null, "spawn bonesaw");

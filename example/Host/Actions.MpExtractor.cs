@@ -6,13 +6,15 @@ using UnityEngine;
 
 public static partial class PlayerActions
 {
-    /// <summary>/items ID: each item of that id in this world: its condition, what liquid it holds, where it is and how it moves.</summary>
+    /// <summary>/items ID: each item of that id in this world: its condition, what liquid it holds, its battery, where it is and
+    /// how it moves.</summary>
     public static void Items(string[] a)
     {
         foreach (Item i in UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == a[1]))
         {
             Console.WriteLine($"[Items] {i.id}: condition={i.condition:0.###} holds="
-                + string.Join(",", i.GetComponent<WaterContainerItem>()?.stack.Select(s => $"{s.liquidId}:{s.amount:0.#}") ?? new string[0]));
+                + string.Join(",", i.GetComponent<WaterContainerItem>()?.stack.Select(s => $"{s.liquidId}:{s.amount:0.#}") ?? new string[0])
+                + (i.GetComponent<BatteryItem>() is BatteryItem b ? $" battery={b.batteryType}/{b.maxCharge:0}" : ""));
             Vector2 v = i.rb != null ? i.rb.velocity : Vector2.zero;
             Console.WriteLine($"[Items] {i.id} at {i.transform.position.x:0.00},{i.transform.position.y:0.00} velocity={v.x:0.00},{v.y:0.00}");
         }

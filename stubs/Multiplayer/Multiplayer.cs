@@ -50,6 +50,7 @@ namespace Together
             foreach (CorpseScript c in FindObjectsOfType<CorpseScript>()) CorpseScriptMultiplayerRewrite.SlowUpdate(c);
             MedicalSync.Server_Flush();
             BuildingHealthSync.Server_Send();
+            ItemStateSync.Server_Send();
         }
 
         // New objects go out once the frame's scripts have set them up. The engine stand-in has no GUI pass, so the HUD is built here.

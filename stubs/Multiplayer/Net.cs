@@ -27,7 +27,7 @@ namespace Together
     {
         public static bool IsRunning;
         public static bool IsServer;
-        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem, SelfHarm }
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem, SelfHarm, ItemState, PickUp }
         const string Key = "CasualtiesMP";
         internal static readonly knetid HostId = (ushort)0;
         static NetManager manager;
@@ -193,6 +193,8 @@ namespace Together
                     if (!ReferenceEquals(PreRunScript.instance, null)) PreRunScript.instance.StartRun();
                     break;
                 case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
+                case Packet.ItemState: ItemStateSync.Client_Receive(r); break;
+                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Client_Receive(r.GetUShort(), r.GetInt()); break;
             }
         }
 

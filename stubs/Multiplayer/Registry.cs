@@ -15,6 +15,7 @@ namespace Together
         float ignoreUntil;
         internal int bornFrame = Time.frameCount;
         internal float sentHealth = float.NaN;
+        internal byte[] sentState;
 
         // A client that asked the host to change this object ignores the host's echo for a while.
         public void SetIgnoreTimeForRoundTrip(float seconds) => ignoreUntil = Time.realtimeSinceStartup + seconds;
@@ -158,7 +159,7 @@ namespace Together
         {
             foreach (SyncInfo si in NetIdToSyncInfoDict.Values.Where(s => !pendingSpawns.Contains(s)).ToList())
             {
-                si.sentHealth = float.NaN;   // its health follows with the next pass
+                si.sentHealth = float.NaN; si.sentState = null;   // its health and state follow with the next pass
                 if (SpawnWriter(si) is LiteNetLib.Utils.NetDataWriter w) Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, client);
             }
         }
@@ -201,6 +202,67 @@ namespace Together
         {
             foreach (SyncInfo si in NetIdToSyncInfoDict.Values.ToList()) Unregister(si);
             SyncRegistry.Clear(); NetIdToSyncInfoDict.Clear(); pendingSpawns.Clear(); nextSyncId = 1;
+        }
+    }
+
+    // An item's condition and contents (liquids, battery) are the host's: sent when they changed, written on the clients' copies.
+    static class ItemStateSync
+    {
+        internal static void Server_Send()
+        {
+            foreach (SyncInfo si in NetObjectRegistry.NetIdToSyncInfoDict.Values.Where(s => s.bornFrame < Time.frameCount))
+            {
+                Item item = si.go != null ? si.go.GetComponent<Item>() : null;
+                if (item == null) continue;
+                var w = Net.Writer(Net.Packet.ItemState);
+                w.Put(si.syncId.id); w.Put(item.condition);
+                List<LiquidStack> liquids = item.GetComponent<WaterContainerItem>()?.stack ?? new List<LiquidStack>();
+                w.Put(liquids.Count);
+                foreach (LiquidStack s in liquids) { w.Put(s.liquidId); w.Put(s.amount); }
+                BatteryItem bat = item.GetComponent<BatteryItem>();
+                w.Put(bat != null ? bat.batteryType ?? "" : ""); w.Put(bat != null ? bat.maxCharge : 0f);
+                byte[] state = w.CopyData();
+                if (si.sentState != null && state.SequenceEqual(si.sentState)) continue;
+                si.sentState = state;
+                Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            }
+        }
+
+        internal static void Client_Receive(LiteNetLib.Utils.NetDataReader r)
+        {
+            NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si);
+            float condition = r.GetFloat();
+            var liquids = new List<LiquidStack>();
+            for (int n = r.GetInt(); n > 0; n--) liquids.Add(new LiquidStack { liquidId = r.GetString(), amount = r.GetFloat() });
+            string batteryType = r.GetString(); float maxCharge = r.GetFloat();
+            Item item = si?.go != null ? si.go.GetComponent<Item>() : null;
+            if (item == null || si.Ignoring) return;
+            if (item.GetComponent<WaterContainerItem>() is WaterContainerItem c) c.stack = liquids;
+            if (item.GetComponent<BatteryItem>() is BatteryItem bat) { bat.batteryType = batteryType; bat.maxCharge = maxCharge; }
+            item.condition = condition;
+        }
+    }
+
+    // A pick-up the host makes for another player's body (the item it spawned for that player's eject) is that player's: the
+    // item lands in that player's hands there.
+    [HarmonyLib.HarmonyPatch(typeof(Body), nameof(Body.PickUpItem))]
+    static class Body_PickUpItem_MultiplayerPatch
+    {
+        static void Postfix(Body __instance, Item item, int slot)
+        {
+            if (!Net.IsRunning || !Net.IsServer || item == null || __instance.GetItem(slot) != item) return;
+            if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p.IsLocal || !NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
+            NetObjectRegistry.Server_FlushSpawns(true);   // the item goes out ahead of its pick-up
+            var w = Net.Writer(Net.Packet.PickUp); w.Put(si.syncId.id); w.Put(slot);
+            Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, p.playerId);
+        }
+
+        internal static void Client_Receive(ushort id, int slot)
+        {
+            Body b = ScavPlayer.local?.body;
+            if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item) return;
+            if (b.GetItem(slot) == null) b.PickUpItem(item, slot, true);
+            else b.AutoPickUpItem(item);
         }
     }
 }
