@@ -88,6 +88,18 @@ public class MultiplayerCraftInstallTests : IClassFixture<MpSession>
     }
 
     [Fact]
+    public void ClientsWrenchTakesHisOwnScrapLegOff()
+    {
+        int mark = client.Mark;
+        server.Run(null, "prosthetics scrap legf bob", "spawn makeshiftwrench");
+        client.WaitFor("kind='scrap'", mark);
+        // The plug-in's wrench prefix runs before the MP mod's wound-item check, which refuses any item on a prosthesis.
+        Assert.Contains("[Look] ThighF: gone", client.Run("[Look] FootB", "/wait 0.3", "/pickup makeshiftwrench", "/use makeshiftwrench ThighF", "/wait 0.5", "/look"));
+        Assert.Contains("[LookAt] ThighF: gone", server.Run("[LookAt] FootB", "/wait 0.5", "/lookat bob"));
+        client.Run(null, "/drop makeshiftwrench");   // the Servitor install wants Bob's hands free
+    }
+
+    [Fact]
     public void ClientsServitorInstallOfAGameProsthesisIsReplayedOnTheHost()
     {
         int mark = client.Mark;

@@ -1,4 +1,9 @@
 // Stand-in for the BepInEx loader: only the members this plug-in uses.
+// The plug-in and the stand-ins are patched here with Lib.Harmony (the served package), not with the loader's HarmonyX.
+// They differ once a prefix returns false: HarmonyX still runs every later prefix; Lib.Harmony skips the later ones that
+// return a value or take an object or ref argument (other than __instance, __state, __runOriginal). So a stand-in's prefix
+// that skips the original is marked [HarmonyPriority(Priority.Last)] and runs after the plug-in's own prefixes, as they
+// would run; one that must pass the arguments on before the plug-in's prefixes change them stays first.
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;

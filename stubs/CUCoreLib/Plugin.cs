@@ -35,6 +35,7 @@ namespace CUCoreLib
     [HarmonyPatch(typeof(Item), nameof(Item.Spawn))]
     static class ItemSpawnHook
     {
+        [HarmonyPriority(Priority.Last)]
         internal static bool Prefix(string id, Vector2 pos, float rot, ref GameObject __result)
         {
             if (!CustomInstantiate.Knows(id)) return true;
@@ -46,6 +47,7 @@ namespace CUCoreLib
     [HarmonyPatch(typeof(Utils), nameof(Utils.Create), typeof(string), typeof(Vector2), typeof(float))]
     static class UtilsCreateHook
     {
+        [HarmonyPriority(Priority.Last)]
         static bool Prefix(string id, Vector2 pos, float rot, ref GameObject __result) => ItemSpawnHook.Prefix(id, pos, rot, ref __result);
     }
 

@@ -40,6 +40,7 @@ namespace Together
         public static Body last_wounditem_user;
         static bool forcing;
 
+        [HarmonyPriority(Priority.Last)]
         static bool Prefix(PlayerCamera __instance, Item item, bool __runOriginal)
         {
             if (!__runOriginal) return false;
@@ -249,6 +250,7 @@ namespace Together
     [HarmonyPatch(typeof(Body), nameof(Body.Attack), new[] { typeof(AttackInfo), typeof(int) })]
     public static class Body_Attack_MultiplayerPatch
     {
+        // Not last: it sends the attack's own damage, before the plug-in's prefixes scale it (the host scales it instead).
         static bool Prefix(Body __instance, AttackInfo atk)
         {
             if (!Net.IsRunning || Net.IsServer || atk == null || ScavPlayer.local == null || ScavPlayer.local.body != __instance) return true;
@@ -286,6 +288,7 @@ namespace Together
     {
         public static List<string> ItemsThatCanAmputate = new() { "flimsyknife" };
 
+        [HarmonyPriority(Priority.Last)]
         static bool Prefix(Item item) => !Net.IsRunning || item == null || ItemsThatCanAmputate.Contains(item.id);
 
         static void Postfix(Limb limb)
@@ -354,6 +357,7 @@ namespace Together
     [HarmonyPatch(typeof(Recipe), nameof(Recipe.TryMake))]
     public static class PlayerCamera_TryCraft_MultiplayerPatch
     {
+        [HarmonyPriority(Priority.Last)]
         static bool Prefix(Recipe __instance, ref bool __result)
         {
             if (!Net.IsRunning || __instance.result == null || __instance.result.isLiquid) return true;
