@@ -29,6 +29,7 @@ public class MultiplayerWeldBodyTests : IClassFixture<MpSession>
         Assert.True(MpBody.Num(during, "weldLights") > 0);                                // mp-weld-fx: sparks on Bob's limb here
         Assert.True(MpBody.Num(during, "headPain") > MpBody.Num(before, "headPain"));     // mp-body-stats
         Assert.True(MpBody.Num(during, "mood") < MpBody.Num(before, "mood"));
+        Assert.True(MpBody.Num(client.Run("[Stats]", "/stats bob"), "headPain") > MpBody.Num(before, "headPain"));   // and on Bob's own head
         // mp-weld-repair-patch: the host repairs; mp-limb-health-baseline: its health snapshot holds on Bob's own arm.
         Assert.Contains("[Look] DownArmF: muscle=100 skin=100 prosthetic=prosthetic_titanium", client.Run("[Look] FootB", "/trace", "/wait 1", "/look"));
         Assert.Contains("[LookAt] DownArmF: muscle=100 skin=100 prosthetic=prosthetic_titanium", server.Run("[LookAt] FootB", "/lookat bob"));
@@ -182,5 +183,9 @@ public class MultiplayerRunVitalsTests : IClassFixture<MpSession>
         string after = server.Run("[Stats]", "/stats bob");
         Assert.Equal(MpBody.Num(before, "trauma") + 5f, MpBody.Num(after, "trauma"), 1);
         Assert.True(MpBody.Num(after, "mood") < MpBody.Num(before, "mood"));
+        // Bob's own screen: the host's copy's state reaches his own body.
+        string own = client.Run("[Stats]", "/wait 0.3", "/stats bob");
+        Assert.Equal(MpBody.Num(after, "trauma"), MpBody.Num(own, "trauma"), 1);
+        Assert.Equal(MpBody.Num(after, "mood"), MpBody.Num(own, "mood"), 1);
     }
 }

@@ -81,6 +81,7 @@ public class MultiplayerPenaltyTests : IClassFixture<MpSession>
         string log = server.Run("[LookAt] Bob", "deusestmachina", "/corpse", "/wait 3", "/lookat alice", "/lookat bob");
         Assert.Matches(@"\[LookAt\] Alice: alive=True brain=\d+ mood=50 ", log);   // mp-deus-mood-absolution
         Assert.Matches(@"\[LookAt\] Bob: alive=True brain=\d+ mood=4\d ", log);
+        Assert.Matches(@"\[Stats\] bob: .* mood=4\d", client.Run("[Stats]", "/stats bob"));   // on Bob's own screen too
         // The penalty takes sickness and trauma too, and a trader's death nearby is dealt the same way.
         string Stats(string who) => server.Run("[Stats] " + who, "/stats " + who);
         string alice = Stats("alice"), bob = Stats("bob");

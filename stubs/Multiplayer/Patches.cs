@@ -150,12 +150,12 @@ namespace Together
 
     public class CharacterLimbHealthState
     {
-        public float muscleHealth, skinHealth;
+        public float muscleHealth, skinHealth, pain;
         public bool dismembered;
         public byte prosthetic;
 
         public static CharacterLimbHealthState Of(Limb l) => new CharacterLimbHealthState
-        { muscleHealth = l.muscleHealth, skinHealth = l.skinHealth, dismembered = l.dismembered, prosthetic = FullgameWorldCompat.EncodeProsthetic(l) };
+        { muscleHealth = l.muscleHealth, skinHealth = l.skinHealth, pain = l.pain, dismembered = l.dismembered, prosthetic = FullgameWorldCompat.EncodeProsthetic(l) };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Apply(Limb limb)
@@ -164,14 +164,38 @@ namespace Together
             if (dismembered && !limb.dismembered) limb.Dismember();
             limb.muscleHealth = muscleHealth;
             limb.skinHealth = skinHealth;
+            limb.pain = pain;
             FullgameWorldCompat.ApplyProstheticKind(limb, prosthetic);
         }
     }
 
-    // The host sends the limb health of bodies to the clients.
+    // The body's own state beside its limbs (what its owner's screen shows of it): travels with them and is saved with them.
+    public class CharacterBodyState
+    {
+        public float brain, blood, mood, sickness, trauma, temperature, expINT;
+        public int INT;
+
+        public static CharacterBodyState Of(Body b) => new CharacterBodyState
+        {
+            brain = b.brainHealth, blood = b.bloodVolume, mood = b.happiness, sickness = b.sicknessAmount, trauma = b.traumaAmount,
+            temperature = b.temperature, INT = b.skills.INT, expINT = b.skills.expINT,
+        };
+
+        public void Apply(Body b)
+        {
+            b.brainHealth = brain; b.bloodVolume = blood; b.happiness = mood; b.sicknessAmount = sickness; b.traumaAmount = trauma;
+            b.temperature = temperature; b.skills.INT = INT; b.skills.expINT = expINT; b.skills.UpdateExpBoundaries();
+        }
+    }
+
+    // The host sends the health of bodies (limbs and the body's own state) to the clients, the body's owner included.
     public static class MedicalSync
     {
         static readonly HashSet<NetBody> queued = new();
+        // How often the host has sent each body (on a client: the count it last got). A client's report of its own body is
+        // taken only once it has the host's last change to it, so a report sent before that change doesn't undo it.
+        static readonly Dictionary<NetBody, int> sent = new();
+        static int Sent(NetBody nb) => sent.TryGetValue(nb, out int n) ? n : 0;
 
         public static void Server_QueueSendCharacterHealth(NetBody nb, bool now)
         {
@@ -182,10 +206,16 @@ namespace Together
             if (now) Server_Flush();
         }
 
+        // A body the host changed goes out with the next flush, after the patches around the change have run.
+        internal static void Server_Queue(Body b)
+        {
+            if (Net.IsRunning && Net.IsServer && b != null && b.GetComponent<NetBody>() is NetBody nb) queued.Add(nb);
+        }
+
         internal static void Server_Flush()
         {
             foreach (NetBody nb in queued)
-                if (nb != null && nb.body != null) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb), ServerMain.AllClientIdsExceptHost);
+                if (nb != null && nb.body != null) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb, sent[nb] = Sent(nb) + 1), ServerMain.AllClientIdsExceptHost);
             queued.Clear();
         }
 
@@ -193,27 +223,29 @@ namespace Together
         internal static void Client_SendOwn()
         {
             NetBody nb = ScavPlayer.local != null && ScavPlayer.local.body != null ? ScavPlayer.local.body.GetComponent<NetBody>() : null;
-            if (nb != null) Net.Client_Send(DeliveryMethod.ReliableOrdered, Write(nb));
+            if (nb != null) Net.Client_Send(DeliveryMethod.ReliableOrdered, Write(nb, Sent(nb)));
         }
 
         internal static void Server_ReceiveOwn(ScavPlayer from, NetDataReader r)
         {
             NetBody nb = Read(r, from);
             if (nb == null || nb.plr != from) return;
-            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb), ServerMain.GetListOfClientIdsExceptThis(from.playerId));
+            Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb, Sent(nb)), ServerMain.GetListOfClientIdsExceptThis(from.playerId));
         }
 
         internal static void Client_Receive(NetDataReader r) => Read(r, null);
 
-        static NetDataWriter Write(NetBody nb)
+        static NetDataWriter Write(NetBody nb, int count)
         {
             var w = Net.Writer(Net.Packet.Health);
-            w.Put(nb.netId.id); w.Put(nb.body.limbs.Length);
+            w.Put(nb.netId.id); w.Put(count); w.Put(nb.body.limbs.Length);
             foreach (Limb l in nb.body.limbs)
             {
                 var s = CharacterLimbHealthState.Of(l);
-                w.Put(s.muscleHealth); w.Put(s.skinHealth); w.Put(s.dismembered); w.Put(s.prosthetic);
+                w.Put(s.muscleHealth); w.Put(s.skinHealth); w.Put(s.pain); w.Put(s.dismembered); w.Put(s.prosthetic);
             }
+            var v = CharacterBodyState.Of(nb.body);
+            w.Put(v.brain); w.Put(v.blood); w.Put(v.mood); w.Put(v.sickness); w.Put(v.trauma); w.Put(v.temperature); w.Put(v.INT); w.Put(v.expINT);
             w.Put(nb.body.alive);
             return w;
         }
@@ -222,13 +254,21 @@ namespace Together
         static NetBody Read(NetDataReader r, ScavPlayer onlyOf)
         {
             NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody nb);
-            if (onlyOf != null && nb != null && nb.plr != onlyOf) nb = null;
+            int count = r.GetInt();
+            if (onlyOf != null && nb != null && (nb.plr != onlyOf || count != Sent(nb))) nb = null;
+            else if (onlyOf == null && nb != null) sent[nb] = count;
             int n = r.GetInt();
             for (int i = 0; i < n; i++)
             {
-                var s = new CharacterLimbHealthState { muscleHealth = r.GetFloat(), skinHealth = r.GetFloat(), dismembered = r.GetBool(), prosthetic = r.GetByte() };
+                var s = new CharacterLimbHealthState { muscleHealth = r.GetFloat(), skinHealth = r.GetFloat(), pain = r.GetFloat(), dismembered = r.GetBool(), prosthetic = r.GetByte() };
                 if (nb != null && nb.body != null && i < nb.body.limbs.Length) s.Apply(nb.body.limbs[i]);
             }
+            var v = new CharacterBodyState
+            {
+                brain = r.GetFloat(), blood = r.GetFloat(), mood = r.GetFloat(), sickness = r.GetFloat(), trauma = r.GetFloat(),
+                temperature = r.GetFloat(), INT = r.GetInt(), expINT = r.GetFloat(),
+            };
+            if (nb != null && nb.body != null) v.Apply(nb.body);
             // A player's death, told by the player's own side: the brain stops and the body dies here too (it stays lying).
             if (!r.GetBool() && nb != null && nb.body != null && nb.body.alive && (nb.plr == null || !nb.plr.IsLocal)) nb.body.brainHealth = 0f;
             return nb;
@@ -305,19 +345,20 @@ namespace Together
         {
             foreach (ScavPlayer p in ScavPlayer.AllLivingPlayers)
                 if (Vector2.Distance(p.body.transform.position, pos) <= radius)
-                { p.body.happiness -= amount; p.body.traumaAmount += amount * 0.75f; p.body.sicknessAmount += amount * 0.5f; }
+                { p.body.happiness -= amount; p.body.traumaAmount += amount * 0.75f; p.body.sicknessAmount += amount * 0.5f; MedicalSync.Server_Queue(p.body); }
         }
     }
 
-    // On the host a trader's death weighs once on every player near it (a client's own player feels it as the game does).
+    // A trader's death weighs once on every player near it, dealt by the host (a client's copy of the trader deals none: the
+    // host's change reaches each player's own body).
     [HarmonyPatch(typeof(TraderScript), "OnWillRenderObject")]
     public static class TraderScript_OnWillRenderObject_MultiplayerPatch
     {
         [HarmonyPriority(Priority.Last)]
         static bool Prefix(TraderScript __instance, ref bool ___didDeathMoodDebuff)
         {
-            if (!Net.IsRunning || !Net.IsServer) return true;
-            if (__instance.dead && !___didDeathMoodDebuff)
+            if (!Net.IsRunning) return true;
+            if (Net.IsServer && __instance.dead && !___didDeathMoodDebuff)
             {
                 ___didDeathMoodDebuff = true;
                 YOU_SHOULD_KILL_YOURSELF_NOOOW.DoMoodPenaltyInRadius(__instance.transform.position, 10f, 20f);
