@@ -174,13 +174,21 @@ public class MultiplayerTests : IClassFixture<MpSession>
     }
 
     [Fact]
-    public void HostSaveKeepsItsPlayersBodyAndLoadGivesItBackToEveryone()
+    public void HostSaveKeepsEveryPlayersBodyAndLoadGivesItBackToEveryone()
     {
-        Assert.Contains("mp_save/Alice", server.Run("[MPSave] GetPlayerSaveDir", "prosthetics titanium legb", "/save"));
         int mark = client.Mark;
-        Assert.Contains("[ModSave] applied for pid=Alice", server.Run("[ModSave] applied", "/load"));
+        server.Run(null, "prosthetics titanium armb bob", "prion 2 bob");
+        client.WaitFor("isOwn=True rootIdx=6 kind='titanium'", mark);
+        Assert.Contains("mp_save/Alice", server.Run("[MPSave] GetPlayerSaveDir", "prosthetics titanium legb", "/save"));
+        mark = client.Mark;
+        string log = server.Run("[ModSave] applied for pid=Bob", "/load");
+        Assert.Contains("[ModSave] applied for pid=Alice", log);
         Assert.Matches(@"\[Look\] ThighB: .*prosthetic=prosthetic_titanium", server.Run("[Look] FootB", "/look"));   // the new run's body
         Assert.Contains("isOwn=False rootIdx=12 kind='titanium'", client.WaitFor("rootIdx=12 kind='titanium'", mark));
+        // Bob's body was in the host's save too: his arm and prions come back on his own new body.
+        client.WaitFor("isOwn=True rootIdx=6 kind='titanium'", mark);
+        Assert.Matches(@"\[Look\] UpArmB: .*prosthetic=prosthetic_titanium", client.Run("[Look] FootB", "/wait 0.1", "/look"));
+        Assert.Matches(@"moodles of Player: .*Prions \(Advanced\) \(2\)", client.WaitFor("Prions (Advanced)", mark));
     }
 }
 

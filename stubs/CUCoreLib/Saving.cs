@@ -1,6 +1,7 @@
 // Replaces the core-library mod (GUID net.cucorelib): its save hooks. Each provider's payload is written into the
 // game's save file under "cucorelib" -> "global" / "player" -> key -> { "version", "data" }, and handed back on load.
-// Only the members this plug-in uses.
+// The other players' bodies in a session (bodies tagged "Player" beside the camera's) have theirs under "players" -> the
+// body's name -> key. Only the members this plug-in uses.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,15 +60,36 @@ namespace CUCoreLib.Registries
             if (body == null || WorldGeneration.world == null || !File.Exists(path) || bodyProviders.Count + globalProviders.Count == 0) return;
             var file = JObject.Parse(File.ReadAllText(path));
             var global = new JObject();
-            var player = new JObject();
             foreach (var kv in globalProviders)
                 try { global[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture()); }
                 catch (Exception e) { Debug.LogWarning("[CUCoreLib] save provider " + kv.Key + " failed: " + e.Message); }
+            var players = new JObject();
+            foreach (Body other in OtherPlayers(body)) players[other.name] = CaptureBody(other);
+            file[Section] = new JObject { ["global"] = global, ["player"] = CaptureBody(body), ["players"] = players };
+            File.WriteAllText(path, file.ToString());
+        }
+
+        static IEnumerable<Body> OtherPlayers(Body camera)
+        {
+            foreach (Body b in UnityEngine.Object.FindObjectsOfType<Body>())
+                if (b != camera && b.CompareTag("Player") && b.name != camera.name) yield return b;
+        }
+
+        static JObject CaptureBody(Body body)
+        {
+            var player = new JObject();
             foreach (var kv in bodyProviders)
                 try { player[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture(body)); }
                 catch (Exception e) { Debug.LogWarning("[CUCoreLib] body save provider " + kv.Key + " failed: " + e.Message); }
-            file[Section] = new JObject { ["global"] = global, ["player"] = player };
-            File.WriteAllText(path, file.ToString());
+            return player;
+        }
+
+        static void RestoreBody(Body body, JToken player, SaveRestoreContext context)
+        {
+            foreach (var kv in bodyProviders)
+                if (player?[kv.Key] is JObject e)
+                    try { kv.Value.Restore(body, e["data"], (int)e["version"], context); }
+                    catch (Exception ex) { Debug.LogWarning("[CUCoreLib] restore " + kv.Key + " failed: " + ex.Message); }
         }
 
         // After the game loaded its save file (still inside the load): each provider gets its payload back.
@@ -83,10 +105,8 @@ namespace CUCoreLib.Registries
                     catch (Exception ex) { Debug.LogWarning("[CUCoreLib] restore " + kv.Key + " failed: " + ex.Message); }
             var body = PlayerCamera.main != null ? PlayerCamera.main.body : null;
             if (body == null) return;
-            foreach (var kv in bodyProviders)
-                if (section["player"]?[kv.Key] is JObject e)
-                    try { kv.Value.Restore(body, e["data"], (int)e["version"], context); }
-                    catch (Exception ex) { Debug.LogWarning("[CUCoreLib] restore " + kv.Key + " failed: " + ex.Message); }
+            RestoreBody(body, section["player"], context);
+            foreach (Body other in OtherPlayers(body)) RestoreBody(other, section["players"]?[other.name], context);
         }
     }
 }
