@@ -202,20 +202,23 @@ namespace Together
             if (!Net.IsRunning || !Net.IsServer || nb == null || nb.body == null) return;
             // The host keeps its own player current every second; other bodies go out when something changed them.
             if (!now && (nb.plr == null || !nb.plr.IsLocal)) return;
-            queued.Add(nb);
+            Queue(nb);
             if (now) Server_Flush();
         }
 
         // A body the host changed goes out with the next flush, after the patches around the change have run.
         internal static void Server_Queue(Body b)
         {
-            if (Net.IsRunning && Net.IsServer && b != null && b.GetComponent<NetBody>() is NetBody nb) queued.Add(nb);
+            if (Net.IsRunning && Net.IsServer && b != null && b.GetComponent<NetBody>() is NetBody nb) Queue(nb);
         }
+
+        // Counted when queued: a report the owner sends before it has this change is not taken.
+        static void Queue(NetBody nb) { if (queued.Add(nb)) sent[nb] = Sent(nb) + 1; }
 
         internal static void Server_Flush()
         {
             foreach (NetBody nb in queued)
-                if (nb != null && nb.body != null) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb, sent[nb] = Sent(nb) + 1), ServerMain.AllClientIdsExceptHost);
+                if (nb != null && nb.body != null) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, Write(nb, Sent(nb)), ServerMain.AllClientIdsExceptHost);
             queued.Clear();
         }
 
