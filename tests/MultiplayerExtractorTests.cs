@@ -88,9 +88,11 @@ public class MultiplayerPenaltyTests : IClassFixture<MpSession>
         Assert.True(MpBody.Num(bob, "sick") > 0f && MpBody.Num(bob, "trauma") > 0f);
         server.Run("died", "spawn trader", "/wait 0.2", "/smash trader 300", "/wait 0.2");
         string alice2 = Stats("alice"), bob2 = Stats("bob");
-        foreach (string k in new[] { "mood", "sick", "trauma" }) Assert.Equal(MpBody.Num(alice, k), MpBody.Num(alice2, k), 1);
+        foreach (string k in new[] { "mood", "sick", "trauma" }) Assert.InRange(MpBody.Num(alice2, k) - MpBody.Num(alice, k), -1f, 1f);
         Assert.True(MpBody.Num(bob2, "mood") <= MpBody.Num(bob, "mood") - 20f && MpBody.Num(bob2, "trauma") >= MpBody.Num(bob, "trauma") + 15f);
         Assert.True(MpBody.Num(bob2, "sick") >= MpBody.Num(bob, "sick") + 9f);
+        float own = MpBody.Num(client.Run("[Stats]", "/wait 1.5", "/stats bob"), "mood");
+        Assert.InRange(own, MpBody.Num(bob2, "mood") - 5f, MpBody.Num(bob2, "mood") + 5f);   // on Bob's own screen once (the corpse still weighs a little)
     }
 
     [Fact]
