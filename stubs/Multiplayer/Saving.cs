@@ -30,8 +30,7 @@ namespace Together
                     players[pid] = JsonSerializer.SerializeToNode(new PlayerBodySave
                     {
                         body = CharacterBodyState.Of(p.body),
-                        limbs = p.body.limbs.Select(l => new SaveSystem.LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain,
-                            dismembered = l.dismembered, broken = l.broken, infected = l.infected, prosthetic = l.prostheticInfo }).ToList(),
+                        limbs = p.body.limbs.Select(SaveSystem.LimbSave.Of).ToList(),
                     }, Options);
             JsonNode file = JsonNode.Parse(File.ReadAllText(SaveSystem.SavePath));
             file["together"] = new JsonObject { ["players"] = players };
@@ -52,13 +51,7 @@ namespace Together
             {
                 if (p.IsLocal || p.body == null || p.GetPersistentId() is not string pid || players[pid] is not JsonNode node) continue;
                 PlayerBodySave save = node.Deserialize<PlayerBodySave>(SaveSystem_SaveGame_MultiplayerPatch.Options);
-                for (int i = 0; i < save.limbs.Count && i < p.body.limbs.Length; i++)
-                {
-                    Limb l = p.body.limbs[i]; SaveSystem.LimbSave s = save.limbs[i];
-                    if (s.prosthetic.hasProsthetic) l.AttachProsthetic(s.prosthetic, false);
-                    l.muscleHealth = s.muscle; l.skinHealth = s.skin; l.bleedAmount = s.bleed; l.pain = s.pain; l.broken = s.broken; l.infected = s.infected;
-                    if (s.dismembered && !l.dismembered) l.Dismember();
-                }
+                for (int i = 0; i < save.limbs.Count && i < p.body.limbs.Length; i++) save.limbs[i].Apply(p.body.limbs[i]);
                 save.body?.Apply(p.body);
                 MedicalSync.Server_QueueSendCharacterHealth(p.body.GetComponent<NetBody>(), true);
                 UnityEngine.Debug.Log("[Together] " + p.playerName + "'s saved body is back");

@@ -10,7 +10,20 @@ public class SaveSystem : MonoBehaviour
 {
     public static bool loadedRun;
 
-    public class LimbSave { public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; public Limb.ProstheticInfo prosthetic; }
+    public class LimbSave
+    {
+        public float muscle, skin, bleed, pain; public bool dismembered, broken, infected; public Limb.ProstheticInfo prosthetic;
+
+        public static LimbSave Of(Limb l) => new LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain,
+            dismembered = l.dismembered, broken = l.broken, infected = l.infected, prosthetic = l.prostheticInfo };
+
+        public void Apply(Limb l)
+        {
+            if (prosthetic.hasProsthetic) l.AttachProsthetic(prosthetic, false);
+            l.muscleHealth = muscle; l.skinHealth = skin; l.bleedAmount = bleed; l.pain = pain; l.broken = broken; l.infected = infected;
+            if (dismembered && !l.dismembered) l.Dismember();
+        }
+    }
     public class ItemSave { public string id; public float condition; public int slot; }
     public class RecipeSave { public int INT; public bool hasMadeBefore; }
     public class RunSave
@@ -41,8 +54,7 @@ public class SaveSystem : MonoBehaviour
             happiness = body.happiness, trauma = body.traumaAmount, sickness = body.sicknessAmount, alive = body.alive,
         };
         foreach (var kv in WorldGeneration.runSettings) save.settings[kv.Key] = JsonSerializer.SerializeToElement(kv.Value);
-        foreach (var l in body.limbs)
-            save.limbs.Add(new LimbSave { muscle = l.muscleHealth, skin = l.skinHealth, bleed = l.bleedAmount, pain = l.pain, dismembered = l.dismembered, broken = l.broken, infected = l.infected, prosthetic = l.prostheticInfo });
+        foreach (var l in body.limbs) save.limbs.Add(LimbSave.Of(l));
         for (int i = 0; i < body.slots.Length; i++)
         {
             var it = body.GetItem(i);
@@ -81,13 +93,7 @@ public class SaveSystem : MonoBehaviour
             (Recipes.recipes[i].INT, Recipes.recipes[i].hasMadeBefore) = (save.recipes[i].INT, save.recipes[i].hasMadeBefore);
         var body = PlayerCamera.main.body;
         body.happiness = save.happiness; body.traumaAmount = save.trauma; body.sicknessAmount = save.sickness; body.alive = save.alive;
-        for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++)
-        {
-            var l = body.limbs[i]; var s = save.limbs[i];
-            if (s.prosthetic.hasProsthetic) l.AttachProsthetic(s.prosthetic, false);
-            l.muscleHealth = s.muscle; l.skinHealth = s.skin; l.bleedAmount = s.bleed; l.pain = s.pain; l.broken = s.broken; l.infected = s.infected;
-            if (s.dismembered && !l.dismembered) l.Dismember();
-        }
+        for (int i = 0; i < save.limbs.Count && i < body.limbs.Length; i++) save.limbs[i].Apply(body.limbs[i]);
         foreach (var s in save.items)
         {
             var go = Utils.Create(s.id, body.transform.position, 0f);
