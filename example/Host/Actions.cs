@@ -6,10 +6,10 @@ using UnityEngine;
 public static partial class PlayerActions
 {
     // An item by id: one the player carries (unless a lying one is asked for), else the nearest one lying in the world (one
-    // fitted on a limb is not to be had).
+    // on a body, held by another player or fitted on a limb, is not to be had).
     static Item FindItem(string id, bool lying = false) =>
         (lying ? null : Player.GetAllItemsThorough().FirstOrDefault(i => i.id == id))
-        ?? UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == id && !Player.GetAllItemsThorough().Contains(i) && i.GetComponentInParent<Limb>() == null)
+        ?? UnityEngine.Object.FindObjectsOfType<Item>().Where(i => i.id == id && i.GetComponentInParent<Body>() == null && i.GetComponentInParent<Limb>() == null)
             .OrderBy(i => Vector2.Distance(i.transform.position, Player.transform.position)).FirstOrDefault();
 
     static Limb FindLimb(string name) => Player.LimbByName(name) ?? throw new ArgumentException("no limb " + name);
