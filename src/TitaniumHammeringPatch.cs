@@ -4,8 +4,7 @@ using UnityEngine;
 
 // A titanium limb crafted from its scrap counterpart keeps the scrap's own
 // durability: the matching scrap ingredient's current condition is written to
-// the recipe's result.resultCondition, read either from an ingredient list or
-// from the crafter's items.
+// the recipe's result.resultCondition, read from the craft's ingredient list.
 internal static class TitaniumConditionTransfer {
     // Which scrap id pairs with a titanium-limb recipe result id. Its condition
     // transfers onto result.resultCondition. Null for every other recipe.
@@ -27,12 +26,13 @@ internal static class TitaniumConditionTransfer {
             if (item != null && item.id == scrapId) { r.result.resultCondition = Mathf.Clamp01(item.condition); return; }
     }
 
-    // Find the scrap the recipe's specific scrap slot would take from the
-    // crafter's items and copy its condition onto r.result.resultCondition.
+    // Find the scrap the craft itself takes for the recipe's scrap slot (from the crafter's
+    // items or lying within reach) and copy its condition onto r.result.resultCondition.
 public static void ApplyFromCrafter(Recipe r, Body crafter) {
     string scrapId = ScrapIdFor(r);
     if (scrapId == null || crafter == null || r.items == null || r.result == null) return;
-    var list = crafter.GetAllItemsThorough();
+    var list = r.GetItemsForRecipe();
+    if (list == null) return;
     foreach (var ri in r.items) {
         // Only specific slots asking for that exact scrap id are considered.
         if (!ri.specific || ri.specificId != scrapId) continue;

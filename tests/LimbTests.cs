@@ -337,8 +337,9 @@ public class LimbTests
     {
         Fresh();
         Item scrap = Spawn("prosthetic_arm_scrap");
-        foreach (string id in new[] { "circuitboard", "titaniumsheet", "titaniumsheet", "titaniumrod", "bundleofwires", "bundleofwires",
-            "plasticchunk", "nails", "flimsyknife" }) Game.Run("spawn " + id);
+        string[] parts = { "circuitboard", "titaniumsheet", "titaniumsheet", "titaniumrod", "bundleofwires", "bundleofwires",
+            "plasticchunk", "nails", "flimsyknife" };
+        foreach (string id in parts) Game.Run("spawn " + id);
         scrap.condition = 0.6f;   // a worn scrap arm
         Game.Player.AutoPickUpItem(scrap);
         Assert.Contains("missing ingredients", Game.Run("/craft prosthetic_arm_titanium"));   // nothing to hammer with
@@ -346,6 +347,11 @@ public class LimbTests
         string log = Game.Run("prosthetics titanium armf", "/craft prosthetic_arm_titanium");
         Assert.Contains("crafted prosthetic_arm_titanium", log);
         Assert.Equal(0.6f, Lying("prosthetic_arm_titanium").Except(old).Single().condition, 2);
+        foreach (string id in parts) Game.Run("spawn " + id);
+        Spawn("prosthetic_arm_scrap");   // a fresh one, none carried: the craft takes it lying within reach
+        old = Lying("prosthetic_arm_titanium");
+        Assert.Contains("crafted prosthetic_arm_titanium", Game.Run("/craft prosthetic_arm_titanium"));
+        Assert.Equal(1f, Lying("prosthetic_arm_titanium").Except(old).Single().condition, 2);
     }
 
     [Fact]
