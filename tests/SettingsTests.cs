@@ -62,6 +62,10 @@ public class SettingsTests
         Assert.Equal(0.3f, PlayerPrefs.GetFloat("prosthetics.modvol.gameplay", -1f), 3);
         Assert.Equal(0.6f, PlayerPrefs.GetFloat("prosthetics.modvol.ui", -1f), 3);
         Assert.Contains("30%", UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Select(t => t.text));
+        Game.NewRun();
+        Assert.Contains("AugmentAudio/cybermenu@0.60", Game.Run("/key K", "/wait 0.1", "/inspect"));   // the panel's blip, at the UI volume
+        Game.Run("cybernetics");
+        OpenTab();
         Game.Run("/setting Gameplay sounds 1", "/setting UI sounds 1");
     }
 
