@@ -72,8 +72,8 @@ internal class SurgeryDecodeText : MonoBehaviour
         if (resolved >= len)
         {
             _tmp.text = _final;
-            // Hold, then clear the bubble for the next line.
-            if (_t > BinaryTime + len * PerChar + HoldTime) { _tmp.text = ""; _final = null; Destroy(this); }
+            // Hold, then clear the bubble; the component stays, idle, for the next line's Play.
+            if (_t > BinaryTime + len * PerChar + HoldTime) { _tmp.text = ""; _final = null; }
             return;
         }
         var sb = new StringBuilder(len);

@@ -42,12 +42,16 @@ public class SurgeryTests : System.IDisposable
     public void NearbyPlayerWakesItAndItGreets()
     {
         Fresh(false);
+        Game.Run("prosthetics titanium");   // augmented: the one greeting "Augmented specimen {0}. Welcome back."
+        WoundView.specimenId = 42;   // a save's number: the hint is then due in the frame the greeting clears
         float sick = Game.Player.sicknessAmount;
         string log = Game.Run("spawn surgery_machine", "/wait 4");
         var m = Machines().Single();
         Assert.InRange(Game.Player.sicknessAmount, sick + 9f, sick + 10f);   // the character is shaken by it
         Assert.Contains("[Extractor] recipe unlocked via servitor greeting", log);
-        Assert.NotEqual("", Says(m));   // the greeting types out in its bubble
+        Assert.StartsWith("Augmented specimen #42", Says(m));   // the greeting types out in its bubble
+        Game.Run("/wait 8");
+        Assert.Equal("Seat a relic chip in your brain and you can call me.", Says(m));   // then the relic chip's hint
     }
 
     [Fact]
