@@ -92,6 +92,7 @@ public class PandoraTests : System.IDisposable
         log = Game.Run("/use pandora_box", "/wait 0.5");   // uncharged: a line, no cost
         Assert.DoesNotContain("[Pandora] vision", log);
         Assert.Contains("It needs time.", log);
+        Assert.Contains("Visions left: 1/2. Dormant for 2 more loops.", Game.Run("/hover pandora_box"));   // LoopsUntilCharged counts loops
         Assert.True(Game.Player.brainHealth > brain - 1f);
         Game.Run("/save");
         Assert.Contains("--PANDORA--", File.ReadAllText(Path.Combine(Application.persistentDataPath, "save.json")));
