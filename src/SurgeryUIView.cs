@@ -36,6 +36,7 @@ internal class SurgeryUIView : MonoBehaviour
     private bool _servitorView;
     private GameObject _panel;
     private TextMeshProUGUI _status;
+    private string _line = "";
 
     // True while the welding show runs; the close keys wait for it.
     public bool IsBusy => _busy;
@@ -185,8 +186,12 @@ internal class SurgeryUIView : MonoBehaviour
 
     private void Status(string line)
     {
+        _line = line;
         if (_status != null) _status.text = line + "   uses: " + (_machine != null ? _machine.usesLeft : 0);
     }
+
+    // Rewritten each frame, so the count follows the machine (on a client it changes when the host's state arrives).
+    private void Update() => Status(_line);
 
     private void RefreshLimbs()
     {

@@ -252,6 +252,7 @@ public class MultiplayerWorldTests : IClassFixture<MpSession>
         string log = client.Run("[Surgery] healed", "/goto surgery_machine", "/hit ShinF 60", "/interact surgery_machine", "/click ShinF", "/click OPERATE", "/wait 1");
         Assert.Contains("[Surgery] healed 1 limb(s)", log);
         Assert.Contains("uses=1", server.Run("[Servitor] surgery_machine", "/wait 0.5", "/servitor"));
+        Assert.Contains("Healed.   uses: 1", client.Run("[Servitor] screen", "/servitor"));   // Bob's screen follows the host's count
         // layer-omens-remote: the host's omen for a new layer with a Servitor is spoken by the client once it gets there.
         mark = client.Mark;
         server.Run(null, "/layer", "spawn surgery_machine");
