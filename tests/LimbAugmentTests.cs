@@ -209,7 +209,7 @@ public class LimbAugmentTests
     {
         Hacker();
         Game.Run("/goto bioterminal", "/interact bioterminal");
-        Assert.True(Object.FindObjectsOfType<BuildingEntity>().First(e => e.id == "bioterminal").background);
+        Assert.Matches(@"\[World\] bioterminal at .* background", Game.Run("/world"));
         Assert.Equal(0.33f, HackCharge, 2);
         // Too little charge left for a scrap eater: the game's own use runs instead.
         string log = Game.Run("/goto scrapeater", "/interact scrapeater");

@@ -183,12 +183,12 @@ public class LimbTests
     public void ProstheticsDoNotBleedHurtOrFractureLikeFlesh()
     {
         Body b = Fresh();
-        Game.Run("prosthetics wood armf", "prosthetics scrap legf", "/hit DownArmF 30", "/hit ShinF 30");
+        string look = Game.Run("prosthetics wood armf", "prosthetics scrap legf", "/hit DownArmF 30", "/hit ShinF 30", "/hit ShinB 30", "/look");
         Assert.Equal(0f, L("DownArmF").bleedAmount);
         Assert.Equal(0f, L("DownArmF").pain);
         Assert.False(L("DownArmF").broken);
         Assert.True(L("ShinF").broken);
-        Assert.Equal(0f, b.internalBleeding, 2);
+        Assert.Contains("internalBleeding=2.60", look);   // the natural shin's alone
         Assert.Equal(100f, b.clawHealth);
     }
 

@@ -15,7 +15,7 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
             "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
         Assert.Contains("[LookAt] Alice: alive=False", client.Run("[LookAt] FootB", "/goto scrapeater", "/pickup cerebral_extractor", "/wait 1", "/lookat alice"));
         int mark = server.Mark;
-        Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice 0", "/use cerebral_extractor"));
+        Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice", "/use cerebral_extractor"));   // reach from the held extractor
         Assert.Contains("[Extractor] dead player's head harvested and amputated", server.WaitFor("harvested", mark, 10));   // mp-corpse-extract
         Assert.Contains("[LookAt] Head: gone", client.Run("[LookAt] FootB", "/wait 0.5", "/lookat alice"));
 

@@ -214,7 +214,7 @@ public class WeldRelayTests : IClassFixture<MpSession>
             "/hit HandF 200", "/hit HandF 200", "/use steelprosthesis HandF", "/hit HandF 14", "/hit HandF 14", "/wait 2", "/look");
         Assert.DoesNotContain("[Look] HandF: muscle=100", hurt);
         string welded = mp.Client.Run("[Look] HandF: muscle=100", "/use plasmacutter HandF", "/trace", "/wait 1", "/look");
-        Assert.Contains("[Look] HandF: muscle=100 skin=100 prosthetic=steelprosthesis", welded);
+        Assert.Matches(@"\[Look\] HandF: muscle=100 skin=100 .*prosthetic=steelprosthesis", welded);   // the game's prosthesis still bleeds from the hits
         Assert.Contains("[LookAt] HandF: muscle=100 skin=100 prosthetic=steelprosthesis", mp.Server.Run("[LookAt] HandF", "/lookat bob"));
     }
 }

@@ -49,7 +49,7 @@ public static partial class PlayerActions
             var b = go.GetComponent<BuildingEntity>();
             var marks = go.GetComponents<MonoBehaviour>().Select(c => c.GetType().Name).Where(n => n is "TrapGlow" or "CrateUnlockedMarker");
             Console.WriteLine($"[World] {go.name} at {go.transform.position.x:0},{go.transform.position.y:0}"
-                + (b != null ? $" health={b.health:0}" : "") + (b?.loot.Count > 0 ? " holds=" + string.Join(",", b.loot) : "") + string.Concat(marks.Select(m => " " + m))
+                + (b != null ? $" health={b.health:0}" + (b.background ? " background" : "") : "") + (b?.loot.Count > 0 ? " holds=" + string.Join(",", b.loot) : "") + string.Concat(marks.Select(m => " " + m))
                 + (go.GetComponent<TraderScript>() is TraderScript t ? " stock=" + string.Join(",", t.items.Select(i => i.id + ":" + i.value)) : "")
                 + (go.GetComponentInChildren<UnityEngine.Rendering.Universal.Light2D>() is { enabled: true } && go.GetComponent<TrapGlow>() != null ? " lit" : ""));
         }

@@ -113,10 +113,11 @@ public static partial class PlayerActions
     public static void Look(string[] a)
     {
         Body b = Player;
-        Console.WriteLine($"[Look] {b.name}: alive={b.alive} brain={b.brainHealth:0} blood={b.bloodVolume:0} mood={b.happiness:0}");
+        Console.WriteLine($"[Look] {b.name}: alive={b.alive} brain={b.brainHealth:0} blood={b.bloodVolume:0} mood={b.happiness:0} internalBleeding={b.internalBleeding:0.00}");
         foreach (Limb l in b.limbs)
             Console.WriteLine($"[Look] {l.name}: " + (l.dismembered ? "gone" : $"muscle={l.muscleHealth:0} skin={l.skinHealth:0}"
-                + (l.broken ? " broken" : "") + (l.bleedAmount > 0f ? $" bleeding={l.bleedAmount:0.0}" : ""))
+                + (l.broken ? " broken" : "") + (l.pain > 0f ? $" pain={l.pain:0}" : "") + (l.infectionAmount > 0f ? $" infection={l.infectionAmount:0.00}" : "")
+                + (l.bleedAmount > 0f ? $" bleeding={l.bleedAmount:0.0}" : ""))
                 + (l.prostheticInfo.hasProsthetic ? " prosthetic=" + l.prostheticInfo.itemId : ""));
         for (int i = 0; i < b.slots.Length; i++)
             if (b.GetItem(i) is Item it && it != null) Console.WriteLine($"[Look] slot {i}: {it.id}");

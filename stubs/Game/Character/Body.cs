@@ -137,6 +137,7 @@ public class Body : MonoBehaviour
             sgo.transform.SetParent(go.transform);
             var s = sgo.AddComponent<InventorySlot>();
             s.isHand = i < 2; s.canPickUp = true; s.limb = body.LimbByName(slotLimbs[i]);
+            sgo.transform.position = s.limb.transform.position;   // a slot sits at its limb, so a held item is at its hand
             s.useLimbs = i == 0 ? new List<Limb> { limbs[3], limbs[4], limbs[5] } : i == 1 ? new List<Limb> { limbs[6], limbs[7], limbs[8] } : new List<Limb>();
             body.slots[i] = s;
         }

@@ -56,7 +56,7 @@ public class Limb : MonoBehaviour
         else bleedAmount = Mathf.Max(0f, bleedAmount - dt * (splinted ? 0.2f : 0.05f));
         if (bleedAmount > 0f) furBloodAmount = Mathf.Min(1f, furBloodAmount + bleedAmount * dt * 0.01f);
         if (disinfectionTime > 0f) { disinfectionTime -= dt; infectionAmount = Mathf.Max(0f, infectionAmount - dt); }
-        else if (skinHealth < 50f && !prostheticInfo.hasProsthetic) infectionAmount += dt * 0.01f;
+        else if (skinHealth < 50f) infectionAmount += dt * 0.01f;
         if (body.hunger <= 0f) muscleHealth = Mathf.Max(0f, muscleHealth - dt * 0.1f * starvationHealthLossMult);
         if (strokeAffected && body.strokeAmount > 50f) muscleHealth = Mathf.Max(0f, muscleHealth - dt * 0.05f);
         infected = infectionAmount > 30f;
@@ -78,12 +78,12 @@ public class Limb : MonoBehaviour
         muscleHealth -= dmg;
         skinHealth -= dmg * 0.6f;
         pain += dmg;
-        if (!prostheticInfo.hasProsthetic) bleedAmount += dmg * 0.05f;
+        bleedAmount += dmg * 0.05f;
         if (isHead) body.brainHealth -= dmg * 0.2f;
         // A heavy blow to the head disfigures the face; a heavier one also takes an eye.
         if (isHead && dmg >= 30f && !body.disfigured) body.Disfigure();
         if (isHead && dmg >= 50f) body.RemoveEye();
-        if (!isHead && !prostheticInfo.hasProsthetic && dmg > 10f) body.internalBleeding += dmg * 0.02f;
+        if (!isHead && dmg > 10f) body.internalBleeding += dmg * 0.02f;
         if (dmg >= 25f && !broken) BreakBone();
         else if (dmg >= 15f && !dislocated && !isHead) { dislocated = true; dislocationTimer = 100f; }
         if (muscleHealth <= 0f && skinHealth <= 0f) Dismember();
@@ -98,7 +98,7 @@ public class Limb : MonoBehaviour
         broken = true;
         boneHealTimer = 100f;
         pain += 30f;
-        if (body != null && !prostheticInfo.hasProsthetic) body.internalBleeding += 2f;
+        if (body != null) body.internalBleeding += 2f;
         Sound.Play("BoneBreak", transform.position);
     }
 
