@@ -165,10 +165,10 @@ public class MultiplayerTests : IClassFixture<MpSession>
             server.Run(null, "prosthetics titanium legb carol");
             carol.WaitFor("kind='titanium'", mark);
         }
-        Assert.Contains("[Rejoin] captured pid=Carol player=Carol limbs=1", server.WaitFor("[Rejoin] captured"));
+        Assert.Contains("[Rejoin] captured pid=Carol player=Carol limbs=1", server.WaitFor("[Rejoin] captured", from));
         using (var carol = new HostProcess("client", mp.Port, "Carol"))
         {
-            Assert.Contains("[Rejoin] restored pid=Carol", server.WaitFor("[Rejoin] restored"));
+            Assert.Contains("[Rejoin] restored pid=Carol", server.WaitFor("[Rejoin] restored", from));
             Assert.Contains("isOwn=True rootIdx=12 kind='titanium'", carol.WaitFor("isOwn=True rootIdx=12 kind='titanium'", 0, 10));
         }
     }
@@ -189,6 +189,21 @@ public class MultiplayerTests : IClassFixture<MpSession>
         client.WaitFor("isOwn=True rootIdx=6 kind='titanium'", mark);
         Assert.Matches(@"\[Look\] UpArmB: .*prosthetic=prosthetic_titanium", client.Run("[Look] FootB", "/wait 0.1", "/look"));
         Assert.Matches(@"moodles of Player: .*Prions \(Advanced\) \(2\)", client.WaitFor("Prions (Advanced)", mark));
+        // A save made while Dave is away keeps the body the save before held for him, and the load gives it back.
+        using (var dave = new HostProcess("client", mp.Port, "Dave"))
+        {
+            server.WaitFor("Dave joined");
+            server.Run("game saved", "prosthetics titanium armf dave", "/save");
+        }
+        server.WaitFor("[Rejoin] captured pid=Dave");
+        server.Run("game saved", "/save");
+        using (var dave = new HostProcess("client", mp.Port, "Dave"))
+        {
+            server.WaitFor("[Rejoin] restored pid=Dave");
+            log = server.Run("[ModSave] applied for pid=Dave", "/load");
+        }
+        Assert.Contains("[Together] Dave's saved body is back", log);
+        Assert.Contains("[ModSave] applied for pid=Dave", log);
     }
 }
 

@@ -83,7 +83,11 @@ namespace CUCoreLib
     }
 
     [HarmonyPatch(typeof(SaveSystem), nameof(SaveSystem.SaveGame))]
-    static class SaveHook { static void Postfix() => SaveRegistry.AfterSave(); }
+    static class SaveHook
+    {
+        static void Prefix() => SaveRegistry.BeforeSave();
+        static void Postfix() => SaveRegistry.AfterSave();
+    }
 
     [HarmonyPatch(typeof(SaveSystem), nameof(SaveSystem.TryLoadGame))]
     static class LoadHook { static void Postfix() => SaveRegistry.AfterLoad(); }

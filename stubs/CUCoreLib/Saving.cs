@@ -1,7 +1,7 @@
 // Replaces the core-library mod (GUID net.cucorelib): its save hooks. Each provider's payload is written into the
 // game's save file under "cucorelib" -> "global" / "player" -> key -> { "version", "data" }, and handed back on load.
 // The other players' bodies in a session (bodies tagged "Player" beside the camera's) have theirs under "players" -> the
-// body's name -> key. Only the members this plug-in uses.
+// body's name -> key (a player away from a save keeps what the save before held). Only the members this plug-in uses.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +52,12 @@ namespace CUCoreLib.Registries
 
         static JObject Entry(int version, JToken data) => new JObject { ["version"] = version, ["data"] = data ?? JValue.CreateNull() };
 
+        static JObject keptPlayers;
+
+        // Before the game overwrites its save file: the other players' bodies it holds stay for those away from this save.
+        internal static void BeforeSave() =>
+            keptPlayers = File.Exists(SaveSystem.SavePath) ? JObject.Parse(File.ReadAllText(SaveSystem.SavePath))[Section]?["players"] as JObject : null;
+
         // After the game wrote its save file: the providers' payloads join it.
         internal static void AfterSave()
         {
@@ -63,7 +69,7 @@ namespace CUCoreLib.Registries
             foreach (var kv in globalProviders)
                 try { global[kv.Key] = Entry(kv.Value.GetVersion(), kv.Value.Capture()); }
                 catch (Exception e) { Debug.LogWarning("[CUCoreLib] save provider " + kv.Key + " failed: " + e.Message); }
-            var players = new JObject();
+            var players = keptPlayers ?? new JObject();
             foreach (Body other in OtherPlayers(body)) players[other.name] = CaptureBody(other);
             file[Section] = new JObject { ["global"] = global, ["player"] = CaptureBody(body), ["players"] = players };
             File.WriteAllText(path, file.ToString());

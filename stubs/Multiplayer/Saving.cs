@@ -1,6 +1,7 @@
 // Replaces the multiplayer mod (namespace Together): the host's save holds each player's body. The host's own body is the
 // game's to save; every other player's limbs and body state go into the save file under "together" -> "players" -> the
-// player's persistent id, and a load gives them back to the players in the session (and so to their own screens).
+// player's persistent id (a player away from a save keeps the body the save before held), and a load gives them back to
+// the players in the session (and so to their own screens).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,10 @@ namespace Together
     static class SaveSystem_SaveGame_MultiplayerPatch
     {
         internal static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
+        static JsonObject kept;
+
+        // The save being overwritten: its players' bodies stay for those away from this save.
+        static void Prefix() => kept = File.Exists(SaveSystem.SavePath) ? JsonNode.Parse(File.ReadAllText(SaveSystem.SavePath))?["together"]?["players"] as JsonObject : null;
 
         static void Postfix()
         {
@@ -32,6 +37,8 @@ namespace Together
                         body = CharacterBodyState.Of(p.body),
                         limbs = p.body.limbs.Select(SaveSystem.LimbSave.Of).ToList(),
                     }, Options);
+            foreach (var kv in kept ?? new JsonObject())
+                if (!players.ContainsKey(kv.Key)) players[kv.Key] = kv.Value?.DeepClone();
             JsonNode file = JsonNode.Parse(File.ReadAllText(SaveSystem.SavePath));
             file["together"] = new JsonObject { ["players"] = players };
             File.WriteAllText(SaveSystem.SavePath, file.ToJsonString());
