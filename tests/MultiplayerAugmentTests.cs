@@ -83,6 +83,8 @@ public class MultiplayerLimbModTests : IClassFixture<MpSession>
     [Fact]
     public void HostsOwnHackUnlocksLocally()
     {
+        // A new layer: the other test's unlocked crate may lie nearer than this one, and /interact takes the nearest.
+        server.Run("layer 0 generated", "/newrun");
         server.Run(null, "/study 2000", "prosthetics scrap armb", "spawn augment_hacking", "/use augment_hacking UpArmB", "spawn mediumbattery",
             "/use mediumbattery UpArmB", "/goto scrapeater", "spawn neuromod_box", "/wait 0.3");
         int mark = server.Mark, unlocked = Unlocked();
