@@ -1,4 +1,5 @@
 // Multiplayer: the cerebral extractor, corpses and the host's world objects between a server "Alice" and a client "Bob".
+using System.Text.RegularExpressions;
 using Xunit;
 
 // Bob drains Alice's body and then the host's trader; his extractor and his bonesaw wear are the host's.
@@ -30,6 +31,10 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
         Assert.Matches(@"\[World\] trader at .* health=0", host);   // mp-extractor-trader-soup
         // The host's contents are Bob's: his extractor holds the connectomes too, so he can inject them.
         Assert.Contains("[Items] cerebral_extractor: condition=1 holds=neuralconnectomes:100", client.Run("[Items]", "/wait 1.5", "/items cerebral_extractor"));
+        // mp-client-item-use: Bob injects them and drops the extractor; the host's copy is emptied and lies where he dropped it.
+        string mine = client.Run("[World] trap", "/use cerebral_extractor Head", "/saw 1.2", "/drop cerebral_extractor", "/items cerebral_extractor", "/world");
+        string at = Regex.Match(mine, @"condition=0 holds=\n\[Items\] cerebral_extractor at (\S+) ").Groups[1].Value;
+        Assert.Contains($"condition=0 holds=\n[Items] cerebral_extractor at {at} ", server.Run("[World] trap", "/wait 1", "/items cerebral_extractor", "/world"));
 
         // mp-item-drain: Bob's bonesaw cut wears the host's bonesaw (0.125 a cut), not only his own.
         server.Run(null, "spawn bonesaw");

@@ -247,6 +247,16 @@ public class MultiplayerStripTests : IClassFixture<MpSession>
         Assert.Contains("Prions (Advanced) (2)", log);   // mp-prion-sync
         Assert.Matches(@"moodles of Player: .*Deus Est Machina", log);   // mp-deus-state-voice: the state
     }
+
+    [Fact]
+    public void OnlyTheClientsOwnBodyTakesItsClick()
+    {
+        // Bob clicks with an extractor beside a surgery machine that Alice stands by: nothing to extract from, and Alice's body
+        // on his screen doesn't punch the machine on his click (it stays whole on the host).
+        server.Run(null, "spawn surgery_machine", "spawn cerebral_extractor", "/goto surgery_machine");
+        Assert.Contains("Nothing here to extract from.", client.Run("[alert]", "/pickup cerebral_extractor", "/goto surgery_machine", "/wait 0.5", "/key Mouse0"));
+        Assert.Matches(@"\[World\] surgery_machine at .* health=1000", server.Run("[World] trap", "/wait 1.5", "/world"));
+    }
 }
 
 // Buildings the host spawns (Servitor, crates, Pandora capsule) exist on the client under the same net id: a session of their own.

@@ -27,7 +27,7 @@ namespace Together
     {
         public static bool IsRunning;
         public static bool IsServer;
-        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem, SelfHarm, ItemState, PickUp }
+        internal enum Packet : byte { Named, Welcome, Joined, Left, Pos, Spawn, Destroy, Talk, Sound, Health, WoundItem, BuildingHealth, NewRun, Attack, UseItem, SelfHarm, ItemState, PickUp, Drop }
         const string Key = "CasualtiesMP";
         internal static readonly knetid HostId = (ushort)0;
         static NetManager manager;
@@ -158,6 +158,9 @@ namespace Together
                 case Packet.UseItem: Body_UseItem_MultiplayerPatch.Server_Receive(from, r); break;
                 case Packet.SelfHarm: SelfHarmer_AttemptHarm_MultiplayerPatch.Server_Receive(from); break;
                 case Packet.BuildingHealth: BuildingHealthSync.Server_Receive(r.GetUShort(), r.GetFloat()); break;
+                case Packet.ItemState: ItemStateSync.Receive(r, from); break;
+                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), from.body); break;
+                case Packet.Drop: Body_DropItem_MultiplayerPatch.Server_Receive(from, r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
             }
         }
 
@@ -193,8 +196,8 @@ namespace Together
                     if (!ReferenceEquals(PreRunScript.instance, null)) PreRunScript.instance.StartRun();
                     break;
                 case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
-                case Packet.ItemState: ItemStateSync.Client_Receive(r); break;
-                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Client_Receive(r.GetUShort(), r.GetInt()); break;
+                case Packet.ItemState: ItemStateSync.Receive(r); break;
+                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), ScavPlayer.local?.body); break;
             }
         }
 

@@ -206,21 +206,39 @@ namespace Together
     }
 
     // An item's condition and contents (liquids, battery) are the host's: sent when they changed, written on the clients' copies.
+    // A client's own use of a container that the host hears of no other way (the game's syringe use, Inject) is written on the
+    // host's copy and goes out from there.
+    [HarmonyLib.HarmonyPatch(typeof(WaterContainerItem), nameof(WaterContainerItem.Inject))]
+    static class WaterContainerItem_Inject_MultiplayerPatch
+    {
+        static void Postfix(WaterContainerItem __instance)
+        {
+            if (Net.IsRunning && !Net.IsServer && NetObjectRegistry.TryGetSyncInfo(__instance.gameObject, out SyncInfo si) && si.go.GetComponent<Item>() is Item item)
+                Net.Client_Send(DeliveryMethod.ReliableOrdered, ItemStateSync.Write(si, item));
+        }
+    }
+
     static class ItemStateSync
     {
+        internal static LiteNetLib.Utils.NetDataWriter Write(SyncInfo si, Item item)
+        {
+            var w = Net.Writer(Net.Packet.ItemState);
+            w.Put(si.syncId.id); w.Put(item.condition);
+            List<LiquidStack> liquids = item.GetComponent<WaterContainerItem>()?.stack ?? new List<LiquidStack>();
+            w.Put(liquids.Count);
+            foreach (LiquidStack s in liquids) { w.Put(s.liquidId); w.Put(s.amount); }
+            BatteryItem bat = item.GetComponent<BatteryItem>();
+            w.Put(bat != null ? bat.batteryType ?? "" : ""); w.Put(bat != null ? bat.maxCharge : 0f);
+            return w;
+        }
+
         internal static void Server_Send()
         {
             foreach (SyncInfo si in NetObjectRegistry.NetIdToSyncInfoDict.Values.Where(s => s.bornFrame < Time.frameCount))
             {
                 Item item = si.go != null ? si.go.GetComponent<Item>() : null;
                 if (item == null) continue;
-                var w = Net.Writer(Net.Packet.ItemState);
-                w.Put(si.syncId.id); w.Put(item.condition);
-                List<LiquidStack> liquids = item.GetComponent<WaterContainerItem>()?.stack ?? new List<LiquidStack>();
-                w.Put(liquids.Count);
-                foreach (LiquidStack s in liquids) { w.Put(s.liquidId); w.Put(s.amount); }
-                BatteryItem bat = item.GetComponent<BatteryItem>();
-                w.Put(bat != null ? bat.batteryType ?? "" : ""); w.Put(bat != null ? bat.maxCharge : 0f);
+                var w = Write(si, item);
                 byte[] state = w.CopyData();
                 if (si.sentState != null && state.SequenceEqual(si.sentState)) continue;
                 si.sentState = state;
@@ -228,7 +246,8 @@ namespace Together
             }
         }
 
-        internal static void Client_Receive(LiteNetLib.Utils.NetDataReader r)
+        // From a client (from), only an item that player's body holds on the host is taken.
+        internal static void Receive(LiteNetLib.Utils.NetDataReader r, ScavPlayer from = null)
         {
             NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si);
             float condition = r.GetFloat();
@@ -236,7 +255,7 @@ namespace Together
             for (int n = r.GetInt(); n > 0; n--) liquids.Add(new LiquidStack { liquidId = r.GetString(), amount = r.GetFloat() });
             string batteryType = r.GetString(); float maxCharge = r.GetFloat();
             Item item = si?.go != null ? si.go.GetComponent<Item>() : null;
-            if (item == null || si.Ignoring) return;
+            if (item == null || si.Ignoring || from != null && (from.body == null || !from.body.HoldingItem(item))) return;
             if (item.GetComponent<WaterContainerItem>() is WaterContainerItem c) c.stack = liquids;
             if (item.GetComponent<BatteryItem>() is BatteryItem bat) { bat.batteryType = batteryType; bat.maxCharge = maxCharge; }
             item.condition = condition;
@@ -244,25 +263,50 @@ namespace Together
     }
 
     // A pick-up the host makes for another player's body (the item it spawned for that player's eject) is that player's: the
-    // item lands in that player's hands there.
+    // item lands in that player's hands there. A client's own pick-up is told to the host, whose copy goes into that player's
+    // hands there.
     [HarmonyLib.HarmonyPatch(typeof(Body), nameof(Body.PickUpItem))]
     static class Body_PickUpItem_MultiplayerPatch
     {
         static void Postfix(Body __instance, Item item, int slot)
         {
-            if (!Net.IsRunning || !Net.IsServer || item == null || __instance.GetItem(slot) != item) return;
-            if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p.IsLocal || !NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
-            NetObjectRegistry.Server_FlushSpawns(true);   // the item goes out ahead of its pick-up
+            if (!Net.IsRunning || item == null || __instance.GetItem(slot) != item || !NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
             var w = Net.Writer(Net.Packet.PickUp); w.Put(si.syncId.id); w.Put(slot);
+            if (!Net.IsServer) { if (__instance == ScavPlayer.local?.body) Net.Client_Send(DeliveryMethod.ReliableOrdered, w); return; }
+            if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p.IsLocal) return;
+            NetObjectRegistry.Server_FlushSpawns(true);   // the item goes out ahead of its pick-up
             Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, p.playerId);
         }
 
-        internal static void Client_Receive(ushort id, int slot)
+        // On the host: the client's body there (from); on a client: its own.
+        internal static void Receive(ushort id, int slot, Body b)
         {
-            Body b = ScavPlayer.local?.body;
-            if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item) return;
+            // Only an item lying in the world is picked up (one already in hands, these or another's, stays there).
+            if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || item.transform.parent != null) return;
             if (b.GetItem(slot) == null) b.PickUpItem(item, slot, true);
             else b.AutoPickUpItem(item);
+        }
+    }
+
+    // A client's own drop is told to the host: its copy leaves that player's hands there and lies where the client dropped it.
+    [HarmonyLib.HarmonyPatch(typeof(Body), nameof(Body.DropItem), new[] { typeof(int) })]
+    static class Body_DropItem_MultiplayerPatch
+    {
+        static void Prefix(Body __instance, int slot, out Item __state) => __state = __instance.GetItem(slot);
+
+        static void Postfix(Body __instance, Item __state)
+        {
+            if (!Net.IsRunning || Net.IsServer || __state == null || __instance != ScavPlayer.local?.body || __instance.HoldingItem(__state)
+                || !NetObjectRegistry.TryGetSyncInfo(__state.gameObject, out SyncInfo si)) return;
+            var w = Net.Writer(Net.Packet.Drop); w.Put(si.syncId.id); w.Put(__state.transform.position.x); w.Put(__state.transform.position.y);
+            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+        }
+
+        internal static void Server_Receive(ScavPlayer from, ushort id, float x, float y)
+        {
+            if (from.body == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || !from.body.HoldingItem(item)) return;
+            from.body.DropItem(item);
+            item.transform.position = new Vector3(x, y, item.transform.position.z);
         }
     }
 }

@@ -171,7 +171,8 @@ public class Body : MonoBehaviour
     void Update()
     {
         if (limbs == null) return;
-        if (CompareTag("Player")) HandleInput();
+        // Only the body this machine's camera follows takes this machine's keys.
+        if (CompareTag("Player") && PlayerCamera.main != null && PlayerCamera.main.body == this) HandleInput();
         HandleVariableUpdates();
         HandleBody(GetComponent<Painkillers>());
         HandleBodyTemperature();

@@ -110,6 +110,7 @@ public class WaterContainerItem : MonoBehaviour
     }
 
     // Pushes `amount` of the contents into a limb (syringe).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Inject(Limb limb, float amount)
     {
         foreach (var s in Drain(amount))
