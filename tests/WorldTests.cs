@@ -53,13 +53,19 @@ public class WorldTests
     public void HalfTheLayersGetACrateOnTheGround()
     {
         Game.NewRun();
-        string log = "";
-        for (int i = 0; i < 30 && !log.Contains("_box: spawned at"); i++) log += Game.Run("/layer", "/wait 0.1");
-        var m = System.Text.RegularExpressions.Regex.Match(log, @"(\w+_box): spawned at \((\S+), (\S+)\) \(layer \d+\)");
-        Assert.True(m.Success);
-        var hit = new Vector2(float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value));
-        BuildingEntity crate = UnityEngine.Object.FindObjectsOfType<BuildingEntity>().Single(b => b.id == m.Groups[1].Value);
-        Assert.True(Mathf.Abs(crate.transform.position.x - hit.x) < 0.1f && crate.transform.position.y > hit.y);   // on the ground the ray found
+        BuildingEntity crate = null;
+        for (int i = 0, crates = 0; i < 30 && crates < 8; i++)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(Game.Run("/layer", "/wait 0.1"), @"(\w+_box): spawned at \((\S+), (\S+)\) \(layer \d+\)");
+            if (!m.Success) continue;
+            crates++;
+            var hit = new Vector2(float.Parse(m.Groups[2].Value), float.Parse(m.Groups[3].Value));
+            var here = UnityEngine.Object.FindObjectsOfType<BuildingEntity>();
+            crate = here.Where(b => b.id == m.Groups[1].Value).OrderBy(b => Mathf.Abs(b.transform.position.x - hit.x)).First();
+            Assert.True(Mathf.Abs(crate.transform.position.x - hit.x) < 0.1f && crate.transform.position.y > hit.y);   // on the ground the ray found
+            Assert.Contains(here, b => b != crate && Mathf.Abs(b.transform.position.x - hit.x) <= 1.5f);   // beside a building of this layer, not of the last
+        }
+        Assert.NotNull(crate);
         Game.Run("/layer", "/wait 0.1");
         Assert.True(crate == null);                                                    // the next layer leaves the last one's world
 

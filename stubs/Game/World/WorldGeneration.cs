@@ -157,11 +157,11 @@ public class WorldGeneration : MonoBehaviour
 
     IEnumerator Generate()
     {
-        yield return null;
         foreach (var go in entities) if (go != null) Destroy(go);
         ClearBuildings();
         entities.Clear();
         blocks.Clear();
+        yield return null;   // the last layer is gone at the end of this frame: the new one is built on the next
         for (int x = -halfWidth; x < halfWidth; x++) SetBlockNoUpdate(new Vector2Int(x, -1), 1);
         // The floor's collider, on the Ground layer, for raycasts that look for the ground.
         var floor = new GameObject("Ground") { layer = LayerMask.NameToLayer("Ground") };
