@@ -77,13 +77,13 @@ public class PandoraTests : System.IDisposable
     public void BoxGivesAVisionThenNeedsTime()
     {
         Fresh();
-        Game.Run("/layer", "/layer", "spawn pandora_box", "/pickup pandora_box");
+        Game.Run("/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "spawn pandora_box", "/pickup pandora_box");
         string hover = Game.Run("/hover pandora_box");
         Assert.Contains("It is humming.", hover);
         Assert.Contains("The markings on it make no sense to you.", hover);   // unrecognised: INT 5 is short of the box's 999
         float sick = Game.Player.sicknessAmount, brain = Game.Player.brainHealth;
         string log = Game.Run("/use pandora_box", "/wait 7");
-        Assert.Contains("[Pandora] vision 1/2 on Player (loop 1)", log);   // two layers travelled are two peaks: the first loop still
+        Assert.Contains("[Pandora] vision 1/2 on Player (loop 1)", log);   // eight layers travelled are eight peaks: the first loop has nine
         Assert.Contains("I saw something.", log);
         Assert.InRange(Game.Player.sicknessAmount, sick + 4f, sick + 5f);
         Assert.True(Game.Player.brainHealth <= brain - 2f);
@@ -94,6 +94,9 @@ public class PandoraTests : System.IDisposable
         Assert.Contains("It needs time.", log);
         Assert.Contains("Visions left: 1/2. Dormant for 2 more loops.", Game.Run("/hover pandora_box"));   // LoopsUntilCharged counts loops
         Assert.True(Game.Player.brainHealth > brain - 1f);
+        log = Game.Run("/layer", "/hover pandora_box");   // past the end lab's depth 8 the layers loop, and the loop count with them
+        Assert.Contains("[Pandora] loop wrapped (8 → 1)", log);
+        Assert.Contains("Dormant for 1 more layer.", log);
         Game.Run("/save");
         Assert.Contains("--PANDORA--", File.ReadAllText(Path.Combine(Application.persistentDataPath, "save.json")));
         Assert.Contains("[Pandora] vision state restored", Game.Run("/load", "/wait 1"));

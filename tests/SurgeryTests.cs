@@ -219,6 +219,6 @@ public class SurgeryTests : System.IDisposable
         Game.Run("/key " + KeyBinds.GetBind("craft"));
         Assert.True(PlayerCamera.main.craftingPanel.activeSelf);   // the craft panel opened: its list refreshed
         Assert.Equal(0, connectomes.INT);   // the seated relic waives the recipe's INT
-        Assert.Contains("ending: escaped", Game.Run("/key " + KeyBinds.GetBind("craft"), "/layer", "/layer", "/interact endlab", "/wait 0.1"));
+        Assert.Contains("ending: escaped", Game.Run("/key " + KeyBinds.GetBind("craft"), "/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "/layer", "/interact endlab", "/wait 0.1"));
     }
 }

@@ -24,7 +24,7 @@ public class WorldGeneration : MonoBehaviour
     public bool worldExists;
     public int halfWidth = 60, halfHeight = 40;
     public float height = 80f;
-    public int amountOfLayers = 3;
+    public int amountOfLayers = 9;
     public int totalTraveled;
     public float timeSinceFinishedGeneration;
     // Blocks of the current layer by position (0 = air); a missing entry is air.
@@ -236,11 +236,12 @@ public class WorldGeneration : MonoBehaviour
     public void WorldGenerateStructures() { }
 
     // Moving on to the next layer: the depth grows, one peak (30% of a layer's height) is travelled and a new layer is generated;
-    // the player is put back at the start.
+    // the player is put back at the start. After the last layer (the end lab's) a new loop starts at depth 1: depth 0 is the
+    // run's first layer only, so the first loop has amountOfLayers peaks and each later one a peak less.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void NextLayer()
     {
-        biomeDepth++;
+        biomeDepth = biomeDepth >= amountOfLayers - 1 ? 1 : biomeDepth + 1;
         totalTraveled += (int)(height * 0.3f);
         GenerateWorld();
         if (PlayerCamera.main?.body != null) PlayerCamera.main.body.transform.position = new Vector3(0f, 1f, 0f);
