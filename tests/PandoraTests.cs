@@ -142,6 +142,16 @@ public class PandoraTests : System.IDisposable
         Assert.Contains("servitor promise)", log);
         Assert.NotNull(Capsule());
         Assert.DoesNotContain("PandoraCapsule:", Game.Run("/layer", "/wait 0.5"));   // once per loop
+        bool both = false;   // a layer is wide enough for a crate and the capsule 120 units apart
+        for (int i = 0; i < 20 && !both; i++)
+        {
+            Fresh();
+            PlayerPrefs.SetInt("prosthetics.pandora.promise", 1);
+            Game.Run("/layer", "/wait 0.1");
+            log = Game.Run("/layer", "/wait 0.5");   // depth 2: the promised capsule, and maybe a crate
+            both = log.Contains("_box: spawned") && log.Contains("PandoraCapsule: spawned");
+        }
+        Assert.True(both);
     }
 
     [Fact]

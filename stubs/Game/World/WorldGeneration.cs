@@ -22,7 +22,7 @@ public class WorldGeneration : MonoBehaviour
     public Material defaultMat;
     public bool generatingWorld;
     public bool worldExists;
-    public int halfWidth = 60, halfHeight = 40;
+    public int halfWidth = 200, halfHeight = 40;
     public float height = 80f;
     public int amountOfLayers = 9;
     public int totalTraveled;
