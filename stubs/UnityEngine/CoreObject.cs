@@ -25,7 +25,8 @@ namespace UnityEngine
         public static implicit operator bool(Object exists) => !IsNull(exists);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) EngineLoop.s_pendingDestroy.Add((obj, Time.time + t)); }
+        // Without a delay it is due at the frame's end whatever the clock reads (a float clock rounds up past its own time).
+        public static void Destroy(Object obj, float t) { if (!IsNull(obj)) EngineLoop.s_pendingDestroy.Add((obj, t > 0f ? Time.time + t : float.NegativeInfinity)); }
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { if (!IsNull(target)) (target is Component c ? c.gameObject : target).m_dontDestroy = true; }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
