@@ -96,7 +96,7 @@ public class PandoraTests : System.IDisposable
         Assert.True(Game.Player.brainHealth > brain - 1f);
         log = Game.Run("/layer", "/hover pandora_box");   // past the end lab's depth 8 the layers loop, and the loop count with them
         Assert.Contains("[Pandora] loop wrapped (8 → 1)", log);
-        Assert.Contains("Dormant for 1 more layer.", log);
+        Assert.Contains("Dormant for 1 more loop.", log);
         Game.Run("/save");
         Assert.Contains("--PANDORA--", File.ReadAllText(Path.Combine(Application.persistentDataPath, "save.json")));
         Assert.Contains("[Pandora] vision state restored", Game.Run("/load", "/wait 1"));
