@@ -24,7 +24,7 @@ namespace Together
         static JsonObject kept;
 
         // The save being overwritten: its players' bodies stay for those away from this save.
-        static void Prefix() => kept = File.Exists(SaveSystem.SavePath) ? JsonNode.Parse(File.ReadAllText(SaveSystem.SavePath))?["together"]?["players"] as JsonObject : null;
+        static void Prefix() => kept = Net.IsRunning && Net.IsServer && File.Exists(SaveSystem.SavePath) ? JsonNode.Parse(File.ReadAllText(SaveSystem.SavePath))?["together"]?["players"] as JsonObject : null;
 
         static void Postfix()
         {

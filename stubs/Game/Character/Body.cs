@@ -55,7 +55,8 @@ public class Body : MonoBehaviour
     public Vector3 overrideLookPos;
     float timeRagdolled, periodicTimer, groundY, walkTime, maxSpeed = 4f;
     // What the hands and slots hold: each slot's item is its first child, so an item moved elsewhere leaves the slot.
-    Item[] held => slots == null ? null : System.Array.ConvertAll(slots, s => s.transform.childCount > 0 ? s.transform.GetChild(0).GetComponent<Item>() : null);
+    Item[] held => slots == null ? null : System.Array.ConvertAll(slots, SlotItem);
+    static Item SlotItem(InventorySlot s) => s.transform.childCount > 0 ? s.transform.GetChild(0).GetComponent<Item>() : null;
     Body lastAttacker;
     bool aimingGun, lastStandUsed;
 
@@ -465,7 +466,7 @@ public class Body : MonoBehaviour
     }
 
     // ---- inventory ----
-    public Item GetItem(int slot) => held != null && slot >= 0 && slot < held.Length ? held[slot] : null;
+    public Item GetItem(int slot) => slots != null && slot >= 0 && slot < slots.Length ? SlotItem(slots[slot]) : null;
     public bool HoldingItem(int slot) => GetItem(slot) != null;
     public bool HoldingItem(Item item) => item != null && held != null && System.Array.IndexOf(held, item) >= 0;
 
@@ -479,7 +480,7 @@ public class Body : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickUpItem(Item item, int slot, bool playSound)
     {
-        if (item == null || slot < 0 || slot >= held.Length || held[slot] != null) return;
+        if (item == null || slot < 0 || slot >= slots.Length || GetItem(slot) != null) return;
         item.transform.SetParent(slots[slot].transform);
         item.transform.localPosition = Vector3.zero;
         if (item.rb != null) item.rb.simulated = false;
