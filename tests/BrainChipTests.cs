@@ -105,7 +105,7 @@ public class BrainChipTests
     public void SonicScreamerScaresSpidersAndSpendsACharge()
     {
         NewChippedRun("neuromod_sonicscreamer");
-        Game.Run("spawn shadecrawler");
+        Game.Run("/wait 3", "spawn shadecrawler");                           // another test's scream cools down (game time, across runs)
         SpiderHandler spider = Object.FindObjectsOfType<SpiderHandler>().OrderBy(s => Vector2.Distance(s.transform.position, Game.Player.transform.position)).First();
         Game.Run("/key Alpha4", "/wait 0.1");
         Assert.Equal(float.MaxValue, spider.retreatHealth);

@@ -88,7 +88,7 @@ public class CyberneticsPanelTests
         Assert.Null(Carried("augment_rtg"));
         Game.Run("spawn augment_regen", "/pickup augment_regen", "/point SlotRow0", "/drag augment_regen", "/wait 0.1");
         Assert.NotNull(Carried("augment_regen"));                             // off a torso row: left to the game
-        Game.Run("neuromods", "/point SlotRow0", "/drag neuromod_sonicscreamer", "/key Escape", "/wait 0.1", "/key Alpha6", "/wait 0.1");
+        Game.Run("neuromods", "/point SlotRow0", "/drag neuromod_sonicscreamer", "/key Escape", "/wait 3", "/key Alpha6", "/wait 0.1");
         Assert.True(Game.Player.GetComponent<BrainChip>().HasMod("neuromod_sonicscreamer"));   // installed as a use: 3 charges, 1 spent (key 6: the rtg and the lock-in came first)
         Assert.Equal(2, SonicScreamerMod.GetUses(Game.Player));
     }
