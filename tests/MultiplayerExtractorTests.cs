@@ -110,3 +110,18 @@ public class MultiplayerPenaltyTests : IClassFixture<MpSession>
         Assert.Matches(@"\[Look\] \w+: muscle=9[1-3] ", server.Run("[Look] FootB", "/wait 0.5", "/look"));   // mp-remote-attack-power: 5 x 1.8
     }
 }
+
+// The host's own punch on a client is dealt on the host's copy of him and reaches his own screen.
+public class MultiplayerHostPunchTests : IClassFixture<MpSession>
+{
+    readonly HostProcess server, client;
+    public MultiplayerHostPunchTests(MpSession s) { server = s.Server; client = s.Client; }
+
+    [Fact]
+    public void HostsPunchWithItsTitaniumArmHurtsTheClientOnHisOwnScreen()
+    {
+        server.Run("healed Player", "prosthetics titanium armf");
+        server.Run(null, "/approach bob 0", "/key Mouse0");
+        Assert.Matches(@"\[Look\] \w+: muscle=9[1-3] ", client.Run("[Look] FootB", "/wait 1.5", "/look"));   // 5 x 1.8, not undone by Bob's own report
+    }
+}

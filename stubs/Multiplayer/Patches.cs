@@ -290,16 +290,30 @@ namespace Together
     }
 
     // A client's punch is the host's to deal: the host hits with the attacker's power at that body's place on the host.
+    // The body a punch on the host hits goes to its owner, the host's own punch included.
     [HarmonyPatch(typeof(Body), nameof(Body.Attack), new[] { typeof(AttackInfo), typeof(int) })]
     public static class Body_Attack_MultiplayerPatch
     {
         // Not last: it sends the attack's own damage, before the plug-in's prefixes scale it (the host scales it instead).
-        static bool Prefix(Body __instance, AttackInfo atk)
+        static bool Prefix(Body __instance, AttackInfo atk, out Body __state)
         {
+            __state = Net.IsServer ? Target(__instance) : null;
             if (!Net.IsRunning || Net.IsServer || atk == null || ScavPlayer.local == null || ScavPlayer.local.body != __instance) return true;
             var w = Net.Writer(Net.Packet.Attack); w.Put(atk.damage); w.Put(atk.structuralDamage);
             Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
             return false;
+        }
+
+        // Queued: the hit body goes out with the next flush, after the plug-in's postfixes too.
+        static void Postfix(Body __state) => MedicalSync.Server_Queue(__state);
+
+        // The body a punch of b's hits: the first other living body within reach, as the game's Attack picks it.
+        static Body Target(Body b)
+        {
+            if (b == null || !b.alive || !b.conscious) return null;
+            foreach (Body other in Object.FindObjectsOfType<Body>())
+                if (other != b && other.alive && Vector2.Distance(other.transform.position, b.transform.position) <= 1.5f) return other;
+            return null;
         }
 
         internal static void Server_Receive(ScavPlayer from, NetDataReader r)
@@ -309,13 +323,11 @@ namespace Together
             if (b == null || !b.alive || !b.conscious) return;
             float power = CalculateAttackPower(b, damage);
             Vector2 pos = b.transform.position;
-            foreach (Body other in Object.FindObjectsOfType<Body>())
+            if (Target(b) is Body other)
             {
-                if (other == b || !other.alive || Vector2.Distance(other.transform.position, pos) > 1.5f) continue;
                 Limb[] targets = System.Array.FindAll(other.limbs, l => l != null && !l.dismembered);
                 if (targets.Length > 0) targets[Random.Range(0, targets.Length)].ImpactDamage(power);
                 MedicalSync.Server_QueueSendCharacterHealth(other.GetComponent<NetBody>(), true);
-                break;
             }
             foreach (BuildingEntity be in Object.FindObjectsOfType<BuildingEntity>())
                 if (Vector2.Distance(be.transform.position, pos) <= 1.5f) { be.health -= structural; be.CheckDamage(); break; }
