@@ -173,7 +173,7 @@ public class SurgeryTests : System.IDisposable
         Assert.Contains("recovering", log);   // cooldown: refused, costs nothing
         Assert.Equal(0.75f, chip.condition, 3);
         Assert.Contains("--RELICSUMMON--", Game.Run("/save") + File.ReadAllText(Path.Combine(Application.persistentDataPath, "save.json")));
-        Fresh(false);   // a new run clears the cooldown
+        Game.Run("/newrun", "/wait 0.1");   // a new run, started from a new main menu as the game does, clears the cooldown
         Assert.Contains("[RelicSummon] servitor + drill pod placed", Game.Run("spawn relic_brainchip", "/pickup relic_brainchip", "/use relic_brainchip", "/wait 2"));
     }
 

@@ -12,10 +12,10 @@ public class WorldTests
     static int[] ItemIds() => UnityEngine.Object.FindObjectsOfType<Item>().Select(i => i.GetInstanceID()).ToArray();
     static Item[] NewItems(int[] before) => UnityEngine.Object.FindObjectsOfType<Item>().Where(i => !before.Contains(i.GetInstanceID())).ToArray();
 
-    // Runs with run settings toggled in the menu, then puts them back.
+    // Runs with run settings toggled in a new main menu, then puts them back.
     internal static void WithSettings(string[] names, Action run)
     {
-        try { foreach (var n in names) Game.Run("/runsetting " + n + " on"); Game.Run("/newrun", "/wait 0.1"); run(); }
+        try { Game.Run("/menu", "/wait 0.02"); foreach (var n in names) Game.Run("/runsetting " + n + " on"); Game.Run("/newrun", "/wait 0.1"); run(); }
         finally { foreach (var n in names) Game.Run("/runsetting " + n + " off"); Game.NewRun(); }
     }
 

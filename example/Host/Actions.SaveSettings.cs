@@ -51,6 +51,15 @@ public static partial class PlayerActions
         new GameObject("MainMenu").AddComponent<PreRunScript>();
     }
 
+    // In the game a run is started and continued only from the main menu, which starts anew each time: during a run,
+    // /newrun and /load go back to it first, and its Start runs before its buttons.
+    static void BackToMenu()
+    {
+        if (WorldGeneration.world == null) return;
+        Menu(null);
+        GameHost.Frames(1);
+    }
+
     /// <summary>/setting LABEL VALUE: sets the shown settings row with that label: a slider to a number, a toggle on|off,
     /// a dropdown to its option number.</summary>
     public static void Setting(string[] a)

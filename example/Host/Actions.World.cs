@@ -87,7 +87,7 @@ public static partial class PlayerActions
     }
 
     /// <summary>/runsetting [NAME [on|off]]: opens the run-settings screen (the menu's new-run button) and toggles a row of it
-    /// (to on or off). /newrun: the screen's start button.</summary>
+    /// (to on or off). /newrun: the screen's start button (during a run, on a new main menu first).</summary>
     public static void RunSetting(string[] a)
     {
         PreRunScript.instance.OpenRunSettings();
@@ -99,5 +99,5 @@ public static partial class PlayerActions
         Console.WriteLine($"[Host] run setting {a[1]} = {PreRunScript.instance.runSettings[a[1]]}");
     }
 
-    public static void NewRun(string[] a) => PreRunScript.instance.StartRun();
+    public static void NewRun(string[] a) { BackToMenu(); PreRunScript.instance.StartRun(); }
 }

@@ -71,7 +71,7 @@ public static partial class PlayerActions
     }
 
     public static void Save(string[] a) => SaveSystem.SaveGame();
-    // The menu's continue button: a saved run is asked for, then the game loads it (TryLoadGame clears the flag when there is none).
-    public static void Load(string[] a) { SaveSystem.loadedRun = true; SaveSystem.TryLoadGame(); }
+    // The menu's continue button (during a run, on a new main menu first): a saved run is asked for, then the game loads it (TryLoadGame clears the flag when there is none).
+    public static void Load(string[] a) { BackToMenu(); SaveSystem.loadedRun = true; SaveSystem.TryLoadGame(); }
     public static void Layer(string[] a) => WorldGeneration.world.NextLayer();
 }

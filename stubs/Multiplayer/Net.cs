@@ -40,6 +40,9 @@ namespace Together
         // A joining client loads the host's world for a second; the players already there show once it has loaded.
         static List<(ushort id, string name, ushort netId)> loading;
         static float loadedAt;
+        // The menu a new run from the host starts from, and the host's messages that wait for that run.
+        static PreRunScript newRunMenu;
+        static readonly List<NetPacketReader> held = new();
 
         internal static void StartServer(int port, string name)
         {
@@ -106,14 +109,23 @@ namespace Together
             };
             l.NetworkReceiveEvent += (peer, reader, channel, method) =>
             {
-                try { if (IsServer) { if (byPeer.TryGetValue(peer.Id, out ScavPlayer p)) ServerReceive(p, reader); } else ClientReceive(reader); }
-                catch (Exception e) { Debug.LogError("[Together] receive failed: " + e); }
-                finally { reader.Recycle(); }
+                if (!IsServer && newRunMenu != null) { held.Add(reader); return; }   // read once this player's new run has started
+                Receive(peer, reader);
             };
+        }
+
+        static void Receive(NetPeer peer, NetPacketReader reader)
+        {
+            try { if (IsServer) { if (byPeer.TryGetValue(peer.Id, out ScavPlayer p)) ServerReceive(p, reader); } else ClientReceive(reader); }
+            catch (Exception e) { Debug.LogError("[Together] receive failed: " + e); }
+            finally { reader.Recycle(); }
         }
 
         internal static void Poll()
         {
+            // The new menu has started (at this frame's start): its start button starts the run, then the host's messages held meanwhile are read.
+            if (newRunMenu != null) { newRunMenu.StartRun(); newRunMenu = null; }
+            while (newRunMenu == null && held.Count > 0) { NetPacketReader r = held[0]; held.RemoveAt(0); Receive(null, r); }
             manager?.PollEvents();
         }
 
@@ -190,10 +202,14 @@ namespace Together
                     break;
                 case Packet.Sound: Debug.Log("[Together] sound '" + r.GetString() + "' at " + new Vector2(r.GetFloat(), r.GetFloat())); break;
                 case Packet.Health: MedicalSync.Client_Receive(r); break;
-                // The host started a new run: this player starts one too (its menu's settings; the menu object went with the old scene).
+                // The host started a new run: this player starts one too, as the game starts every run, from a new main menu (the
+                // old scene goes), with that menu's settings once it has started (Poll).
                 case Packet.NewRun:
                     Debug.Log("[Together] the host started a new run");
-                    if (!ReferenceEquals(PreRunScript.instance, null)) PreRunScript.instance.StartRun();
+                    if (ReferenceEquals(PreRunScript.instance, null)) break;
+                    UnityEngine.Object.Destroy(PreRunScript.instance.gameObject);
+                    UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+                    newRunMenu = new GameObject("MainMenu").AddComponent<PreRunScript>();
                     break;
                 case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
                 case Packet.ItemState: ItemStateSync.Receive(r); break;
