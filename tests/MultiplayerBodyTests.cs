@@ -58,7 +58,8 @@ public class MultiplayerWeldBodyTests : IClassFixture<MpSession>
 public class MultiplayerCraftInstallTests : IClassFixture<MpSession>
 {
     readonly HostProcess server, client;
-    public MultiplayerCraftInstallTests(MpSession s) { server = s.Server; client = s.Client; }
+    readonly MpSession mp;
+    public MultiplayerCraftInstallTests(MpSession s) { mp = s; server = s.Server; client = s.Client; }
 
     [Fact]
     public void ClientsTitaniumHandHammersAnUpgradeMadeByTheHost()
@@ -79,10 +80,19 @@ public class MultiplayerCraftInstallTests : IClassFixture<MpSession>
     [Fact]
     public void ClientsBatteryOnTheHostsProstheticEyeFillsItsEmptySocket()
     {
-        server.Run("[Look] eye", "prosthetics eye", "spawn plasticfork", "/pickup plasticfork", "/use plasticfork Head", "spawn mediumbattery", "/wait 0.3", "/look");
+        server.Run("[Look] eye", "prosthetics eye", "spawn plasticfork", "/pickup plasticfork", "/use plasticfork Head", "spawn mediumbattery", "/pickup mediumbattery", "/wait 0.3", "/look");
         Assert.Contains("socket1=nobattery", server.Run("[Look] eye", "/look"));
+        // Her battery leaves the ground on Bob's screen too (into her hand); a late joiner still sees it lying, but the host takes
+        // no use of it from a player who doesn't hold it there: her socket stays empty until she drops it.
+        Assert.DoesNotContain("mediumbattery", client.Run("[Look] eyes", "/wait 0.3", "/approach alice", "/pickup mediumbattery", "/look"));
+        using (var carol = new HostProcess("client", mp.Port, "Carol"))
+        {
+            carol.WaitFor("world is loaded");
+            carol.Run(null, "/approach alice", "/pickup mediumbattery", "/useon alice mediumbattery Head", "/wait 0.5");
+        }
+        Assert.Contains("socket1=nobattery", server.Run("[Look] eye", "/drop mediumbattery", "/look"));
         // mp-wound-item-gate: Bob's battery on Alice's head is put in her first empty socket; she sees with both eyes again.
-        client.Run("[LookAt] Head", "/wait 0.3", "/approach alice", "/pickup mediumbattery", "/useon alice mediumbattery Head", "/wait 0.5", "/lookat alice");
+        client.Run("[LookAt] Head", "/wait 0.3", "/pickup mediumbattery", "/useon alice mediumbattery Head", "/wait 0.5", "/lookat alice");
         string look = server.Run("[Look] eye", "/wait 0.3", "/look");
         Assert.Matches(@"socket0=mediumbattery\S* socket1=mediumbattery", look);
         Assert.Contains("[Look] eyes: eyeGone=False", look);

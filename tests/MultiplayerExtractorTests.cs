@@ -11,10 +11,12 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
     [Fact]
     public void ClientsExtractionFromADeadHostAndFromTheHostsTraderTakesEffectOnTheHost()
     {
-        // Alice keeps one extractor, leaves a second by the scrap eater for Bob, probes her own head there and dies.
-        server.Run("Player died", "spawn cerebral_extractor", "/pickup cerebral_extractor", "/goto scrapeater", "spawn cerebral_extractor",
-            "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
-        Assert.Contains("[LookAt] Alice: alive=False", client.Run("[LookAt] FootB", "/goto scrapeater", "/pickup cerebral_extractor", "/wait 1", "/lookat alice"));
+        // Alice keeps one extractor and leaves a second by the scrap eater, which Bob takes before she probes her own head there
+        // and dies (hers then lies there too).
+        server.Run(null, "spawn cerebral_extractor", "/pickup cerebral_extractor", "/goto scrapeater", "spawn cerebral_extractor");
+        client.Run(null, "/goto scrapeater", "/pickup cerebral_extractor");
+        server.Run("Player died", "/use cerebral_extractor Head", "/use cerebral_extractor", "/wait 4");
+        Assert.Contains("[LookAt] Alice: alive=False", client.Run("[LookAt] FootB", "/wait 1", "/lookat alice"));
         int mark = server.Mark;
         Assert.Contains("[Extractor] dead-player extraction started", client.Run("extraction started", "/approach alice", "/use cerebral_extractor"));   // reach from the held extractor
         Assert.Contains("[Extractor] dead player's head harvested and amputated", server.WaitFor("harvested", mark, 10));   // mp-corpse-extract
@@ -40,6 +42,9 @@ public class MultiplayerExtractorTests : IClassFixture<MpSession>
         server.Run(null, "spawn bonesaw");
         client.Run("UpArmB dismembered", "/pickup bonesaw", "/use bonesaw UpArmB", "/saw 3");
         Assert.Contains("[Items] bonesaw: condition=0.875", server.Run("[Items]", "/wait 0.5", "/items bonesaw"));
+        // His drop right after his pick-up stays: the host doesn't send him his own pick-up back.
+        client.Run(null, "/drop bonesaw");
+        Assert.DoesNotContain("bonesaw", client.Run("[Look] eyes", "/pickup bonesaw", "/drop bonesaw", "/wait 2", "/look"));
     }
 }
 

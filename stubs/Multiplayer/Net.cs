@@ -171,8 +171,8 @@ namespace Together
                 case Packet.SelfHarm: SelfHarmer_AttemptHarm_MultiplayerPatch.Server_Receive(from); break;
                 case Packet.BuildingHealth: BuildingHealthSync.Server_Receive(r.GetUShort(), r.GetFloat()); break;
                 case Packet.ItemState: ItemStateSync.Receive(r, from); break;
-                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), from.body); break;
-                case Packet.Drop: Body_DropItem_MultiplayerPatch.Server_Receive(from, r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
+                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), from.body, from); break;
+                case Packet.Drop: Body_DropItem_MultiplayerPatch.Receive(from.body, r.GetUShort(), r.GetFloat(), r.GetFloat()); break;
             }
         }
 
@@ -213,7 +213,12 @@ namespace Together
                     break;
                 case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
                 case Packet.ItemState: ItemStateSync.Receive(r); break;
-                case Packet.PickUp: Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), ScavPlayer.local?.body); break;
+                case Packet.PickUp:
+                    Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody holder) ? holder.body : null);
+                    break;
+                case Packet.Drop:
+                    Body_DropItem_MultiplayerPatch.Receive(ScavPlayer.ById.TryGetValue(HostId, out ScavPlayer host) ? host.body : null, r.GetUShort(), r.GetFloat(), r.GetFloat());
+                    break;
             }
         }
 

@@ -85,9 +85,10 @@ namespace Together
         {
             ushort netId = r.GetUShort(); int limbIdx = r.GetInt(); ushort itemId = r.GetUShort();
             if (!NetBody.NetIdToNetBody.TryGetValue(netId, out NetBody nb) || nb.body == null || limbIdx < 0 || limbIdx >= nb.body.limbs.Length) return;
-            if (!NetObjectRegistry.TryGetSyncInfo(itemId, out SyncInfo si) || si.go == null) return;
+            // Only an item that player's body holds on the host is taken.
+            if (!NetObjectRegistry.TryGetSyncInfo(itemId, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item
+                || from.body == null || !from.body.HoldingItem(item)) return;
             Limb limb = nb.body.limbs[limbIdx];
-            Item item = si.go.GetComponent<Item>();
             if (DoApplyWoundItemChecks(from.body, limb, item)) ForceApplyWoundItem(from.body, limb, item);
         }
     }

@@ -262,33 +262,39 @@ namespace Together
         }
     }
 
-    // A pick-up the host makes for another player's body (the item it spawned for that player's eject) is that player's: the
-    // item lands in that player's hands there. A client's own pick-up is told to the host, whose copy goes into that player's
-    // hands there.
+    // The host's own pick-up goes to the clients, and one it makes for another player's body (the item it spawned for that
+    // player's eject) to that player: the item lands in that body's hands there. A client's own pick-up is told to the host,
+    // whose copy goes into that player's hands there; it is not sent back to him.
     [HarmonyLib.HarmonyPatch(typeof(Body), nameof(Body.PickUpItem))]
     static class Body_PickUpItem_MultiplayerPatch
     {
+        static ScavPlayer relaying;   // on the host: the client whose own pick-up is applied
+
         static void Postfix(Body __instance, Item item, int slot)
         {
             if (!Net.IsRunning || item == null || __instance.GetItem(slot) != item || !NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
             var w = Net.Writer(Net.Packet.PickUp); w.Put(si.syncId.id); w.Put(slot);
             if (!Net.IsServer) { if (__instance == ScavPlayer.local?.body) Net.Client_Send(DeliveryMethod.ReliableOrdered, w); return; }
-            if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p.IsLocal) return;
+            if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p == relaying) return;
+            w.Put(p.netId.id);
             NetObjectRegistry.Server_FlushSpawns(true);   // the item goes out ahead of its pick-up
-            Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, p.playerId);
+            if (p.IsLocal) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            else Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, p.playerId);
         }
 
-        // On the host: the client's body there (from); on a client: its own.
-        internal static void Receive(ushort id, int slot, Body b)
+        // On the host: the client's body there (from); on a client: the body the host names.
+        internal static void Receive(ushort id, int slot, Body b, ScavPlayer from = null)
         {
             // Only an item lying in the world is picked up (one already in hands, these or another's, stays there).
             if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || item.transform.parent != null) return;
-            if (b.GetItem(slot) == null) b.PickUpItem(item, slot, true);
-            else b.AutoPickUpItem(item);
+            relaying = from;
+            try { if (b.GetItem(slot) == null) b.PickUpItem(item, slot, true); else b.AutoPickUpItem(item); }
+            finally { relaying = null; }
         }
     }
 
-    // A client's own drop is told to the host: its copy leaves that player's hands there and lies where the client dropped it.
+    // A client's own drop is told to the host, the host's own to the clients: the copy there leaves that player's hands and lies
+    // where it was dropped.
     [HarmonyLib.HarmonyPatch(typeof(Body), nameof(Body.DropItem), new[] { typeof(int) })]
     static class Body_DropItem_MultiplayerPatch
     {
@@ -296,16 +302,18 @@ namespace Together
 
         static void Postfix(Body __instance, Item __state)
         {
-            if (!Net.IsRunning || Net.IsServer || __state == null || __instance != ScavPlayer.local?.body || __instance.HoldingItem(__state)
+            if (!Net.IsRunning || __state == null || __instance != ScavPlayer.local?.body || __instance.HoldingItem(__state)
                 || !NetObjectRegistry.TryGetSyncInfo(__state.gameObject, out SyncInfo si)) return;
             var w = Net.Writer(Net.Packet.Drop); w.Put(si.syncId.id); w.Put(__state.transform.position.x); w.Put(__state.transform.position.y);
-            Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
+            if (Net.IsServer) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
+            else Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
         }
 
-        internal static void Server_Receive(ScavPlayer from, ushort id, float x, float y)
+        // On the host: the client's body there (from); on a client: the host's.
+        internal static void Receive(Body b, ushort id, float x, float y)
         {
-            if (from.body == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || !from.body.HoldingItem(item)) return;
-            from.body.DropItem(item);
+            if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || !b.HoldingItem(item)) return;
+            b.DropItem(item);
             item.transform.position = new Vector3(x, y, item.transform.position.z);
         }
     }
