@@ -170,7 +170,7 @@ public class SettingsTests
         Game.Run("/menu", "/wait 0.02", "/runsetting structsalways");
         string always = Game.Run("/newrun", "/layer", "/layer");
         Assert.Contains("structure prosthetics_minilab placed", always);
-        Game.Run("/runsetting structsalways", "/runsetting disablestructs");
+        Game.Run("/menu", "/wait 0.02", "/runsetting disablestructs");   // a new menu starts from the preset
         Assert.DoesNotContain("structure prosthetics_", Game.Run("/newrun", "/layer", "/layer", "/layer", "/layer"));
         Game.Run("/menu", "/wait 0.02", "/newrun");
     }
