@@ -60,9 +60,8 @@ public class CyberneticsPanelTests
     [Fact]
     public void UnchippedWorldKeepsThePanelShutUntilARelicIsSeated()
     {
-        Game.Run("/runsetting unchipped");
         Fresh();
-        Game.Run("/runsetting unchipped");
+        Game.Run("/runsetting unchipped", "/newrun");
         Assert.True(WorldGeneration.unchipped);
         Game.Run("/key K", "/wait 0.1");
         Assert.False(CyberneticsUIController.IsOpen);
@@ -73,7 +72,7 @@ public class CyberneticsPanelTests
         Assert.False(WorldGeneration.unchipped);
         Game.Run("/key K", "/wait 0.1");
         Assert.True(CyberneticsUIController.IsOpen);
-        Game.Run("/key Escape");
+        Game.Run("/key Escape", "/runsetting unchipped off", "/newrun");
     }
 
     [Fact]

@@ -189,8 +189,7 @@ public class SettingsTests
         Assert.NotEmpty(loot);                                                        // the layer's crate is filled from the medical loot
         Assert.All(loot, id => Assert.Equal("medical", Item.GetItem(id).category));
         Assert.DoesNotContain(loot, id => id is "peglimb" or "steelprosthesis" or "peo");
-        Game.Run("/menu", "/wait 0.02");
-        Game.Run("/runsetting prostheticmodonly");
+        Game.Run("/runsetting prostheticmodonly");                  // typed during the run: on a new main menu
         Assert.True(amputee().gameObject.activeSelf);
         Game.Run("/newrun", "/study 500", "spawn stick", "spawn rope", "spawn flimsyknife");   // the new run sets the recipes up again
         Assert.Contains("crafted peglimb", Game.Run("/craft peglimb"));                          // the game's own peg limb is back

@@ -68,7 +68,7 @@ public class StartupTests
             Assert.Contains("slot 2: flimsyknife", Game.Run("/look"));
             Assert.Contains("WoodenStart: skipped — this is a save load", Game.Run("/save", "/load"));
         }
-        finally { Game.Run("/runsetting woodenstart"); }
+        finally { Game.Run("/runsetting woodenstart off"); }
         Assert.Null(Game.NewRun().limbs[3].GetComponent<ProstheticLimb>());
     }
 

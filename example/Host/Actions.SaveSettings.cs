@@ -52,7 +52,7 @@ public static partial class PlayerActions
     }
 
     // In the game a run is started and continued only from the main menu, which starts anew each time: during a run,
-    // /newrun and /load go back to it first, and its Start runs before its buttons.
+    // /runsetting, /newrun and /load go back to it first, and its Start runs before its buttons.
     static void BackToMenu()
     {
         if (WorldGeneration.world == null) return;

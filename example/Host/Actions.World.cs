@@ -87,9 +87,10 @@ public static partial class PlayerActions
     }
 
     /// <summary>/runsetting [NAME [on|off]]: opens the run-settings screen (the menu's new-run button) and toggles a row of it
-    /// (to on or off). /newrun: the screen's start button (during a run, on a new main menu first).</summary>
+    /// (to on or off). /newrun: the screen's start button (each during a run on a new main menu first).</summary>
     public static void RunSetting(string[] a)
     {
+        BackToMenu();
         PreRunScript.instance.OpenRunSettings();
         if (a.Length < 2) return;
         var row = PreRunScript.instance.runSettingObjects.FirstOrDefault(d => d != null && d.associated?.name == a[1]);
