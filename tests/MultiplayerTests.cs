@@ -189,6 +189,9 @@ public class MultiplayerTests : IClassFixture<MpSession>
         client.WaitFor("isOwn=True rootIdx=6 kind='titanium'", mark);
         Assert.Matches(@"\[Look\] UpArmB: .*prosthetic=prosthetic_titanium", client.Run("[Look] FootB", "/wait 0.1", "/look"));
         Assert.Matches(@"moodles of Player: .*Prions \(Advanced\) \(2\)", client.WaitFor("Prions (Advanced)", mark));
+        // The load's torso states, held while Bob's new menu starts, reach the new run's panel once the run has had a frame.
+        Assert.Contains("[Torso] applied", client.WaitFor("[Torso] applied", mark));
+        Assert.DoesNotContain("receive failed", client.Log(mark));
         // A save made while Dave is away keeps the body the save before held for him, and the load gives it back.
         using (var dave = new HostProcess("client", mp.Port, "Dave"))
         {

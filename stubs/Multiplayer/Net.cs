@@ -123,8 +123,10 @@ namespace Together
 
         internal static void Poll()
         {
-            // The new menu has started (at this frame's start): its start button starts the run, then the host's messages held meanwhile are read.
-            if (newRunMenu != null) { newRunMenu.StartRun(); newRunMenu = null; }
+            // The new menu has started (at this frame's start): its start button starts the run. The host's messages held meanwhile are
+            // read at the next frame's Poll, once the new run has had a frame (the plug-in's panel is built on its canvas in an Update),
+            // as in the game a new scene's objects run their first frame before anything reaches them.
+            if (newRunMenu != null) { newRunMenu.StartRun(); newRunMenu = null; return; }
             while (newRunMenu == null && held.Count > 0) { NetPacketReader r = held[0]; held.RemoveAt(0); Receive(null, r); }
             manager?.PollEvents();
         }
