@@ -80,17 +80,23 @@ public class MultiplayerCraftInstallTests : IClassFixture<MpSession>
     [Fact]
     public void ClientsBatteryOnTheHostsProstheticEyeFillsItsEmptySocket()
     {
-        server.Run("[Look] eye", "prosthetics eye", "spawn plasticfork", "/pickup plasticfork", "/use plasticfork Head", "spawn mediumbattery", "/pickup mediumbattery", "/wait 0.3", "/look");
+        server.Run("[Look] eye", "prosthetics eye", "spawn plasticfork", "/pickup plasticfork", "/use plasticfork Head", "spawn mediumbattery", "/pickup mediumbattery",
+            "spawn neuralbooster", "/wait 0.3", "/look");
         Assert.Contains("socket1=nobattery", server.Run("[Look] eye", "/look"));
-        // Her battery leaves the ground on Bob's screen too (into her hand); a late joiner still sees it lying, but the host takes
-        // no use of it from a player who doesn't hold it there: her socket stays empty until she drops it.
+        // Her battery leaves the ground on Bob's screen too (into her hand). Carol, joining late, finds it in Alice's hand, and the
+        // booster Alice picks up while Carol still loads her world too: Carol takes and uses neither; the socket stays empty, the booster whole.
         Assert.DoesNotContain("mediumbattery", client.Run("[Look] eyes", "/wait 0.3", "/approach alice", "/pickup mediumbattery", "/look"));
         using (var carol = new HostProcess("client", mp.Port, "Carol"))
         {
+            carol.WaitFor("joined as client");
+            server.Run(null, "/pickup neuralbooster");
             carol.WaitFor("world is loaded");
-            carol.Run(null, "/approach alice", "/pickup mediumbattery", "/useon alice mediumbattery Head", "/wait 0.5");
+            Assert.DoesNotContain("[Look] slot", carol.Run("[Look] eyes", "/approach alice", "/pickup mediumbattery", "/pickup neuralbooster",
+                "/useon alice mediumbattery Head", "/use neuralbooster", "/wait 0.5", "/look"));
         }
-        Assert.Contains("socket1=nobattery", server.Run("[Look] eye", "/drop mediumbattery", "/look"));
+        string alice = server.Run("[Look] eye", "/drop mediumbattery", "/look");
+        Assert.Contains("socket1=nobattery", alice);
+        Assert.Contains(": neuralbooster", alice);
         // mp-wound-item-gate: Bob's battery on Alice's head is put in her first empty socket; she sees with both eyes again.
         client.Run("[LookAt] Head", "/wait 0.3", "/pickup mediumbattery", "/useon alice mediumbattery Head", "/wait 0.5", "/lookat alice");
         string look = server.Run("[Look] eye", "/wait 0.3", "/look");

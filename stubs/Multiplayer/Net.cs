@@ -37,9 +37,11 @@ namespace Together
         static readonly Dictionary<int, string> pendingNames = new();
         static ushort nextNetId = 1;
         static string clientName;
-        // A joining client loads the host's world for a second; the players already there show once it has loaded.
+        // A joining client loads the host's world for a second; the players already there show once it has loaded, and the
+        // host's pick-ups and drops meanwhile (which name their bodies) are applied then.
         static List<(ushort id, string name, ushort netId)> loading;
         static float loadedAt;
+        static readonly List<Action> afterLoading = new();
         // The menu a new run from the host starts from, and the host's messages that wait for that run.
         static PreRunScript newRunMenu;
         static readonly List<NetPacketReader> held = new();
@@ -76,7 +78,7 @@ namespace Together
             ScavPlayer.ClearAll();
             NetObjectRegistry.ClearAll();
             peers.Clear(); byPeer.Clear(); pendingNames.Clear(); ServerMain.AllClientIdsExceptHost.Clear();
-            IsRunning = IsServer = false; nextNetId = 1; loading = null;
+            IsRunning = IsServer = false; nextNetId = 1; loading = null; afterLoading.Clear();
         }
 
         internal static void FinishLoading()
@@ -85,7 +87,11 @@ namespace Together
             foreach (var (id, name, netId) in loading) ScavPlayer.Add(id, name, netId, false, false);
             Debug.Log("[Together] the host's world is loaded: " + loading.Count + " other player(s) here");
             loading = null;
+            foreach (Action a in afterLoading) a();
+            afterLoading.Clear();
         }
+
+        static void AfterLoading(Action a) { if (loading == null) a(); else afterLoading.Add(a); }
 
         static void Setup()
         {
@@ -216,10 +222,12 @@ namespace Together
                 case Packet.BuildingHealth: BuildingHealthSync.Client_Receive(r.GetUShort(), r.GetFloat()); break;
                 case Packet.ItemState: ItemStateSync.Receive(r); break;
                 case Packet.PickUp:
-                    Body_PickUpItem_MultiplayerPatch.Receive(r.GetUShort(), r.GetInt(), NetBody.NetIdToNetBody.TryGetValue(r.GetUShort(), out NetBody holder) ? holder.body : null);
+                    var (item, slot, by) = (r.GetUShort(), r.GetInt(), r.GetUShort());
+                    AfterLoading(() => Body_PickUpItem_MultiplayerPatch.Receive(item, slot, NetBody.NetIdToNetBody.TryGetValue(by, out NetBody holder) ? holder.body : null));
                     break;
                 case Packet.Drop:
-                    Body_DropItem_MultiplayerPatch.Receive(ScavPlayer.ById.TryGetValue(HostId, out ScavPlayer host) ? host.body : null, r.GetUShort(), r.GetFloat(), r.GetFloat());
+                    var (dropped, x, y) = (r.GetUShort(), r.GetFloat(), r.GetFloat());
+                    AfterLoading(() => Body_DropItem_MultiplayerPatch.Receive(ScavPlayer.ById.TryGetValue(HostId, out ScavPlayer host) ? host.body : null, dropped, x, y));
                     break;
             }
         }

@@ -106,9 +106,11 @@ namespace Together
             Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
         }
 
+        // Only an item that player's body holds on the host is taken.
         internal static void Server_Receive(ScavPlayer from, NetDataReader r)
         {
-            if (from.body != null && NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item)
+            if (from.body != null && NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item
+                && from.body.HoldingItem(item))
                 from.body.UseItem(item);
         }
     }

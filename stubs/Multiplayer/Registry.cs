@@ -154,13 +154,15 @@ namespace Together
             return w;
         }
 
-        // A joiner gets every object already on the network (those not still waiting for their first send).
+        // A joiner gets every object already on the network (those not still waiting for their first send); an item in a
+        // player's hands goes into that body's hands there, as that player's pick-up does.
         internal static void Server_SendAllTo(knetid client)
         {
             foreach (SyncInfo si in NetIdToSyncInfoDict.Values.Where(s => !pendingSpawns.Contains(s)).ToList())
             {
                 si.sentHealth = float.NaN; si.sentState = null;   // its health and state follow with the next pass
                 if (SpawnWriter(si) is LiteNetLib.Utils.NetDataWriter w) Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, client);
+                if (Body_PickUpItem_MultiplayerPatch.HeldWriter(si) is LiteNetLib.Utils.NetDataWriter h) Net.Server_SendTo(DeliveryMethod.ReliableOrdered, h, client);
             }
         }
 
@@ -273,13 +275,30 @@ namespace Together
         static void Postfix(Body __instance, Item item, int slot)
         {
             if (!Net.IsRunning || item == null || __instance.GetItem(slot) != item || !NetObjectRegistry.TryGetSyncInfo(item.gameObject, out SyncInfo si)) return;
-            var w = Net.Writer(Net.Packet.PickUp); w.Put(si.syncId.id); w.Put(slot);
-            if (!Net.IsServer) { if (__instance == ScavPlayer.local?.body) Net.Client_Send(DeliveryMethod.ReliableOrdered, w); return; }
+            if (!Net.IsServer) { if (__instance == ScavPlayer.local?.body) Net.Client_Send(DeliveryMethod.ReliableOrdered, Writer(si, slot)); return; }
             if (!ScavPlayer.BodyToPlayerDict.TryGetValue(__instance, out ScavPlayer p) || p == relaying) return;
-            w.Put(p.netId.id);
+            var w = Writer(si, slot, p);
             NetObjectRegistry.Server_FlushSpawns(true);   // the item goes out ahead of its pick-up
             if (p.IsLocal) Net.Server_SendToClients(DeliveryMethod.ReliableOrdered, w, ServerMain.AllClientIdsExceptHost);
             else Net.Server_SendTo(DeliveryMethod.ReliableOrdered, w, p.playerId);
+        }
+
+        // The pick-up message: from the host with the player whose body holds the item, from a client without (his own).
+        static LiteNetLib.Utils.NetDataWriter Writer(SyncInfo si, int slot, ScavPlayer holder = null)
+        {
+            var w = Net.Writer(Net.Packet.PickUp); w.Put(si.syncId.id); w.Put(slot);
+            if (holder != null) w.Put(holder.netId.id);
+            return w;
+        }
+
+        // On the host: the pick-up that puts the object where a player's body holds it, if one does.
+        internal static LiteNetLib.Utils.NetDataWriter HeldWriter(SyncInfo si)
+        {
+            Body b = si.go != null ? si.go.GetComponentInParent<Body>() : null;
+            if (b == null || !ScavPlayer.BodyToPlayerDict.TryGetValue(b, out ScavPlayer p)) return null;
+            for (int slot = 0; slot < b.slots.Length; slot++)
+                if (b.GetItem(slot) is Item held && held.gameObject == si.go) return Writer(si, slot, p);
+            return null;
         }
 
         // On the host: the client's body there (from); on a client: the body the host names.
