@@ -85,9 +85,7 @@ namespace Together
         {
             ushort netId = r.GetUShort(); int limbIdx = r.GetInt(); ushort itemId = r.GetUShort();
             if (!NetBody.NetIdToNetBody.TryGetValue(netId, out NetBody nb) || nb.body == null || limbIdx < 0 || limbIdx >= nb.body.limbs.Length) return;
-            // Only an item that player's body holds on the host is taken.
-            if (!NetObjectRegistry.TryGetSyncInfo(itemId, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item
-                || from.body == null || !from.body.HoldingItem(item)) return;
+            if (NetObjectRegistry.HeldItem(from.body, itemId) is not Item item) return;
             Limb limb = nb.body.limbs[limbIdx];
             if (DoApplyWoundItemChecks(from.body, limb, item)) ForceApplyWoundItem(from.body, limb, item);
         }
@@ -106,12 +104,9 @@ namespace Together
             Net.Client_Send(DeliveryMethod.ReliableOrdered, w);
         }
 
-        // Only an item that player's body holds on the host is taken.
         internal static void Server_Receive(ScavPlayer from, NetDataReader r)
         {
-            if (from.body != null && NetObjectRegistry.TryGetSyncInfo(r.GetUShort(), out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item
-                && from.body.HoldingItem(item))
-                from.body.UseItem(item);
+            if (NetObjectRegistry.HeldItem(from.body, r.GetUShort()) is Item item) from.body.UseItem(item);
         }
     }
 

@@ -86,6 +86,10 @@ namespace Together
 
         public static bool TryGetSyncInfo(knetid id, out SyncInfo info) => NetIdToSyncInfoDict.TryGetValue(id, out info) && info != null;
 
+        // The item under that net id, if body b holds it (a player's use or drop is taken only of an item it holds there).
+        internal static Item HeldItem(Body b, ushort id) =>
+            b != null && TryGetSyncInfo(id, out SyncInfo si) && si.go != null && si.go.GetComponent<Item>() is Item item && b.HoldingItem(item) ? item : null;
+
         // Every new networkable object comes here (items, from Item.Awake). The host numbers it and tells the
         // clients; a client registers only what the host told it to create.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -331,7 +335,7 @@ namespace Together
         // On the host: the client's body there (from); on a client: the host's.
         internal static void Receive(Body b, ushort id, float x, float y)
         {
-            if (b == null || !NetObjectRegistry.TryGetSyncInfo(id, out SyncInfo si) || si.go == null || si.go.GetComponent<Item>() is not Item item || !b.HoldingItem(item)) return;
+            if (NetObjectRegistry.HeldItem(b, id) is not Item item) return;
             b.DropItem(item);
             item.transform.position = new Vector3(x, y, item.transform.position.z);
         }
