@@ -206,11 +206,13 @@ internal static class AugmentCrate
         // Record the block the crate stands on
         if (WorldGeneration.world != null)
         {
-            // Samples half a unit below the centre pivot, the block under the crate's base.
+            // Samples half a unit below the bottom of the sprite bounds, the block under the crate's base.
             BuildingEntity be = go.GetComponent<BuildingEntity>();
+            SpriteRenderer baseSr = go.GetComponent<SpriteRenderer>();
+            float baseY = baseSr != null ? baseSr.bounds.min.y : go.transform.position.y;
             if (be != null)
                 be.blockPlacedOn = WorldGeneration.world.WorldToBlockPos(
-                    (Vector2)go.transform.position + Vector2.down * 0.5f);
+                    new Vector2(go.transform.position.x, baseY) + Vector2.down * 0.5f);
         }
 
         // Hold the crate frozen until world generation has finished.
