@@ -17,6 +17,7 @@ internal class CorpseExtractionChannel : MonoBehaviour
     private float _mlPerSecond;
     private bool _started;
     private float _prevSlowdown;
+    private bool _stopped;
 
     // GallanixMP: ONLY the displayed targetLookPos (head aim)
     public static bool Active { get; private set; }
@@ -122,6 +123,14 @@ internal class CorpseExtractionChannel : MonoBehaviour
         if (_body != null) _body.temporarySlowdown = _prevSlowdown;
         ForcedLookPos = null;
         Active = false;
+        _stopped = true;
         Destroy(this);
+    }
+
+    private void OnDestroy()
+    {
+        if (_stopped) return;
+        ForcedLookPos = null;
+        Active = false;
     }
 }
