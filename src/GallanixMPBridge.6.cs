@@ -560,7 +560,9 @@ internal static partial class GallanixMPBridge
         int    limbIdx = reader.GetInt();
         bool   active = reader.GetBool();
 
-        if (!NetBody.NetIdToNetBody.TryGetValue(netId, out var nb) || nb.body == null)
+        if (!NetBody.NetIdToNetBody.TryGetValue(netId, out var nb) || nb.body == null
+            || nb.body.limbs == null || limbIdx < 0 || limbIdx >= nb.body.limbs.Length
+            || nb.body.limbs[limbIdx]?.GetComponent<ProstheticLimb>() == null)
         {
             EnqueuePendingActive(MSG_SERVER_FW_ACTIVE, netId, limbIdx, active, true);
             return;
