@@ -251,7 +251,11 @@ internal static partial class GallanixMPBridge {
         int limbIdx = r.GetInt();
         bool active = r.GetBool();
         if (!NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb)
-            || nb.body == null) {
+            || nb.body == null
+            || nb.body.limbs == null
+            || limbIdx < 0
+            || limbIdx >= nb.body.limbs.Length
+            || nb.body.limbs[limbIdx]?.GetComponent<ProstheticLimb>() == null) {
             EnqueuePendingActive(MSG_SERVER_PS_ACTIVE, netId, limbIdx, active, true);
             return;
         }
@@ -528,7 +532,11 @@ internal static partial class GallanixMPBridge {
         int limbIdx = r.GetInt();
         bool active = r.GetBool();
         if (!NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb)
-            || nb.body == null) {
+            || nb.body == null
+            || nb.body.limbs == null
+            || limbIdx < 0
+            || limbIdx >= nb.body.limbs.Length
+            || nb.body.limbs[limbIdx]?.GetComponent<ProstheticLimb>() == null) {
             EnqueuePendingActive(MSG_SERVER_TM_ACTIVE, netId, limbIdx, active, true);
             return;
         }
