@@ -30,6 +30,7 @@ internal static class Moodles
         // show in the same frame.
         MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildWetMoodle(body, legs: false));
         MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildWetMoodle(body, legs: true));
+        MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildMuscleMoodle(body));
         MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildFleshMoodle(body));
         MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildTempUnstableMoodle(body));
         MoodleRegistry.RegisterBody<ProstheticWetnessStatus>((body, _) => BuildDeusActiveMoodle(body));
