@@ -83,6 +83,8 @@ internal static class PandoraCapsuleSpawn
             RaycastHit2D hit = Physics2D.Raycast(origin, Vector2.down, RaycastRange,
                 LayerMask.GetMask("Ground"));
             if (!hit) continue;
+            // An origin with ground above it sits under the terrain; only surface spots count.
+            if (Physics2D.Raycast(origin, Vector2.up, Mathf.Infinity, LayerMask.GetMask("Ground"))) continue;
 
             Vector2 center = hit.point;
             if (CrateSpawnTracker.TooClose(center)) continue;

@@ -191,7 +191,7 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI;
+        public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180f, Rad2Deg = 180f / MathF.PI, Infinity = float.PositiveInfinity;
         public static float Abs(float f) => MathF.Abs(f);
         public static int Abs(int value) => Math.Abs(value);
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
