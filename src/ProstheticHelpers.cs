@@ -382,6 +382,9 @@ static class WetDegradedArmDamagePatch
         return (m >= 0.999f) ? 1f : m;
     }
 
+    // Innermost of the attack scalings (its prefix last, its postfix first), so the values put back
+    // after a factor of 0 are the ones the other scalings left and undo.
+    [HarmonyPriority(Priority.Last)]
     static void Prefix(Body __instance, AttackInfo atk, out State __state)
     {
         __state = new State();
@@ -392,14 +395,24 @@ static class WetDegradedArmDamagePatch
         // The Postfix divides by this stored value, not a recomputed one, so it undoes exactly
         // what was applied.
         __state.mult = m;
+        __state.origDamage = atk.damage;
+        __state.origStructuralDamage = atk.structuralDamage;
         atk.damage *= m;
         atk.structuralDamage *= m;
     }
 
+    [HarmonyPriority(Priority.First)]
     static void Postfix(AttackInfo atk, State __state)
     {
-        // A factor of 0 is not divided back, since that would yield infinity or NaN.
-        if (__state == null || !__state.active || atk == null || __state.mult <= 0f) return;
+        // A factor of 0 is not divided back, since that would yield infinity or NaN; the stored
+        // values are put back instead.
+        if (__state == null || !__state.active || atk == null) return;
+        if (__state.mult <= 0f)
+        {
+            atk.damage = __state.origDamage;
+            atk.structuralDamage = __state.origStructuralDamage;
+            return;
+        }
         atk.damage /= __state.mult;
         atk.structuralDamage /= __state.mult;
     }
@@ -407,6 +420,8 @@ static class WetDegradedArmDamagePatch
     private class State
     {
         public float mult;
+        public float origDamage;
+        public float origStructuralDamage;
         public bool active;
     }
 }
