@@ -211,6 +211,11 @@ public class ProstheticLimb : MonoBehaviour
     private Color _origBloodDark;
     private Color _origBloodLight;
 
+    // Pristine blood colours per shared material, captured by the first limb
+    // that changes it, with the number of limbs relying on that entry.
+    private static readonly Dictionary<Material, Color[]> _pristineBlood = new Dictionary<Material, Color[]>();
+    private static readonly Dictionary<Material, int> _pristineBloodUsers = new Dictionary<Material, int>();
+
     // Jaw variant cache. Loaded the first time the head overlay is built and
     // reused afterwards.
     //   jaw.png               = closed mouth
@@ -376,8 +381,16 @@ public class ProstheticLimb : MonoBehaviour
         // Pristine colours are captured before the first change so OnDestroy can put them back.
         if (!_bloodColorsCached)
         {
-            _origBloodDark = mat.GetColor(Prop_BloodDark);
-            _origBloodLight = mat.GetColor(Prop_BloodLight);
+            Color[] pristine;
+            if (!_pristineBlood.TryGetValue(mat, out pristine))
+            {
+                pristine = new Color[] { mat.GetColor(Prop_BloodDark), mat.GetColor(Prop_BloodLight) };
+                _pristineBlood[mat] = pristine;
+                _pristineBloodUsers[mat] = 0;
+            }
+            _pristineBloodUsers[mat] = _pristineBloodUsers[mat] + 1;
+            _origBloodDark = pristine[0];
+            _origBloodLight = pristine[1];
             _bloodColorsCached = true;
         }
 
@@ -644,6 +657,16 @@ public class ProstheticLimb : MonoBehaviour
             Material mat = sr.sharedMaterial;
             if (mat != null)
             {
+                int users;
+                if (_pristineBloodUsers.TryGetValue(mat, out users) && users > 1)
+                {
+                    _pristineBloodUsers[mat] = users - 1;
+                }
+                else
+                {
+                    _pristineBloodUsers.Remove(mat);
+                    _pristineBlood.Remove(mat);
+                }
                 mat.SetColor(Prop_BloodDark, _origBloodDark);
                 mat.SetColor(Prop_BloodLight, _origBloodLight);
             }
