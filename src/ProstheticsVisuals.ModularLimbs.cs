@@ -179,6 +179,12 @@ public class RemoteHookVisual : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        foreach (var slot in _slots)
+            if (slot.hookGo != null) Destroy(slot.hookGo);
+    }
+
     private SlotVisual GetSlot(int limbIdx)
     {
         foreach (var s in _slots) if (s.limbIdx == limbIdx) return s;
