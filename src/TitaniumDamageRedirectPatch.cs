@@ -144,8 +144,8 @@ public class TitaniumDamageRedirectPatch
             }
             // The refund is the sum over chains, so total health is kept. With both arm chains
             // titanium, source 0 gets 40% of its loss back.
-            totalMuscleAdded += mLoss;
-            totalSkinAdded += sLoss;
+            totalMuscleAdded += Mathf.Max(0f, mLoss);
+            totalSkinAdded += Mathf.Max(0f, sLoss);
         }
 
         // Refund the source so it doesn't lose the redirected portion.
