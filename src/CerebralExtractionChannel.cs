@@ -23,6 +23,7 @@ internal class CerebralExtractionChannel : MonoBehaviour
     private float _prevSlowdown;
     private float _pendingDmg;
     private float _flushT;
+    private bool _stopped;
     private const float DamageFlushInterval = 0.3f;
 
     // GallanixMP: ONLY the displayed targetLookPos (head aim)
@@ -154,6 +155,14 @@ internal class CerebralExtractionChannel : MonoBehaviour
         if (_body != null) _body.temporarySlowdown = _prevSlowdown;
         ForcedLookPos = null;
         Active = false;
+        _stopped = true;
         Destroy(this);
+    }
+
+    private void OnDestroy()
+    {
+        if (_stopped) return;
+        ForcedLookPos = null;
+        Active = false;
     }
 }

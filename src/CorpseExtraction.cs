@@ -139,6 +139,7 @@ internal class SuicideExtractionChannel : MonoBehaviour
     private float _skinPerSecond;
     private float _musclePerSecond;
     private bool _started;
+    private bool _stopped;
 
     // Coalesce the per-frame Limb RPCs into ~3/s (see Flush).
     private const float FlushInterval = 0.3f;
@@ -288,6 +289,12 @@ internal class SuicideExtractionChannel : MonoBehaviour
         }
         if (_item != null) CerebralExtractor.RefreshSprite(_item);
         Active = false;
+        _stopped = true;
         Destroy(this);
+    }
+
+    private void OnDestroy()
+    {
+        if (!_stopped) Active = false;
     }
 }
