@@ -381,10 +381,18 @@ public class LimbTests
         Body b = Fresh();
         string log = Game.Run("prosthetics wood armf", "/hit DownArmF 20", "/flood 1", "/wait 1", "/flood 0");
         Assert.Contains("Wet Prosthetic Arms", log);
+        Assert.Contains("Damaged Prosthetics", log);
         float wet = b.wetness;
         Game.Run("spawn rippeddressing", "/pickup rippeddressing", "/use rippeddressing");
         Assert.Equal(wet - 25f, b.wetness, 0);
         Assert.Equal(0.9f, Game.Player.GetAllItemsThorough().First(i => i.id == "rippeddressing").condition, 2);
+        // Soaked arms with no skin left strike at nothing; the attack's own values come back afterwards.
+        b.wetness = 100f;
+        foreach (string limb in new[] { "UpArmF", "DownArmF", "HandF" }) L(limb).skinHealth = 0f;
+        var atk = new AttackInfo { damage = 5f, structuralDamage = 5f };
+        b.Attack(atk, b.handSlot);
+        Assert.Equal(5f, atk.damage);
+        Assert.Equal(5f, atk.structuralDamage);
     }
 
     [Fact]

@@ -158,6 +158,8 @@ public class PandoraTests : System.IDisposable
     public void DrinkingCerebralSoupInfectsWithPrions()
     {
         Fresh();
+        Run("spawn cerebral_extractor", "/pickup cerebral_extractor", Drain.Replace("|/wait 4", ""));
+        Fresh();   // the drain's body goes with the old run; the next run drains anew
         Run("spawn cerebral_extractor", "/pickup cerebral_extractor", "spawn waterbottle", "/pickup waterbottle", Drain);
         string log = Game.Run("/pour cerebral_extractor waterbottle", "/use waterbottle");
         Assert.Matches(@"\[Soup\] drank \d+ mL", log);
