@@ -24,7 +24,7 @@ public static class AdrenalineSurgeMod
 
 	public static void OnEject(Body body)
 	{
-		if (!((Object)(object)body == (Object)null))
+		if (body != null)
 		{
 			// A non-server client asks the server to drop the chip instead of spawning it locally.
 			if (ProstheticsPlugin.GallanixEnabled && !GallanixMPBridge.IsServer())
@@ -32,11 +32,11 @@ public static class AdrenalineSurgeMod
 				GallanixMPBridge.SendChipEjectDrop(body, "neuromod_adrenalinesurge", 1f);
 				return;
 			}
-			GameObject chipObject = ProstheticsSpawn.Create("neuromod_adrenalinesurge", (Vector2)((Component)body).transform.position, 0f);
-			if ((Object)(object)chipObject != (Object)null)
+			GameObject chipObject = ProstheticsSpawn.Create("neuromod_adrenalinesurge", (Vector2)body.transform.position, 0f);
+			if (chipObject != null)
 			{
 				Item component = chipObject.GetComponent<Item>();
-				if ((Object)(object)component != (Object)null)
+				if (component != null)
 				{
 					// The ejected chip returns at full condition and is picked up by the same
 					// body.
@@ -50,12 +50,12 @@ public static class AdrenalineSurgeMod
 	public static void Activate(Body body)
 	{
 		// Works only while the body is down but conscious, and only when the cooldown is ready.
-		if ((Object)(object)body == (Object)null || !ChipCooldown.IsReady("neuromod_adrenalinesurge") || body.standing || !body.conscious)
+		if (body == null || !ChipCooldown.IsReady("neuromod_adrenalinesurge") || body.standing || !body.conscious)
 		{
 			return;
 		}
-		BrainChip component = ((Component)body).GetComponent<BrainChip>();
-		if (!((Object)(object)component == (Object)null) && component.HasMod("neuromod_adrenalinesurge"))
+		BrainChip component = body.GetComponent<BrainChip>();
+		if (component != null && component.HasMod("neuromod_adrenalinesurge"))
 		{
 			body.shock = 0f;
 			body.Stand(true);
@@ -64,7 +64,7 @@ public static class AdrenalineSurgeMod
 				Limb[] limbs = body.limbs;
 				foreach (Limb limb in limbs)
 				{
-					if (!((Object)(object)limb == (Object)null))
+					if (limb != null)
 					{
 						// Each limb gains 18 to 28 pain, capped at 85, so a limb already above 85
 						// is lowered to 85.
@@ -72,7 +72,7 @@ public static class AdrenalineSurgeMod
 					}
 				}
 			}
-			Sound.Play("pain", (Vector2)((Component)body).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+			Sound.Play("pain", (Vector2)body.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
 			ChipCooldown.Start("neuromod_adrenalinesurge", 60f);
 			if (ProstheticsPlugin.GallanixEnabled)
 			{

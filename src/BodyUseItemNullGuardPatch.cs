@@ -7,7 +7,7 @@ internal class BodyUseItemNullGuardPatch
 	// Skips UseItem for a null item, missing stats, or a usable item without a useAction.
 	private static bool Prefix(Item item)
 	{
-		if ((Object)(object)item == (Object)null)
+		if (item == null)
 		{
 			return false;
 		}

@@ -35,7 +35,7 @@ internal class BonesawAmputationDrainPatch
 
 	private static void Postfix()
 	{
-		if ((Object)(object)_captured != (Object)null)
+		if (_captured != null)
 		{
 			_captured.condition -= _drain;
 			GallanixMPBridge.RouteItemDrain(_captured, _drain);

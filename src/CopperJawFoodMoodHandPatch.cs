@@ -10,7 +10,7 @@ internal class CopperJawFoodMoodHandPatch
 	/// </summary>
 	private static void Prefix(Body __instance, out CopperJawFoodMoodState __state)
 	{
-		Item item = ((!((Object)(object)__instance != (Object)null) || !__instance.HoldingItem(__instance.handSlot)) ? null : __instance.GetItem(__instance.handSlot));
+		Item item = ((__instance == null || !__instance.HoldingItem(__instance.handSlot)) ? null : __instance.GetItem(__instance.handSlot));
 		__state = CopperJawFoodMoodState.Capture(__instance, item);
 	}
 

@@ -12,7 +12,7 @@ internal class CopperJawFoodMoodState
 	public static CopperJawFoodMoodState Capture(Body body, Item item)
 	{
 		CopperJawFoodMoodState copperJawFoodMoodState = new CopperJawFoodMoodState();
-		if ((Object)(object)body == (Object)null)
+		if (body == null)
 		{
 			return copperJawFoodMoodState;
 		}
@@ -20,7 +20,7 @@ internal class CopperJawFoodMoodState
 		{
 			return copperJawFoodMoodState;
 		}
-		if ((Object)(object)item == (Object)null || (object)item.Stats == null)
+		if (item == null || (object)item.Stats == null)
 		{
 			return copperJawFoodMoodState;
 		}
@@ -35,7 +35,7 @@ internal class CopperJawFoodMoodState
 
 	public void Apply(Body body)
 	{
-		if (active && !((Object)(object)body == (Object)null))
+		if (active && body != null)
 		{
 			// Only a gain is halved: 40 before and 60 after ends at 50. A loss is left unchanged.
 			float num = body.happiness - before;

@@ -12,7 +12,7 @@ internal class CopperJawMouthSlotPatch
 		{
 			return true;
 		}
-		if ((Object)(object)__instance == (Object)null || __instance.conscious)
+		if (__instance == null || __instance.conscious)
 		{
 			return true;
 		}
@@ -31,11 +31,11 @@ internal class CopperJawMouthSlotPatch
 			return false;
 		}
 		Limb head = body.limbs[0];
-		if ((Object)(object)head == (Object)null)
+		if (head == null)
 		{
 			return false;
 		}
-		ProstheticLimb component = ((Component)head).GetComponent<ProstheticLimb>();
-		return (Object)(object)component != (Object)null && component.kindId == "copper";
+		ProstheticLimb component = head.GetComponent<ProstheticLimb>();
+		return component != null && component.kindId == "copper";
 	}
 }

@@ -26,11 +26,11 @@ internal class DuneTraderNoProstheticBitePatch
 		{
 			body = GallanixMPBridge.GetTraderFocusedBody(__instance);
 		}
-		if ((Object)(object)body == (Object)null)
+		if (body == null)
 		{
 			body = PlayerCamera.main?.body;
 		}
-		if ((Object)(object)body == (Object)null)
+		if (body == null)
 		{
 			return false;
 		}
@@ -40,7 +40,7 @@ internal class DuneTraderNoProstheticBitePatch
 		for (int i = 3; i < limbs.Length; i++)
 		{
 			Limb limb = limbs[i];
-			if (!limb.dismembered && (Object)(object)((Component)limb).GetComponent<ProstheticLimb>() == (Object)null)
+			if (!limb.dismembered && limb.GetComponent<ProstheticLimb>() == null)
 			{
 				list.Add(limb);
 			}
@@ -74,7 +74,7 @@ internal class DuneTraderNoProstheticBitePatch
 		bitten.pain += Random.Range(37f, 55f);
 		body.adrenaline += 40f;
 		body.DoGoreSound();
-		Sound.Play("eatFlesh", (Vector2)((Component)body).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+		Sound.Play("eatFlesh", (Vector2)body.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
 		// Always false, so the stock haggle never runs for this trader.
 		return false;
 	}

@@ -99,9 +99,9 @@ internal static partial class GallanixMPBridge
             {
                 PendingApply p = _pendingApplies[i];
                 NetBody nb;
-                // Casting to UnityEngine.Object uses Unity's overloaded comparison, so a destroyed
-                // NetBody or body counts as null and the entry keeps waiting.
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                // Unity's overloaded comparison makes a destroyed NetBody or body count as null, so
+                // the entry keeps waiting.
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
                     ProstheticsPlugin.Log?.LogInfo($"[Snapshot] retried Apply succeeded netId={p.netBodyId} rootIdx={p.rootLimbIdx}");
                     RemoteApplyProsthetic(nb.body, p.rootLimbIdx, p.isArm, p.kindId, !Net.IsServer);
@@ -118,7 +118,7 @@ internal static partial class GallanixMPBridge
             {
                 PendingEyeState p = _pendingEyeStates[i];
                 NetBody nb;
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
                     ProstheticsPlugin.Log?.LogInfo($"[Snapshot] retried EyeState succeeded netId={p.netBodyId}");
                     RemoteApplyEyeState(nb.body, p.s0i, p.s0bt, p.s0mc, p.s0c, p.s1i, p.s1bt, p.s1mc, p.s1c, p.flashlightMode, p.biologicalMissing);
@@ -135,7 +135,7 @@ internal static partial class GallanixMPBridge
             {
                 PendingEyeGone p = _pendingEyeGones[i];
                 NetBody nb;
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
                     RemoteApplyEyeGone(nb.body, p.eyeGone, p.bothGone);
                     _pendingEyeGones.RemoveAt(i);
@@ -147,7 +147,7 @@ internal static partial class GallanixMPBridge
             {
                 PendingBioSlot p = _pendingBioSlots[i];
                 NetBody nb;
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
                     ProstheticsPlugin.Log?.LogInfo($"[Snapshot] retried BioSlot succeeded netId={p.netBodyId} limb#{p.limbIdx} modId='{p.modId}'");
                     ApplyBioSlotState(nb.body, p.limbIdx, p.slotPresent, p.modId, p.condition, p.batteryType, p.batteryMax, p.active);
@@ -164,20 +164,20 @@ internal static partial class GallanixMPBridge
             {
                 PendingMod p = _pendingMods[i];
                 NetBody nb;
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
                     // With no main camera the right side is null, so a resolved body never counts
                     // as own.
-                    bool isOwn = (UnityEngine.Object)nb.body == (UnityEngine.Object)PlayerCamera.main?.body;
+                    bool isOwn = nb.body == PlayerCamera.main?.body;
                     // An out-of-range or negative limbIdx, or missing limbs, gives a null limb, so
                     // the entry waits and is dropped at its deadline.
                     Limb limbFT = (nb.body.limbs != null && p.limbIdx >= 0 && p.limbIdx < nb.body.limbs.Length)
                         ? nb.body.limbs[p.limbIdx] : null;
-                    ProstheticLimb prosFT = ((UnityEngine.Object)limbFT != (UnityEngine.Object)null)
+                    ProstheticLimb prosFT = (limbFT != null)
                         ? limbFT.GetComponent<ProstheticLimb>() : null;
                     // Only an install needs the ProstheticLimb component; a removal is applied
                     // even when the limb has none.
-                    if (p.installed && (UnityEngine.Object)prosFT == (UnityEngine.Object)null)
+                    if (p.installed && prosFT == null)
                     {
                         if (now > p.deadline)
                         {
@@ -203,14 +203,14 @@ internal static partial class GallanixMPBridge
             {
                 PendingActive p = _pendingActives[i];
                 NetBody nb;
-                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && (UnityEngine.Object)nb != (UnityEngine.Object)null && (UnityEngine.Object)nb.body != (UnityEngine.Object)null)
+                if (NetBody.NetIdToNetBody.TryGetValue((Together.knetid)p.netBodyId, out nb) && nb != null && nb.body != null)
                 {
-                    bool isOwn = (UnityEngine.Object)nb.body == (UnityEngine.Object)PlayerCamera.main?.body;
+                    bool isOwn = nb.body == PlayerCamera.main?.body;
                     Limb limbFA = (nb.body.limbs != null && p.limbIdx >= 0 && p.limbIdx < nb.body.limbs.Length)
                         ? nb.body.limbs[p.limbIdx] : null;
-                    ProstheticLimb prosFA = ((UnityEngine.Object)limbFA != (UnityEngine.Object)null)
+                    ProstheticLimb prosFA = (limbFA != null)
                         ? limbFA.GetComponent<ProstheticLimb>() : null;
-                    if ((UnityEngine.Object)prosFA == (UnityEngine.Object)null)
+                    if (prosFA == null)
                     {
                         if (now > p.deadline)
                         {

@@ -9,7 +9,7 @@ internal class GroundGlassMetalFeetPatch
 {
 	private static bool IsMetalFoot(Limb l)
 	{
-		if ((Object)(object)l == (Object)null)
+		if (l == null)
 		{
 			return false;
 		}
@@ -18,8 +18,8 @@ internal class GroundGlassMetalFeetPatch
 		{
 			l = l.connectedLimbs[0];
 		}
-		ProstheticLimb component = ((Component)l).GetComponent<ProstheticLimb>();
-		if ((Object)(object)component != (Object)null)
+		ProstheticLimb component = l.GetComponent<ProstheticLimb>();
+		if (component != null)
 		{
 			// Only the "scrap" and "titanium" kinds count as metal.
 			return component.kindId == "scrap" || component.kindId == "titanium";
@@ -34,12 +34,12 @@ internal class GroundGlassMetalFeetPatch
 			return true;
 		}
 		// Only glass below the body's position counts as stepped on.
-		if (!(((Component)__instance).transform.position.y < ((Component)body).transform.position.y))
+		if (!(__instance.transform.position.y < body.transform.position.y))
 		{
 			return true;
 		}
 		// Any footwear leaves the stock behaviour in place.
-		if ((Object)(object)body.GetWearableBySlotID("feet") != (Object)null)
+		if (body.GetWearableBySlotID("feet") != null)
 		{
 			return true;
 		}
@@ -57,9 +57,9 @@ internal class GroundGlassMetalFeetPatch
 		}
 		if (IsMetalFoot(foot))
 		{
-			Sound.Play("glassshard", (Vector2)((Component)__instance).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
-			Sound.Play("glass", (Vector2)((Component)__instance).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
-			Object.Destroy((Object)(object)((Component)__instance).gameObject);
+			Sound.Play("glassshard", (Vector2)__instance.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+			Sound.Play("glass", (Vector2)__instance.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+			Object.Destroy(__instance.gameObject);
 			return false;
 		}
 		// A natural foot is injured. Shrapnel is set to 5, and adrenaline is set to 70 rather than
@@ -74,10 +74,10 @@ internal class GroundGlassMetalFeetPatch
 		// dismemberment.
 		foot.CreateTemporarySprite(Resources.Load<Sprite>("Special/footglass"), 0f, (Color?)null, false, 60f, new WoundView.LimbCondition((Limb x) => !x.hasShrapnel));
 		WoundView.view.AddImageToLimb(foot, Resources.Load<Sprite>("Special/footglasshealthpanel"), false, new WoundView.LimbCondition((Limb x) => !x.hasShrapnel || x.dismembered));
-		Sound.Play("glassshard", (Vector2)((Component)__instance).transform.position, false, true, (Transform)null, 1f, 1f, false, false);
+		Sound.Play("glassshard", (Vector2)__instance.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
 		body.DoGoreSound();
 		((MonoBehaviour)body.talker).Invoke("TalkGlass", 30f);
-		Object.Destroy((Object)(object)((Component)__instance).gameObject);
+		Object.Destroy(__instance.gameObject);
 		// Returning false skips the original, so the damage is never applied twice.
 		return false;
 	}

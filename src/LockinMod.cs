@@ -28,9 +28,9 @@ public static class LockinMod
 	/// </summary>
 	public static bool IsHolding(Body body)
 	{
-		if ((Object)(object)body != (Object)null)
+		if (body != null)
 		{
-			LockinWatcher component = ((Component)body).GetComponent<LockinWatcher>();
+			LockinWatcher component = body.GetComponent<LockinWatcher>();
 			return (object)component != null && component.Holding;
 		}
 		return false;
@@ -41,18 +41,18 @@ public static class LockinMod
 	/// </summary>
 	public static void OnEject(Body body)
 	{
-		if (!((Object)(object)body == (Object)null))
+		if (body != null)
 		{
 			if (ProstheticsPlugin.GallanixEnabled && !GallanixMPBridge.IsServer())
 			{
 				GallanixMPBridge.SendChipEjectDrop(body, "neuromod_lockin", 1f);
 				return;
 			}
-			GameObject chipObject = ProstheticsSpawn.Create("neuromod_lockin", (Vector2)((Component)body).transform.position, 0f);
-			if ((Object)(object)chipObject != (Object)null)
+			GameObject chipObject = ProstheticsSpawn.Create("neuromod_lockin", (Vector2)body.transform.position, 0f);
+			if (chipObject != null)
 			{
 				Item component = chipObject.GetComponent<Item>();
-				if ((Object)(object)component != (Object)null)
+				if (component != null)
 				{
 					component.condition = 1f;
 					body.AutoPickUpItem(component);
@@ -63,15 +63,15 @@ public static class LockinMod
 
 	public static void Activate(Body body)
 	{
-		if (!((Object)(object)body == (Object)null) && ChipCooldown.IsReady("neuromod_lockin"))
+		if (body != null && ChipCooldown.IsReady("neuromod_lockin"))
 		{
-			BrainChip component = ((Component)body).GetComponent<BrainChip>();
-			if ((Object)(object)component != (Object)null && component.HasMod("neuromod_lockin"))
+			BrainChip component = body.GetComponent<BrainChip>();
+			if (component != null && component.HasMod("neuromod_lockin"))
 			{
 				// Costs 10 brain health and 15 head muscle, each floored at zero and paid even
 				// when already low.
 				body.brainHealth = Mathf.Max(0f, body.brainHealth - 10f);
-				if (body.limbs != null && body.limbs.Length != 0 && (Object)(object)body.limbs[0] != (Object)null)
+				if (body.limbs != null && body.limbs.Length != 0 && body.limbs[0] != null)
 				{
 					body.limbs[0].muscleHealth = Mathf.Max(0f, body.limbs[0].muscleHealth - 15f);
 				}
@@ -79,7 +79,7 @@ public static class LockinMod
 				body.consciousness = 100f;
 				// Reusing an existing watcher means repeated activations restart one hold instead
 				// of stacking.
-				LockinWatcher lockinWatcher = ((Component)body).GetComponent<LockinWatcher>() ?? ((Component)body).gameObject.AddComponent<LockinWatcher>();
+				LockinWatcher lockinWatcher = body.GetComponent<LockinWatcher>() ?? body.gameObject.AddComponent<LockinWatcher>();
 				lockinWatcher.Begin();
 				AugmentSfx.Play("neuromod_lockin");
 				// The 600-second cooldown starts only after the effects are applied.

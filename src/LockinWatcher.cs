@@ -20,7 +20,7 @@ public class LockinWatcher : MonoBehaviour
 
 	private void Awake()
 	{
-		_body = ((Component)this).GetComponent<Body>();
+		_body = GetComponent<Body>();
 	}
 
 	public void Begin()
@@ -32,14 +32,14 @@ public class LockinWatcher : MonoBehaviour
 
 	private void LateUpdate()
 	{
-		if ((Object)(object)_body == (Object)null)
+		if (_body == null)
 		{
 			((Behaviour)this).enabled = false;
 			return;
 		}
-		BrainChip component = ((Component)_body).GetComponent<BrainChip>();
+		BrainChip component = _body.GetComponent<BrainChip>();
 		// Disables itself as soon as the body dies or loses the lockin chip.
-		if (!(_body.alive && (Object)(object)component != (Object)null) || !component.HasMod("neuromod_lockin"))
+		if (!(_body.alive && component != null) || !component.HasMod("neuromod_lockin"))
 		{
 			((Behaviour)this).enabled = false;
 		}

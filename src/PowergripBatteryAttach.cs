@@ -7,12 +7,12 @@ internal static class PowergripBatteryAttach
 	/// </summary>
 	public static void Apply(GameObject go, string arg)
 	{
-		if ((Object)(object)go == (Object)null)
+		if (go == null)
 		{
 			return;
 		}
 		Item component = go.GetComponent<Item>();
-		if (!((Object)(object)component == (Object)null) && !((Object)(object)component.battery == (Object)null))
+		if (component != null && component.battery != null)
 		{
 			component.battery.batteryType = "";
 			component.battery.maxCharge = 0f;

@@ -68,11 +68,11 @@ internal class ProstheticHandSpritePatch
 				return;
 			}
 			Limb limb = body.limbs[limbIndex];
-			if ((Object)(object)limb == (Object)null)
+			if (limb == null)
 			{
 				return;
 			}
-			ProstheticLimb component = ((Component)limb).GetComponent<ProstheticLimb>();
+			ProstheticLimb component = limb.GetComponent<ProstheticLimb>();
 			ManualLogSource log = ProstheticsPlugin.Log;
 			object[] args = new object[4]
 			{
@@ -87,9 +87,9 @@ internal class ProstheticHandSpritePatch
 				kindId = "none";
 			}
 			args[2] = kindId;
-			args[3] = ((Object)((Component)limb).gameObject).name;
+			args[3] = limb.gameObject.name;
 			log.LogInfo((object)string.Format("[HandSprite] minigame start: handSlot={0} limbIdx={1} pl={2} limbName={3}", args));
-			if ((Object)(object)component == (Object)null)
+			if (component == null)
 			{
 				return;
 			}

@@ -17,7 +17,7 @@ internal class ProstheticJawStonefruitState
 	public static ProstheticJawStonefruitState Capture(Body body, Item item)
 	{
 		ProstheticJawStonefruitState prostheticJawStonefruitState = new ProstheticJawStonefruitState();
-		if ((Object)(object)body == (Object)null || (Object)(object)item == (Object)null)
+		if (body == null || item == null)
 		{
 			return prostheticJawStonefruitState;
 		}
@@ -31,7 +31,7 @@ internal class ProstheticJawStonefruitState
 		}
 		Limb head = body.limbs[0];
 		// Any ProstheticLimb kind on limb 0 qualifies, not only copper.
-		if ((Object)(object)head == (Object)null || (Object)(object)((Component)head).GetComponent<ProstheticLimb>() == (Object)null)
+		if (head == null || head.GetComponent<ProstheticLimb>() == null)
 		{
 			return prostheticJawStonefruitState;
 		}
@@ -50,13 +50,13 @@ internal class ProstheticJawStonefruitState
 
 	public void Apply(Body body)
 	{
-		if (active && !((Object)(object)body == (Object)null))
+		if (active && body != null)
 		{
 			// All three saved values are written back, undoing both the raise and whatever the
 			// stonefruit cost.
 			body.stamina = stamina;
 			body.energy = energy;
-			if (body.limbs != null && body.limbs.Length != 0 && (Object)(object)body.limbs[0] != (Object)null)
+			if (body.limbs != null && body.limbs.Length != 0 && body.limbs[0] != null)
 			{
 				body.limbs[0].pain = headPain;
 			}

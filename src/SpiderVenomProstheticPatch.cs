@@ -10,11 +10,11 @@ internal class SpiderVenomProstheticPatch
 	/// </summary>
 	private static void Postfix(SpiderHandler __instance, Limb limb)
 	{
-		if ((Object)(object)limb == (Object)null || limb.isHead)
+		if (limb == null || limb.isHead)
 		{
 			return;
 		}
-		if (!((Object)(object)((Component)limb).GetComponent<ProstheticLimb>() == (Object)null))
+		if (limb.GetComponent<ProstheticLimb>() != null)
 		{
 			limb.body.venomTotal = Mathf.Max(0f, limb.body.venomTotal - __instance.venomAmount);
 		}
