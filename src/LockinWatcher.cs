@@ -27,21 +27,21 @@ public class LockinWatcher : MonoBehaviour
 	{
 		_holdUntil = Time.time + 30f;
 		_dropping = false;
-		((Behaviour)this).enabled = true;
+		enabled = true;
 	}
 
 	private void LateUpdate()
 	{
 		if (_body == null)
 		{
-			((Behaviour)this).enabled = false;
+			enabled = false;
 			return;
 		}
 		BrainChip component = _body.GetComponent<BrainChip>();
 		// Disables itself as soon as the body dies or loses the lockin chip.
 		if (!(_body.alive && component != null) || !component.HasMod("neuromod_lockin"))
 		{
-			((Behaviour)this).enabled = false;
+			enabled = false;
 		}
 		else if (!_dropping && Time.time < _holdUntil)
 		{
@@ -55,7 +55,7 @@ public class LockinWatcher : MonoBehaviour
 			if (_body.consciousness <= 30f)
 			{
 				_body.consciousness = 30f;
-				((Behaviour)this).enabled = false;
+				enabled = false;
 			}
 		}
 	}

@@ -88,7 +88,7 @@ internal class ProstheticHandSpritePatch
 			}
 			args[2] = kindId;
 			args[3] = limb.gameObject.name;
-			log.LogInfo((object)string.Format("[HandSprite] minigame start: handSlot={0} limbIdx={1} pl={2} limbName={3}", args));
+			log.LogInfo(string.Format("[HandSprite] minigame start: handSlot={0} limbIdx={1} pl={2} limbName={3}", args));
 			if (component == null)
 			{
 				return;
@@ -99,7 +99,7 @@ internal class ProstheticHandSpritePatch
 				return;
 			}
 			string text = Path.Combine(ProstheticLimb.SpritesFolder, kind.spriteSubfolder, "handsprites");
-			ProstheticsPlugin.Log.LogInfo((object)string.Format("[HandSprite] dir={0} exists={1}", text, Directory.Exists(text)));
+			ProstheticsPlugin.Log.LogInfo(string.Format("[HandSprite] dir={0} exists={1}", text, Directory.Exists(text)));
 			if (!Directory.Exists(text))
 			{
 				return;
@@ -118,17 +118,17 @@ internal class ProstheticHandSpritePatch
 				// LoadImage resizes this 2x2 placeholder to the PNG's own size.
 				Texture2D texture = new Texture2D(2, 2);
 				ImageConversion.LoadImage(texture, File.ReadAllBytes(path));
-				((Texture)texture).filterMode = FilterMode.Point;
+				texture.filterMode = FilterMode.Point;
 				// Pixels per unit equals the width, so every sprite is one unit wide at any
 				// resolution.
-				__instance.handSprites[value] = Sprite.Create(texture, new Rect(0f, 0f, (float)((Texture)texture).width, (float)((Texture)texture).height), new Vector2(0.5f, 0.5f), (float)((Texture)texture).width);
+				__instance.handSprites[value] = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), texture.width);
 			}
 		}
 		catch (Exception ex)
 		{
 			// A failure is only logged. The minigame still starts with whatever sprites were set
 			// before it.
-			ProstheticsPlugin.Log.LogWarning((object)("[HandSprite] " + ex.Message));
+			ProstheticsPlugin.Log.LogWarning("[HandSprite] " + ex.Message);
 		}
 	}
 }
