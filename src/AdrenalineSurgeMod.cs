@@ -35,13 +35,13 @@ public static class AdrenalineSurgeMod
 			GameObject chipObject = ProstheticsSpawn.Create("neuromod_adrenalinesurge", (Vector2)body.transform.position, 0f);
 			if (chipObject != null)
 			{
-				Item component = chipObject.GetComponent<Item>();
-				if (component != null)
+				Item chipItem = chipObject.GetComponent<Item>();
+				if (chipItem != null)
 				{
 					// The ejected chip returns at full condition and is picked up by the same
 					// body.
-					component.condition = 1f;
-					body.AutoPickUpItem(component);
+					chipItem.condition = 1f;
+					body.AutoPickUpItem(chipItem);
 				}
 			}
 		}
@@ -54,8 +54,8 @@ public static class AdrenalineSurgeMod
 		{
 			return;
 		}
-		BrainChip component = body.GetComponent<BrainChip>();
-		if (component != null && component.HasMod("neuromod_adrenalinesurge"))
+		BrainChip chip = body.GetComponent<BrainChip>();
+		if (chip != null && chip.HasMod("neuromod_adrenalinesurge"))
 		{
 			body.shock = 0f;
 			body.Stand(true);

@@ -19,14 +19,14 @@ internal class BonesawAmputationDrainPatch
 		{
 			return;
 		}
-		string text = MinigameBase.main?.currentItem?.id;
-		if (text == "bonesaw")
+		string itemId = MinigameBase.main?.currentItem?.id;
+		if (itemId == "bonesaw")
 		{
 			_captured = MinigameBase.main.currentItem;
 			// Each Update at full cut drains 0.125 from a bonesaw and 0.5 from a makeshift one.
 			_drain = 0.125f;
 		}
-		else if (text == "makeshiftbonesaw")
+		else if (itemId == "makeshiftbonesaw")
 		{
 			_captured = MinigameBase.main.currentItem;
 			_drain = 0.5f;

@@ -38,10 +38,10 @@ internal class CopperJawFoodMoodState
 		if (active && body != null)
 		{
 			// Only a gain is halved: 40 before and 60 after ends at 50. A loss is left unchanged.
-			float num = body.happiness - before;
-			if (num > 0f)
+			float gain = body.happiness - before;
+			if (gain > 0f)
 			{
-				body.happiness = before + num * 0.5f;
+				body.happiness = before + gain * 0.5f;
 			}
 		}
 	}

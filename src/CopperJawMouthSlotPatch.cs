@@ -35,7 +35,7 @@ internal class CopperJawMouthSlotPatch
 		{
 			return false;
 		}
-		ProstheticLimb component = head.GetComponent<ProstheticLimb>();
-		return component != null && component.kindId == "copper";
+		ProstheticLimb prosthetic = head.GetComponent<ProstheticLimb>();
+		return prosthetic != null && prosthetic.kindId == "copper";
 	}
 }

@@ -35,28 +35,28 @@ internal class DuneTraderNoProstheticBitePatch
 			return false;
 		}
 		Limb[] limbs = body.limbs;
-		List<Limb> list = new List<Limb>();
+		List<Limb> naturalLimbs = new List<Limb>();
 		// Starting at index 3 means limbs 0 to 2 are never bitten.
 		for (int i = 3; i < limbs.Length; i++)
 		{
 			Limb limb = limbs[i];
 			if (!limb.dismembered && limb.GetComponent<ProstheticLimb>() == null)
 			{
-				list.Add(limb);
+				naturalLimbs.Add(limb);
 			}
 		}
 		// With no natural limb left, the trader refuses and gives no value.
-		if (list.Count == 0)
+		if (naturalLimbs.Count == 0)
 		{
 			__instance.talker.Talk(ModLocale.T("speech.tastes_like_poo"));
 			return false;
 		}
 		// Reputation rises by 20 to 28. The integer Range gives 6 to 10, since 11 is excluded.
-		float num = Random.Range(20f, 28f);
-		__instance.reputation += num;
-		int num2 = Random.Range(6, 11);
-		__instance.valueGiven += num2;
-		__instance.totalValueGiven += num2;
+		float reputationGain = Random.Range(20f, 28f);
+		__instance.reputation += reputationGain;
+		int valueGain = Random.Range(6, 11);
+		__instance.valueGiven += valueGain;
+		__instance.totalValueGiven += valueGain;
 		// Both counters are clamped to MAX_VALUE_GIVEN after the addition.
 		if (__instance.valueGiven > TraderScript.MAX_VALUE_GIVEN)
 		{
@@ -67,7 +67,7 @@ internal class DuneTraderNoProstheticBitePatch
 			__instance.totalValueGiven = TraderScript.MAX_VALUE_GIVEN;
 		}
 		__instance.talker.Talk(Locale.GetCharacter("traderbite", __instance.character));
-		Limb bitten = list[Random.Range(0, list.Count)];
+		Limb bitten = naturalLimbs[Random.Range(0, naturalLimbs.Count)];
 		bitten.muscleHealth -= Random.Range(25f, 40f);
 		bitten.skinHealth -= Random.Range(12f, 20f);
 		bitten.bleedAmount += Random.Range(6f, 12f);

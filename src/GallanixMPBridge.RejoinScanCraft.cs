@@ -463,9 +463,9 @@ internal static partial class GallanixMPBridge
     private static List<Item> BuildTitaniumCraftList(Body crafter, Recipe recipe)
     {
         var available = crafter.GetAllItemsThorough();
-        Collider2D[] array = Physics2D.OverlapCircleAll(crafter.transform.position, 10f, LayerMask.GetMask(new string[] { "Item" }));
-        for (int i = 0; i < array.Length; i++)
-            if (array[i].TryGetComponent(out Item item) && crafter.DoPickupCheck(item, true)) available.Add(item);
+        Collider2D[] nearby = Physics2D.OverlapCircleAll(crafter.transform.position, 10f, LayerMask.GetMask(new string[] { "Item" }));
+        for (int i = 0; i < nearby.Length; i++)
+            if (nearby[i].TryGetComponent(out Item item) && crafter.DoPickupCheck(item, true)) available.Add(item);
         var craftList = new List<Item>();
         var consumedList = new List<Item>();
         foreach (RecipeItem ri in recipe.items)

@@ -18,11 +18,11 @@ internal class GroundGlassMetalFeetPatch
 		{
 			l = l.connectedLimbs[0];
 		}
-		ProstheticLimb component = l.GetComponent<ProstheticLimb>();
-		if (component != null)
+		ProstheticLimb prosthetic = l.GetComponent<ProstheticLimb>();
+		if (prosthetic != null)
 		{
 			// Only the "scrap" and "titanium" kinds count as metal.
-			return component.kindId == "scrap" || component.kindId == "titanium";
+			return prosthetic.kindId == "scrap" || prosthetic.kindId == "titanium";
 		}
 		return false;
 	}

@@ -30,8 +30,8 @@ public static class LockinMod
 	{
 		if (body != null)
 		{
-			LockinWatcher component = body.GetComponent<LockinWatcher>();
-			return (object)component != null && component.Holding;
+			LockinWatcher watcher = body.GetComponent<LockinWatcher>();
+			return (object)watcher != null && watcher.Holding;
 		}
 		return false;
 	}
@@ -51,11 +51,11 @@ public static class LockinMod
 			GameObject chipObject = ProstheticsSpawn.Create("neuromod_lockin", (Vector2)body.transform.position, 0f);
 			if (chipObject != null)
 			{
-				Item component = chipObject.GetComponent<Item>();
-				if (component != null)
+				Item chipItem = chipObject.GetComponent<Item>();
+				if (chipItem != null)
 				{
-					component.condition = 1f;
-					body.AutoPickUpItem(component);
+					chipItem.condition = 1f;
+					body.AutoPickUpItem(chipItem);
 				}
 			}
 		}
@@ -65,8 +65,8 @@ public static class LockinMod
 	{
 		if (body != null && ChipCooldown.IsReady("neuromod_lockin"))
 		{
-			BrainChip component = body.GetComponent<BrainChip>();
-			if (component != null && component.HasMod("neuromod_lockin"))
+			BrainChip chip = body.GetComponent<BrainChip>();
+			if (chip != null && chip.HasMod("neuromod_lockin"))
 			{
 				// Costs 10 brain health and 15 head muscle, each floored at zero and paid even
 				// when already low.

@@ -37,9 +37,9 @@ public class LockinWatcher : MonoBehaviour
 			enabled = false;
 			return;
 		}
-		BrainChip component = _body.GetComponent<BrainChip>();
+		BrainChip chip = _body.GetComponent<BrainChip>();
 		// Disables itself as soon as the body dies or loses the lockin chip.
-		if (!(_body.alive && component != null) || !component.HasMod("neuromod_lockin"))
+		if (!(_body.alive && chip != null) || !chip.HasMod("neuromod_lockin"))
 		{
 			enabled = false;
 		}

@@ -72,7 +72,7 @@ internal class ProstheticHandSpritePatch
 			{
 				return;
 			}
-			ProstheticLimb component = limb.GetComponent<ProstheticLimb>();
+			ProstheticLimb prosthetic = limb.GetComponent<ProstheticLimb>();
 			ManualLogSource log = ProstheticsPlugin.Log;
 			object[] args = new object[4]
 			{
@@ -81,7 +81,7 @@ internal class ProstheticHandSpritePatch
 				null,
 				null
 			};
-			string kindId = component?.kindId;
+			string kindId = prosthetic?.kindId;
 			if (kindId == null)
 			{
 				kindId = "none";
@@ -89,29 +89,29 @@ internal class ProstheticHandSpritePatch
 			args[2] = kindId;
 			args[3] = limb.gameObject.name;
 			log.LogInfo(string.Format("[HandSprite] minigame start: handSlot={0} limbIdx={1} pl={2} limbName={3}", args));
-			if (component == null)
+			if (prosthetic == null)
 			{
 				return;
 			}
-			ProstheticKind kind = ProstheticKinds.Get(component.kindId);
+			ProstheticKind kind = ProstheticKinds.Get(prosthetic.kindId);
 			if (string.IsNullOrEmpty(kind.spriteSubfolder))
 			{
 				return;
 			}
-			string text = Path.Combine(ProstheticLimb.SpritesFolder, kind.spriteSubfolder, "handsprites");
-			ProstheticsPlugin.Log.LogInfo(string.Format("[HandSprite] dir={0} exists={1}", text, Directory.Exists(text)));
-			if (!Directory.Exists(text))
+			string handDir = Path.Combine(ProstheticLimb.SpritesFolder, kind.spriteSubfolder, "handsprites");
+			ProstheticsPlugin.Log.LogInfo(string.Format("[HandSprite] dir={0} exists={1}", handDir, Directory.Exists(handDir)));
+			if (!Directory.Exists(handDir))
 			{
 				return;
 			}
-			string[] files = Directory.GetFiles(text, "*.png");
+			string[] files = Directory.GetFiles(handDir, "*.png");
 			foreach (string path in files)
 			{
 				// The key is the name up to the first hyphen, so "handPointClick-2.png" gives
 				// "handPointClick". A name with no hyphen keeps ".png" and matches nothing.
 				string key = Path.GetFileName(path).Split(new char[1] { '-' })[0];
-				int value;
-				if (!Map.TryGetValue(key, out value) || value >= __instance.handSprites.Length)
+				int spriteIndex;
+				if (!Map.TryGetValue(key, out spriteIndex) || spriteIndex >= __instance.handSprites.Length)
 				{
 					continue;
 				}
@@ -121,7 +121,7 @@ internal class ProstheticHandSpritePatch
 				texture.filterMode = FilterMode.Point;
 				// Pixels per unit equals the width, so every sprite is one unit wide at any
 				// resolution.
-				__instance.handSprites[value] = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), texture.width);
+				__instance.handSprites[spriteIndex] = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), texture.width);
 			}
 		}
 		catch (Exception ex)

@@ -6,21 +6,21 @@ internal class TraderAugmentStockPatch
 {
 	private static void Postfix(TraderScript __instance)
 	{
-		if (!ItemLootPool.pool.TryGetValue("augment", out var value) || value.Count == 0)
+		if (!ItemLootPool.pool.TryGetValue("augment", out var ids) || ids.Count == 0)
 		{
 			return;
 		}
 		// Character 1 gets an augment 35% of the time, others 10%. This roll is independent of the
 		// chip roll and ignores DisableBrainMods.
-		float num = ((__instance.character == 1) ? 0.35f : 0.1f);
-		if (!(Random.value > num))
+		float chance = ((__instance.character == 1) ? 0.35f : 0.1f);
+		if (!(Random.value > chance))
 		{
-			string text = value[Random.Range(0, value.Count)];
-			if (!((object)Item.GetItem(text) == null))
+			string itemId = ids[Random.Range(0, ids.Count)];
+			if (!((object)Item.GetItem(itemId) == null))
 			{
 				__instance.items.Add(new TraderItem
 				{
-					id = text,
+					id = itemId,
 					preference = ((Random.value < 0.5f) ? TraderScript.TraderItemPreference.dislike : TraderScript.TraderItemPreference.hate),
 					value = 50,
 					bought = false

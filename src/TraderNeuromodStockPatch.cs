@@ -6,20 +6,20 @@ internal class TraderNeuromodStockPatch
 {
 	private static void Postfix(TraderScript __instance)
 	{
-		if (ProstheticsPlugin.DisableBrainMods || !ItemLootPool.pool.TryGetValue("neuromod", out var value) || value.Count == 0)
+		if (ProstheticsPlugin.DisableBrainMods || !ItemLootPool.pool.TryGetValue("neuromod", out var ids) || ids.Count == 0)
 		{
 			return;
 		}
-		// Character 1 stocks a chip 45% of the time, others 12%. A roll at or below num passes.
-		float num = ((__instance.character == 1) ? 0.45f : 0.12f);
-		if (!(Random.value > num))
+		// Character 1 stocks a chip 45% of the time, others 12%. A roll at or below chance passes.
+		float chance = ((__instance.character == 1) ? 0.45f : 0.12f);
+		if (!(Random.value > chance))
 		{
-			string text = value[Random.Range(0, value.Count)];
-			if (!((object)Item.GetItem(text) == null))
+			string itemId = ids[Random.Range(0, ids.Count)];
+			if (!((object)Item.GetItem(itemId) == null))
 			{
 				__instance.items.Add(new TraderItem
 				{
-					id = text,
+					id = itemId,
 					preference = ((Random.value < 0.5f) ? TraderScript.TraderItemPreference.dislike : TraderScript.TraderItemPreference.hate),
 					value = 35,
 					bought = false

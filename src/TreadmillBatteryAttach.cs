@@ -11,12 +11,12 @@ internal static class TreadmillBatteryAttach
 		{
 			return;
 		}
-		Item component = go.GetComponent<Item>();
-		if (component != null && component.battery != null)
+		Item item = go.GetComponent<Item>();
+		if (item != null && item.battery != null)
 		{
-			component.battery.batteryType = "";
-			component.battery.maxCharge = 0f;
-			component.condition = 0f;
+			item.battery.batteryType = "";
+			item.battery.maxCharge = 0f;
+			item.condition = 0f;
 		}
 	}
 }
