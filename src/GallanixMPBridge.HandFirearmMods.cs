@@ -23,8 +23,8 @@ internal static partial class GallanixMPBridge
 
         var w = Writer(MSG_SERVER_HOOK_MOD);
         w.Put(netId); w.Put(limbIdx); w.Put(installed); w.Put(cond); w.Put(batT ?? "", 0); w.Put(batM);
-        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
         ProstheticsPlugin.Log?.LogInfo($"[HookMP] ServerReceive_HookMod broadcast MSG_SERVER_HOOK_MOD to {(ServerMain.AllClientIdsExceptHost?.Count ?? 0)} client(s)");
     }
 
@@ -100,8 +100,8 @@ internal static partial class GallanixMPBridge
 
         var w = Writer(MSG_SERVER_HOOK_COND);
         w.Put(netId); w.Put(limbIdx); w.Put(cond); w.Put(batT ?? "", 0); w.Put(batM);
-        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_HookCondition(knetid _, ref NetDataReader reader)
@@ -157,8 +157,8 @@ internal static partial class GallanixMPBridge
 
         var w = Writer(MSG_SERVER_HAND_MOD);
         w.Put(netId); w.Put(limbIdx); w.Put(installed); w.Put(cond); w.Put(batT ?? "", 0); w.Put(batM);
-        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_HandMod(knetid _, ref NetDataReader reader)
@@ -241,8 +241,8 @@ internal static partial class GallanixMPBridge
 
         var w = Writer(MSG_SERVER_HAND_COND);
         w.Put(netId); w.Put(limbIdx); w.Put(cond);
-        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_HandCondition(knetid _, ref NetDataReader reader)
@@ -278,8 +278,8 @@ internal static partial class GallanixMPBridge
             var w = Writer(MSG_SERVER_HAND_MOD);
             w.Put((ushort)nb.netId); w.Put(limbIdx); w.Put(installed);
             w.Put(condition); w.Put(batteryType ?? "", 0); w.Put(batteryMax);
-            var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-            Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+            var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+            Net.Server_SendToClients(ref dm, ref w, ref toIds);
         }
         else
         {
@@ -307,8 +307,8 @@ internal static partial class GallanixMPBridge
         {
             var w = Writer(MSG_SERVER_HAND_COND);
             w.Put((ushort)nb.netId); w.Put(limbIdx); w.Put(condition);
-            var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-            Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+            var dm = LiteNetLib.DeliveryMethod.ReliableOrdered; IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+            Net.Server_SendToClients(ref dm, ref w, ref toIds);
         }
         else
         {
@@ -339,8 +339,8 @@ internal static partial class GallanixMPBridge
         w.Put(netId); w.Put(limbIdx); w.Put(installed); w.Put(cond);
         w.Put(batT ?? "", 0); w.Put(batM);
         var dm = LiteNetLib.DeliveryMethod.ReliableOrdered;
-        IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_FwMod(knetid _, ref NetDataReader reader)
@@ -430,8 +430,8 @@ internal static partial class GallanixMPBridge
         var w = Writer(MSG_SERVER_FW_COND);
         w.Put(netId); w.Put(limbIdx); w.Put(cond);
         var dm = LiteNetLib.DeliveryMethod.ReliableOrdered;
-        IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_FwCondition(knetid _, ref NetDataReader reader)
@@ -528,8 +528,8 @@ internal static partial class GallanixMPBridge
         var w = Writer(MSG_SERVER_FW_ACTIVE);
         w.Put(netId); w.Put(limbIdx); w.Put(active);
         var dm = LiteNetLib.DeliveryMethod.ReliableOrdered;
-        IEnumerable<knetid> toIds2 = ServerMain.AllClientIdsExceptHost;
-        Net.Server_SendToClients(ref dm, ref w, ref toIds2);
+        IEnumerable<knetid> toIds = ServerMain.AllClientIdsExceptHost;
+        Net.Server_SendToClients(ref dm, ref w, ref toIds);
     }
 
     static void ClientReceive_FwActive(knetid _, ref NetDataReader reader)

@@ -12,23 +12,23 @@ using Object = UnityEngine.Object;
 internal static partial class GallanixMPBridge
 {
     /// <summary>
-    /// Holds a body so SendEyeGone_Impl can be invoked later through yo.
+    /// Holds a body so SendEyeGone_Impl can be invoked later through Send.
     /// </summary>
-    private sealed class cz
+    private sealed class DeferredEyeGoneSend
     {
         public Body body;
 
-        internal void yo() => GallanixMPBridge.SendEyeGone_Impl(body);
+        internal void Send() => GallanixMPBridge.SendEyeGone_Impl(body);
     }
 
     /// <summary>
-    /// Holds a body so SendPandoraVisionState_Impl can be invoked later through yr.
+    /// Holds a body so SendPandoraVisionState_Impl can be invoked later through Send.
     /// </summary>
-    private sealed class dd
+    private sealed class DeferredPandoraVisionSend
     {
         public Body body;
 
-        internal void yr() => GallanixMPBridge.SendPandoraVisionState_Impl(body);
+        internal void Send() => GallanixMPBridge.SendPandoraVisionState_Impl(body);
     }
 
     /// <summary>

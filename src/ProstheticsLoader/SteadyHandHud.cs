@@ -5,7 +5,7 @@ namespace ProstheticsLoader;
 
 // Small "current / max" magazine counter shown top-left, only while the player is holding an
 // item that carries the powered SteadyHand — either a plain GunScript, or an RshGun (ranged slot
-// firearm, NewFirearmsBridge path). Instantiated from PlayerCamera.Start via SteadyHandHudBootstrap2
+// firearm, NewFirearmsBridge path). Instantiated from PlayerCamera.Start via SteadyHandHudCameraBootstrap
 // below.
 public class SteadyHandHud : MonoBehaviour {
 	GameObject _root;
@@ -161,6 +161,6 @@ internal class SteadyHandHudBootstrap {
 }
 
 [HarmonyPatch(typeof(PlayerCamera), "Start")]
-internal class SteadyHandHudBootstrap2 {
+internal class SteadyHandHudCameraBootstrap {
 	static void Postfix() => SteadyHandHud.EnsureExists();
 }
