@@ -40,7 +40,7 @@ internal static partial class GallanixMPBridge
 
         OnClient(MSG_SERVER_RESTORE_EYE, ClientReceive_RestoreEye);
 
-        // ---- Cybernetics-in-MP (strict host authority, §3.6.1) ----
+        // ---- Cybernetics-in-MP (strict host authority) ----
         OnServer(MSG_CLIENT_CHIP_STATE, ServerReceive_ChipState);
         OnServer(MSG_CLIENT_HOOK_MOD, ServerReceive_HookMod);
         OnServer(MSG_CLIENT_HOOK_ROPE, ServerReceive_HookRope);
@@ -79,7 +79,7 @@ internal static partial class GallanixMPBridge
         OnClient(MSG_SERVER_HK_COND, ClientReceive_HkCondition);
         OnClient(MSG_SERVER_BIO_SLOT, ClientReceive_BioSlot);
 
-        // ---- Exo-suit torso fuel + ballistic armour (§3.6.2) ----
+        // ---- Exo-suit torso fuel + ballistic armour ----
         OnServer(MSG_CLIENT_TORSO_STATE, ServerReceive_TorsoState);
         OnClient(MSG_SERVER_TORSO_STATE, ClientReceive_TorsoState);
         OnServer(MSG_CLIENT_BALLISTIC_FLASH, ServerReceive_BallisticFlash);
@@ -94,7 +94,7 @@ internal static partial class GallanixMPBridge
         OnClient(MSG_SERVER_RESTORE_PS_MOD, ClientReceive_RestorePsMod);
         OnClient(MSG_SERVER_RESTORE_PS_ACTIVE, ClientReceive_RestorePsActive);
 
-        // ---- Time Masters: slip-time aura (§3.6.3) ----
+        // ---- Time Masters: slip-time aura ----
         OnServer(MSG_CLIENT_TM_MOD, ServerReceive_TmMod);
         OnServer(MSG_CLIENT_TM_COND, ServerReceive_TmCondition);
         OnServer(MSG_CLIENT_TM_ACTIVE, ServerReceive_TmActive);
@@ -104,11 +104,11 @@ internal static partial class GallanixMPBridge
         OnClient(MSG_SERVER_RESTORE_TM_MOD, ClientReceive_RestoreTmMod);
         OnClient(MSG_SERVER_RESTORE_TM_ACTIVE, ClientReceive_RestoreTmActive);
 
-        // ---- MedScan (§3.6.4) ----
+        // ---- MedScan ----
         OnServer(MSG_CLIENT_SCAN_ITEM, ServerReceive_ScanItem);
         OnClient(MSG_SERVER_SCAN_ITEM, ClientReceive_ScanItem);
 
-        // ---- Hacking (§3.6.5) ----
+        // ---- Hacking ----
         OnServer(MSG_CLIENT_HACK_OPENABLE, ServerReceive_HackOpenable);
         OnServer(MSG_CLIENT_HACK_BIOTERMINAL, ServerReceive_HackBioTerminal);
         OnServer(MSG_CLIENT_HACK_SCRAPEATER, ServerReceive_HackScrapEater);
@@ -116,7 +116,7 @@ internal static partial class GallanixMPBridge
         // ---- Titanium ----
         OnClient(MSG_SERVER_WELD_EVENT, ClientReceive_WeldEvent);
 
-        // ---- Crafting / patch (§3.8) ----
+        // ---- Crafting / patch ----
         OnServer(MSG_CLIENT_TITANIUM_CRAFT, ServerReceive_TitaniumCraft);
         OnServer(MSG_CLIENT_WELD_REPAIR, ServerReceive_WeldRepair);
         OnServer(MSG_CLIENT_PROSTHESIS_PATCH, ServerReceive_ProsthesisPatch);
@@ -124,7 +124,7 @@ internal static partial class GallanixMPBridge
         OnServer(MSG_CLIENT_WELD_STATS, ServerReceive_WeldStats);
         OnServer(MSG_CLIENT_STOMP, ServerReceive_Stomp);
 
-        // ---- Surgeon / orderly NPCs (§3.7) ----
+        // ---- Surgeon / orderly NPCs ----
         OnServer(MSG_CLIENT_SURGERY_USE, ServerReceive_SurgeryUse);
         OnClient(MSG_SERVER_SURGERY_STATE, ClientReceive_SurgeryState);
         OnServer(MSG_CLIENT_SURGERY_HEAL, ServerReceive_SurgeryHeal);
@@ -132,7 +132,7 @@ internal static partial class GallanixMPBridge
         OnServer(MSG_CLIENT_SURGERY_SAY, ServerReceive_SurgerySay);
         OnClient(MSG_SERVER_SURGERY_SAY, ClientReceive_SurgerySay);
 
-        // ---- Cybersurgeon crate lockpick (§3.5.5) ----
+        // ---- Cybersurgeon crate lockpick ----
         OnServer(MSG_CLIENT_CRATE_UNLOCK, ServerReceive_CrateUnlock);
 
         // ---- DEUS / body FX / Pandora's promise / corpse bodies ----

@@ -570,9 +570,9 @@ internal static partial class GallanixMPBridge
             eye.ApplyVisionFlags();
         }
 
-        // MP rejoin body-restore, Step 1: capture-only snapshot cache.
+        // MP rejoin body-restore: capture-only snapshot cache.
 
-        // Rejoin body-restore CAPTURE (Step 1 — no apply).
+        // Rejoin body-restore CAPTURE (no apply).
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void RejoinRestore_OnPlayerLeft(ScavPlayer plr)
         {

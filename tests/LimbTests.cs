@@ -1,4 +1,4 @@
-// Prosthetic limbs (jobs.md section 1): each job run from its trigger (console line, player action, game frame).
+// Prosthetic limbs: each job run from its trigger (console line, player action, game frame).
 using System.Linq;
 using UnityEngine;
 using Xunit;
