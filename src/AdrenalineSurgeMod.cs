@@ -73,7 +73,7 @@ public static class AdrenalineSurgeMod
 				}
 			}
 			Sound.Play("pain", (Vector2)body.transform.position, false, true, (Transform)null, 1f, 1f, false, false);
-			ChipCooldown.Start("neuromod_adrenalinesurge", 60f);
+			ChipCooldown.Start("neuromod_adrenalinesurge", CooldownSeconds);
 			if (ProstheticsPlugin.GallanixEnabled)
 			{
 				GallanixMPBridge.SendChipState(body);

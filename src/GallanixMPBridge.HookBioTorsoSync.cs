@@ -472,7 +472,7 @@ static partial class GallanixMPBridge
         float deadline = Time.realtimeSinceStartup + PENDING_TTL_SECONDS;
         while (Time.realtimeSinceStartup < deadline)
         {
-            yield return new WaitForSecondsRealtime(0.5f);
+            yield return new WaitForSecondsRealtime(RETRY_INTERVAL_SECONDS);
             if (NetBody.NetIdToNetBody.TryGetValue((global::Together.knetid)netId, out NetBody nb)
                 && nb != null && nb.body != null)
             {

@@ -107,7 +107,7 @@ internal static partial class GallanixMPBridge
         float deadline = Time.realtimeSinceStartup + PENDING_TTL_SECONDS;
         while (Time.realtimeSinceStartup < deadline)
         {
-            yield return new WaitForSecondsRealtime(0.5f);
+            yield return new WaitForSecondsRealtime(RETRY_INTERVAL_SECONDS);
             if (NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb) && nb != null && nb.body != null)
             {
                 ApplyIncomingPrion(nb.body, stage, true, true, st, tt);

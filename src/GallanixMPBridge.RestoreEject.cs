@@ -144,7 +144,7 @@ internal static partial class GallanixMPBridge
         float deadline = Time.realtimeSinceStartup + PENDING_TTL_SECONDS;
         while (Time.realtimeSinceStartup < deadline)
         {
-            yield return new WaitForSecondsRealtime(0.5f);
+            yield return new WaitForSecondsRealtime(RETRY_INTERVAL_SECONDS);
             if (NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb) && nb != null && nb.body != null)
             {
                 if (ProstheticsPlugin.Log != null)
@@ -494,7 +494,7 @@ internal static partial class GallanixMPBridge
                 if (pl != null && pl.modSlots != null && pl.modSlots.Length > 0)
                     break;
                 pl = null;
-                yield return new WaitForSeconds(0.5f);
+                yield return new WaitForSeconds(RETRY_INTERVAL_SECONDS);
             }
             if (pl == null)
             {

@@ -89,7 +89,7 @@ internal static partial class GallanixMPBridge
     {
         while (_pendingApplies.Count > 0 || _pendingEyeStates.Count > 0 || _pendingBioSlots.Count > 0 || _pendingMods.Count > 0 || _pendingActives.Count > 0 || _pendingEyeGones.Count > 0)
         {
-            yield return new WaitForSeconds(0.5f);
+            yield return new WaitForSeconds(RETRY_INTERVAL_SECONDS);
             // Unscaled real time, so pausing or slowing the game does not stretch the timeout.
             float now = Time.realtimeSinceStartup;
 

@@ -70,10 +70,10 @@ public static class LockinMod
 			{
 				// Costs 10 brain health and 15 head muscle, each floored at zero and paid even
 				// when already low.
-				body.brainHealth = Mathf.Max(0f, body.brainHealth - 10f);
+				body.brainHealth = Mathf.Max(0f, body.brainHealth - BrainCost);
 				if (body.limbs != null && body.limbs.Length != 0 && body.limbs[0] != null)
 				{
-					body.limbs[0].muscleHealth = Mathf.Max(0f, body.limbs[0].muscleHealth - 15f);
+					body.limbs[0].muscleHealth = Mathf.Max(0f, body.limbs[0].muscleHealth - HeadMuscleCost);
 				}
 				body.sleeping = false;
 				body.consciousness = 100f;
@@ -83,7 +83,7 @@ public static class LockinMod
 				lockinWatcher.Begin();
 				AugmentSfx.Play("neuromod_lockin");
 				// The 600-second cooldown starts only after the effects are applied.
-				ChipCooldown.Start("neuromod_lockin", 600f);
+				ChipCooldown.Start("neuromod_lockin", CooldownSeconds);
 				if (ProstheticsPlugin.GallanixEnabled)
 				{
 					GallanixMPBridge.SendChipState(body);

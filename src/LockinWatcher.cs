@@ -25,7 +25,7 @@ public class LockinWatcher : MonoBehaviour
 
 	public void Begin()
 	{
-		_holdUntil = Time.time + 30f;
+		_holdUntil = Time.time + HoldSeconds;
 		_dropping = false;
 		enabled = true;
 	}
@@ -51,7 +51,7 @@ public class LockinWatcher : MonoBehaviour
 		{
 			_dropping = true;
 			// Falling from 100 to 30 takes one second.
-			_body.consciousness = Mathf.MoveTowards(_body.consciousness, 30f, 70f * Time.deltaTime);
+			_body.consciousness = Mathf.MoveTowards(_body.consciousness, 30f, DropRate * Time.deltaTime);
 			if (_body.consciousness <= 30f)
 			{
 				_body.consciousness = 30f;
