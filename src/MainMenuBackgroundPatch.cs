@@ -18,8 +18,6 @@ class MainMenuBackgroundPatch
 
     private static void Postfix(PreRunScript __instance)
     {
-        bool first = false;
-
         MainMenuAltBackground.OnMenuStart(__instance);
     }
 }
