@@ -213,8 +213,12 @@ public class ProstheticLimb : MonoBehaviour
 
     // Pristine blood colours per shared material, captured by the first limb
     // that changes it, with the number of limbs relying on that entry.
-    private static readonly Dictionary<Material, Color[]> _pristineBlood = new Dictionary<Material, Color[]>();
-    private static readonly Dictionary<Material, int> _pristineBloodUsers = new Dictionary<Material, int>();
+    private class PristineBlood
+    {
+        public Color dark, light;
+        public int users;
+    }
+    private static readonly Dictionary<Material, PristineBlood> _pristineBlood = new Dictionary<Material, PristineBlood>();
 
     // Jaw variant cache. Loaded the first time the head overlay is built and
     // reused afterwards.
@@ -381,16 +385,15 @@ public class ProstheticLimb : MonoBehaviour
         // Pristine colours are captured before the first change so OnDestroy can put them back.
         if (!_bloodColorsCached)
         {
-            Color[] pristine;
+            PristineBlood pristine;
             if (!_pristineBlood.TryGetValue(mat, out pristine))
             {
-                pristine = new Color[] { mat.GetColor(Prop_BloodDark), mat.GetColor(Prop_BloodLight) };
+                pristine = new PristineBlood { dark = mat.GetColor(Prop_BloodDark), light = mat.GetColor(Prop_BloodLight) };
                 _pristineBlood[mat] = pristine;
-                _pristineBloodUsers[mat] = 0;
             }
-            _pristineBloodUsers[mat] = _pristineBloodUsers[mat] + 1;
-            _origBloodDark = pristine[0];
-            _origBloodLight = pristine[1];
+            pristine.users++;
+            _origBloodDark = pristine.dark;
+            _origBloodLight = pristine.light;
             _bloodColorsCached = true;
         }
 
@@ -657,16 +660,9 @@ public class ProstheticLimb : MonoBehaviour
             Material mat = sr.sharedMaterial;
             if (mat != null)
             {
-                int users;
-                if (_pristineBloodUsers.TryGetValue(mat, out users) && users > 1)
-                {
-                    _pristineBloodUsers[mat] = users - 1;
-                }
-                else
-                {
-                    _pristineBloodUsers.Remove(mat);
+                PristineBlood pristine;
+                if (_pristineBlood.TryGetValue(mat, out pristine) && --pristine.users <= 0)
                     _pristineBlood.Remove(mat);
-                }
                 mat.SetColor(Prop_BloodDark, _origBloodDark);
                 mat.SetColor(Prop_BloodLight, _origBloodLight);
             }
