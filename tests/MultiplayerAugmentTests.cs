@@ -104,8 +104,8 @@ public class MultiplayerHostAugmentTests : IClassFixture<MpSession>
     [Fact]
     public void HostsArmourFlashHookAndVisionsShowOnTheClient()
     {
-        server.Run(null, "prosthetics torso", "/key Alpha5", "/wait 0.3", "/hit UpArmF 30", "/wait 0.3");
-        string look = client.Run("sheen on FootB", "/augat alice");
+        server.Run("sheen on FootB", "prosthetics torso", "/key Alpha5", "/wait 0.3", "/hit UpArmF 30", "/wait 0.3", "/augat alice");   // the host is through its lines
+        string look = client.Run("sheen on FootB", "/wait 0.1", "/augat alice");
         Assert.Matches(@"ballistic sheen on UpArmF flash=[\d.]+ hitLight=True", look);   // mp-ballistic-flash
         Assert.Contains("ballistic sheen on UpArmB flash=0 hitLight=False", look);
         int mark = client.Mark;
