@@ -168,13 +168,13 @@ internal static partial class GallanixMPBridge
             ProstheticsPlugin.Log?.LogWarning($"[Rejoin] body still null for pid={pid} after delay — leaving snapshot in place");
             return false;
         }
-        _rejoinSnapshots.Remove(pid);
         NetBody netBody = NetReady(body);
         if (netBody == null)
         {
             ProstheticsPlugin.Log?.LogWarning($"[Rejoin] no NetBody for pid={pid}");
             return false;
         }
+        _rejoinSnapshots.Remove(pid);
 
         RejoinRestore_ApplyOnHost(body, snap);
         RejoinRestore_BroadcastToClient((ushort)netBody.netId, body, snap, plr.playerId);

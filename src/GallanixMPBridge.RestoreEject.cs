@@ -194,6 +194,9 @@ internal static partial class GallanixMPBridge
         float condition = r.GetFloat();
         if (!NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb) || nb.body == null)
             return;
+        // Only the sender's own body gets the chip.
+        if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(from, out _, out NetBody own) || own != nb)
+            return;
         if (string.IsNullOrEmpty(itemId))
             return;
         Body body = nb.body;
@@ -252,6 +255,9 @@ internal static partial class GallanixMPBridge
         string batteryType = r.GetString();
         float batteryMax = r.GetFloat();
         if (!NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb) || nb.body == null)
+            return;
+        // Only the sender's own body gets the item.
+        if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(from, out _, out NetBody own) || own != nb)
             return;
         if (string.IsNullOrEmpty(itemId)) return;
         Body body = nb.body;
@@ -409,6 +415,9 @@ internal static partial class GallanixMPBridge
         {
             ushort netId = r.GetUShort();
             if (!NetBody.NetIdToNetBody.TryGetValue((knetid)netId, out NetBody nb) || nb.body == null)
+                return;
+            // A player removes a socket only from his own eye.
+            if (!ScavPlayer.TryGetPlayerAndNetBodyFromClientId(from, out _, out NetBody own) || own != nb)
                 return;
             Body body = nb.body;
             Limb limb0 = (body.limbs != null && body.limbs.Length > 0) ? body.limbs[0] : null;

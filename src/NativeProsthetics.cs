@@ -159,8 +159,9 @@ internal static class NativeBaseColorPatch
 {
     private static void Postfix(Limb __instance, ref Color __result)
     {
-        // Our limbs always report opaque black, whatever r, g and b the info holds.
-        if (NativeProsthetics.IsOurs(__instance)) __result = new Color(0f, 0f, 0f, 1f);
+        // Our limbs report the r, g and b their info holds, opaque.
+        Limb.ProstheticInfo info = __instance.prostheticInfo;
+        if (NativeProsthetics.IsOurs(__instance)) __result = new Color(info.r, info.g, info.b, 1f);
     }
 }
 

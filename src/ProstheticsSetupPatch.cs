@@ -838,14 +838,12 @@ public class ProstheticsSetupPatch
 
         // The socket component lives on the head Limb itself.
         ProstheticEye comp = limb.GetComponent<ProstheticEye>();
-        // biologicalMissing is written only when the component is first added. A component that
-        // already exists keeps its earlier count, even if the body has lost another eye since.
         bool added = comp == null;
         if (added)
             comp = limb.gameObject.AddComponent<ProstheticEye>();
-        // Record how many biological eyes are missing when the component is first added.
-        if (added)
-            comp.biologicalMissing = body.bothEyesGone ? 2 : 1;
+        // Record how many biological eyes are missing: the body's flags count those that no powered
+        // socket covers, so an eye lost since an earlier install (the Servitor's) counts too.
+        comp.biologicalMissing = Mathf.Min(2, comp.SocketsPowered + (body.bothEyesGone ? 2 : 1));
 
         // Refuse if every missing-eye socket is already filled, and drop the
         // just-added component if we created it.

@@ -107,6 +107,7 @@ public class SurgeryTests : System.IDisposable
     public void InstallPutsTheHeldProstheticOnTheChosenLimb()
     {
         var m = Fresh();
+        Game.Run("/study 2000", "spawn plasticfork", "/use plasticfork Head", "spawn prosthetic_eye", "/use prosthetic_eye Head");   // one eye out, a socket in its place
         Game.Run("/interact surgery_machine", "/click INSTALL", "/click UpArmF", "/click OPERATE");
         Assert.Contains("Hold a prosthetic to install.", Screen());   // nothing held: no service, no use spent
         Assert.Equal(2, Uses(m));
@@ -114,6 +115,8 @@ public class SurgeryTests : System.IDisposable
         Assert.Contains("[Surgery] installed prosthetic_arm_scrap on limb 3", log);
         Assert.True(Game.Player.limbs[3].prostheticInfo.hasProsthetic);
         Assert.Equal(1, Uses(m));
+        Game.Run("spawn prosthetic_eye", "/pickup prosthetic_eye", "/click Head", "/click OPERATE", "/wait 0.1");   // the Servitor takes out the other eye for a second socket
+        Assert.True(Game.Player.limbs[0].GetComponent<ProstheticEye>().sockets[1].installed);
     }
 
     [Fact]
