@@ -161,7 +161,7 @@ internal static class NativeBaseColorPatch
     {
         // Our limbs report the r, g and b their info holds, opaque.
         Limb.ProstheticInfo info = __instance.prostheticInfo;
-        if (NativeProsthetics.IsOurs(__instance)) __result = new Color(info.r, info.g, info.b, 1f);
+        if (NativeProsthetics.IsOurs(info)) __result = new Color(info.r, info.g, info.b, 1f);
     }
 }
 
